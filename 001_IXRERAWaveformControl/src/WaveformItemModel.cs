@@ -1,0 +1,12 @@
+using GalaSoft.MvvmLight;
+
+namespace IXRERA.WaveformControl
+{
+    public class WaveformItemModel : ViewModelBase
+    {
+        public WaveformItemModel()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using WELSATROModel.Interfaces;
+
+namespace GESTimeLinePlayerMKIV.QueueObjects
+{
+    public class ClipNudgeMessage
+    {
+        public IPDNMedia media;
+    }
+}

@@ -1,0 +1,11 @@
+namespace PE3Export.View
+{
+    enum ExportMenuSelection
+    {
+        FormatNoSelection,
+        FormatMC,
+        FormatPPro,
+        FormatAudioFiles,
+        FormatVideoFiles,
+    }
+}

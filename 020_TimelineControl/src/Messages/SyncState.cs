@@ -1,0 +1,10 @@
+namespace TimelineControl.Messages
+{
+  public enum SyncState
+  {
+    Running,
+    Completed,
+    Cancelled,
+    Reset,
+  }
+}
