@@ -15,7 +15,13 @@ namespace WELSATROModel.Interfaces
     public enum WELSATROMediaType
     {
         Video,
-        Audio
+        Audio,
+        StillImage,
+        Unknown,
+
+        // names the other parts use
+        Camera = Video, VideoWithAudio = Video, VIDEO = Video, kMediaTypeVideo = Video, kWELSATROMediaType_Video = Video,
+        AudioRecorder = Audio, kMediaTypeAudio = Audio, kWELSATROMediaType_Audio = Audio
     };
 
     public delegate void WELSATROProgressDelegate(float p);
@@ -42,6 +48,22 @@ namespace WELSATROModel.Interfaces
         InconsistentNumberOfAudioChannels,      // over multiple takes
         PlayerFailedToLoadMedia,
         OverlappingDuplicate,                   // 2015-04-21 - WELSATRO-146
+        SubClip,                                // a sub-clip's own preparation error
+
+        // names the other parts use
+        NoError = OK,
+        InconsistentMetadata = ImportError, ExtractAudioSomethingWentWrong = ImportError,
+        FileMissing = FileNotFound, NotExistent = FileNotFound,
+        InsufficientDiskSpace = InsufficientFreeSpace, NoFreeSpace = InsufficientFreeSpace,
+        TooLongPath = PathTooLong,
+        CannotCreateTempFolder = UnableToCreateSyncTempFolder,
+        NoAudioInDoubleSystem = NoAudioTracks, NoAudio = NoAudioTracks,
+        MediaNotPrepared = AudioExtractionFailed, MediaConverterError = AudioExtractionFailed,
+        MediaConverterStall = AudioExtractionStalled,
+        MediaConverterNormalize = AudioLevellingFailed,
+        ImportChannelMismatch = InconsistentNumberOfAudioChannels, MediaConverterChannelMismatch = InconsistentNumberOfAudioChannels,
+        PlayerBuildMediaFailed = PlayerFailedToLoadMedia,
+        AmbiguousMediaInOverlap = OverlappingDuplicate, DuplicateOverlap = OverlappingDuplicate,
     }
 
     public enum WELSATROMediaPreparationStatus
@@ -49,7 +71,14 @@ namespace WELSATROModel.Interfaces
         NotReady,
         Preparing,
         Error,
-        Ready
+        Ready,
+
+        // names the other parts use
+        NotStarted = NotReady, NotPrepared = NotReady, NOT_STARTED = NotReady, Waiting = NotReady, Uninitialized = NotReady,
+        Active = Preparing, Processing = Preparing, IN_PROGRESS = Preparing, InProgress = Preparing, InProcess = Preparing,
+        RetrievingImageProxies = Preparing, kMediaPreparationPending = Preparing,
+        Failed = Error, kMediaPreparationError = Error,
+        Completed = Ready, COMPLETE = Ready, kMediaPreparationDone = Ready
     }
 
     //------------------------------------------------------------------------------------------
@@ -61,7 +90,13 @@ namespace WELSATROModel.Interfaces
         Decimate,
         Level,
         Finalize,
-        Completed
+        Completed,
+
+        // names the other parts use
+        ExtractAudio = Decimate, kMediaPreparationAction_ExtractAudio = Decimate,
+        LevelAudio = Level, kMediaPreparationAction_LevelAudio = Level,
+        OverlapCheck = Finalize,
+        None = Completed
     }
 
     //------------------------------------------------------------------------------------------
@@ -83,7 +118,12 @@ namespace WELSATROModel.Interfaces
         kWELSATROIconThumbnailAudio,
         kWELSATROIconThumbnailBlank,
         kWELSATROIconThumbnailProblem,
-        kWELSATROIconThumbnailMediaError
+        kWELSATROIconThumbnailMediaError,
+
+        // names the other parts use
+        NONE = kWELSATROIconNone,
+        FirstOfMatching = kWELSATROIconSyncIndicatorBottom, SyncLeader = kWELSATROIconSyncIndicatorBottom,
+        SecondOfMatching = kWELSATROIconSyncIndicatorTop, SyncFollower = kWELSATROIconSyncIndicatorTop
     }
 
     public interface IPDNMedia : INotifyPropertyChanged, IDisposable

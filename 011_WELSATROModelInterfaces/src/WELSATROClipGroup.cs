@@ -16,7 +16,16 @@ namespace WELSATROModel.Interfaces
     {
         kClipGroupTypeSynced,       // every medium in group has a match, i.e. is synchronized
         kClipGroupTypeUnexamined,   // has not yet been found where things match (can change on every reexamination)
-        kClipGroupTypeUnSynced      // every medium in group does not have a match => it must be highlighted in orange, if highlighted
+        kClipGroupTypeUnSynced,     // every medium in group does not have a match => it must be highlighted in orange, if highlighted
+        kWELSATROClipGroupType_Expert,
+
+        // names the other parts use (the sync engine's numbers 0..2 stay)
+        SYNC = kClipGroupTypeSynced, Sync = kClipGroupTypeSynced, kSynced = kClipGroupTypeSynced, Hydra = kClipGroupTypeSynced,
+        SnapSync = kClipGroupTypeSynced, RegionOfInterest = kClipGroupTypeSynced,
+        Supplemental = kClipGroupTypeUnexamined, UNEXAMINED = kClipGroupTypeUnexamined, Free = kClipGroupTypeUnexamined,
+        kWELSATROClipGroupType_Novice = kClipGroupTypeUnexamined,
+        SYNC_INCONSISTENT = kClipGroupTypeUnSynced, UnSynched = kClipGroupTypeUnSynced, kClipGroupTypeUnsynced = kClipGroupTypeUnSynced,
+        Locked = kClipGroupTypeUnSynced
     };
 
     //------------------------------------------------
@@ -25,7 +34,12 @@ namespace WELSATROModel.Interfaces
     {
         NSOrderedAscending = -1,
         NSOrderedSame = 0,
-        NSOrderedDescending = 1
+        NSOrderedDescending = 1,
+
+        // names the other parts use
+        LESS_THAN = NSOrderedAscending, OrderedAscending = NSOrderedAscending,
+        EQUAL = NSOrderedSame, Same = NSOrderedSame,
+        GREATER_THAN = NSOrderedDescending, OrderedDescending = NSOrderedDescending
     }
 
     //------------------------------------------------------------------------------------------

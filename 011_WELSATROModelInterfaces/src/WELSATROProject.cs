@@ -22,13 +22,27 @@ namespace WELSATROModel.Interfaces
         kWELSATROImportDEXML,
         kWELSATROImportPDNXML,
         kWELSATROImportVegas,
-        kWELSATROImportEdius
+        kWELSATROImportEdius,
+        AUTO,                       // auto detect PEXML or XMLIN from the file
+        kBulletProof,
+
+        // names the other parts use
+        Unknown = kWELSATROImportNone, kDeNova = kWELSATROImportNone,
+        XMLImport = kWELSATROImportFCP7XML, Prremiere = kWELSATROImportFCP7XML, kPremiere = kWELSATROImportFCP7XML,
+        Aaf = kWELSATROImportAAF, kMediaComposer = kWELSATROImportAAF,
+        PE_WELSATRO_XML = kWELSATROImportPDNXML, Prores442 = kWELSATROImportPDNXML,
+        Vegas = kWELSATROImportVegas, kVegas = kWELSATROImportVegas,
+        Edius = kWELSATROImportEdius
     }
 
     public enum WELSATROSortOrder
     {
         kWELSATROOrderByName,        // current default, for video scrubbing
-        kWELSATROCustomOrder
+        kWELSATROCustomOrder,
+
+        // names the other parts use
+        None = kWELSATROOrderByName, kWELSATROSortOrder_FileName = kWELSATROOrderByName,
+        ByStartTime = kWELSATROCustomOrder, kWELSATROSortOrder_Custom = kWELSATROCustomOrder, LocalOrder = kWELSATROCustomOrder
     }
     
     public delegate void RequestSyncTempRootFolder();

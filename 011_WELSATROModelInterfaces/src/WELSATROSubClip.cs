@@ -13,6 +13,10 @@ namespace WELSATROModel.Interfaces
         NotRequired = 0,
         NotSupported = 1,
         Required = 2,
+        UNCProxyForAudio = 3,
+
+        // names the other parts use
+        Undetermined = NotYetDetermined, kProxyNone = NotRequired, WAVProxyForVideo = Required,
     }
 
     //------------------------------------------------------------------------------------------
@@ -25,7 +29,15 @@ namespace WELSATROModel.Interfaces
         Transcode,
         CorrectDrift,
         Finalize,
-        Completed
+        Completed,
+
+        // names the other parts use
+        RequestProperties = Start, ClearingDriftCorrection = Start, kSubClipPreparationActionNone = Start, kSubClipPreparationActionHashing = Start,
+        ReadProperties = GetMediaProperties,
+        DetermineActions = ProcessMediaProperties,
+        kSubClipPreparationAction_ConformProxyMedia = Transcode,
+        None = Finalize,
+        NoActionType = Completed
     }
 
     //------------------------------------------------------------------------------------------
@@ -66,7 +78,27 @@ namespace WELSATROModel.Interfaces
         InconsistentPixelAspectRatio,
 
         ClipDurationInvalid,
-        ClipDurationUnknown
+        ClipDurationUnknown,
+
+        // names the other parts use
+        None = OK,
+        UnknownError = InternalError, Internal = InternalError,
+        MediaFileMissing = FileNotFound, NotExistent = FileNotFound,
+        NoFreeSpace = InsufficientFreeSpace,
+        FilePathLengthExceded = PathTooLong, TooLongPath = PathTooLong,
+        SyncTempFolderNotWriteable = UnableToCreateSyncTempFolder, MkdirFailed = UnableToCreateSyncTempFolder,
+        UnsupportedType = UnsupportedFormat,
+        CantLoadMediaProperties = MetadataReadFailed, MetadataError = MetadataReadFailed,
+        Incompatible = PlayerCompatibilityProblem,
+        InvalidR3DFile = Unreadable, CorruptedFile = Unreadable,
+        NoAudio = NoAudioTracks,
+        TranscodeFailed = TranscodingFailed, PrecompressMediaFailed = TranscodingFailed,
+        MixedFs = InconsistentAudioSampleRate,
+        XilogicMixedFr = InconsistentFrameRate,
+        XilogicMixedFd = InconsistentFieldDominance,
+        XilogicMixedPar = InconsistentPixelAspectRatio,
+        NegativeDuration = ClipDurationInvalid,
+        InvalidDuration = ClipDurationUnknown
     }
 
     //------------------------------------------------------------------------------------------

@@ -13,7 +13,10 @@ namespace WELSATROModel.Interfaces
     {
         VideoAndAudio = 0,
         VideoOnly,
-        AudioOnly
+        AudioOnly,
+
+        // names the other parts use
+        Video = VideoOnly, Source = VideoOnly, Scratch = AudioOnly
     }
 
     //------------------------------------------------------------------------------------------
