@@ -35,6 +35,17 @@ namespace WELSATROModel.Interfaces
         Edius = kWELSATROImportEdius
     }
 
+    // The import type of a project as the view models and exporters compare it (IPDNProject.ImportType),
+    // numbered as WELSATROImportType.
+    public enum ProjectImportType
+    {
+        kProjectImportTypeNone = (int)WELSATROImportType.kWELSATROImportNone,
+        kProjectImportTypeXML = (int)WELSATROImportType.kWELSATROImportFCP7XML,
+        kProjectImportTypeVegasPro = (int)WELSATROImportType.kWELSATROImportVegas,
+        kProjectImportTypeTranxition = (int)WELSATROImportType.kBulletProof + 1,
+        IMPORT_XML = kProjectImportTypeXML
+    }
+
     public enum WELSATROSortOrder
     {
         kWELSATROOrderByName,        // current default, for video scrubbing
