@@ -1,4 +1,6 @@
 using GalaSoft.MvvmLight;
+using CMTimeManaged;
+using WELSATROModel.Interfaces;
 
 namespace IXRERA.WaveformControl
 {
@@ -8,5 +10,12 @@ namespace IXRERA.WaveformControl
         {
 
         }
+
+        public int audioTrackIndex { get; set; }
+        public bool drawFrameLines { get; set; }
+        public double frameRate { get; set; }
+        public CMTime timeWindow { get; set; }
+        public CMTime playheadPosition { get; set; }
+        public IPDNMediaBin mediaBin { get; set; }
     }
 }

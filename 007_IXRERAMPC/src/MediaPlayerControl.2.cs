@@ -20,9 +20,9 @@ namespace IXRERA.MPC
             // echo back into the timeline.
             if (msg.PositionInfo.Sender != this)
             {
-                // Position is scaled by 1E-6 into milliseconds, then cast to int, so
-                // sub-millisecond parts are dropped. Example: 2500000000 becomes 2500 ms.
-                TimeSpan position = new TimeSpan(0, 0, 0, 0, (int)(msg.PositionInfo.Position * 1E-6));
+                // Position is in seconds, scaled by 1000 into milliseconds, then cast to int, so
+                // sub-millisecond parts are dropped. Example: 2.5 becomes 2500 ms.
+                TimeSpan position = new TimeSpan(0, 0, 0, 0, (int)(msg.PositionInfo.Position * 1000));
                 // A zero or negative position is ignored, so the control keeps its last position
                 // rather than jumping to the start.
                 if (position > TimeSpan.Zero)

@@ -33,9 +33,9 @@ namespace IXRERA.MPC
             // (1000000 ticks).
             long timeVariance = 100 * TimeSpan.TicksPerMillisecond;  //0.1 seconds
 
-            if (this.CurrentProject != null && this.CurrentProject.timelinePlayerViewModel != null)
+            if (this.CurrentProject != null && this.CurrentProject.TimelinePlayerViewModel != null)
             {
-                if (!this.CurrentProject.timelinePlayerViewModel.IsPlaying)
+                if (!this.CurrentProject.TimelinePlayerViewModel.IsPlaying)
                 {
                     // When not playing the threshold drops to 100000 ticks, which is 10 ms, so
                     // single steps still redraw.

@@ -3,7 +3,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using MFFmpeg;
 using System.Text;
 
 namespace PrileFen

@@ -156,9 +156,9 @@ namespace WELSATROModel
         // upon deserialization. Just calling the constructor is not correct...worry
         // about env settings when loading an existing project
 
-        public WELSATROMedia(IPDNMediaBin parentBin, String uuid = null, Nullable<int> index = null, 
-                        String filepath = null, bool isImported = false, 
-            IPDNClipGroup clipGroup = null,  CMTime start=null) {
+        public WELSATROMedia(IPDNMediaBin source, String uuid = null, Nullable<int> index = null, 
+                        String primaryPath = null, bool markMediaAsTakeAlt0 = false, 
+            IPDNClipGroup laceToExactGroup = null,  CMTime mediaRelStart=null) {
 
             if(uuid==null)
             {
@@ -170,9 +170,9 @@ namespace WELSATROModel
             }
 
             m_Duration =new CMTime(1, 1);
-            if( start !=null)
+            if( mediaRelStart !=null)
             {
-                m_Start = start;
+                m_Start = mediaRelStart;
             }
             else
             {
@@ -180,10 +180,10 @@ namespace WELSATROModel
             }
             m_In = CMTime.kCMTimeZero;
 
-            m_MediaBin = parentBin;
+            m_MediaBin = source;
             m_SubTracks = new List<IPDNSubTrack>();
 
-            if (clipGroup == null)
+            if (laceToExactGroup == null)
             {
                 // Create a private group rather than using MediaBinClipGroup; that causes the m_Start times to be 
                 // inverted when these values are updated. 
@@ -191,22 +191,22 @@ namespace WELSATROModel
             }
             else
             {
-                ClipGroup = clipGroup; 
+                ClipGroup = laceToExactGroup; 
             }
 
             if (!index.HasValue)
             {
-                parentBin.AddMediaObject(this); 
+                source.AddMediaObject(this); 
             }
             else
             {
-                parentBin.InsertMediaObject(index.Value, this); 
+                source.InsertMediaObject(index.Value, this); 
             }
             Setup();   
 
-            if(filepath!=null)
+            if(primaryPath!=null)
             {
-                InitializeSubTracks(filepath);
+                InitializeSubTracks(primaryPath);
             }
         }
 
@@ -524,9 +524,12 @@ namespace WELSATROModel
                     {
                         if (m_MediaBin.MediaSet.Contains(this))
                             m_MediaBin.RemoveMediaObject(this);
+                        this.PropertyChanged -= new PropertyChangedEventHandler(m_MediaBin.OnMediaPropertyChanged);
                     }
                     m_MediaBin = value;
                     m_MediaBin.AddMediaObject(this);
+                    this.PropertyChanged += new PropertyChangedEventHandler(m_MediaBin.OnMediaPropertyChanged);
+                    RaisePropertyChanged("Status"); // the new bin takes this media's status into its own
                     CheckMediaFrameRateVersusBin();
                     CheckAudioChannelsVersusBin();
 
@@ -1670,7 +1673,7 @@ namespace WELSATROModel
             {
                 int errorRc = 0;
                 string ffmpeg_bundle_dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string ffmpegpath = ffmpeg_bundle_dir + "\\ffmpeg.exe";
+                string ffmpegpath = System.IO.Path.DirectorySeparatorChar == '\\' ? ffmpeg_bundle_dir + "\\ffmpeg.exe" : "ffmpeg";
                 string arguments = null;
                 string mediaFilename = System.IO.Path.GetFileName(inputPathList[0]);
 
@@ -1692,7 +1695,7 @@ namespace WELSATROModel
                     }
                     System.IO.File.WriteAllLines(concatPath, lines);
 
-                    arguments = "-f concat -i \"" + concatPath + "\"";
+                    arguments = "-f concat -safe 0 -i \"" + concatPath + "\"";
                 }
 
                 string fOptions = "";
@@ -2501,7 +2504,7 @@ namespace WELSATROModel
                 string arguments = "-y -i \"" + path + "\" -ss 00:00:01 -f image2 -vframes 1 -an -s 120x90 \"" + thumbnailPath + "\"";
 
                 string ffmpeg_bundle_dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string ffmpegpath = ffmpeg_bundle_dir + "\\ffmpeg.exe";
+                string ffmpegpath = System.IO.Path.DirectorySeparatorChar == '\\' ? ffmpeg_bundle_dir + "\\ffmpeg.exe" : "ffmpeg";
 
                 Process parentProcess = new Process();
                 parentProcess.StartInfo.FileName = ffmpegpath;

@@ -36,7 +36,7 @@ namespace WELSATROModel
     public class WELSATROMediaBin : WELSATROObservableObject, IDeserializationCallback, IPDNMediaBin, INotifyPropertyChanged, INotifyCollectionChanged, IDisposable
     {
         #region Constructor & setup
-        public enum BinNamePrefixType { Auto, Take, TakeSet }
+        public enum BinNamePrefixType { Auto, Take, TakeSet, kBinNamePrefixCamera = Auto, kBinNamePrefixTake = Take }
 
 
         /// <summary>
@@ -696,7 +696,7 @@ namespace WELSATROModel
         /// </summary>
         /// <param name="mediaType"></param>
         /// <returns></returns>
-        public static ReadOnlyCollection<string> SupportedFileExtensions(WELSATROMediaType? mediaType)
+        public static ReadOnlyCollection<string> SupportedFileExtensions(WELSATROMediaType? mediaType = null)
         {
             if (mediaType == null)
             {

@@ -66,6 +66,7 @@ namespace WELSATROModel
 		[NonSerialized] SyncContext m_SyncContext;
 		[NonSerialized] bool m_PauseMediaPrep = false;
 		[NonSerialized] WELSATROMediaPreparationStatus m_status;
+		[NonSerialized] System.Threading.SynchronizationContext m_PrepareContext;
 		#endregion
 
 		#region WELSATROProject
@@ -963,7 +964,9 @@ namespace WELSATROModel
 						media.PrepareMedia (false);
 						m_MediaPrepCallbackPending = true;
 						// Prepare media periodically calls itself until all media are ready.  We want to pause those prepare callouts when the connector is active becuase otherwise we peg the CPU so it can't do what it needes to do.
-						System.Threading.SynchronizationContext context = System.Threading.SynchronizationContext.Current;
+						// from a worker thread (sync) there is no context: keep posting to the UI thread's
+						System.Threading.SynchronizationContext context = System.Threading.SynchronizationContext.Current ?? m_PrepareContext;
+						m_PrepareContext = context;
 						context.Post (TimeSpan.FromSeconds (0.01), () => {
 							PrepareProject ();
 						});

@@ -12,7 +12,6 @@ using System.Windows;
 using CMTimeManaged;
 using PrileFen;
 using WELSATROModel.Interfaces;
-using SpannedClipLibrary;
 using PrileFen.DotNetWrappers;
 
 namespace WELSATROModel

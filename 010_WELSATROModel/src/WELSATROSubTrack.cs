@@ -6,7 +6,6 @@ using System.Linq;
 using PrileFen;
 using WELSATROModel.Interfaces;
 using System.Runtime.Serialization;
-using CClip = PE3FFMPEGMediaLibrary.Managed.Clip;
 
 namespace WELSATROModel
 {

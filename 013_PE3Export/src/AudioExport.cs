@@ -92,7 +92,7 @@ namespace PE3Export
             File.Move(tempPath, ConcatListTempPath);
             System.IO.File.WriteAllLines(ConcatListTempPath, files);
 
-            string ffmpegCommandLine = "-y -loglevel error -f concat -i \"" + ConcatListTempPath + "\" " +
+            string ffmpegCommandLine = "-y -loglevel error -f concat -safe 0 -i \"" + ConcatListTempPath + "\" " +
                 string.Format("-ar {0} ", firstClip.SampleRate) +
                 string.Format("-ac {0} ", firstClip.NumAudioChannels) +
                 string.Format(CultureInfo.InvariantCulture, "-t {0:F6} ", CMTime.CMTimeGetSeconds(this.Duration)) +

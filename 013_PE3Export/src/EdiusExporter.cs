@@ -50,10 +50,9 @@ namespace PE3Export
                         bReplaceAudio, false, true,
                         record, true);
 
-                modifyFCPXML(xmlFilePath);
-
                 if (!String.IsNullOrEmpty(xmlFilePath))
                 {
+                    modifyFCPXML(xmlFilePath);
                     project.ExportPath = xmlFilePath;
                     record.path = xmlFilePath;
                     record.eventAdd(ExportEventType.ExportEventStatus, "Export completed successfully");

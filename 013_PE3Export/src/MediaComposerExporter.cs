@@ -5,12 +5,9 @@ using System.Text;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
-using FCPOM;
-using PE3FFMPEGMediaLibrary;
 using WELSATROModel.Interfaces;
 using WELSATROModel.Objects;
 using PE3Hydra;
-using PE3Hydra.fcp_hydra;
 using PrileFen;
 
 using System.Windows;

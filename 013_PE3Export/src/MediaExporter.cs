@@ -69,6 +69,7 @@ namespace PE3Export
             // Remember needed executable paths.
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string ffmpegPath = dir + "\\ffmpeg.exe";
+            if (Path.DirectorySeparatorChar != '\\') ffmpegPath = "ffmpeg"; // off Windows: the ffmpeg on PATH
 
             // Set up the process start info structure.
             System.Diagnostics.Process ffmpegProcess = new System.Diagnostics.Process();
@@ -480,6 +481,7 @@ namespace PE3Export
                 exportRecord.eventAdd(ExportEventType.ExportEventStatus, "Media files export cancelled");
                 StatusMonitor.ProgressText = "Media files export cancelled";
             }
+            exportRecord.save();
         }
         #endregion IPDNExporter
     }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 
 using WELSATROModel;
-using WELSATROModel.Impl;
 using WELSATROModel.Interfaces;
 
 using PrileFen;

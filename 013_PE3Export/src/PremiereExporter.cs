@@ -6,7 +6,6 @@ using PrileFen;
 using PE3Hydra;
 using System.Reflection;
 using WELSATROModel;
-using WELSATROModel.Impl;
 using WELSATROModel.Interfaces;
 
 namespace PE3Export

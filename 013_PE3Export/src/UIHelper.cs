@@ -27,13 +27,6 @@ namespace PE3Export
         }
     }
 
-    public enum ExportError
-    {
-        Success,
-        InsufficientFreeSpace,
-        ExportFailed
-    };
-
     [Serializable]
     public enum ExportRecordType
     {
@@ -41,13 +34,5 @@ namespace PE3Export
         ExportRecordXMLPremiere = 4,
         ExportRecordXMLAAFMC = 5,
         ExportRecordVegas = 8
-    }
-
-    [Serializable]
-    public enum ExportEventType
-    {
-        ExportEventStatus = 1,
-        ExportEventWarning,
-        ExportEventError
     }
 }

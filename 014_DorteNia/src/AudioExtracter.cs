@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
 using System.Security;
 
@@ -30,6 +31,13 @@ namespace DorteNia
         public int ExtractSimple()
         {
             return 0;
+        }
+
+        // The inputs one after the other, mixed to mono 16-bit PCM at sampleRate, as a WAV file; 0 = success.
+        public int Extract(List<string> inputPaths, string outputPath, int sampleRate, bool flag, ProgressDelegate progress)
+        {
+            return audioExtractionObject->extract(inputPaths, outputPath, sampleRate, flag,
+                                                  progress == null ? null : new Action<float>(progress));
         }
 
         protected virtual void Dispose(bool disposing)

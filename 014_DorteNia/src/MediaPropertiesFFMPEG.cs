@@ -58,6 +58,154 @@ namespace DorteNia
             return retVal == 0;
         }
 
+        public bool Duration(ref long value)
+        {
+            fixed (long* p = &value)
+                return localPropReader->getDuration(p) == 0;
+        }
+
+        public bool Timebase(ref double value)
+        {
+            fixed (double* p = &value)
+                return localPropReader->getTimebase(p) == 0;
+        }
+
+        public bool Width(ref long value)
+        {
+            fixed (long* p = &value)
+                return localPropReader->getWidth(p) == 0;
+        }
+
+        public bool Height(ref long value)
+        {
+            fixed (long* p = &value)
+                return localPropReader->getHeight(p) == 0;
+        }
+
+        public bool FieldDominance(ref int value)
+        {
+            fixed (int* p = &value)
+                return localPropReader->getFieldDominance(p) == 0;
+        }
+
+        public bool AudioSampleRate(ref int value)
+        {
+            fixed (int* p = &value)
+                return localPropReader->getAudioSampleRate(p) == 0;
+        }
+
+        public bool AudioSampleDepth(ref int value)
+        {
+            fixed (int* p = &value)
+                return localPropReader->getAudioSampleDepth(p) == 0;
+        }
+
+        public bool ChannelCount(ref int value)
+        {
+            fixed (int* p = &value)
+                return localPropReader->getChannelCount(p) == 0;
+        }
+
+        public bool AudioTrackCount(ref int value)
+        {
+            fixed (int* p = &value)
+                return localPropReader->getAudioTrackCount(p) == 0;
+        }
+
+        public bool Anamorphic(ref bool value)
+        {
+            fixed (bool* p = &value)
+                return localPropReader->getAnamorphic(p) == 0;
+        }
+
+        public bool PixelAspectRatio(ref double value)
+        {
+            fixed (double* p = &value)
+                return localPropReader->getPixelAspectRatio(p) == 0;
+        }
+
+        public bool AudioLayout(ref int value)
+        {
+            fixed (int* p = &value)
+                return localPropReader->getAudioLayout(p) == 0;
+        }
+
+        public bool AudioDuration(ref long value)
+        {
+            fixed (long* p = &value)
+                return localPropReader->getAudioDuration(p) == 0;
+        }
+
+        public bool MediaType(ref int value)
+        {
+            fixed (int* p = &value)
+                return localPropReader->getMediaType(p) == 0;
+        }
+
+        public bool AudioTimebase(ref double value)
+        {
+            fixed (double* p = &value)
+                return localPropReader->getAudioTimebase(p) == 0;
+        }
+
+        public bool FrameRate(ref double value)
+        {
+            fixed (double* p = &value)
+                return localPropReader->getFrameRate(p) == 0;
+        }
+
+        public bool Profile(ref int value)
+        {
+            fixed (int* p = &value)
+                return localPropReader->getProfile(p) == 0;
+        }
+
+        public bool AudioCodecID(ref int value)
+        {
+            fixed (int* p = &value)
+                return localPropReader->getAudioCodecID(p) == 0;
+        }
+
+        public bool VideoCodecID(ref int value)
+        {
+            fixed (int* p = &value)
+                return localPropReader->getVideoCodecID(p) == 0;
+        }
+
+        public bool AudioTracks(int[] tracks)
+        {
+            fixed (int* p = tracks)
+                return localPropReader->getAudioTracks(p, tracks == null ? 0 : tracks.Length) == 0;
+        }
+
+        public bool IsAVC_Intra()
+        {
+            return localPropReader->isAVCIntra();
+        }
+
+        public bool TimeCode(ref string value)
+        {
+            return Text(localPropReader->getTimeCode(), ref value);
+        }
+
+        public bool Format(ref string value)
+        {
+            return Text(localPropReader->getFormat(), ref value);
+        }
+
+        public string MediaCreationDate()
+        {
+            return localPropReader->getMediaCreationDate();
+        }
+
+        private static bool Text(string text, ref string value)
+        {
+            if (text == null)
+                return false;
+            value = text;
+            return true;
+        }
+
         // properties to query input file information
         protected unsafe PE3FFMPEGMediaProp.PropReader* localPropReader;
 

@@ -34,7 +34,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using Microsoft.Win32;
-using CMTime;
 using System.Windows;
 
 
@@ -818,7 +817,7 @@ namespace IXRERAViewModel
 
         private bool CanSelectSyncTempFolder()
         {
-            return (CurrentProject.Source.Status != WELSATROMediaPreparationStatus.InProcess);
+            return (CurrentProject != null && CurrentProject.Source.Status != WELSATROMediaPreparationStatus.InProcess);
         }
 
         private void SelectSyncTempFolder()
@@ -1002,6 +1001,7 @@ namespace IXRERAViewModel
             if (string.IsNullOrEmpty(project.SavedPath))
             {
                 Messenger.Default.Send<SaveProjectMessage>(new SaveProjectMessage(project));
+                return !project.IsDirty; // the user may have cancelled the file dialog
             }
             else
             {
@@ -1442,16 +1442,16 @@ namespace IXRERAViewModel
                 filePaths.Add(syncLogFiles[i].FullName);
 
             
-            string exportPath = CurrentProject.Source.ExportPath;
+            string exportPath = CurrentProject != null ? CurrentProject.Source.ExportPath : null;
             if (File.Exists(exportPath))
                 filePaths.Add(exportPath);
 
-            if (CurrentProject.IsImported)
+            if (CurrentProject != null && CurrentProject.IsImported)
             {
                 string importPath = CurrentProject.Source.ImportPath;
                 filePaths.Add(importPath);
 
-                if (CurrentProject.Source.ImportType == WELSATROImportType.Vegas)
+                if (CurrentProject.Source.ImportType == (int)WELSATROImportType.Vegas)
                 {
                     using (FileStream fs = File.OpenRead(importPath))
                     using (StreamReader sr = new StreamReader(fs))
@@ -1723,22 +1723,22 @@ namespace IXRERAViewModel
                 
                 if (CurrentProject.Source.ProjectFromConnector)
                 {
-                    if (CurrentProject.Source.ImportType == WELSATROImportType.Prremiere)
+                    if (CurrentProject.Source.ImportType == (int)WELSATROImportType.Prremiere)
                     {
                         CurrentProject.Source.ExportSettings.configureForPremiere();
                         CurrentProject.Source.ImportedXML = CurrentProject.Source.ImportPath;
                     }
-                    else if (CurrentProject.Source.ImportType == WELSATROImportType.Vegas)
+                    else if (CurrentProject.Source.ImportType == (int)WELSATROImportType.Vegas)
                     {
                         CurrentProject.Source.ExportSettings.configureForVegas();
                     }
-                    else if (CurrentProject.Source.ImportType == WELSATROImportType.Edius)
+                    else if (CurrentProject.Source.ImportType == (int)WELSATROImportType.Edius)
                     {
                         CurrentProject.Source.ExportSettings.configureForEdius();
                     }
                 }
 
-                if (quickExport || (CurrentProject.Source.ProjectFromConnector && (CurrentProject.Source.ImportType == WELSATROImportType.Vegas)))
+                if (quickExport || (CurrentProject.Source.ProjectFromConnector && (CurrentProject.Source.ImportType == (int)WELSATROImportType.Vegas)))
                 {
                     CurrentProject.Export( PostExport );
                 }
@@ -1767,7 +1767,7 @@ namespace IXRERAViewModel
 
             if (CurrentProject.Source.ExportSettings.changedFromCheckpoint())
             {
-                if (CurrentProject.Source.ImportType != WELSATROImportType.Aaf)
+                if (CurrentProject.Source.ImportType != (int)WELSATROImportType.Aaf)
                 {
                     CurrentProject.Source.ExportSettings.setDefaultsTo();
                 }
@@ -1864,6 +1864,13 @@ namespace IXRERAViewModel
 
         void OnPDNXMLWorkerCompleted(Object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                PLogUtil.PLogException(e.Error);
+                StatusText = null;
+                ShowImportProgress = false;
+                return;
+            }
             ImportParameters importInfo = (ImportParameters)(e.Result);
             StopwatchUtil.Stop(importInfo.ImportPath);
 

@@ -1681,7 +1681,7 @@ namespace IXRERAViewModel
             bool addAsTakes = ((addAsTakesParam != null) && "true" == addAsTakesParam);
 
             List<string> selectedFilenames = null;
-            var supportedExtensions = WELSATROMediaBin.SupportedFileExtensions();
+            var supportedExtensions = WELSATROMediaBin.SupportedFileExtensions(null);
             Messenger.Default.Send<BrowseFilesFoldersMessage>(new BrowseFilesFoldersMessage("Select Media Files and/or Folders to Add to the Project", null, supportedExtensions, null,
                 (filenames, context) => selectedFilenames = filenames,
                 (pathnames) => WillReceiveDroppedFiles(new BinItemModel.NewMediaFilesInfo(-1, -1, pathnames, false))));
@@ -1725,16 +1725,7 @@ namespace IXRERAViewModel
                 newFileMediaBinIndex = AddMediaBin(new BinCreationInfo(mediaType, subStr));
                 if (newFileMediaBinIndex != null)
                 {
-                    MediaBins[newFileMediaBinIndex.Value].InsertMedia(new BinItemModel.MediaCreationInfo
-                        {
-                            Pathname = path,
-                            InsertionIndex = null,
-                            SourceInTime = null,
-                            SourceOutTime = null,
-                            FramePeriod = null,
-                            ClipFPS = null,
-                            ClipGroupType = WELSATROClipGroupType.kClipGroupTypeUnexamined
-                        });
+                    MediaBins[newFileMediaBinIndex.Value].InsertMedia(new BinItemModel.MediaCreationInfo(path, clipGroupType: WELSATROClipGroupType.kClipGroupTypeUnexamined));
                     ret.Add((int)newFileMediaBinIndex);
                     if (!firstIndexBin.HasValue)
                         firstIndexBin = (int)newFileMediaBinIndex;
@@ -1882,7 +1873,7 @@ namespace IXRERAViewModel
         {
             try
             {
-                Thread.CurrentThread.Name = "Sync " + Name;
+                if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "Sync " + Name; // a pooled thread can be named once only
                 m_UserCancelledWaitingSync = false;
                 Source.MarkAllAsUnexamined();
                 string syncErrorMsg = null;
@@ -1916,7 +1907,7 @@ namespace IXRERAViewModel
                     }
                     m_WaitingForSyncStart = false;
 
-                    syncErrorMsg = PE3Hydra.WELSATROHydraInterface.GetInstance().Sync(Source, StatusMonitor, ref retry, ref indexChangedMediaBin);
+                    syncErrorMsg = PE3Hydra.WELSATROHydraInterface.GetInstance().Sync(Source, StatusMonitor, out retry, out indexChangedMediaBin);
                     if (retry)
                     {
                         // reset sync HALT flag

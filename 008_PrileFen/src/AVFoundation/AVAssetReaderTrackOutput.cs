@@ -1,5 +1,5 @@
 using System;
-using PrileFen.DotNetWrappers.LibSndFileWrapper;
+using static PrileFen.DotNetWrappers.LibSndFileWrapper;
 
 namespace PrileFen.AVFoundation
 {

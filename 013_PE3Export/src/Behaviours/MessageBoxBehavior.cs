@@ -96,7 +96,8 @@ namespace PE3Export.Behaviours
             string caption = (!String.IsNullOrEmpty(dm.Caption)) ? dm.Caption : Caption;
             string message = (!String.IsNullOrEmpty(dm.Content) ? dm.Content : Text);
 
-			MessageBoxResult result = MessageBox.Show(message, caption, Buttons);
+			// the message's own buttons and icon, where the sender set them
+			MessageBoxResult result = MessageBox.Show(message, caption, dm.Button != MessageBoxButton.OK ? dm.Button : Buttons, dm.Icon);
 
             if (dm.Callback != null) dm.Callback(result);
 		}

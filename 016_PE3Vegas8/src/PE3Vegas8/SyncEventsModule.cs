@@ -443,6 +443,7 @@ namespace PE3Vegas8
 
     public void HandleCommandInvoked(object sender, EventArgs args)
     {
+      _bNoneSelected = false;
       // Every project edit below runs inside this undo block. Setting Cancel on any failure,
       // cancel or empty result rolls back the ids, tracks, moves and markers.
       using (UndoBlock undo = new UndoBlock("PluralEyes Synchronization"))
@@ -630,9 +631,8 @@ namespace PE3Vegas8
           LogStringB(LogTimestamp() + "resultsTo: finish\n");
 
           LogStringB(LogTimestamp() + "IXRERA: start\n");
-          // Example: C:\p\show.veg becomes C:\p\show_pe3.txt. Replace changes every ".veg" in the
-          // path.
-          string results2 = _vegas.Project.FilePath.Replace(".veg", "_pe3.txt");
+          // Example: C:\p\show.veg becomes C:\p\show_pe3.txt.
+          string results2 = Path.Combine(Path.GetDirectoryName(_vegas.Project.FilePath), Path.GetFileNameWithoutExtension(_vegas.Project.FilePath) + "_pe3.txt");
           string resultPath = String.Empty;
 
           StreamWriter sw = new StreamWriter(results2);

@@ -14,6 +14,12 @@ namespace IXRERAViewModel.Messages
             this.Context = context;
         }
 
+        // the receiver answers at once through SelectedDirectory
+        public BrowseDirectoryMessage(string title, string rootDirectory)
+            : this(title, rootDirectory, null, null)
+        {
+        }
+
         public string Title { get; set; }
         public string RootDirectory { get; set; }
         public string SelectedDirectory { get; set; }

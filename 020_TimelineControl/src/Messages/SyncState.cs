@@ -6,5 +6,7 @@ namespace TimelineControl.Messages
     Completed,
     Cancelled,
     Reset,
+    Error,
+    InProgress = Running,
   }
 }

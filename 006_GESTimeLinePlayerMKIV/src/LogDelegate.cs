@@ -1,0 +1,4 @@
+namespace GESTimeLinePlayerMKIV
+{
+    public delegate void LogDelegate(string text);
+}

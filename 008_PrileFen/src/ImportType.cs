@@ -1,0 +1,8 @@
+namespace PrileFen
+{
+    // Kinds of project import, as stored in IPDNProject.ImportType.
+    public enum ImportType
+    {
+        Avid = 3,
+    }
+}

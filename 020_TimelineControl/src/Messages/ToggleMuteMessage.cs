@@ -1,0 +1,6 @@
+namespace TimelineControl.Messages
+{
+  public class ToggleMuteMessage
+  {
+  }
+}

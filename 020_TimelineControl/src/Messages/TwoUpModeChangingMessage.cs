@@ -1,0 +1,12 @@
+namespace TimelineControl.Messages
+{
+  public class TwoUpModeChangingMessage
+  {
+    public TwoUpModeChangingMessage(bool twoUpMode)
+    {
+      TwoUpMode = twoUpMode;
+    }
+
+    public bool TwoUpMode { get; private set; }
+  }
+}
