@@ -6,7 +6,11 @@ namespace IXRERA.MPC
         /// First member, so a default MediaState reads as Stopped.
         /// </summary>
         Stopped,
-        Playing
+        Playing,
+
+        // names the other parts use
+        Play = Playing,
+        Paused = Stopped
     }
 
 }

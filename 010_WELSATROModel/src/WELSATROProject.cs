@@ -836,6 +836,9 @@ namespace WELSATROModel
 				{
 					CollectionChanged (this, new NotifyCollectionChangedEventArgs (NotifyCollectionChangedAction.Remove, value, idx));
 				}
+				if (m_MediaBins.Count > 0) {
+					OnMediaBinPropertyChanged (value, new PropertyChangedEventArgs ("Status")); // the removed bin's status no longer counts
+				}
 			}
 		}
 

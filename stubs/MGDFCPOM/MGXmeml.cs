@@ -128,7 +128,7 @@ namespace MGDFCPOM
 
         internal static XDocument Load(string path)
         {
-            XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
+            XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null, IgnoreWhitespace = true };
             using (XmlReader reader = XmlReader.Create(path, settings))
             {
                 XDocument doc = XDocument.Load(reader);
@@ -177,6 +177,7 @@ namespace MGDFCPOM
 
         MGXmeml(XDocument doc) { Doc = doc; }
 
+        // When on, each warning is also written to the trace log.
         public static void LogString2Use(bool use) { s_logStrings = use; }
 
         public static void InterChgInitialize() { lock (s_errors) s_errors.Clear(); }

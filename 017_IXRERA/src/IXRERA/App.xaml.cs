@@ -2,7 +2,7 @@ using System.Windows;
 using GalaSoft.MvvmLight.Threading;
 using LanteLin;
 using System.Threading;
-using IXRERA.ViewModel;
+using IXRERAViewModel;
 using System;
 using PrileFen;
 using WELSATROModel.Interfaces;
@@ -44,7 +44,7 @@ namespace IXRERA
             //create a window just for getting the W32 window handle for licensing
             Window cWindow = new Window {WindowState = WindowState.Minimized, ShowInTaskbar = false };
 
-            LanteLinInterface.InitLicensing(AldaNoWindowsProductSelector.PE3_5,3,5, new System.Windows.Interop.WindowInteropHelper(cWindow).Handle);
+            LanteLinInterface.InitLicensing(AldaNoWindowsProductSelector.PE3_5,3,5, new System.Windows.Interop.WindowInteropHelper(cWindow).EnsureHandle());
             bool check = LanteLinInterface.CheckLicense();
 
             if(check == false)
@@ -111,10 +111,41 @@ namespace IXRERA
                 IXRERA.MainWindow.ImportPath = e.Args[0];
             }
 
+            if (IXRERA.MainWindow.ImportType == WELSATROImportType.AUTO)
+            {
+                IXRERA.MainWindow.ImportType = ImportTypeOfFile(IXRERA.MainWindow.ImportPath);
+            }
+
             System.AppDomain currentDomain = System.AppDomain.CurrentDomain;
             currentDomain.UnhandledException += new UnhandledExceptionEventHandler(UnhandledExceptionHandler);
 
             Messenger.Default.Register<ProblemReportMessage>(this, HandleProblemReport);
+
+            // the licensing window has served its purpose; left open it would keep the program running after the main window closes
+            cWindow.Close();
+        }
+
+        // A PE (welsatro) XML file has the root element <welsatro>, an FCP/Premiere XML file <xmeml>.
+        // Anything else (a saved project) is opened as a project file.
+        private static WELSATROImportType ImportTypeOfFile(string path)
+        {
+            try
+            {
+                using (var reader = System.Xml.XmlReader.Create(path))
+                {
+                    if (reader.MoveToContent() == System.Xml.XmlNodeType.Element)
+                    {
+                        if (reader.LocalName == "welsatro")
+                            return WELSATROImportType.PE_WELSATRO_XML;
+                        if (reader.LocalName == "xmeml")
+                            return WELSATROImportType.XMLImport;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return WELSATROImportType.kDeNova;
         }
 
         private void HandleProblemReport(ProblemReportMessage msg)

@@ -539,7 +539,7 @@ namespace IXRERA {
             if (!analyticsEnabled || !AnalyticsActive || !syncSuccess) { return; }
 
             string importTypeStr = "unknown";
-            switch (project.Source.ImportType)
+            switch ((WELSATROImportType)project.Source.ImportType)
             {
                 case WELSATROImportType.kMediaComposer:
                     importTypeStr = "MC";

@@ -15,6 +15,32 @@ namespace IXRERA.Behaviours
 		{
 			base.OnAttached();
 			Messenger.Default.Register<IXRERAViewModel.Messages.BrowseMultiFilesMessage>(this, ShowDialog);
+			// the view models ask for media under this message
+			Messenger.Default.Register<IXRERAViewModel.Messages.BrowseFilesFoldersMessage>(this, ShowDialog);
+		}
+
+		private void ShowDialog(IXRERAViewModel.Messages.BrowseFilesFoldersMessage msg)
+		{
+			var dlg = new OpenFileDialog();
+			dlg.Multiselect = true;
+			dlg.Title = msg.Title;
+			if (msg.RootDirectory != null) { dlg.InitialDirectory = msg.RootDirectory; }
+			if (msg.AllowedExtensions != null)
+			{
+				string patterns = string.Join(";", System.Linq.Enumerable.Select(msg.AllowedExtensions, ext => "*" + ext));
+				dlg.Filter = "Media Files (" + patterns + ")|" + patterns + "|All files (*.*)|*.*";
+			}
+
+			if (dlg.ShowDialog() == true)
+			{
+				var paths = new List<string>(dlg.FileNames);
+				// the sender's check that the selection holds media it can add
+				if (msg.ValidateSelection != null && !msg.ValidateSelection(paths)) { return; }
+				if (msg.Callback != null)
+				{
+					msg.Callback(paths, msg.Context);
+				}
+			}
 		}
 
 		private void ShowDialog(IXRERAViewModel.Messages.BrowseMultiFilesMessage msg)
