@@ -41,6 +41,8 @@ namespace Tests
             ready.Wait();
         }
 
+        public bool IsCurrent { get { return Thread.CurrentThread == thread; } }
+
         public override void Post(SendOrPostCallback d, object state) { queue.Add(() => d(state)); }
 
         public override void Send(SendOrPostCallback d, object state) { Invoke(() => d(state)); }

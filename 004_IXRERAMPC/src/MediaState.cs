@@ -7,10 +7,13 @@ namespace IXRERA.MPC
         /// </summary>
         Stopped,
         Playing,
+        Close,
+        Locked,
 
         // names the other parts use
         Play = Playing,
-        Paused = Stopped
+        Paused = Stopped,
+        Stop = Stopped
     }
 
 }

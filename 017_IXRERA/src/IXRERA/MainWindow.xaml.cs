@@ -104,6 +104,38 @@ namespace IXRERA {
         {
             Application.Current.MainWindow = this;
             InitializeComponent();
+            CommandManager.RequerySuggested += m_requerySuggested;
+        }
+
+        // The view models' RelayCommands (GalaSoft.MvvmLight.Command) are not tied to WPF's CommandManager:
+        // their buttons and menu items are re-queried whenever WPF re-queries its own commands.
+        // (CommandManager holds the handler weakly, hence the field.)
+        private readonly EventHandler m_requerySuggested = OnRequerySuggested;
+
+        private static void OnRequerySuggested(object sender, EventArgs e)
+        {
+            MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+            if (mainWindow == null)
+                return;
+            IXRERAViewModelRoot root = mainWindow.GetLocator().MainViewModel;
+            RaiseCanExecuteChanged(root);
+            if (root.CurrentProject != null)
+                RaiseCanExecuteChanged(root.CurrentProject);
+        }
+
+        private static void RaiseCanExecuteChanged(object viewModel)
+        {
+            foreach (PropertyInfo property in viewModel.GetType().GetProperties())
+            {
+                Type type = property.PropertyType;
+                if (type == typeof(GalaSoft.MvvmLight.Command.RelayCommand) ||
+                    (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(GalaSoft.MvvmLight.Command.RelayCommand<>)))
+                {
+                    object command = property.GetValue(viewModel, null);
+                    if (command != null)
+                        type.GetMethod("RaiseCanExecuteChanged").Invoke(command, null);
+                }
+            }
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -397,6 +429,29 @@ namespace IXRERA {
 			About aboutDialog = new About();
 			aboutDialog.Owner = this;
 			aboutDialog.ShowDialog();
+        }
+
+        private void helpCodesMenuItemClick(object sender, RoutedEventArgs e)
+        {
+            HelpWindow helpWindow = new HelpWindow();
+            helpWindow.Owner = this;
+            helpWindow.DataContext = GetLocator().HelpWindowViewModel;
+            helpWindow.Show();
+        }
+
+        // A drag of the gain slider is one undoable gain change (BinItemModel.gain_dB_changing).
+        private void GainSlider_DragStarted(object sender, System.Windows.Controls.Primitives.DragStartedEventArgs e)
+        {
+            BinItemModel bin = ((FrameworkElement)sender).DataContext as BinItemModel;
+            if (bin != null)
+                bin.gain_dB_changing = true;
+        }
+
+        private void GainSlider_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
+        {
+            BinItemModel bin = ((FrameworkElement)sender).DataContext as BinItemModel;
+            if (bin != null)
+                bin.gain_dB_changing = false;
         }
 
         private void PlayerPanel_Loaded(object sender, RoutedEventArgs e)

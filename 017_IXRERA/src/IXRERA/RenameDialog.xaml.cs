@@ -26,7 +26,6 @@ namespace IXRERA
             Title = msg.Title;
             textBoxName.Text = msg.OriginalName;
             textBoxName.SelectAll();
-            textBoxName.Focus();
             accepted = false;
             if (Application.Current.MainWindow != this)
             {

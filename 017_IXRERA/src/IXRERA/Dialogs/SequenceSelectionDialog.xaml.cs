@@ -29,5 +29,13 @@ namespace IXRERA.Dialogs {
             }
             Close();
         }
+
+        // Closing the window without a button is a cancel too: the import waits for an answer.
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
+            SequenceSelectionItemModel context = this.DataContext as SequenceSelectionItemModel;
+            if (context != null && context.FinalSequenceIndex == System.Int32.MinValue) {
+                context.FinalSequenceIndex = -1;
+            }
+        }
     }
 }
