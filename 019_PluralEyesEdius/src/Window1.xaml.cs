@@ -252,8 +252,8 @@ namespace PluralEyesEdius
             {
                 btnCancel.IsEnabled = m_bSyncInProgress;
                 btnBrowseFile.IsEnabled = !m_bSyncInProgress;
-                // Sync needs a loaded file and no run in progress.
-                btnSync.IsEnabled = !m_bSyncInProgress && !(null == m_Xmeml);
+                // Sync needs a loaded file with a sequence and no run in progress.
+                btnSync.IsEnabled = !m_bSyncInProgress && !(null == m_Xmeml) && m_lSequences.Count > 0;
             }
         }
 
@@ -786,7 +786,7 @@ namespace PluralEyesEdius
         private void Save()
         {
             // For example, C:\proj\cut.xml is saved as C:\proj\cut_synced.xml.
-            string path = System.IO.Path.GetDirectoryName(m_sFileInput) + @"\" + System.IO.Path.GetFileNameWithoutExtension(m_sFileInput) + @"_synced.xml";
+            string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(m_sFileInput), System.IO.Path.GetFileNameWithoutExtension(m_sFileInput) + @"_synced.xml");
 
             if (System.IO.File.Exists(path))
             {

@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace MGDFCPOM
 {
-    public class MGSequence
+    public partial class MGSequence
     {
         internal readonly XElement E;
         internal MGSequence(XElement e) { E = e; }
@@ -44,12 +44,6 @@ namespace MGDFCPOM
                 return null;
             IEnumerable<string> bins = E.Ancestors("bin").Reverse().Select(b => X.Get(b, "name") ?? string.Empty);
             return string.Join("/", bins.Concat(new[] { name }));
-        }
-
-        public void SyncAsynchronous(int chronological, int levelAudio, int useMarkers, int tryHard, int replaceAudio, int rename,
-            MGprogressCallback callback, bool addTimeStamp, string suffix)
-        {
-            throw new NotImplementedException("Sync of an FCP 7 XML sequence is not available yet");
         }
 
         internal IEnumerable<XElement> ClipItems()

@@ -175,7 +175,7 @@ namespace MGDFCPOM
         internal readonly XDocument Doc;
         volatile bool m_hydraCancel;
 
-        MGXmeml(XDocument doc) { Doc = doc; }
+        MGXmeml(XDocument doc) { Doc = doc; doc.AddAnnotation(this); }
 
         // When on, each warning is also written to the trace log.
         public static void LogString2Use(bool use) { s_logStrings = use; }
@@ -235,6 +235,8 @@ namespace MGDFCPOM
 
         // Read by the sync run (019).
         public void HydraCancel(bool cancel) { m_hydraCancel = cancel; }
+
+        internal bool HydraCancelled { get { return m_hydraCancel; } }
     }
 
     public class MGProjects

@@ -1,0 +1,18 @@
+using System.Reflection;
+using System.Windows;
+
+namespace PluralEyesEdius
+{
+    /// <summary>
+    /// About box: product name and version.
+    /// </summary>
+    public partial class Window2 : Window
+    {
+        public Window2()
+        {
+            InitializeComponent();
+            System.Version version = Assembly.GetExecutingAssembly().GetName().Version;
+            labelVersion.Content = "PluralEyes for EDIUS " + version.Major + "." + version.Minor + " (" + version.Build + ")";
+        }
+    }
+}
