@@ -4,6 +4,9 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using GalaSoft.MvvmLight.Threading;
 
+// The sync engine keeps its options and cancel flag in static fields: the tests that sync run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     // The program's UI thread as the model needs it below WPF: one thread with a SynchronizationContext

@@ -95,6 +95,9 @@ namespace WELSATROModel
 		public void Setup ()
 		{
 			m_MediaWithOverlayIcons = new HashSet<IPDNMedia>();
+			// the UI thread's context (the project is made or loaded there): media preparation goes on there
+			// also when it is restarted from the sync worker, which has no context of its own
+			m_PrepareContext = System.Threading.SynchronizationContext.Current;
 		}
 
 		#region IDeserializationCallback implementation
@@ -967,9 +970,7 @@ namespace WELSATROModel
 						media.PrepareMedia (false);
 						m_MediaPrepCallbackPending = true;
 						// Prepare media periodically calls itself until all media are ready.  We want to pause those prepare callouts when the connector is active becuase otherwise we peg the CPU so it can't do what it needes to do.
-						// from a worker thread (sync) there is no context: keep posting to the UI thread's
-						System.Threading.SynchronizationContext context = System.Threading.SynchronizationContext.Current ?? m_PrepareContext;
-						m_PrepareContext = context;
+						System.Threading.SynchronizationContext context = m_PrepareContext ?? System.Threading.SynchronizationContext.Current;
 						context.Post (TimeSpan.FromSeconds (0.01), () => {
 							PrepareProject ();
 						});
