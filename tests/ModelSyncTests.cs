@@ -65,7 +65,7 @@ namespace Tests
 
     public class ModelSyncTests : IClassFixture<SyncMediaFixture>
     {
-        private class StatusMonitor : IPDNStatusMonitor
+        internal class StatusMonitor : IPDNStatusMonitor
         {
             public string ProgressText { get; set; }
             public double ProgressValue { get; set; }
@@ -104,7 +104,7 @@ namespace Tests
             return added;
         }
 
-        private WELSATROProject PreparedProject()
+        internal WELSATROProject PreparedProject()
         {
             // the unrelated clip is added last, at the top of the camera bin
             WELSATROProject project = NewProject(media.Camera1, media.Camera2);
@@ -120,7 +120,7 @@ namespace Tests
                 project.MediaBins.SelectMany(b => b.MediaSet).Select(m => m.Name + " " + m.Status + " " + m.Error)));
         }
 
-        private IPDNMedia Media(IPDNProject project, string path)
+        internal IPDNMedia Media(IPDNProject project, string path)
         {
             return project.MediaBins.SelectMany(b => b.MediaSet).Single(m => m.FirstMediaPath == path);
         }
@@ -151,7 +151,7 @@ namespace Tests
             Assert.InRange(offset, (frames - 1) * Frame, (frames + 1) * Frame);
         }
 
-        private string Sync(IPDNProject project)
+        internal string Sync(IPDNProject project)
         {
             // as the Sync Project command's worker: unexamine, then sync the prepared project
             return ui.Invoke(() =>
