@@ -131,7 +131,7 @@ namespace IXRERA
         {
             try
             {
-                using (var reader = System.Xml.XmlReader.Create(path))
+                using (var reader = System.Xml.XmlReader.Create(path, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Ignore }))
                 {
                     if (reader.MoveToContent() == System.Xml.XmlNodeType.Element)
                     {
