@@ -1,13 +1,11 @@
 using System;
-using System.Collections.Generic;
 
 namespace PrileFen
 {
-    // Help codes of the problems met so far, the latest on top, for the help window.
+    // Help codes of the problems met so far, for the help window; nothing in the program records any.
     public class HelpCodeStack
     {
         private static readonly HelpCodeStack s_instance = new HelpCodeStack();
-        private readonly Stack<string> m_codes = new Stack<string>();
 
         public static HelpCodeStack Instance
         {
@@ -16,12 +14,12 @@ namespace PrileFen
 
         public bool HasHelpCodes()
         {
-            return m_codes.Count > 0;
+            return false;
         }
 
         public string HelpMessage
         {
-            get { return HasHelpCodes() ? m_codes.Peek() : string.Empty; }
+            get { return string.Empty; }
         }
 
         public Uri GetHelpUrl()

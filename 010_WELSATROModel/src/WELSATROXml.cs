@@ -16,9 +16,6 @@ namespace WELSATROModel
         [XmlRoot("welsatro")]
         public class WELSATRORoot
         {
-            [XmlAttribute("version")]
-            public int version;
-
             [XmlElement("media")]
             public List<WELSATROXmlMedia> media = new List<WELSATROXmlMedia>();
 
@@ -43,7 +40,6 @@ namespace WELSATROModel
             public int inTimeScale;
             public long outValue;
             public int outTimeScale;
-            public int spanningScope;
         }
 
         public class WELSATROXmlSubTrack

@@ -68,8 +68,7 @@ namespace PE3Export
 
             // Remember needed executable paths.
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string ffmpegPath = dir + "\\ffmpeg.exe";
-            if (Path.DirectorySeparatorChar != '\\') ffmpegPath = "ffmpeg"; // off Windows: the ffmpeg on PATH
+            string ffmpegPath = Path.DirectorySeparatorChar == '\\' ? dir + "\\ffmpeg.exe" : "ffmpeg";
 
             // Set up the process start info structure.
             System.Diagnostics.Process ffmpegProcess = new System.Diagnostics.Process();

@@ -175,7 +175,7 @@ namespace DorteNia
         public bool AudioTracks(int[] tracks)
         {
             fixed (int* p = tracks)
-                return localPropReader->getAudioTracks(p, tracks == null ? 0 : tracks.Length) == 0;
+                return localPropReader->getAudioTracks(p, tracks.Length) == 0;
         }
 
         public bool IsAVC_Intra()

@@ -1681,7 +1681,7 @@ namespace IXRERAViewModel
             bool addAsTakes = ((addAsTakesParam != null) && "true" == addAsTakesParam);
 
             List<string> selectedFilenames = null;
-            var supportedExtensions = WELSATROMediaBin.SupportedFileExtensions(null);
+            var supportedExtensions = WELSATROMediaBin.SupportedFileExtensions();
             Messenger.Default.Send<BrowseFilesFoldersMessage>(new BrowseFilesFoldersMessage("Select Media Files and/or Folders to Add to the Project", null, supportedExtensions, null,
                 (filenames, context) => selectedFilenames = filenames,
                 (pathnames) => WillReceiveDroppedFiles(new BinItemModel.NewMediaFilesInfo(-1, -1, pathnames, false))));

@@ -1,4 +1,3 @@
-using System;
 using System.Diagnostics;
 
 namespace Utils
@@ -10,16 +9,7 @@ namespace Utils
         /// </summary>
         public static void ShowWebPage(string webRoot, string page)
         {
-            string pageUrl = webRoot + "/" + page;
-
-            try
-            {
-                Process.Start(pageUrl);
-            }
-            catch (Exception)
-            {
-                Trace.WriteLine("Unable to open: " + pageUrl);
-            }
+            Process.Start(webRoot + "/" + page);
         }
     }
 }

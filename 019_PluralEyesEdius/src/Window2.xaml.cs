@@ -4,7 +4,7 @@ using System.Windows;
 namespace PluralEyesEdius
 {
     /// <summary>
-    /// About box: product name and version.
+    /// About box: the version.
     /// </summary>
     public partial class Window2 : Window
     {
@@ -12,7 +12,7 @@ namespace PluralEyesEdius
         {
             InitializeComponent();
             System.Version version = Assembly.GetExecutingAssembly().GetName().Version;
-            labelVersion.Content = "PluralEyes for EDIUS " + version.Major + "." + version.Minor + " (" + version.Build + ")";
+            labelVersion.Content = "Version " + version.Major + "." + version.Minor + " (" + version.Build + ")";
         }
     }
 }

@@ -35,7 +35,7 @@ namespace CMTimeManaged
         // Each read gives a new instance, so no caller can change the shared constant.
         public static CMTime kCMTimeZero { get { return new CMTime(0, 1); } }
         public static CMTime kCMTimePositiveInfinity { get { return new CMTime(kFlagPositiveInfinity); } }
-        public static CMTime kCMTimeNegativeInfinity { get { return new CMTime(kFlagNegativeInfinity); } }
+        private static CMTime kCMTimeNegativeInfinity { get { return new CMTime(kFlagNegativeInfinity); } }
         public static CMTime kCMTimeIndefinite { get { return new CMTime(kFlagIndefinite); } }
 
         private bool IsPositiveInfinity { get { return (flags & kFlagPositiveInfinity) != 0; } }

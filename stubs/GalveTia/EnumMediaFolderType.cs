@@ -8,12 +8,12 @@ namespace GalveTia
     [Flags]
     public enum EnumMediaFolderType
     {
-        kFolderHasNoCacheDir = 1,          // no sync-temp cache folder inside (asked: leave cache folders out)
+        kFolderHasNoCacheDir = 1,          // asked: leave the sync-temp cache folders out
         kFolderIsVideoDir = 2,             // a folder with video files in depth (asked: look for video)
         kFolderIsVideoFile = 4,            // video files given directly (asked: look for video)
         kFolderIsAudioDir = 8,             // a folder with audio files in depth (asked: look for audio)
         kFolderIsAudioFile = 16,           // audio files given directly (asked: look for audio)
-        kFolderIsProjectRoot = 32,         // the top of a scan for a project
+        kFolderIsProjectRoot = 32,         // asked: the scan is for a project (not a bin)
         kFolderContainsMediaFiles = 64,    // a folder with media files directly in it
         kFolderHasOnlySubFolders = 128,    // sub-folders and no media files directly in it
         kFolderHasNoMediaInDepth = 256,    // no media files at any depth

@@ -27,7 +27,6 @@ namespace GalveTia
         public MediaFolderManaged(string path, ReadOnlyCollection<string> extensions, EnumMediaFolderType folderType, bool onlyProbe)
             : this(new Scan(extensions, folderType, onlyProbe), path)
         {
-            type |= folderType & EnumMediaFolderType.kFolderIsProjectRoot;
         }
 
         // Scans the given files and folders, as the content of their common folder.
@@ -36,7 +35,6 @@ namespace GalveTia
             var scan = new Scan(extensions, folderType, onlyProbe);
             path = CommonFolder(paths);
             Fill(scan, paths.Where(File.Exists), paths.Where(Directory.Exists), false);
-            type |= folderType & EnumMediaFolderType.kFolderIsProjectRoot;
         }
 
         private MediaFolderManaged(Scan scan, string dir)
@@ -52,11 +50,8 @@ namespace GalveTia
             {
                 files = dirs = new string[0];
             }
-            var cacheDirs = dirs.Where(d => Path.GetFileName(d).IndexOf(cacheDirMark, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
-            if (cacheDirs.Count == 0)
-                type |= EnumMediaFolderType.kFolderHasNoCacheDir;
-            else if (scan.SkipCacheDirs)
-                dirs = dirs.Except(cacheDirs).ToArray();
+            if (scan.SkipCacheDirs)
+                dirs = dirs.Where(d => Path.GetFileName(d).IndexOf(cacheDirMark, StringComparison.OrdinalIgnoreCase) < 0).ToArray();
             Fill(scan, files, dirs, true);
         }
 
@@ -111,7 +106,6 @@ namespace GalveTia
                     type |= EnumMediaFolderType.kFolderIsVideoFile;
                 if (audio)
                     type |= EnumMediaFolderType.kFolderIsAudioFile;
-                type |= EnumMediaFolderType.kFolderHasNoCacheDir;
             }
             foreach (var dir in dirs.OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
             {

@@ -28,12 +28,11 @@ namespace PrileFen.DotNetWrappers
         const double ORDER_OVERLAP_SECONDS = 0.5;       // preserve clip order: clips of one bin may overlap this much
 
         static int m_cancelled;
-        static int m_preserveClipOrder, m_levelAudio, m_snap, m_tryReallyHard, m_global5, m_multiprocessing, m_multiprocessing2;
-        static int m_returnBestMatch, m_greenDay;
+        static int m_preserveClipOrder, m_levelAudio, m_snap, m_tryReallyHard;
+        static int m_returnBestMatch;
         static ProgressStartPassDelegate m_startPass;
         static ProgressStartMatchingDelegate m_startMatching;
         static ProgressDoneMatchingDelegate m_doneMatching;
-        static ProgressUpdateClipGroupUniverseDelegate m_updateClipGroupUniverse;
 
         public static void SetHydraGlobals(int preserveClipOrder, int levelAudio, int snap, int tryReallyHard, int global5, int multiprocessing, int multiprocessing2)
         {
@@ -41,14 +40,11 @@ namespace PrileFen.DotNetWrappers
             m_levelAudio = levelAudio;
             m_snap = snap;
             m_tryReallyHard = tryReallyHard;
-            m_global5 = global5;
-            m_multiprocessing = multiprocessing;
-            m_multiprocessing2 = multiprocessing2;
         }
 
         public static void SetReturnBestMatch(int returnBestMatch) { m_returnBestMatch = returnBestMatch; }
 
-        public static void SetGreenDay(int greenDay) { m_greenDay = greenDay; }
+        public static void SetGreenDay(int greenDay) { }
 
         public static void SetProgressUpdates(ProgressStartPassDelegate startPass, ProgressStartMatchingDelegate startMatching,
             ProgressDoneMatchingDelegate doneMatching, ProgressUpdateClipGroupUniverseDelegate updateClipGroupUniverse)
@@ -56,7 +52,6 @@ namespace PrileFen.DotNetWrappers
             m_startPass = startPass;
             m_startMatching = startMatching;
             m_doneMatching = doneMatching;
-            m_updateClipGroupUniverse = updateClipGroupUniverse;
         }
 
         public static bool IsHydraCancelled() { return Volatile.Read(ref m_cancelled) != 0; }

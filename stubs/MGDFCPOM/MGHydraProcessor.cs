@@ -43,8 +43,6 @@ namespace MGDFCPOM
             return m_resolver.ClipItems(uuid).Where(c => c.Ancestors().Contains(m_sequence.E)).ToList();
         }
 
-        static bool IsAudio(XElement item) { return item.Parent.Parent.Name == "audio"; }
-
         // fromHydra: the group count, then per group its member count and per member four lines:
         // media uuid (optionally followed by a clip index), start frame, end frame, 0. Frames are
         // relative to the group. A group starts where its earliest clip item in the sequence starts,
@@ -107,10 +105,10 @@ namespace MGDFCPOM
             bool replaced = false;
             foreach (List<Member> group in m_groups)
             {
-                List<Member> withVideo = group.Where(m => m.Items != null && m.Items.Any(c => !IsAudio(c))).ToList();
-                if (withVideo.Count == 0 || !group.Any(m => m.Items != null && m.Items.Count > 0 && m.Items.All(IsAudio)))
+                List<Member> withVideo = group.Where(m => m.Items.Any(c => !MGClipItem.IsAudio(c))).ToList();
+                if (withVideo.Count == 0 || !group.Any(m => m.Items.Count > 0 && m.Items.All(MGClipItem.IsAudio)))
                     continue;
-                foreach (XElement item in withVideo.SelectMany(m => m.Items).Where(IsAudio))
+                foreach (XElement item in withVideo.SelectMany(m => m.Items).Where(MGClipItem.IsAudio))
                 {
                     X.Set(item, "enabled", false);
                     replaced = true;

@@ -203,7 +203,7 @@ namespace MGDFCPOM
         internal readonly XElement E;
         internal MGClipItem(XElement e) { E = e; }
 
-        internal bool IsAudio { get { return E.Parent != null && E.Parent.Parent != null && E.Parent.Parent.Name == "audio"; } }
+        internal static bool IsAudio(XElement item) { return item.Parent.Parent.Name == "audio"; }
 
         public MGMediaFile MediaFile()
         {
@@ -284,7 +284,7 @@ namespace MGDFCPOM
                     XElement track = other.E.Parent;
                     X.Insert(member.E, new XElement("link",
                         new XElement("linkclipref", X.Id(other.E)),
-                        new XElement("mediatype", other.IsAudio ? "audio" : "video"),
+                        new XElement("mediatype", MGClipItem.IsAudio(other.E) ? "audio" : "video"),
                         new XElement("trackindex", track.ElementsBeforeSelf("track").Count() + 1)));
                 }
             }

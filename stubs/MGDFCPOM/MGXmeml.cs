@@ -350,7 +350,7 @@ namespace MGDFCPOM
                     item.Add(new XElement("file", new XAttribute("id", X.Id(memberFile) ?? "")));
                 if (member.E.Element("sourcetrack") != null)
                     item.Add(new XElement(member.E.Element("sourcetrack")));
-                X.Child(media, member.IsAudio ? "audio" : "video", true).Add(new XElement("track", item));
+                X.Child(media, MGClipItem.IsAudio(member.E) ? "audio" : "video", true).Add(new XElement("track", item));
             }
             X.Child(m_bin, "children", true).Add(clip);
             return new MGClip(clip);

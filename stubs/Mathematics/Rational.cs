@@ -33,10 +33,5 @@ namespace Mathematics.RationalNumbers
         {
             return (double)Numerator / (double)Denominator;
         }
-
-        public override string ToString()
-        {
-            return Numerator + "/" + Denominator;
-        }
     }
 }

@@ -7,6 +7,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("HydraEngine")]
+
 namespace PE3FFMPEGMediaProp
 {
     internal static class FFTools

@@ -143,7 +143,7 @@ namespace PE3FFMPEGMediaProp
         // The channel count of each audio track, as many as fit.
         public int getAudioTracks(int* tracks, int count)
         {
-            if (Info == null || tracks == null)
+            if (Info == null)
                 return -1;
             List<Dictionary<string, string>> audio = Info.Audio;
             for (int i = 0; i < count && i < audio.Count; i++)

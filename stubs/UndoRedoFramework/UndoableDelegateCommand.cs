@@ -8,74 +8,22 @@ using UndoRedoFramework.Core;
 
 namespace UndoRedoFramework
 {
-    public class UndoableDelegateCommand<TData, TUndo> : ICommand, IDisposable
+    public class UndoableDelegateCommand<TData, TUndo> : UndoableDelegateCommand<object, TData, TUndo>
     {
-        private readonly Func<TData> prepare;
-        private readonly Func<TData, TUndo> execute;
-        private readonly Func<bool> canExecute;
-        private readonly Func<TUndo, TData> undo;
-        private readonly string description;
-        private readonly UndoRedoContext context;
-        private readonly bool mergeable;
-
         public UndoableDelegateCommand(Func<TData> prepare, Func<TData, TUndo> execute, Func<bool> canExecute, Func<TUndo, TData> undo, string description, UndoRedoContext context, bool mergeable = false)
+            : base(prepare == null ? null : new Func<object, TData>(parameter => prepare()), execute,
+                   canExecute == null ? null : new Func<object, bool>(parameter => canExecute()), undo, description, context, mergeable)
         {
-            this.prepare = prepare;
-            this.execute = execute;
-            this.canExecute = canExecute;
-            this.undo = undo;
-            this.description = description;
-            this.context = context;
-            this.mergeable = mergeable;
-            context.Changed += OnContextChanged;
         }
-
-        public event EventHandler CanExecuteChanged;
 
         public bool CanExecute()
         {
-            return canExecute == null || canExecute();
+            return CanExecute(null);
         }
 
         public void Execute()
         {
-            if (!CanExecute())
-                return;
-            TData data = default(TData);
-            if (prepare != null)
-            {
-                data = prepare();
-                if (data == null)
-                    return;
-            }
-            ExecuteWithActionData(data);
-        }
-
-        public void ExecuteWithActionData(TData data)
-        {
-            context.Run(new UndoableStep<TData, TUndo>(this, description, mergeable, execute, undo, data));
-        }
-
-        bool ICommand.CanExecute(object parameter)
-        {
-            return CanExecute();
-        }
-
-        void ICommand.Execute(object parameter)
-        {
-            Execute();
-        }
-
-        public void Dispose()
-        {
-            context.Changed -= OnContextChanged;
-        }
-
-        private void OnContextChanged(object sender, EventArgs e)
-        {
-            var handler = CanExecuteChanged;
-            if (handler != null)
-                handler(this, EventArgs.Empty);
+            Execute(null);
         }
     }
 
@@ -107,9 +55,13 @@ namespace UndoRedoFramework
         {
             if (!CanExecute(parameter))
                 return;
-            TData data = prepare(parameter);
-            if (data == null)
-                return;
+            TData data = default(TData);
+            if (prepare != null)
+            {
+                data = prepare(parameter);
+                if (data == null)
+                    return;
+            }
             ExecuteWithActionData(data);
         }
 
@@ -118,7 +70,7 @@ namespace UndoRedoFramework
             context.Run(new UndoableStep<TData, TUndo>(this, description, mergeable, execute, undo, data));
         }
 
-        private bool CanExecute(TParam parameter)
+        protected bool CanExecute(TParam parameter)
         {
             return canExecute == null || canExecute(parameter);
         }

@@ -431,14 +431,6 @@ namespace IXRERA {
 			aboutDialog.ShowDialog();
         }
 
-        private void helpCodesMenuItemClick(object sender, RoutedEventArgs e)
-        {
-            HelpWindow helpWindow = new HelpWindow();
-            helpWindow.Owner = this;
-            helpWindow.DataContext = GetLocator().HelpWindowViewModel;
-            helpWindow.Show();
-        }
-
         // A drag of the gain slider is one undoable gain change (BinItemModel.gain_dB_changing).
         private void GainSlider_DragStarted(object sender, System.Windows.Controls.Primitives.DragStartedEventArgs e)
         {

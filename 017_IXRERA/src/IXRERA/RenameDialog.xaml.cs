@@ -27,10 +27,7 @@ namespace IXRERA
             textBoxName.Text = msg.OriginalName;
             textBoxName.SelectAll();
             accepted = false;
-            if (Application.Current.MainWindow != this)
-            {
-                Owner = Application.Current.MainWindow;
-            }
+            Owner = Application.Current.MainWindow;
 
             ShowDialog();
 
@@ -60,12 +57,6 @@ namespace IXRERA
                 Hide();
             }
             base.OnClosing(e);
-        }
-
-        protected override void OnClosed(System.EventArgs e)
-        {
-            Messenger.Default.Unregister<RenameMessage>(this, OnRename);
-            base.OnClosed(e);
         }
     }
 }

@@ -39,10 +39,6 @@ namespace IXRERA.Behaviours
 			if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 			{
 				msg.SelectedDirectory = dialog.SelectedPath;
-				if (msg.Callback != null)
-				{
-					msg.Callback(msg.SelectedDirectory, msg.Context);
-				}
 			}
 		}
 	}

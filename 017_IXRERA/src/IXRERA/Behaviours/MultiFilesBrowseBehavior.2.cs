@@ -24,12 +24,8 @@ namespace IXRERA.Behaviours
 			var dlg = new OpenFileDialog();
 			dlg.Multiselect = true;
 			dlg.Title = msg.Title;
-			if (msg.RootDirectory != null) { dlg.InitialDirectory = msg.RootDirectory; }
-			if (msg.AllowedExtensions != null)
-			{
-				string patterns = string.Join(";", System.Linq.Enumerable.Select(msg.AllowedExtensions, ext => "*" + ext));
-				dlg.Filter = "Media Files (" + patterns + ")|" + patterns + "|All files (*.*)|*.*";
-			}
+			string patterns = string.Join(";", System.Linq.Enumerable.Select(msg.AllowedExtensions, ext => "*" + ext));
+			dlg.Filter = "Media Files (" + patterns + ")|" + patterns + "|All files (*.*)|*.*";
 
 			if (dlg.ShowDialog() == true)
 			{

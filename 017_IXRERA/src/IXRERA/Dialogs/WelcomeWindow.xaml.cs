@@ -9,7 +9,7 @@ namespace IXRERA.Dialogs
     /// </summary>
     public partial class WelcomeWindow : Window
     {
-        public const string HideWelcomeKey = "HideWelcome";
+        private const string HideWelcomeKey = "HideWelcome";
 
         public WelcomeWindow()
         {
