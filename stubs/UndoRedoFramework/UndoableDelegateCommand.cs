@@ -92,6 +92,12 @@ namespace UndoRedoFramework
 
         private void OnContextChanged(object sender, EventArgs e)
         {
+            RaiseCanExecuteChanged();
+        }
+
+        // Also called by the main window when WPF re-queries its commands (the selection a command depends on may have changed).
+        public void RaiseCanExecuteChanged()
+        {
             var handler = CanExecuteChanged;
             if (handler != null)
                 handler(this, EventArgs.Empty);

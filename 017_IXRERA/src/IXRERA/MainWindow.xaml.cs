@@ -107,8 +107,9 @@ namespace IXRERA {
             CommandManager.RequerySuggested += m_requerySuggested;
         }
 
-        // The view models' RelayCommands (GalaSoft.MvvmLight.Command) are not tied to WPF's CommandManager:
-        // their buttons and menu items are re-queried whenever WPF re-queries its own commands.
+        // The view models' RelayCommands (GalaSoft.MvvmLight.Command) and UndoableDelegateCommands are not tied
+        // to WPF's CommandManager: their buttons and menu items are re-queried whenever WPF re-queries its own
+        // commands (e.g. after a selection change).
         // (CommandManager holds the handler weakly, hence the field.)
         private readonly EventHandler m_requerySuggested = OnRequerySuggested;
 
@@ -121,20 +122,20 @@ namespace IXRERA {
             RaiseCanExecuteChanged(root);
             if (root.CurrentProject != null)
                 RaiseCanExecuteChanged(root.CurrentProject);
+            if (root.CurrentProject != null && root.CurrentProject.CurrentMediaBin != null)
+                RaiseCanExecuteChanged(root.CurrentProject.CurrentMediaBin);
         }
 
         private static void RaiseCanExecuteChanged(object viewModel)
         {
             foreach (PropertyInfo property in viewModel.GetType().GetProperties())
             {
-                Type type = property.PropertyType;
-                if (type == typeof(GalaSoft.MvvmLight.Command.RelayCommand) ||
-                    (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(GalaSoft.MvvmLight.Command.RelayCommand<>)))
-                {
-                    object command = property.GetValue(viewModel, null);
-                    if (command != null)
-                        type.GetMethod("RaiseCanExecuteChanged").Invoke(command, null);
-                }
+                if (!typeof(ICommand).IsAssignableFrom(property.PropertyType))
+                    continue;
+                object command = property.GetValue(viewModel, null);
+                MethodInfo raise = command == null ? null : command.GetType().GetMethod("RaiseCanExecuteChanged", Type.EmptyTypes);
+                if (raise != null)
+                    raise.Invoke(command, null);
             }
         }
 
