@@ -131,14 +131,19 @@ namespace Tests
         }
 
         [Fact]
-        public void MediaComposerExportFailureIsRecordedInTheSavedLog()
+        public void MediaComposerExportReachesTheConverterAndItsFailureIsInTheSavedLog()
         {
-            Assert.ThrowsAny<Exception>(() => SyncedProject(s => s.AAFMediaComposer = true, (int)WELSATROImportType.kWELSATROImportAAF));
+            // The engine input is rewritten media by media (each track index read from its media id) before
+            // the converter gets it; the converter here is a stand-in that always fails with its own message.
+            model.AafMediaIds = true;
+            Exception thrown = Assert.ThrowsAny<Exception>(() => SyncedProject(s => s.AAFMediaComposer = true, (int)WELSATROImportType.kWELSATROImportAAF));
+            Assert.Equal("Export AAF - AAF conversion not available", thrown.Message);
 
             ExportLog.Init(logPath);
             ExportRecord record = ExportLog.GetInstance().exportRecords.Last(r => r.type == ExportRecordType.ExportRecordXMLAAFMC);
             Assert.Equal("Show_synced.aaf", record.title);
             Assert.True(record.InError);
+            Assert.Contains(record.events, e => e.type == ExportEventType.ExportEventError && e.message == thrown.Message);
         }
     }
 }

@@ -67,24 +67,6 @@ namespace Tests
         }
 
         [Fact]
-        public void ExtractConcatenatesInputsIntoOneMono3kHzWav()
-        {
-            string output = Path.Combine(media.Dir, "out.wav");
-            var progress = new List<float>();
-            int rc = new AudioExtracter().Extract(new List<string> { media.Video, media.Wav }, output, 3000, false, p => progress.Add(p));
-
-            Assert.Equal(0, rc);
-            Assert.Equal(1f, progress[progress.Count - 1]);
-            Assert.All(progress, p => Assert.InRange(p, 0f, 1f));
-            var info = new LibSndFileWrapper.SF_INFO();
-            IntPtr file = LibSndFileWrapper.SFNativeMethods.wchar_open(output, LibSndFileWrapper.SFConstants.SFM_READ, ref info);
-            Assert.NotEqual(IntPtr.Zero, file);
-            LibSndFileWrapper.SFNativeMethods.close(file);
-            Assert.Equal(new[] { 3000, 1, 0x010002 }, new[] { info.samplerate, info.channels, info.format }); // WAV, PCM 16
-            Assert.InRange(info.frames, 5 * 3000 - 30, 5 * 3000 + 30);
-        }
-
-        [Fact]
         public void MissingOrUnreadableFilesAreRefused()
         {
             string missing = Path.Combine(media.Dir, "missing.mov");

@@ -95,9 +95,13 @@ namespace Tests
             });
         }
 
-        private static IPDNMedia AddMedia(IPDNMediaBin bin, string path, int? index = null)
+        // Media ids as an AAF import gives them: the track index, then the id in braces.
+        internal bool AafMediaIds;
+
+        private IPDNMedia AddMedia(IPDNMediaBin bin, string path, int? index = null)
         {
-            IPDNMedia added = new WELSATROMedia(source: bin, uuid: null, index: index, primaryPath: path,
+            string uuid = AafMediaIds ? String.Format("{0} {{{1}}}", bin.Index + 1, Guid.NewGuid()) : null;
+            IPDNMedia added = new WELSATROMedia(source: bin, uuid: uuid, index: index, primaryPath: path,
                 markMediaAsTakeAlt0: false, laceToExactGroup: null, mediaRelStart: null);
             if (bin.Project.MediaPrepCallbackPending == false)
                 bin.Project.PrepareProject();

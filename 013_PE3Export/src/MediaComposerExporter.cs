@@ -70,6 +70,7 @@ namespace PE3Export
             {
                 modToHydraSB.AppendLine(aString);
             }
+            modToHydraSB.AppendLine(tss.ReadLine());   // the NTSC flag (line 4 of the engine input's 14 lines a media)
 
             aString = tss.ReadLine();
             if (String.IsNullOrEmpty(aString))
