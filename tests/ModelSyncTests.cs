@@ -17,15 +17,21 @@ namespace Tests
     // Media cut with ffmpeg from one 24 s track of bursty noise: the sound recorder's WAV covers the
     // whole track, two camera clips (29.97 fps video + 8.008 s of the track) start 60 and 450 frames
     // into it; a third camera clip carries unrelated noise, and a second recorder take other noise.
+    // Drift: a 66 s camera clip of another track, and a recorder WAV of 60.06 s of it from 90 frames in,
+    // resampled to run 0.2 % fast (59.94 s long).
     public class SyncMediaFixture : IDisposable
     {
         public const int Camera1Frame = 60, Camera2Frame = 450, ClipFrames = 240;
+        public const int DriftFrame = 90, DriftFrames = 1800;
+        public const double DriftRate = 0.002;
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "modelsync_" + Guid.NewGuid().ToString("N"));
         public string Recorder { get { return Path.Combine(Dir, "recorder.wav"); } }
         public string Camera1 { get { return Path.Combine(Dir, "camera1.mov"); } }
         public string Camera2 { get { return Path.Combine(Dir, "camera2.mov"); } }
         public string Unrelated { get { return Path.Combine(Dir, "unrelated.mov"); } }
         public string SecondTake { get { return Path.Combine(Dir, "take2.wav"); } }
+        public string DriftCamera { get { return Path.Combine(Dir, "driftcamera.mov"); } }
+        public string DriftRecorder { get { return Path.Combine(Dir, "driftrecorder.wav"); } }
 
         public SyncMediaFixture()
         {
@@ -37,6 +43,11 @@ namespace Tests
             Camera(Camera2, "-i \"" + track + "\"", Camera2Frame);
             Camera(Unrelated, Noise(24, 99), 0);
             FFmpeg(Noise(6, 5) + " -ac 2 -c:a pcm_s16le \"" + SecondTake + "\"");
+            string driftTrack = Path.Combine(Dir, "drifttrack.wav");
+            FFmpeg(Noise(66, 11) + " -ac 1 \"" + driftTrack + "\"");
+            Camera(DriftCamera, "-i \"" + driftTrack + "\"", 0, 1970);
+            FFmpeg("-i \"" + driftTrack + "\" -af \"atrim=start_sample=" + DriftFrame * 48048L / 30 + ":end_sample=" + (DriftFrame + DriftFrames) * 48048L / 30
+                 + ",asetpts=N/SR/TB,asetrate=" + Math.Round(48000 * (1 + DriftRate)) + ",aresample=48000\" -ac 2 -c:a pcm_s16le \"" + DriftRecorder + "\"");
         }
 
         private static string Noise(int seconds, int seed)
@@ -46,12 +57,12 @@ namespace Tests
         }
 
         // video + the audio from startFrame on (whole samples: a frame is 1601.6 samples at 48 kHz)
-        private static void Camera(string path, string audioInput, int startFrame)
+        private static void Camera(string path, string audioInput, int startFrame, int frames = ClipFrames)
         {
-            long first = startFrame * 48048L / 30, count = ClipFrames * 48048L / 30;
+            long first = startFrame * 48048L / 30, count = frames * 48048L / 30;
             FFmpeg("-f lavfi -i testsrc=size=160x120:rate=30000/1001 " + audioInput
                  + " -filter_complex \"[1:a]atrim=start_sample=" + first + ":end_sample=" + (first + count) + ",asetpts=N/SR/TB[a]\""
-                 + " -map 0:v -map \"[a]\" -frames:v " + ClipFrames + " -c:v mpeg4 -c:a pcm_s16le -ar 48000 -ac 2 \"" + path + "\"");
+                 + " -map 0:v -map \"[a]\" -frames:v " + frames + " -c:v mpeg4 -c:a pcm_s16le -ar 48000 -ac 2 \"" + path + "\"");
         }
 
         private static void FFmpeg(string arguments)
@@ -81,7 +92,7 @@ namespace Tests
         public ModelSyncTests(SyncMediaFixture media) { this.media = media; }
 
         // New project, a camera bin and an audio bin, media added as the Add Media command does.
-        private WELSATROProject NewProject(params string[] cameraClips)
+        private WELSATROProject NewProject(string recorder, params string[] cameraClips)
         {
             return ui.Invoke(() =>
             {
@@ -90,7 +101,7 @@ namespace Tests
                 var recorders = new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
                 foreach (string path in cameraClips)
                     AddMedia(cameras, path);
-                AddMedia(recorders, media.Recorder);
+                AddMedia(recorders, recorder);
                 return project;
             });
         }
@@ -111,7 +122,7 @@ namespace Tests
         internal WELSATROProject PreparedProject()
         {
             // the unrelated clip is added last, at the top of the camera bin
-            WELSATROProject project = NewProject(media.Camera1, media.Camera2);
+            WELSATROProject project = NewProject(media.Recorder, media.Camera1, media.Camera2);
             ui.Invoke(() => AddMedia(project.MediaBins[0], media.Unrelated, 0));
             AssertPrepared(project);
             return project;
@@ -157,14 +168,24 @@ namespace Tests
 
         internal string Sync(IPDNProject project)
         {
+            bool driftDetected;
+            int driftBinIndex;
+            return Sync(project, out driftDetected, out driftBinIndex);
+        }
+
+        private string Sync(IPDNProject project, out bool driftDetected, out int driftBinIndex)
+        {
             // as the Sync Project command's worker: unexamine, then sync the prepared project
-            return ui.Invoke(() =>
+            bool detected = false;
+            int binIndex = 0;
+            string error = ui.Invoke(() =>
             {
                 project.MarkAllAsUnexamined();
-                bool driftDetected;
-                int driftBinIndex;
-                return WELSATROHydraInterface.GetInstance().Sync(project, new StatusMonitor(), out driftDetected, out driftBinIndex);
+                return WELSATROHydraInterface.GetInstance().Sync(project, new StatusMonitor(), out detected, out binIndex);
             });
+            driftDetected = detected;
+            driftBinIndex = binIndex;
+            return error;
         }
 
         [Fact]
@@ -297,6 +318,51 @@ namespace Tests
             Assert.Single(startedOffUi);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RecorderDriftIsCorrectedAndSyncedAgainWhenCorrectDriftIsOn(bool correctDrift)
+        {
+            WELSATROProject project = NewProject(media.DriftRecorder, media.DriftCamera);
+            ui.Invoke(() => project.CorrectDrift = correctDrift);
+            AssertPrepared(project);
+            IPDNMedia camera = Media(project, media.DriftCamera), recorder = Media(project, media.DriftRecorder);
+            bool driftDetected;
+            int driftBinIndex;
+
+            Assert.Equal("", Sync(project, out driftDetected, out driftBinIndex));
+
+            Assert.Equal(correctDrift, driftDetected);
+            if (!correctDrift)
+            {
+                Assert.Null(recorder.MediaBin.DriftSlope);
+                Assert.False(recorder.IsDriftCorrected);
+                Assert.Same(camera.ClipGroup, recorder.ClipGroup);
+                return;
+            }
+            Assert.Equal(recorder.MediaBin.Index, driftBinIndex);
+            Assert.InRange(recorder.MediaBin.DriftSlope.Value, SyncMediaFixture.DriftRate * 0.95, SyncMediaFixture.DriftRate * 1.05);
+
+            // as the sync worker's retry: clear the cancel flag, prepare the bin again (correcting its audio), sync again
+            var worker = new Thread(() =>
+            {
+                PrileFen.DotNetWrappers.HydraNativeMethods.SetHydraCancelled(0);
+                project.MediaBins[driftBinIndex].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionHashing);
+                project.PrepareProject();
+            });
+            worker.Start();
+            worker.Join();
+            AssertPrepared(project);
+            Assert.True(recorder.IsDriftCorrected);
+            Assert.Equal("", Sync(project, out driftDetected, out driftBinIndex));
+
+            Assert.False(driftDetected);
+            AssertOffset(camera, recorder, SyncMediaFixture.DriftFrame);
+            int endFrame = SyncMediaFixture.DriftFrame + SyncMediaFixture.DriftFrames;
+            double end = Seconds(recorder.EndUsingClipGroup) - Seconds(camera.StartUsingClipGroup);
+            Assert.InRange(end, (endFrame - 1) * Frame, (endFrame + 1) * Frame);
+        }
+
         [Fact]
         public void ConsolidatedTakesEndInOneReadyTakeSet()
         {
@@ -360,7 +426,7 @@ namespace Tests
         {
             string notes = Path.Combine(media.Dir, "notes.txt");
             File.WriteAllText(notes, "not media");
-            WELSATROProject project = NewProject(media.Camera1, notes);
+            WELSATROProject project = NewProject(media.Recorder, media.Camera1, notes);
             IPDNMedia missing = ui.Invoke(() => AddMedia(project.MediaBins[0], Path.Combine(media.Dir, "gone.mov")));
 
             Assert.True(ui.WaitUntil(() => project.Status == WELSATROMediaPreparationStatus.Error && !project.IsAnyMediaPreparing, PrepTimeout), "project: " + project.Status);

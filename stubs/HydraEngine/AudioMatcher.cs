@@ -1,6 +1,8 @@
 // Part of the stand-in for the maker's native sync engine: reads a clip's sync WAV and finds the
 // lag at which two clips' audio match best, coarse (whitened FFT cross-correlation, of block averages
-// when the clips are long) then fine (direct correlation of the samples near the coarse lag), with a confidence.
+// when the clips are long, and again of ever coarser block averages, where the peak that drift smears out
+// stands up) then fine (direct correlation of the samples near the coarse lag), with a confidence; and the
+// lag of a piece of a clip near a given lag (for the drift).
 using System;
 using System.IO;
 using System.Text;
@@ -12,6 +14,7 @@ namespace PrileFen.DotNetWrappers
         const int MAX_COARSE_SIZE = 1 << 21;        // the coarse search's two signals together have at most this many samples
         const double MIN_OVERLAP_SECONDS = 2.0;     // lags with less overlap are not considered (unless a clip is shorter)
         const double FINE_MAX_SECONDS = 60.0;       // the fine search correlates at most this much of the overlap
+        const double DRIFT_COARSE_RATE = 10.0;      // the coarse search is tried again at ever coarser blocks down to this many per second
 
         public class Signal
         {
@@ -24,7 +27,7 @@ namespace PrileFen.DotNetWrappers
         {
             public bool Found;
             public double Lag;          // seconds from the start of the first clip to the start of the second
-            public double Confidence;   // the coarse peak's height over the correlation's RMS, against the largest expected of noise (about 1)
+            public double Confidence;   // the coarse peak's height over the correlation's RMS, against the largest expected of noise over all lags searched (about 1)
         }
 
         public static Signal Load(string path)
@@ -47,14 +50,40 @@ namespace PrileFen.DotNetWrappers
                 throw new InvalidDataException("sync audio files have different sample rates");
             Result result = new Result();
 
-            // coarse: whole rate when the clips are short enough, else averaged over blocks of factor samples
-            int factor = 1;
-            while ((a.Samples.Length + b.Samples.Length) / factor > MAX_COARSE_SIZE)
-                factor *= 2;
+            // coarse: whole rate when the clips are short enough, else averaged over blocks of factor samples;
+            // then again at coarser blocks (drift smears the peak of a long match at fine resolution): the most confident wins
+            int first = 1, factor = 1, best = 0, count = 0;
+            while ((a.Samples.Length + b.Samples.Length) / first > MAX_COARSE_SIZE)
+                first *= 2;
+            for (int f = first; f == first || a.Rate / f >= DRIFT_COARSE_RATE; f *= 2)
+            {
+                int lag;
+                double peak = Coarse(a, b, expected, window, f, out lag, ref count);
+                if (peak >= 0 && (!result.Found || peak > result.Confidence))
+                {
+                    result.Found = true;
+                    result.Confidence = peak;
+                    best = lag;
+                    factor = f;
+                }
+            }
+            if (!result.Found)
+                return result;
+            result.Confidence /= Math.Sqrt(2 * Math.Log(count + 1));
+            int lagSamples = factor == 1 ? best : FineLag(a.Samples, b.Samples, best * factor, 2 * factor, (int)(FINE_MAX_SECONDS * a.Rate));
+            result.Lag = (double)lagSamples / a.Rate;
+            return result;
+        }
+
+        // the coarse search's peak with blocks of factor samples over the correlation's RMS (-1 if no lag can be
+        // searched), its lag in blocks; count: plus the lags searched
+        static double Coarse(Signal a, Signal b, double? expected, double window, int factor, out int best, ref int count)
+        {
+            best = 0;
             double[] ar = Decimate(a.Samples, factor), br = Decimate(b.Samples, factor);
             int na = ar.Length, nb = br.Length;
             if (na == 0 || nb == 0)
-                return result;
+                return -1;
             double coarseRate = (double)a.Rate / factor;
 
             // c[L] = sum a[n + L] b[n], whitened (phase transform), for L in -(nb - 1) .. na - 1
@@ -83,11 +112,11 @@ namespace PrileFen.DotNetWrappers
                 hi = Math.Min(hi, (int)Math.Ceiling((expected.Value + window) * coarseRate));
             }
             if (lo > hi)
-                return result;
+                return -1;
 
             // the largest |c| (either polarity), against the RMS of c over the searched lags
             double sumSquares = 0, peak = -1;
-            int best = lo;
+            best = lo;
             for (int lag = lo; lag <= hi; lag++)
             {
                 double c = ar[lag < 0 ? lag + size : lag];
@@ -98,13 +127,27 @@ namespace PrileFen.DotNetWrappers
                     best = lag;
                 }
             }
-            int count = hi - lo + 1;
-            double rms = Math.Sqrt(sumSquares / count);
-            result.Found = true;
-            result.Confidence = rms > 0 ? peak / rms / Math.Sqrt(2 * Math.Log(count + 1)) : 0;
-            int lagSamples = factor == 1 ? best : FineLag(a.Samples, b.Samples, best * factor, 2 * factor, (int)(FINE_MAX_SECONDS * a.Rate));
-            result.Lag = (double)lagSamples / a.Rate;
+            count += hi - lo + 1;
+            double rms = Math.Sqrt(sumSquares / (hi - lo + 1));
+            return rms > 0 ? peak / rms : 0;
+        }
+
+        // Match of b's audio from from on for seconds within window of lag, its lag of b's start as Match's
+        public static Result LagAt(Signal a, Signal b, double lag, double from, double seconds, double window)
+        {
+            int first = Math.Max(0, (int)((from + lag - window) * a.Rate)), start = (int)(from * b.Rate);
+            int last = Math.Min(a.Samples.Length, (int)Math.Ceiling((from + seconds + lag + window) * a.Rate));
+            Signal x = Slice(a, first, last), y = Slice(b, start, Math.Min(b.Samples.Length, start + (int)(seconds * b.Rate)));
+            Result result = Match(x, y, lag + (double)(start - first) / a.Rate, window);
+            result.Lag += (double)(first - start) / a.Rate;
             return result;
+        }
+
+        static Signal Slice(Signal s, int first, int last)
+        {
+            float[] x = new float[Math.Max(0, last - first)];
+            Array.Copy(s.Samples, first, x, 0, x.Length);
+            return new Signal { Samples = x, Rate = s.Rate };
         }
 
         static double[] Decimate(float[] x, int factor)

@@ -1,6 +1,11 @@
 // Stand-in for the maker's native sync engine (its HydraNativeMethods wrapper), which can't be had:
 // a managed engine that reads the to-hydra text, matches the clips' sync audio pairwise
 // (AudioMatcher), groups the matches and writes the from-hydra text; plus the drift corrector.
+// Drift: each matched clip gets a slope against the clip it was first joined with, from the lag of their
+// audio near the start and near the end of their overlap (stretched by 1 + slope it runs with that clip);
+// the groups with their slopes go to the clip-group-universe callback before the final text, where the
+// caller may cancel the sync to correct a drifting audio bin. The creation-time hints that Use Green Day
+// adds to the input (the clips' metadata triples) are skipped: they play no part in the matching.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,6 +31,8 @@ namespace PrileFen.DotNetWrappers
         const double ACCEPT_CONFIDENCE_HARD = 1.4;      // second pass ("try really hard")
         const double SNAP_WINDOW_SECONDS = 3.0;         // snap mode: search this far around the current relative position
         const double ORDER_OVERLAP_SECONDS = 0.5;       // preserve clip order: clips of one bin may overlap this much
+        const double DRIFT_PIECE_SECONDS = 2.0;         // drift: the lag is measured on this much audio at each end of an overlap
+        const double DRIFT_WINDOW_SECONDS = 0.5;        // drift: ... within this far of the match's lag
 
         static int m_cancelled;
         static int m_preserveClipOrder, m_levelAudio, m_snap, m_tryReallyHard;
@@ -33,6 +40,7 @@ namespace PrileFen.DotNetWrappers
         static ProgressStartPassDelegate m_startPass;
         static ProgressStartMatchingDelegate m_startMatching;
         static ProgressDoneMatchingDelegate m_doneMatching;
+        static ProgressUpdateClipGroupUniverseDelegate m_updateClipGroupUniverse;
 
         public static void SetHydraGlobals(int preserveClipOrder, int levelAudio, int snap, int tryReallyHard, int global5, int multiprocessing, int multiprocessing2)
         {
@@ -52,6 +60,7 @@ namespace PrileFen.DotNetWrappers
             m_startPass = startPass;
             m_startMatching = startMatching;
             m_doneMatching = doneMatching;
+            m_updateClipGroupUniverse = updateClipGroupUniverse;
         }
 
         public static bool IsHydraCancelled() { return Volatile.Read(ref m_cancelled) != 0; }
@@ -65,6 +74,7 @@ namespace PrileFen.DotNetWrappers
             public AudioMatcher.Signal Audio;
             public int Group;
             public double Offset;               // start of the clip's file (its WAV) within its group, in seconds
+            public double? Slope;               // drift against the clip it was first joined with: stretched by (1 + Slope) it runs with it
             public double TimelineStart(double rate) { return Offset + In / rate; }
             public double TimelineEnd(double rate) { return Offset + Out / rate; }
         }
@@ -159,11 +169,34 @@ namespace PrileFen.DotNetWrappers
                         if (m.Result.Confidence < threshold && m_returnBestMatch == 0)
                             break;
                         if (Join(clips, m, rate))
-                            Log(log, "pass {0}: joined {1} and {2}", pass, m.A.Uuid, m.B.Uuid);
+                        {
+                            double slope = Slope(m);
+                            m.A.Slope = m.A.Slope ?? -slope / (1 + slope);
+                            m.B.Slope = m.B.Slope ?? slope;
+                            Log(log, "pass {0}: joined {1} and {2}, drift slope {3:E3}", pass, m.A.Uuid, m.B.Uuid, slope);
+                        }
                     }
                 }
 
-                string result = Format(clips, rate);
+                if (m_updateClipGroupUniverse != null)
+                {
+                    IntPtr universe = Marshal.StringToHGlobalAnsi(Format(clips, rate, true));
+                    try
+                    {
+                        m_updateClipGroupUniverse(universe);
+                    }
+                    finally
+                    {
+                        Marshal.FreeHGlobal(universe);
+                    }
+                    if (IsHydraCancelled())
+                    {
+                        Log(log, "cancelled");
+                        return RESULT_CANCELLED;
+                    }
+                }
+
+                string result = Format(clips, rate, false);
                 Log(log, "result:\n{0}", result);
                 if (!WriteText(output, result))
                     throw new InvalidOperationException("sync result exceeds the output buffer");
@@ -239,8 +272,23 @@ namespace PrileFen.DotNetWrappers
             return true;
         }
 
-        // group count, then per group its member count and per member uuid, start, end (frames, earliest at 0), slope
-        static string Format(List<Clip> clips, double rate)
+        // m.B's drift against m.A: the change of their lag from near the start to near the end of their overlap,
+        // over the time between (in m.B's seconds); 0 if either end's audio doesn't match
+        static double Slope(Match m)
+        {
+            AudioMatcher.Signal a = m.A.Audio, b = m.B.Audio;
+            double from = Math.Max(0, -m.Result.Lag), to = Math.Min(b.Seconds, a.Seconds - m.Result.Lag);
+            double piece = Math.Min(DRIFT_PIECE_SECONDS, (to - from) / 3);
+            AudioMatcher.Result first = AudioMatcher.LagAt(a, b, m.Result.Lag, from, piece, DRIFT_WINDOW_SECONDS);
+            AudioMatcher.Result last = AudioMatcher.LagAt(a, b, m.Result.Lag, to - piece, piece, DRIFT_WINDOW_SECONDS);
+            if (!first.Found || !last.Found || Math.Min(first.Confidence, last.Confidence) < ACCEPT_CONFIDENCE_HARD)
+                return 0;
+            return (last.Lag - first.Lag) / (to - from - piece);
+        }
+
+        // group count, then per group its member count (and with groupTypes its type, synced) and per member
+        // uuid, start, end (frames, earliest at 0), slope
+        static string Format(List<Clip> clips, double rate, bool groupTypes)
         {
             List<List<Clip>> groups = clips.GroupBy(c => c.Group).Select(g => g.ToList()).Where(g => g.Count > 1).ToList();
             StringBuilder text = new StringBuilder();
@@ -248,6 +296,8 @@ namespace PrileFen.DotNetWrappers
             foreach (List<Clip> group in groups)
             {
                 text.Append(group.Count.ToString(CultureInfo.InvariantCulture)).Append('\n');
+                if (groupTypes)
+                    text.Append("0\n");
                 int[] starts = group.Select(c => (int)Math.Round(c.Offset * rate) + c.In).ToArray();
                 int first = starts.Min();
                 for (int i = 0; i < group.Count; i++)
@@ -256,7 +306,7 @@ namespace PrileFen.DotNetWrappers
                     text.Append(group[i].Uuid).Append('\n');
                     text.Append(start.ToString(CultureInfo.InvariantCulture)).Append('\n');
                     text.Append((start + group[i].Out - group[i].In).ToString(CultureInfo.InvariantCulture)).Append('\n');
-                    text.Append(0.0.ToString(CultureInfo.InvariantCulture)).Append('\n');
+                    text.Append((group[i].Slope ?? 0).ToString("R", CultureInfo.InvariantCulture)).Append('\n');
                 }
             }
             return text.ToString();
