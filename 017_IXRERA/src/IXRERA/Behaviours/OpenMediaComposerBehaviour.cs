@@ -1,9 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interactivity;
-
-using Microsoft.Win32;
-
 using GalaSoft.MvvmLight.Messaging;
 
 using IXRERAViewModel.Messages;
@@ -13,30 +7,16 @@ namespace IXRERA.Behaviours
     /// <summary>
     /// The attached menu item asks for a Media Composer AAF file and sends it to the view model for import.
     /// </summary>
-    public class OpenMediaComposerBehaviour : Behavior<MenuItem>
+    public class OpenMediaComposerBehaviour : OpenPremiereBehaviour
     {
-        protected override void OnAttached()
+        public OpenMediaComposerBehaviour()
         {
-            base.OnAttached();
-            base.AssociatedObject.Click += new RoutedEventHandler(AssociatedObject_Click);
+            Filter = "AAF Files (*.aaf)|*.aaf";
         }
 
-        private void AssociatedObject_Click(object sender, RoutedEventArgs e)
+        protected override void Send(string fileName)
         {
-            var openFileDialog = new OpenFileDialog();
-
-            openFileDialog.Filter = "AAF Files (*.aaf)|*.aaf";
-
-            if (openFileDialog.ShowDialog() ?? false)
-            {
-                Messenger.Default.Send(new OpenMediaComposerMessage(openFileDialog.FileName));
-            }
-        }
-
-        protected override void OnDetaching()
-        {
-            base.AssociatedObject.Click -= new RoutedEventHandler(AssociatedObject_Click);
-            base.OnDetaching();
+            Messenger.Default.Send(new OpenMediaComposerMessage(fileName));
         }
     }
 }

@@ -12,6 +12,13 @@ namespace IXRERA.Behaviours
 {
     public class OpenPremiereBehaviour:Behavior<MenuItem>
     {
+        // What the dialog offers and the message the chosen file goes in: the other open behaviours set their own.
+        protected string Filter = "XML Files (*.xml)|*.xml";
+
+        protected virtual void Send(string fileName)
+        {
+            Messenger.Default.Send(new OpenPremiereMessage(fileName));
+        }
 
         protected override void OnAttached()
         {
@@ -24,11 +31,11 @@ namespace IXRERA.Behaviours
         {
             var openFileDialog = new OpenFileDialog();
 
-            openFileDialog.Filter = "XML Files (*.xml)|*.xml";
+            openFileDialog.Filter = Filter;
            
             if (openFileDialog.ShowDialog() ?? false)
             {
-                Messenger.Default.Send(new OpenPremiereMessage(openFileDialog.FileName));
+                Send(openFileDialog.FileName);
             }
         }
 

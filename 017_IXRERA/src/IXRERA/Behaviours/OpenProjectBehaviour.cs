@@ -1,41 +1,22 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interactivity;
-
-using Microsoft.Win32;
-
 using GalaSoft.MvvmLight.Messaging;
 
 using IXRERAViewModel.Messages;
 
 namespace IXRERA.Behaviours
 {
-    public class OpenProjectBehaviour:Behavior<MenuItem>
+    /// <summary>
+    /// The attached menu item asks for a saved project (as Save As names it) and sends it to the view model to open.
+    /// </summary>
+    public class OpenProjectBehaviour : OpenPremiereBehaviour
     {
-
-        protected override void OnAttached()
+        public OpenProjectBehaviour()
         {
-            base.OnAttached();
-            base.AssociatedObject.Click += new RoutedEventHandler(AssociatedObject_Click);
-
+            Filter = "PE3 Project (*.pe3)|*.pe3|All files (*.*)|*.*";
         }
 
-        private void AssociatedObject_Click(object sender, RoutedEventArgs e)
+        protected override void Send(string fileName)
         {
-            var openFileDialog = new OpenFileDialog();
-
-            openFileDialog.Filter = "PE3 Project (*.pe3)|*.pe3|All files (*.*)|*.*";
-           
-            if (openFileDialog.ShowDialog() ?? false)
-            {
-                Messenger.Default.Send(new FileOpenMessage(openFileDialog.FileName));
-            }
-        }
-
-        protected override void OnDetaching()
-        {
-            base.AssociatedObject.Click -= new RoutedEventHandler(AssociatedObject_Click);
-            base.OnDetaching();
+            Messenger.Default.Send(new FileOpenMessage(fileName));
         }
     }
 }
