@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using DorteNia;
 using PrileFen;
-using PrileFen.DotNetWrappers;
 using Xunit;
 
 namespace Tests
