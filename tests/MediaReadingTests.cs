@@ -2,18 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using DorteNia;
 using PrileFen;
+using PrileFen.AVFoundation;
 using Xunit;
 
 namespace Tests
 {
-    // Media made with ffmpeg: a 3 s 320x240 29.97 fps video with a 48 kHz stereo tone, a 2 s 48 kHz stereo WAV.
+    // Media made with ffmpeg: a 3 s 320x240 29.97 fps video with a 48 kHz stereo tone, a 2 s 48 kHz stereo WAV,
+    // a 1 s video without sound and a 1 s AAC tone.
     public class MediaReadingFixture : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "mediareading_" + Guid.NewGuid().ToString("N"));
         public string Video { get { return Path.Combine(Dir, "clip.mov"); } }
         public string Wav { get { return Path.Combine(Dir, "tone.wav"); } }
+        public string Silent { get { return Path.Combine(Dir, "silent.mov"); } }
+        public string Aac { get { return Path.Combine(Dir, "tone.m4a"); } }
 
         public MediaReadingFixture()
         {
@@ -21,6 +26,8 @@ namespace Tests
             FFmpeg("-f lavfi -i testsrc=size=320x240:rate=30000/1001 -f lavfi -i sine=frequency=440:sample_rate=48000 -t 3 "
                    + "-c:v libx264 -pix_fmt yuv420p -c:a pcm_s16le -ac 2 \"" + Video + "\"");
             FFmpeg("-f lavfi -i sine=frequency=1000:sample_rate=48000 -t 2 -ac 2 -c:a pcm_s16le \"" + Wav + "\"");
+            FFmpeg("-f lavfi -i testsrc=size=320x240:rate=30000/1001 -t 1 -c:v libx264 -pix_fmt yuv420p \"" + Silent + "\"");
+            FFmpeg("-f lavfi -i sine=frequency=440:sample_rate=48000 -t 1 -c:a aac \"" + Aac + "\"");
         }
 
         private static void FFmpeg(string arguments)
@@ -63,6 +70,24 @@ namespace Tests
                     Assert.Equal(new long[] { 320, 240 }, new[] { width, height });
                 }
             }
+        }
+
+        [Fact]
+        public void AssetBuilderKeepsVideoTracksAndReportsMissingFields()
+        {
+            AVAsset silent = AVBuilderFactory.GetAVAssetBuilder().BuildAVAsset(media.Silent);
+            Assert.Single(silent.tracks(AVMediaType.AVMediaTypeVideo));
+            Assert.Empty(silent.tracks(AVMediaType.AVMediaTypeAudio));
+            // compressed audio has no bit depth
+            Assert.Throws<FormatException>(() => AVBuilderFactory.GetAVAssetBuilder().BuildAVAsset(media.Aac));
+        }
+
+        [Fact]
+        public void AssetReaderReadsEveryChannelOfStereoAudio()
+        {
+            AVAssetTrack track = AVBuilderFactory.GetAVAssetBuilder().BuildAVAsset(media.Wav).tracks(AVMediaType.AVMediaTypeAudio).Single();
+            CMSampleBufferRef samples = AVAssetReaderTrackOutput.assetReaderTrackOutputWithTrack(track).copyNextSampleBuffer();
+            Assert.Equal(2 * 48000 * 2, CMSampleBufferRef.CMSampleBufferGetNumSamples(samples));
         }
 
         [Fact]

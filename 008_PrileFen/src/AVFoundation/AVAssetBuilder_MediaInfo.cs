@@ -56,6 +56,11 @@ namespace PrileFen.AVFoundation
             catch (Exception e)
             {
                 PLogUtil.PDatedLog(e.Message);
+                throw;
+            }
+            finally
+            {
+                MI.Close();
             }
             return avAsset;
         }
@@ -76,9 +81,12 @@ namespace PrileFen.AVFoundation
             var cmFormatDescription = BuildCMFormatDescription(mediaType, streamNumber);
             avAssetTrack.addCMFormatDescription(cmFormatDescription);
 
-            var channels = MI.Get(StreamKind.Audio, streamNumber, "Channels");
-            int numChannels = Convert.ToInt32(channels);
-            avAssetTrack.channelCount = numChannels;
+            if (mediaType == AVMediaType.AVMediaTypeAudio)
+            {
+                var channels = MI.Get(StreamKind.Audio, streamNumber, "Channels");
+                int numChannels = Convert.ToInt32(channels);
+                avAssetTrack.channelCount = numChannels;
+            }
             return avAssetTrack;
         }
 

@@ -58,10 +58,10 @@ namespace PrileFen.AVFoundation
                     // seek songpos
                     SFNativeMethods.seek(snd, (long)((double)fileInfo.samplerate * StartTime), SFConstants.SEEK_SET);
 
-                    float[] AUDBuffer = new float[fileInfo.frames];
+                    float[] AUDBuffer = new float[fileInfo.frames * fileInfo.channels];
 
                     // This method is still technically dependent upon a framecount... need streamed read method instead.
-                    SFNativeMethods.read_float(snd, AUDBuffer, fileInfo.frames);
+                    SFNativeMethods.read_float(snd, AUDBuffer, fileInfo.frames * fileInfo.channels);
 
                     retv = new CMSampleBufferRef(AUDBuffer);
                     endReached = true;
