@@ -18,7 +18,7 @@ namespace Tests
     // whole track, two camera clips (29.97 fps video + 8.008 s of the track) start 60 and 450 frames
     // into it; a third camera clip carries unrelated noise, and a second recorder take other noise.
     // Drift: a 66 s camera clip of another track, and a recorder WAV of 60.06 s of it from 90 frames in,
-    // resampled to run 0.2 % fast (59.94 s long).
+    // resampled to run 0.2 % fast (59.94 s long). An AAC recorder take of other noise.
     public class SyncMediaFixture : IDisposable
     {
         public const int Camera1Frame = 60, Camera2Frame = 450, ClipFrames = 240;
@@ -32,6 +32,7 @@ namespace Tests
         public string SecondTake { get { return Path.Combine(Dir, "take2.wav"); } }
         public string DriftCamera { get { return Path.Combine(Dir, "driftcamera.mov"); } }
         public string DriftRecorder { get { return Path.Combine(Dir, "driftrecorder.wav"); } }
+        public string AacTake { get { return Path.Combine(Dir, "take3.m4a"); } }
 
         public SyncMediaFixture()
         {
@@ -43,6 +44,7 @@ namespace Tests
             Camera(Camera2, "-i \"" + track + "\"", Camera2Frame);
             Camera(Unrelated, Noise(24, 99), 0);
             FFmpeg(Noise(6, 5) + " -ac 2 -c:a pcm_s16le \"" + SecondTake + "\"");
+            FFmpeg(Noise(4, 13) + " -ac 2 -c:a aac \"" + AacTake + "\"");
             string driftTrack = Path.Combine(Dir, "drifttrack.wav");
             FFmpeg(Noise(66, 11) + " -ac 1 \"" + driftTrack + "\"");
             Camera(DriftCamera, "-i \"" + driftTrack + "\"", 0, 1970);
@@ -272,6 +274,7 @@ namespace Tests
             var reopened = ui.Invoke(() => (WELSATROProject)formatter.Deserialize(stream));
 
             Assert.Equal(project.MediaBins.Select(b => b.Name + b.MediaType), reopened.MediaBins.Select(b => b.Name + b.MediaType));
+            Assert.Equal(new uint?[] { 16, 16 }, reopened.MediaBins.Select(b => b.AudioBitsPerChannel));
             for (int i = 0; i < project.MediaBins.Count; i++)
             {
                 var before = project.MediaBins[i].MediaSet;
@@ -290,6 +293,29 @@ namespace Tests
             // reopening prepares the media again (from the sync temp files) until the project is ready to sync
             ui.Invoke(() => reopened.PrepareProject());
             AssertPrepared(reopened);
+        }
+
+        [Fact]
+        public void BinAddedBeforeOthersIsReportedAtItsSortedIndex()
+        {
+            var indexes = new List<int>();
+            ui.Invoke(() =>
+            {
+                var project = new WELSATROProject();
+                new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                project.CollectionChanged += (sender, e) => indexes.Add(e.NewStartingIndex);
+                new WELSATROMediaBin(project, WELSATROMediaType.Camera, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+            });
+            Assert.Equal(new[] { 0 }, indexes);
+        }
+
+        [Fact]
+        public void ExportPathSetAfterTheCheckpointIsAChange()
+        {
+            var settings = new WELSATROExportSettings();
+            settings.checkpoint();
+            settings.MediaFiles_ExportPath = Path.Combine(media.Dir, "export");
+            Assert.True(settings.changedFromCheckpoint());
         }
 
         [Fact]
@@ -361,6 +387,31 @@ namespace Tests
             int endFrame = SyncMediaFixture.DriftFrame + SyncMediaFixture.DriftFrames;
             double end = Seconds(recorder.EndUsingClipGroup) - Seconds(camera.StartUsingClipGroup);
             Assert.InRange(end, (endFrame - 1) * Frame, (endFrame + 1) * Frame);
+        }
+
+        [Fact]
+        public void StaleProxyIsReplacedWhenTheMediaIsTranscodedAgain()
+        {
+            // a bin with drift has its AAC media transcoded to a WAV proxy
+            WELSATROProject project = ui.Invoke(() =>
+            {
+                var p = new WELSATROProject();
+                var bin = new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                bin.DriftSlope = SyncMediaFixture.DriftRate;
+                AddMedia(bin, media.AacTake);
+                return p;
+            });
+            AssertPrepared(project);
+            string proxy = project.MediaBins[0].MediaSet[0].SubTracks[0].SubClips[0].ProxyPath;
+            File.SetLastWriteTimeUtc(proxy, File.GetLastWriteTimeUtc(media.AacTake).AddHours(-1));
+
+            ui.Invoke(() =>
+            {
+                project.MediaBins[0].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionHashing);
+                project.PrepareProject();
+            });
+            AssertPrepared(project);
+            Assert.True(File.GetLastWriteTimeUtc(proxy) > File.GetLastWriteTimeUtc(media.AacTake));
         }
 
         [Fact]

@@ -190,9 +190,9 @@ namespace WELSATROModel
                 {
                      object currentObject = type.GetProperty(prop.Name).GetValue(this, null);
                      object checkObject = type.GetProperty(prop.Name).GetValue(this.memento, null);
-                     if( currentObject != null && checkObject != null ) 
+                     if( currentObject != null || checkObject != null ) 
                      {
-                         if( false == currentObject.Equals( checkObject ) )
+                         if( false == object.Equals( currentObject, checkObject ) )
                          {
                              return true;
                          }

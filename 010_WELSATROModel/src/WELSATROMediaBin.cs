@@ -313,7 +313,7 @@ namespace WELSATROModel
                 RaisePropertyChanged("AudioBitsPerChannel");
             }
         }
-        [NonSerialized]
+        [OptionalField]
         uint? m_AudioBitsPerChannel = null;
 
         /// <summary>

@@ -806,7 +806,7 @@ namespace WELSATROModel
 
 					if (CollectionChanged != null)
 					{
-						CollectionChanged (this, new NotifyCollectionChangedEventArgs (NotifyCollectionChangedAction.Add, value, m_MediaBins.Count - 1));
+						CollectionChanged (this, new NotifyCollectionChangedEventArgs (NotifyCollectionChangedAction.Add, value, m_MediaBins.IndexOf (value)));
 					}
 				}
 			}

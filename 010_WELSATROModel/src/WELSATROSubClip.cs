@@ -148,25 +148,31 @@ namespace WELSATROModel
             }
 
             // create empty dictionaries as required
-            if (project.SyncTempFolderDictionary == null)
+            lock (project)
             {
-                project.SyncTempFolderDictionary = new Dictionary<string, string>();
-            }
-            if (project.IsFolderWriteable == null)
-            {
-                project.IsFolderWriteable = new Dictionary<string, bool>();
+                if (project.SyncTempFolderDictionary == null)
+                {
+                    project.SyncTempFolderDictionary = new Dictionary<string, string>();
+                }
+                if (project.IsFolderWriteable == null)
+                {
+                    project.IsFolderWriteable = new Dictionary<string, bool>();
+                }
             }
 
             // do we have a cached sync temp folder for this media folder?
 
             string folderName = null;
-            if (project.SyncTempFolderDictionary != null)
+            lock (project)
             {
-                project.SyncTempFolderDictionary.TryGetValue(importRootFolder, out folderName);
-                if (!Directory.Exists(folderName))
+                if (project.SyncTempFolderDictionary != null)
                 {
-                    folderName = null;
-                    project.SyncTempFolderDictionary.Remove(importRootFolder);
+                    project.SyncTempFolderDictionary.TryGetValue(importRootFolder, out folderName);
+                    if (!Directory.Exists(folderName))
+                    {
+                        folderName = null;
+                        project.SyncTempFolderDictionary.Remove(importRootFolder);
+                    }
                 }
             }
 
@@ -255,7 +261,10 @@ namespace WELSATROModel
                 return false;
             }
 
-            project.SyncTempFolderDictionary.Clear(); // will erase root folder name
+            lock (project)
+            {
+                project.SyncTempFolderDictionary.Clear(); // will erase root folder name
+            }
 
             project.RequestSyncTempRootFolder();
 
@@ -290,7 +299,10 @@ namespace WELSATROModel
                 string folderPath = project.SyncTempRootFolder + System.IO.Path.DirectorySeparatorChar + folderName;
                 if (!Directory.Exists(folderPath))
                 {
-                    project.SyncTempFolderDictionary[pathRoot] = folderPath;
+                    lock (project)
+                    {
+                        project.SyncTempFolderDictionary[pathRoot] = folderPath;
+                    }
                     return folderPath;
                 }
                 Thread.Sleep(50);
@@ -314,37 +326,40 @@ namespace WELSATROModel
                 return false;
             }
 
-            bool isFolderWriteable = true;
-
-            bool isCached = project.IsFolderWriteable.TryGetValue(syncTempFolder, out isFolderWriteable);
-            if (isCached)
+            lock (project)
             {
+                bool isFolderWriteable = true;
+
+                bool isCached = project.IsFolderWriteable.TryGetValue(syncTempFolder, out isFolderWriteable);
+                if (isCached)
+                {
+                    return isFolderWriteable;
+                }
+
+                // not a cached directory - so we have to create it and test for write capability
+
+                if (!Directory.Exists(syncTempFolder))
+                {
+                    try
+                    {
+                        Directory.CreateDirectory(syncTempFolder);
+                    }
+                    catch (Exception)
+                    {
+                        project.IsFolderWriteable.Add(syncTempFolder, false);
+                        PLogUtil.PDatedLog("Error: unable to create folder " + syncTempFolder);
+                        return false;
+                    }
+                }
+
+                if (!isCached)
+                {
+                    isFolderWriteable = WELSATROUtil.IsFolderWriteable(syncTempFolder);
+                    project.IsFolderWriteable.Add(syncTempFolder, isFolderWriteable);
+                }
+
                 return isFolderWriteable;
             }
-
-            // not a cached directory - so we have to create it and test for write capability
-
-            if (!Directory.Exists(syncTempFolder))
-            {
-                try
-                {
-                    Directory.CreateDirectory(syncTempFolder);
-                }
-                catch (Exception)
-                {
-                    project.IsFolderWriteable.Add(syncTempFolder, false);
-                    PLogUtil.PDatedLog("Error: unable to create folder " + syncTempFolder);
-                    return false;
-                }
-            }
-
-            if (!isCached)
-            {
-                isFolderWriteable = WELSATROUtil.IsFolderWriteable(syncTempFolder);
-                project.IsFolderWriteable.Add(syncTempFolder, isFolderWriteable);
-            }
-
-            return isFolderWriteable;
         }
 
         [NonSerialized]
@@ -1481,10 +1496,13 @@ namespace WELSATROModel
                             return;
                         }
                         this.Error = SubClipPreparationError.None;
+                        if (this.Status == WELSATROMediaPreparationStatus.Failed)
+                            this.Status = WELSATROMediaPreparationStatus.InProgress;
                     }
                 }
-                // success - we write the file to its final destination here
+                // success - we write the file to its final destination here, replacing an older one
 
+                System.IO.File.Delete(destinationPath);
                 System.IO.File.Move(temporaryCopyPath, destinationPath);
             }
             catch (Exception ex)
