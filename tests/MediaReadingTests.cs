@@ -103,6 +103,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ZipTakesAFileGivenByARelativePath()
+        {
+            string zip = Path.Combine(media.Dir, "report.zip");
+            string relative = Uri.UnescapeDataString(new Uri(Environment.CurrentDirectory + "/").MakeRelativeUri(new Uri(media.Wav)).ToString());
+            Assert.True(CompressionUtil.ZipFiles(new[] { relative }, zip));
+            using (var archive = new ICSharpCode.SharpZipLib.Zip.ZipFile(zip))
+                Assert.Equal("tone.wav", archive[0].Name);
+        }
+
+        [Fact]
+        public void NtscTimecodeAt24FpsParsesBackToItsFrame()
+        {
+            string text = new PFramesToTextTransformer(24, true, false).ToString(14400);
+            Assert.Equal(14400, new PTextToFramesTransformer(24, true).ToFrameIndex(text));
+        }
+
+        [Fact]
         public void LogWritesRawTextAndRotatesNumberedFiles()
         {
             string dir = Path.Combine(media.Dir, "logs");

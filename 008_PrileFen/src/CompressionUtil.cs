@@ -10,24 +10,26 @@ namespace PrileFen
         // Zip up the specified files
         public static bool ZipFiles(string[] filesToZip, string zipFilePath)
         {
-            ZipOutputStream sourceFile = new ZipOutputStream(File.Create(zipFilePath));
-            sourceFile.SetLevel(9);
-
-            foreach (string aFile in filesToZip)
+            using (ZipOutputStream sourceFile = new ZipOutputStream(File.Create(zipFilePath)))
             {
-                if (!aFile.EndsWith("/") && File.Exists(aFile))
+                sourceFile.SetLevel(9);
+
+                foreach (string aFile in filesToZip)
                 {
-                    ZipEntry entry = new ZipEntry(aFile.Remove(0, Directory.GetParent(aFile).ToString().Length + 1));
-                    sourceFile.PutNextEntry(entry);
+                    if (!aFile.EndsWith("/") && File.Exists(aFile))
+                    {
+                        ZipEntry entry = new ZipEntry(Path.GetFileName(aFile));
+                        sourceFile.PutNextEntry(entry);
 
-                    var buffer = new byte[4096];
-                    using (var _FileStream = File.OpenRead(aFile))
-                        StreamUtils.Copy(_FileStream, sourceFile, buffer);
+                        var buffer = new byte[4096];
+                        using (var _FileStream = File.OpenRead(aFile))
+                            StreamUtils.Copy(_FileStream, sourceFile, buffer);
+                    }
                 }
-            }
 
-            sourceFile.Finish();
-            sourceFile.Close();
+                sourceFile.Finish();
+                sourceFile.Close();
+            }
             return true;
         }
     }

@@ -76,7 +76,7 @@ namespace PrileFen
 			                      m_bIsWav))
 				return m_FFMPeg;
 						
-			
+			m_FFMPeg = null;
 			throw new Exception("Unable to read properties from media file " + m_sPath);
 		}
 
@@ -494,7 +494,7 @@ namespace PrileFen
 
             LogProperty(MediaInfoProviders.Default,
                         System.Reflection.MethodBase.GetCurrentMethod().Name,
-                        _value.ToString());
+                        Convert.ToString(_value));
             return false;
 		}
 

@@ -75,7 +75,7 @@ namespace PrileFen
             position += frames;
 
             // DF TC Has to adjust
-            if (IsNTSC)
+            if (IsNTSC && 30.0 == Timebase)
             {
                 int framesPer10Minutes = (int)((Timebase * 60 * 10) - 18);
                 var mult = position / framesPer10Minutes;

@@ -44,7 +44,8 @@ namespace PrileFen
 			timer = new Timer(
 				 delegate(object ignore)
 				 {
-					 timer.Dispose();
+					 if (timer != null)
+						 timer.Dispose();
 					 context.Post(action, actionParam);
 				 },
 				null,

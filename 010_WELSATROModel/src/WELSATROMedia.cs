@@ -479,7 +479,7 @@ namespace WELSATROModel
                     {
                         m_FrameRate = value;
                         fChanged = true;
-                        if (Math.Abs(Math.Round(m_FrameRate.Value) - m_FrameRate.Value) < 0.0005)
+                        if (m_FrameRate.HasValue && Math.Abs(Math.Round(m_FrameRate.Value) - m_FrameRate.Value) < 0.0005)
                             m_FrameRate = Math.Round(m_FrameRate.Value);
                         CheckMediaFrameRateVersusBin();
                     }
@@ -1651,6 +1651,8 @@ namespace WELSATROModel
                     });
                 }
                 int rc = PE3MXFExtractWrapper.MXFExtractWrapper.mergerAudioFiles(files, (uint)numberOfFiles, utf8_Path, append, create, d, IntPtr.Zero);
+                foreach (IntPtr ptr in paths_p)
+                    Marshal.FreeHGlobal(ptr);
 
                 if (0 != rc)
                 {
@@ -1762,13 +1764,19 @@ namespace WELSATROModel
 
                 double expectedFileSize = Math.Round(estOuputDurationSeconds * outputSampleRate * 2 /* bytes per sample */ * numberOfOutputChannels + 44 /* size of wav header */);
 
+                long lastLength = -1;
                 while (!parentProcess.HasExited)
                 {
                     System.Threading.Thread.Sleep(250);
 
                     System.IO.FileInfo fi = new System.IO.FileInfo(outputPath);
                     progressDelegate((float)(fi.Length / expectedFileSize));
-                    t0 = System.DateTime.Now;
+                    if (fi.Length != lastLength)
+                    {
+                        // the output grows: restart the stall timeout
+                        lastLength = fi.Length;
+                        t0 = System.DateTime.Now;
+                    }
 
                     // Detect timeout
                     if (System.DateTime.Now.Subtract(t0).CompareTo(TimeSpan.FromSeconds(10)) > 0)

@@ -454,7 +454,7 @@ namespace WELSATROModel
                     var sortedViaStart = MediaSetSortedByStartUsingClipGroups;
                     if (sortedViaStart.Count > 0)
                     {
-                        m_EndUsingClipGroup = sortedViaStart.Last().EndUsingClipGroup;
+                        m_EndUsingClipGroup = sortedViaStart.Max(m => m.EndUsingClipGroup);
                     }
                 }
                 return m_EndUsingClipGroup;
@@ -474,7 +474,7 @@ namespace WELSATROModel
                 {
                     return null;
                 }
-                return CMTime.CMTimeSubtract(sortedViaStart.Last().EndUsingClipGroup, sortedViaStart[0].StartUsingClipGroup);
+                return CMTime.CMTimeSubtract(sortedViaStart.Max(m => m.EndUsingClipGroup), sortedViaStart[0].StartUsingClipGroup);
             }
         }
 

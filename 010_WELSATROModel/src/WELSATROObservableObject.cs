@@ -38,9 +38,10 @@ namespace WELSATROModel
 
         public void RaisePropertyChanged(string propertyName)
         {
-            if (this.PropertyChangedHandler != null)
+            PropertyChangedEventHandler handler = this.PropertyChangedHandler;
+            if (handler != null)
             {
-                this.PropertyChangedHandler(this, new PropertyChangedEventArgs(propertyName));
+                handler(this, new PropertyChangedEventArgs(propertyName));
             }
         }
     }

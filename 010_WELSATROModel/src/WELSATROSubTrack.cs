@@ -74,7 +74,10 @@ namespace WELSATROModel
         {
             get
             {
-            	return new List<IPDNSubClip>(m_SubClips).AsReadOnly();
+                lock (Media.MediaBin.Project)
+                {
+                    return new List<IPDNSubClip>(m_SubClips).AsReadOnly();
+                }
             }
         }
 
@@ -87,9 +90,9 @@ namespace WELSATROModel
         {
             get
             {
-                IPDNSubClip itr = SubClips[0];
+                IPDNSubClip itr = SubClips.FirstOrDefault();
                 Int32 number = 0;
-                if (itr.Properties != null)
+                if (itr != null && itr.Properties != null)
                     itr.Properties.ChannelCount(ref number);
                 return (UInt32)number;
             }
@@ -98,9 +101,9 @@ namespace WELSATROModel
         {
             get
             {
-                IPDNSubClip itr = SubClips[0];
+                IPDNSubClip itr = SubClips.FirstOrDefault();
                 Int32 number = 0;
-                if (itr.Properties != null)
+                if (itr != null && itr.Properties != null)
                     itr.Properties.AudioTrackCount(ref number);
                 return (UInt32)number;
             }
@@ -109,9 +112,9 @@ namespace WELSATROModel
         {
             get
             {
-                IPDNSubClip itr = SubClips[0];
+                IPDNSubClip itr = SubClips.FirstOrDefault();
                 Int32 number = 0;
-                if (itr.Properties != null)
+                if (itr != null && itr.Properties != null)
                     itr.Properties.AudioSampleDepth(ref number);
                 return (UInt32)number;
             }

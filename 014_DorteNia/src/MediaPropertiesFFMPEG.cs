@@ -53,7 +53,7 @@ namespace DorteNia
             IntPtr sPtr = Marshal.StringToHGlobalUni(inputFilename);
             char* fname = (char*)sPtr.ToPointer();
 
-            int retVal = localPropReader->open(fname, true);
+            int retVal = localPropReader->open(fname, isWav);
             Marshal.FreeHGlobal(sPtr);
             return retVal == 0;
         }
@@ -175,7 +175,7 @@ namespace DorteNia
         public bool AudioTracks(int[] tracks)
         {
             fixed (int* p = tracks)
-                return localPropReader->getAudioTracks(p, tracks.Length) == 0;
+                return tracks != null && localPropReader->getAudioTracks(p, tracks.Length) == 0;
         }
 
         public bool IsAVC_Intra()
