@@ -23,9 +23,8 @@ namespace IXRERA.MPC
                 // Position is in seconds, scaled by 1000 into milliseconds, then cast to int, so
                 // sub-millisecond parts are dropped. Example: 2.5 becomes 2500 ms.
                 TimeSpan position = new TimeSpan(0, 0, 0, 0, (int)(msg.PositionInfo.Position * 1000));
-                // A zero or negative position is ignored, so the control keeps its last position
-                // rather than jumping to the start.
-                if (position > TimeSpan.Zero)
+                // A negative position is ignored, so the control keeps its last position.
+                if (position >= TimeSpan.Zero)
                 {
                     this.TimelinePosition = position;
                 }

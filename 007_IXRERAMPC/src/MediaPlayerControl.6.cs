@@ -43,6 +43,8 @@ namespace IXRERA.MPC
 
         void MediaPlayerControl_Loaded(object sender, RoutedEventArgs e)
         {
+            this.Dispatcher.ShutdownStarted -= ShutdownStartedEventHandler;
+            this.Dispatcher.ShutdownStarted += ShutdownStartedEventHandler;
             if (mediaPlayer != null)
             {
                 mediaPlayer.PropertyChanged += new PropertyChangedEventHandler(mediaPlayer_PropertyChanged);
@@ -77,6 +79,7 @@ namespace IXRERA.MPC
 
         void MediaPlayerControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            this.Dispatcher.ShutdownStarted -= ShutdownStartedEventHandler;
             UnloadControl();
         }
 

@@ -128,7 +128,7 @@ namespace TimelineControl
             this.m_trackParent = track;
             this.initFromMedia();
             
-            AssociatedMedia.PropertyChanged += OnMediaPropertyChanged;
+            PropertyChangedEventManager.AddHandler(AssociatedMedia, OnMediaPropertyChanged, String.Empty);
         }
         public TimelineTrack Parent { 
             get { return m_trackParent; }
@@ -350,7 +350,7 @@ namespace TimelineControl
             }
             set
             {
-                if (value != m_dGain_dB)
+                if (value != m_dGain_dB || value != AssociatedMedia.MediaBin.Gain_dB)
                 {
                     m_dGain_dB = value;
                     AssociatedMedia.MediaBin.Gain_dB = value;

@@ -134,7 +134,7 @@ namespace TimelineControl
             set;
         }
 
-        private static double m_dRulerWidth = 1000.0;
+        private double m_dRulerWidth = 1000.0;
         private const double m_DefaultDuration = 3600.0;
         private const double kMinWidthFactor = 0.1;
 
@@ -347,8 +347,10 @@ namespace TimelineControl
             {
                 if (0 == value) return; // guard against ui transition semantics.
                 if (value == m_dRulerWidth) return;
+                double oldPlayHeadSeconds = PlayHeadPositionSeconds;
                 m_dRulerWidth = value;
                 PixelsPerSecond_Update();
+                PlayheadPositionX = oldPlayHeadSeconds * PixelsPerSecond;
             }
         }
         public double LabelWidth
@@ -656,8 +658,8 @@ namespace TimelineControl
         }
         public void TimelineZoomMinus()
         {
-            TimelineZoomAdjust = 
-                    ( 1 / 0.9 ) * ( 1 - ( RulerWidth / ( FullWidthSeconds * PixelsPerSecond / 1.25 )));
+            TimelineZoomAdjust = Math.Max(0,
+                    ( 1 / 0.9 ) * ( 1 - ( RulerWidth / ( FullWidthSeconds * PixelsPerSecond / 1.25 ))));
         }
 
         void ScrollVerticalToSelectedTracks(bool bTop, bool bBottom)

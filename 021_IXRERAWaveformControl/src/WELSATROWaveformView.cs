@@ -363,7 +363,7 @@ namespace IXRERA.WaveformControl
             }
                 
             // Draw media is being extracted right now
-            double pixelWidthForProgScale = drawLineContext.endX - drawLineContext.startX;
+            double pixelWidthForProgScale = Math.Min(drawLineContext.endX - drawLineContext.startX, pixelWidth);
             double drawProgress = 0.0;
             
             if (media.TranscodeProgress > 0.0 && media.TranscodeProgress < 1.0)

@@ -22,12 +22,16 @@ namespace IXRERA.MPC.Behaviours
         void AssociatedObject_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             // The same args are reused, retagged as the player's routed event, so handlers see the
-            // original new and previous sizes.
+            // original new and previous sizes; their own event and handled state are given back after.
+            RoutedEvent sizeChangedEvent = e.RoutedEvent;
+            bool handled = e.Handled;
             e.RoutedEvent = MediaPlayerControl.WaveformSizeChangedEvent;
             (sender as UIElement).RaiseEvent(e);
             // Sent after raising, so listeners through the messenger get args that routed handlers
             // may already have marked handled.
             Messenger.Default.Send<WaveformSizeChangedMessage>(new WaveformSizeChangedMessage(e));
+            e.RoutedEvent = sizeChangedEvent;
+            e.Handled = handled;
         }
 
         protected override void OnDetaching()
