@@ -772,7 +772,7 @@ namespace IXRERAViewModel
             {
                 string path = (string)pathObj;
                 PLogUtil.PDatedLog("Open project file " + path);
-                IFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                IFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new ProjectFileBinder() };
                 Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None);
                 WELSATROProject welsatroProject = (WELSATROProject)formatter.Deserialize(stream);
                 stream.Close();
