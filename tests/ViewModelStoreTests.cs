@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using IXRERAViewModel;
@@ -6,7 +7,8 @@ using Xunit;
 
 namespace Tests
 {
-    // The view models' stores that run without WPF: recent files, preferences, the restore-session crumb.
+    // The view models' stores that run without WPF: recent files, preferences, the restore-session crumb;
+    // and the sync temp folder choice.
     public class ViewModelStoreTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "vmstore_" + Guid.NewGuid().ToString("N"));
@@ -90,6 +92,19 @@ namespace Tests
                 Assert.True(restoreOffered);
                 Assert.Equal(new[] { "Untitled 1" }, (string[])crumb.GetBreadCrumb());
             }
+        }
+
+        [Fact]
+        public void SyncTempFolderChoiceTellsOfTheMediaFoldersOptionWhenThePathOptionIsSet()
+        {
+            var data = new IXRERAViewModel.Messages.SyncTempFolderSelectionData();
+            var changed = new List<string>();
+            data.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+
+            data.UseSelectedPath = true;
+
+            Assert.False(data.UseMediaFolders);
+            Assert.Contains("UseMediaFolders", changed);
         }
     }
 }

@@ -1008,7 +1008,7 @@ namespace IXRERAViewModel
                 project.SaveAsFile(project.SavedPath);
             }
 
-            return true;
+            return !project.IsDirty; // the save may have failed
         }
 
         public Dictionary<string, string> AutoSaveDictionary

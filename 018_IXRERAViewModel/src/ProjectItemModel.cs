@@ -1260,16 +1260,19 @@ namespace IXRERAViewModel
                         var msg = string.Format("Export directory '{0}' does not exist.", destination);
                         ProgressText = msg;
                         PLogUtil.PLog(msg);
+                        hasError = true;
                         return;
                     }
 
                     Source.ExportFolderPath = IXRERAEnvironments.GenerateExportFolder(destination, this);
                     WELSATROExport.GetInstance().export(Source, callback, StatusMonitor);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    PLogUtil.PLogException(e);
                     if (!hasError)
                         ProgressText = "Export failed";
+                    hasError = true;
                 }
             }
             finally
@@ -1278,7 +1281,7 @@ namespace IXRERAViewModel
                 if (OnExportCompleted != null)
                 {
                     ExportDuration = (DateTime.Now - ExportStartTime).TotalSeconds;
-                    OnExportCompleted(this, true);
+                    OnExportCompleted(this, !hasError);
                 }
             }        
         }
@@ -1774,7 +1777,10 @@ namespace IXRERAViewModel
             };
             Messenger.Default.Send<DialogMessage>(dialogMsg, "ixreraMessageBox");
             if (msgBoxResult == MessageBoxResult.Cancel)
+            {
+                Messenger.Default.Send<ConsolidatingTracksMessage>(new ConsolidatingTracksMessage(false), Source);
                 return;
+            }
 
             IsConsolidateTakesUsed = true;
 
@@ -1937,7 +1943,7 @@ namespace IXRERAViewModel
                 {
                     args.Result = new SyncResult
                     {
-                        syncResult = SyncResultType.SyncSucceeded,
+                        syncResult = SyncResultType.SyncError,
                         syncErrorMsg = syncErrorMsg
                     };
                 }

@@ -26,7 +26,7 @@ namespace IXRERAViewModel.Messages
                 {
                     m_UseSelectedPath = value;
                     RaisePropertyChanged("UseSelectedPath");
-                    UseMediaFolders = !value;
+                    RaisePropertyChanged("UseMediaFolders");
                 }
             }
         }
