@@ -392,7 +392,8 @@ namespace IXRERAViewModel
                             warnings = warning;
                             
                             // if there is a warning&creation date, it overrides any existing creation date because it is likely to be more helpful
-                            if (MediaInfoBackground != Brushes.Yellow)
+                            // (and the error of an earlier preparation, which no longer holds)
+                            if (MediaInfoBackground != Brushes.Yellow || MediaInfoText.StartsWith("Error: "))
                             {
                                 MediaInfoBackground = Brushes.Yellow;
                                 MediaInfoForeground = Brushes.Black;
@@ -525,7 +526,7 @@ namespace IXRERAViewModel
                     RaisePropertyChanged("IsMultiSelected");
 
                     // This is more complicated because we need to allow for the warnings/error state too.
-                    if (MediaInfoWarnings == null)
+                    if (MediaInfoBackground != Brushes.Yellow)
                     {
                         MediaInfoForeground = IsMultiSelected ? Brushes.Silver : Brushes.Gray;
                     }

@@ -172,8 +172,9 @@ namespace IXRERA
         [HandleProcessCorruptedStateExceptions]
         private void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs ex)
         {
-            MainWindow mainWindow = (MainWindow)this.MainWindow;
-            IXRERAViewModelLocator locator = mainWindow.GetLocator();
+            // raised on the thread that threw: the main window and its resources are read on the UI thread
+            MainWindow mainWindow = (MainWindow)Dispatcher.Invoke(() => this.MainWindow);
+            IXRERAViewModelLocator locator = Dispatcher.Invoke(() => mainWindow.GetLocator());
             IXRERAViewModelRoot mainViewModel = locator.MainViewModel;
             if (ex.IsTerminating)
             {

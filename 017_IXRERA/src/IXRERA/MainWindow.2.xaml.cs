@@ -486,14 +486,16 @@ namespace ldr
                    stm = t.Assembly.GetManifestResourceStream(t.FullName+".resources");
                 if (stm == null)
                    return;
-                System.Resources.ResourceSet rs = new System.Resources.ResourceSet(stm);
-
-                // store all resources into hashtable for quick access
-                System.Collections.IDictionaryEnumerator idenum = rs.GetEnumerator();
                 System.Collections.Hashtable ht = new System.Collections.Hashtable();
-                while (idenum.MoveNext())
+                // the resource set closes the manifest stream when disposed
+                using (System.Resources.ResourceSet rs = new System.Resources.ResourceSet(stm))
                 {
-                   ht.Add(idenum.Key, idenum.Value);
+                   // store all resources into hashtable for quick access
+                   System.Collections.IDictionaryEnumerator idenum = rs.GetEnumerator();
+                   while (idenum.MoveNext())
+                   {
+                      ht.Add(idenum.Key, idenum.Value);
+                   }
                 }
                 if (ht.Count == 0)
                    return;

@@ -85,7 +85,7 @@ namespace IXRERA {
 			{
 				using (var gfx = Graphics.FromImage(bmp))
 				{
-					gfx.FillRectangle(new System.Drawing.SolidBrush(System.Drawing.Color.Black), 0, 0, bmp.Width, bmp.Height);
+					gfx.FillRectangle(System.Drawing.Brushes.Black, 0, 0, bmp.Width, bmp.Height);
 					gfx.CopyFromScreen(Math.Max(0, (int)(windowPoint.X - borderSize - SystemParameters.BorderWidth)), Math.Max(0, (int)(windowPoint.Y - borderSize - SystemParameters.BorderWidth - SystemParameters.WindowCaptionHeight)), 0, 0, size);
 				}
 
@@ -562,7 +562,7 @@ namespace IXRERA {
                     {
                         theExt = theExt.Substring(1);
                     }
-                    if (!extensions.Contains(theExt))
+                    if (!extensions.Split(',').Contains(theExt))
                     {
                         extensions = extensions.Length == 0 ? theExt : extensions + "," + theExt;
                     }

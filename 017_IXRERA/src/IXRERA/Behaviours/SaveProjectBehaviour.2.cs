@@ -47,6 +47,10 @@ namespace IXRERA.Behaviours
 		/// </summary>
 		public static void SaveFile(ProjectItemModel project)
 		{
+			// Without a current project there is nothing to save.
+			if (project == null)
+				return;
+
 			var sfd = new SaveFileDialog();
 			sfd.Filter = "PE3 Project (*.pe3)|*.pe3|All files (*.*)|*.*";
 

@@ -42,6 +42,8 @@ namespace IXRERA.Behaviours
 
         public static void SaveFile(ProjectItemModel project)
         {
+            if (project == null)
+                return;
             SaveFileDialog dlg = new SaveFileDialog();
             dlg.Filter = "PE3 Project (*.pe3)|*.pe3|All files (*.*)|*.*";
             ProjectItemModel project2 = project;
