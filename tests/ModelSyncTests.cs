@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Xml.Serialization;
@@ -271,6 +272,8 @@ namespace Tests
             var stream = new MemoryStream();
             ui.Invoke(() => formatter.Serialize(stream, project));
             stream.Position = 0;
+            // read back with the binder that opening a project file uses
+            formatter.Binder = (SerializationBinder)Activator.CreateInstance(typeof(IXRERAViewModel.MRUViewModel).Assembly.GetType("IXRERAViewModel.ProjectFileBinder"), true);
             var reopened = ui.Invoke(() => (WELSATROProject)formatter.Deserialize(stream));
 
             Assert.Equal(project.MediaBins.Select(b => b.Name + b.MediaType), reopened.MediaBins.Select(b => b.Name + b.MediaType));
