@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using CMTimeManaged;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using PE3Export;
 using WELSATROModel;
@@ -85,6 +87,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AnEdiusXmlExportThatCannotBeWrittenEndsLoggedAsFailed()
+        {
+            // the export folder is gone when the XML is written
+            WELSATROProject project = SyncedProject(s => { s.configureForEdius(); Directory.Delete(exportFolder); }, (int)WELSATROImportType.kWELSATROImportEdius);
+            Directory.CreateDirectory(exportFolder);
+
+            ExportLog.Init(logPath);
+            ExportRecord record = ExportLog.GetInstance().exportRecords.Last(r => r.type == ExportRecordType.ExportRecordXMLPremiere);
+            Assert.Equal("Show_Edius_PE_synced.xml", record.title);
+            Assert.True(record.InError);
+        }
+
+        [Fact]
         public void VegasTextListsTheGroupsWithOffsetsInMilliseconds()
         {
             WELSATROProject project = SyncedProject(s => s.configureForVegas());
@@ -128,6 +143,36 @@ namespace Tests
             string audio = Path.Combine(exportFolder, "camera2_with_recorder.wav");
             double seconds = (new FileInfo(audio).Length - 44) / (48000.0 * 4);
             Assert.InRange(seconds, SyncMediaFixture.ClipFrames * 1001 / 30000.0 - 0.05, SyncMediaFixture.ClipFrames * 1001 / 30000.0 + 0.05);
+        }
+
+        [Fact]
+        public void AMediaFileExportStoppedByTheUserIsNoSuccess()
+        {
+            // the user has stopped the export when the ffmpeg step completes
+            WELSATROExport.GetInstance().Stop();
+            CMTime duration = new CMTime(2 * 48000, 48000);
+            var clips = new List<AudioClipRange> { new AudioClipRange(media.Recorder, CMTime.kCMTimeZero, duration, duration, 16, 48000, 2) };
+            var export = new AudioExport(clips, "recorder_copy.wav", duration, new MediaExporter(null, new ModelSyncTests.StatusMonitor()));
+
+            Assert.Equal(ExportError.ExportFailed, export.DoExport(exportFolder));
+            Assert.False(File.Exists(Path.Combine(exportFolder, "recorder_copy.wav")));
+        }
+
+        [Fact]
+        public void AnFfmpegStepWhoseOutputStopsGrowingIsStopped()
+        {
+            // ffmpeg waits on a pipe that nothing writes: it neither writes its output nor exits
+            string pipe = Path.Combine(exportFolder, "stalled"), output = Path.Combine(exportFolder, "stalled.wav");
+            Process.Start("mkfifo", "\"" + pipe + "\"").WaitForExit();
+            File.WriteAllText(output, "");
+            var exporter = new MediaExporter(null, new ModelSyncTests.StatusMonitor());
+            Task<bool> run = Task.Run(() => exporter.RunFFmpeg("-y -loglevel error -f s16le -i \"" + pipe + "\" \"" + output + "\"", output, 1000));
+
+            bool ended = run.Wait(TimeSpan.FromMinutes(1));
+            if (!ended)
+                using (File.OpenWrite(pipe)) { } // lets ffmpeg end
+            Assert.True(ended, "ffmpeg was not stopped");
+            Assert.False(run.Result);
         }
 
         [Fact]

@@ -46,8 +46,8 @@ namespace PE3Export
 
         public void InitQtaxLogging()
         {
-            // Guards against installing the log hook twice; CloseQtaxLogging does not reset this
-            // flag, so logging cannot be set up again afterwards.
+            // Guards against installing the log hook twice; CloseQtaxLogging resets this flag, so
+            // logging can be set up again afterwards.
             if (!qtaxLogSetup)
             {
                 QtaxWrapper.qtSetLogFunction(LogQtax);
@@ -58,6 +58,7 @@ namespace PE3Export
         public void CloseQtaxLogging()
         {
             QtaxWrapper.qtSetLogFunction(null);
+            qtaxLogSetup = false;
         }
 
             public int ReplaceAudio(

@@ -305,9 +305,10 @@ namespace PE3Export
                     StreamWriter sw;
                     try
                     {
-                        sw = new StreamWriter(tmpModToHydraFilePath);
-                        sw.Write(modToHydraSB.ToString());
-                        sw.Close();
+                        using (sw = new StreamWriter(tmpModToHydraFilePath))
+                        {
+                            sw.Write(modToHydraSB.ToString());
+                        }
                         PLogUtil.PDatedLog("Modified to-hydra result is written to '{0}'.", tmpModToHydraFilePath);
                     }
                     catch (Exception fsexc)
@@ -326,9 +327,10 @@ namespace PE3Export
                     StreamWriter sw;
                     try
                     {
-                        sw = new StreamWriter(tmpFromHydraFilePath);
-                        sw.Write(modHydraResult_FROM_Hydra);
-                        sw.Close();
+                        using (sw = new StreamWriter(tmpFromHydraFilePath))
+                        {
+                            sw.Write(modHydraResult_FROM_Hydra);
+                        }
                         PLogUtil.PDatedLog("From-hydra result is written to '{0}'.", tmpFromHydraFilePath);
                     }
                     catch (Exception fsexc)

@@ -179,6 +179,7 @@ namespace PE3Export
             if (!WELSATROUtil.HasFreeSpaceForPath(wavTempPath, estimatedOutputSize))
             {
                 PLogUtil.PDatedLog("Export: insufficient free space for {0} (need {1} bytes)", wavTempPath, estimatedOutputSize);
+                File.Delete(wavTempPath);
                 return ExportError.InsufficientFreeSpace;
             }
 
@@ -348,6 +349,7 @@ namespace PE3Export
             string ffmpegCommandLine = PrepareForExport(outputTempPath, ref estimatedOutputSize);
             if (String.IsNullOrEmpty(ffmpegCommandLine))
             {
+                File.Delete(outputTempPath);
                 return Error;
             }
 
@@ -355,6 +357,7 @@ namespace PE3Export
             {
                 PLogUtil.PDatedLog("Export: insufficient free space for {0} (need {1} bytes)", outputTempPath, estimatedOutputSize);
                 Error = ExportError.InsufficientFreeSpace;
+                File.Delete(outputTempPath);
                 return Error;
             }
 
@@ -389,6 +392,7 @@ namespace PE3Export
             else
             {
                 File.Delete(outputTempPath);
+                success = false; // a stopped export keeps no output
             }
             Exporter.ProgressCompleted += Exporter.ProgressStep;
             Error = success ? ExportError.Success : ExportError.ExportFailed;

@@ -101,6 +101,7 @@ namespace PE3Export
             }
 
             DateTime timeoutTimer = DateTime.Now;
+            long lastOutputLength = -1;
             while (!ffmpegProcess.HasExited)
             {
                 Thread.Sleep(250);
@@ -109,7 +110,11 @@ namespace PE3Export
                 // outputs when dealing with interlaced video spots...
                 FileInfo fileInfo = new FileInfo(outputPath);
                 progress((double)fileInfo.Length / (double)expectedOutputSize);
-                timeoutTimer = DateTime.Now;  // reset the timer since we know we are not hung
+                if (fileInfo.Length != lastOutputLength)
+                {
+                    lastOutputLength = fileInfo.Length;
+                    timeoutTimer = DateTime.Now;  // reset the timer since the output grew, so we are not hung
+                }
 
                 if (DateTime.Now.Subtract(timeoutTimer).CompareTo(TimeSpan.FromSeconds(10)) > 0)
                 {

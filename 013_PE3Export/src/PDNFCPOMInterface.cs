@@ -92,9 +92,9 @@ namespace PE3Export
             int width = videoFormat.width;
             int height = videoFormat.height;
 
-            if (0.01 >= Math.Abs((width / height) - 1.777))
+            if (0.01 >= Math.Abs(((double)width / height) - 1.777))
                 return "square";
-            if (0.01 >= Math.Abs((width / height) - 1.25))
+            if (0.01 >= Math.Abs(((double)width / height) - 1.25))
                 return "PAL-601";
 
             switch (width)

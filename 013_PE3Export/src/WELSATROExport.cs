@@ -37,17 +37,21 @@ namespace PE3Export
             if (project.ExportSettings.XMLPremiere == true)
             {                
                 PDNFCPOMInterface.GetInstance().initialize();
-
-                if (project.ImportType == WELSATROMediaImportType.EDIUSTimeLine)
+                try
                 {
-                    EdiusExporter.GetInstance().exportEdius(project, statusMonitor);
+                    if (project.ImportType == WELSATROMediaImportType.EDIUSTimeLine)
+                    {
+                        EdiusExporter.GetInstance().exportEdius(project, statusMonitor);
+                    }
+                    else
+                    {
+                        PremiereExporter.GetInstance().exportPremiere(project, statusMonitor);
+                    }
                 }
-                else
+                finally
                 {
-                    PremiereExporter.GetInstance().exportPremiere(project, statusMonitor);
+                    PDNFCPOMInterface.GetInstance().terminate();
                 }
-
-                PDNFCPOMInterface.GetInstance().terminate();
 
                 statusMonitor.ProgressValue = 0.5;
             }
