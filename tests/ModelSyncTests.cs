@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using CMTimeManaged;
 using PE3Hydra;
@@ -258,6 +259,25 @@ namespace Tests
 
             Assert.False(ui.Invoke(() => sync.SyncPair(project, new StatusMonitor(), camera1, camera2, out error, true)));
             Assert.Equal("Pair of clips must be in different bins", error);
+        }
+
+        [Fact]
+        public void APairSyncStoppedWhileTheEngineRunsEndsWithoutAResult()
+        {
+            WELSATROProject project = PreparedProject();
+            IPDNMedia recorder = Media(project, media.Recorder), camera2 = Media(project, media.Camera2);
+            var monitor = new StatusMonitor { IsSynchronizingPaused = true };
+            string error = null;
+
+            // the user pauses the pair sync, then stops it
+            Task<bool> run = Task.Run(() => ui.Invoke(() => WELSATROHydraInterface.GetInstance().SyncPair(project, monitor, camera2, recorder, out error, true)));
+            bool paused = SpinWait.SpinUntil(() => monitor.ProgressText == "Sync paused", TimeSpan.FromMinutes(1));
+            PrileFen.DotNetWrappers.HydraNativeMethods.SetHydraCancelled(1);
+
+            Assert.True(paused);
+            Assert.False(run.Result);
+            Assert.Equal("", error);
+            Assert.Equal("Sync cancelled", monitor.ProgressText);
         }
 
         [Fact]

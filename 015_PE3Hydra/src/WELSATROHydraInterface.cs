@@ -741,6 +741,12 @@ namespace PE3Hydra
 						return false;
 						}
 
+					// a cancelled sync has no result to process
+					if (DotNetWrappers.HydraNativeMethods.IsHydraCancelled())
+						{
+						return false;
+						}
+
 					bool success;
 					lock (CurrentProject)
 						{
