@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using PE3Vegas8;
 using Sony.Vegas;
@@ -101,6 +103,38 @@ namespace Tests
 
             Assert.Equal("project", File.ReadAllText(project.FilePath));
             Assert.True(File.Exists(Path.Combine(dir, "project", "Show_pe3.txt")));
+        }
+
+        [Fact]
+        public void AProjectInAFolderNamedWithTheExtensionGetsItsEventsFileBesideIt()
+        {
+            Project project = BuildProject("Show.veg");
+            project.FilePath = Path.Combine(dir, "cuts.veg", "Show.veg");
+            Directory.CreateDirectory(Path.GetDirectoryName(project.FilePath));
+
+            ToolsCommand(project).Invoke();
+
+            Assert.True(File.Exists(Path.Combine(dir, "cuts.veg", "Show_pe3.txt")));
+        }
+
+        [Fact]
+        public void TheCommandEndsWhenTheMainProgramWritesMoreOutputThanAPipeHolds()
+        {
+            // a main program beside the module that writes 200 kB and exits
+            string tool = Path.Combine(Path.GetDirectoryName(typeof(SyncEventsModule).Assembly.Location), "IXRERA.EXE");
+            File.WriteAllText(tool, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x\n");
+            try
+            {
+                Process.Start("chmod", "+x \"" + tool + "\"").WaitForExit();
+                Thread run = new Thread(ToolsCommand(BuildProject("Show.veg")).Invoke) { IsBackground = true };
+                run.Start();
+
+                Assert.True(run.Join(TimeSpan.FromMinutes(1)), "the command still waits on the main program");
+            }
+            finally
+            {
+                File.Delete(tool);
+            }
         }
 
         [Fact]

@@ -656,14 +656,16 @@ namespace PE3Vegas8
             LogStringB(LogTimestamp() + "IXRERA.EXE: start\n");
             using (Process process = System.Diagnostics.Process.Start(startInfo))
             {
+              // Output is read to its end while the tool runs, so a full pipe never blocks it.
+              StringReader output = new StringReader(process.StandardOutput.ReadToEnd());
               process.WaitForExit();
               LogStringB(LogTimestamp() + "IXRERA.EXE: finish\n");
-              // Output is read only after the tool has exited. The first line starting with
-              // "-Vegas " names the results file, and its quotes are stripped.
-              while (!process.StandardOutput.EndOfStream)
+              // The first line starting with "-Vegas " names the results file, and its quotes are
+              // stripped.
+              while (output.Peek() >= 0)
               {
   
-                string line = process.StandardOutput.ReadLine();
+                string line = output.ReadLine();
                 if (line.StartsWith("-Vegas "))
                 {
                   resultPath = line.Remove(0, "-Vegas ".Length).Trim();
