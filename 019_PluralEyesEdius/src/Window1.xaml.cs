@@ -269,14 +269,15 @@ namespace PluralEyesEdius
                 string sMessage = null;
                 if (IntPtr.Zero != szMsg)
                 {
-                    // The ANSI string is used only for its length. The same number of raw bytes is
-                    // then re-read and decoded as UTF-8.
-                    string sTemp = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(szMsg);
+                    // The message is NUL-terminated UTF-8: its bytes up to the NUL are copied and
+                    // decoded as UTF-8.
+                    int nLength = 0;
+                    while (System.Runtime.InteropServices.Marshal.ReadByte(szMsg, nLength) != 0) nLength++;
                     // convert char * to byte[]
-                    if (sTemp.Length != 0)
+                    if (nLength != 0)
                     {
-                        byte[] bTemp = new byte[sTemp.Length];
-                        System.Runtime.InteropServices.Marshal.Copy(szMsg, bTemp, 0, sTemp.Length);
+                        byte[] bTemp = new byte[nLength];
+                        System.Runtime.InteropServices.Marshal.Copy(szMsg, bTemp, 0, nLength);
                         // bytes to utf-8
                         sMessage = System.Text.Encoding.UTF8.GetString(bTemp);
                     }
@@ -399,12 +400,9 @@ namespace PluralEyesEdius
                                 case STAGE_PROCESSING:
                                     if (!m_bCanceled)
                                     { labelStage.Content = "Processing..."; }
-                                    // From this stage on, button state treats the sync as done:
-                                    // Cancel is disabled and Browse and Sync come back before
-                                    // FLAG_COMPLETE arrives.
-                                    m_bSyncInProgress = false;
-                                    m_bSynced = true;
-                                    ButtonsState();
+                                    // From this stage on the sync can no longer be cancelled;
+                                    // Browse and Sync come back only when it completes or fails.
+                                    btnCancel.IsEnabled = false;
                                     break;
                                 default:
                                     break;
