@@ -473,9 +473,11 @@ namespace PE3Export
                     string tempPath = Path.GetTempFileName();
                     try
                     {
-                        StreamWriter tempFile = new StreamWriter(tempPath);
-                        tempFile.Write(PE3Export.Resources.FCPExport);
-                        tempFile.Close();
+                        using (StreamWriter tempFile = new StreamWriter(tempPath))
+                        {
+                            tempFile.Write(PE3Export.Resources.FCPExport);
+                            tempFile.Close();
+                        }
                         PrileFen.PLogUtil.PDatedLog("FCP 7 template is written to '{0}'.", tempPath);
                     }
                     catch (Exception x)

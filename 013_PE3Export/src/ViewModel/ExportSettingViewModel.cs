@@ -12,7 +12,7 @@ namespace PE3Export.ViewModel
     {
       m_project = project;
       m_exportSetting = project.ExportSettings;
-      m_exportSetting.PropertyChanged += this.OnExportPropertyChanged;
+      System.ComponentModel.PropertyChangedEventManager.AddHandler(m_exportSetting, this.OnExportPropertyChanged, string.Empty);
       this.ExportSelected = false;
 
     }
