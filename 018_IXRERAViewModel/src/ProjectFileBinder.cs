@@ -8,14 +8,14 @@ namespace IXRERAViewModel
 {
     /// <summary>
     /// Lets the binary formatter create only the types a saved project holds: the model's own types
-    /// and the framework's lists, dictionaries and sizes they keep. A project file naming any other
+    /// and the framework's nullable values, lists, dictionaries and sizes they keep. A project file naming any other
     /// type is refused, and no other assembly is loaded for it.
     /// </summary>
     internal sealed class ProjectFileBinder : SerializationBinder
     {
         private static readonly string[] ModelAssemblies = { "WELSATROModel", "WELSATROModelInterfaces", "CMTimeManaged", "SpannedClips" };
         private static readonly string[] FrameworkAssemblies = { "mscorlib", "WindowsBase" };
-        private static readonly Type[] FrameworkTypes = { typeof(string), typeof(List<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>),
+        private static readonly Type[] FrameworkTypes = { typeof(string), typeof(Nullable<>), typeof(List<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>),
             EqualityComparer<string>.Default.GetType().GetGenericTypeDefinition(), typeof(System.Windows.Size) };
 
         public override Type BindToType(string assemblyName, string typeName)
