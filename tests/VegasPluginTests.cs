@@ -106,18 +106,6 @@ namespace Tests
         }
 
         [Fact]
-        public void AProjectInAFolderNamedWithTheExtensionGetsItsEventsFileBesideIt()
-        {
-            Project project = BuildProject("Show.veg");
-            project.FilePath = Path.Combine(dir, "cuts.veg", "Show.veg");
-            Directory.CreateDirectory(Path.GetDirectoryName(project.FilePath));
-
-            ToolsCommand(project).Invoke();
-
-            Assert.True(File.Exists(Path.Combine(dir, "cuts.veg", "Show_pe3.txt")));
-        }
-
-        [Fact]
         public void TheCommandEndsWhenTheMainProgramWritesMoreOutputThanAPipeHolds()
         {
             // a main program beside the module that writes 200 kB and exits

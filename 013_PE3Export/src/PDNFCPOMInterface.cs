@@ -476,7 +476,6 @@ namespace PE3Export
                         using (StreamWriter tempFile = new StreamWriter(tempPath))
                         {
                             tempFile.Write(PE3Export.Resources.FCPExport);
-                            tempFile.Close();
                         }
                         PrileFen.PLogUtil.PDatedLog("FCP 7 template is written to '{0}'.", tempPath);
                     }
