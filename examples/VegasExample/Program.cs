@@ -1,4 +1,4 @@
-// The host's part for the Vegas plug-in (016), in the host stand-in: a saved project with a camera
+// The host's part for the Vegas plug-in (PE3Vegas8), in the host stand-in: a saved project with a camera
 // file (video and audio events, grouped) and a sound recorder file, the plug-in loaded through its
 // entry class, and its Tools command invoked.
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the maker's FCP 7 XML ("xmeml") object model (MGDFCPOM), which can't be had:
-// the sync of a sequence (019) on a worker thread: each clip item's audio is extracted with the
+// the sync of a sequence (PluralEyesEdius) on a worker thread: each clip item's audio is extracted with the
 // ffmpeg program (found on the PATH), matched by the sync engine's replacement (one bin per track)
 // and the clip items are moved as MGHydraProcessor applies a sync result.
 using System;
@@ -199,7 +199,7 @@ namespace MGDFCPOM
             }
         }
 
-        // The engine's input as 015 writes it: a header, then per clip its id, sync audio, media,
+        // The engine's input as PE3Hydra writes it: a header, then per clip its id, sync audio, media,
         // rate, in/out (of the extracted audio: it starts at the clip item's in), start/end, colour,
         // flags, bin, index in bin and no metadata.
         static string HydraInput(List<SyncClip> clips, string temp, bool ntsc, int timebase)

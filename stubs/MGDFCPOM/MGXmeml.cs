@@ -233,7 +233,7 @@ namespace MGDFCPOM
             X.Save(doc, path);
         }
 
-        // Read by the sync run (019).
+        // Read by the sync run (PluralEyesEdius).
         public void HydraCancel(bool cancel) { m_hydraCancel = cancel; }
 
         internal bool HydraCancelled { get { return m_hydraCancel; } }

@@ -1,5 +1,5 @@
 // Stand-in for the third-party Mathematics.RationalNumbers library (not served):
-// an exact fraction with the members 012 and 013 call.
+// an exact fraction with the members WELSATROVegasConverter and PE3Export call.
 using System;
 using System.Numerics;
 

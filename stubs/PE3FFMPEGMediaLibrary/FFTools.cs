@@ -1,5 +1,5 @@
 // Stand-in for the FFmpeg libraries that the maker's native media code links in: runs the
-// ffprobe and ffmpeg programs (beside the assembly on Windows, as 010 bundles them; from PATH elsewhere).
+// ffprobe and ffmpeg programs (beside the assembly on Windows, as WELSATROModel bundles them; from PATH elsewhere).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

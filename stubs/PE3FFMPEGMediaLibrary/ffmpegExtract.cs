@@ -12,7 +12,7 @@ namespace SolriVel
     public struct ffmpegExtract
     {
         // Writes the first audio track of the inputs, one after the other, mixed to mono 16-bit PCM
-        // at sampleRate, as a WAV file (flag: 010 passes false; unused here). Returns 0 on success.
+        // at sampleRate, as a WAV file (flag: WELSATROModel passes false; unused here). Returns 0 on success.
         public int extract(List<string> inputs, string output, int sampleRate, bool flag, Action<float> progress)
         {
             if (inputs == null || inputs.Count == 0)
