@@ -1425,17 +1425,17 @@ namespace IXRERAViewModel
                     filePaths.Add(savePath);
             }
 
-            string tempStr = String.Format("{0}{1}Logs",IXRERAEnvironments.LocalAppDataFolder,Path.DirectorySeparatorChar);
+            string logFolder = String.Format("{0}{1}Logs",IXRERAEnvironments.LocalAppDataFolder,Path.DirectorySeparatorChar);
 
             List<FileInfo> appLogFiles =
-                (from f in new DirectoryInfo(tempStr).GetFiles("application_log_*.dat")
+                (from f in new DirectoryInfo(logFolder).GetFiles("application_log_*.dat")
                  orderby f.LastWriteTime descending select f).ToList();
 
             for (int i = 0; i < Math.Min(3, appLogFiles.Count); i++)
                 filePaths.Add(appLogFiles[i].FullName);
 
             List<FileInfo> syncLogFiles =
-                (from f in new DirectoryInfo(tempStr).GetFiles("sync_log_*.dat")
+                (from f in new DirectoryInfo(logFolder).GetFiles("sync_log_*.dat")
                  orderby f.LastWriteTime descending select f).ToList();
 
             for (int i = 0; i < Math.Min(3, syncLogFiles.Count); i++)
@@ -1465,7 +1465,7 @@ namespace IXRERAViewModel
 
             if (OnScreenCapture != null)
             {
-                string screenCapturePath = tempStr+"\\screenshot.png";
+                string screenCapturePath = logFolder+"\\screenshot.png";
                 try
                 {
                     OnScreenCapture(screenCapturePath);
@@ -1653,15 +1653,15 @@ namespace IXRERAViewModel
                 System.Management.ManagementObjectCollection instances2 = mod2.GetInstances();
                 foreach (System.Management.ManagementObject mo in instances2)
                 {
-                    String s2 = mo.Properties["Manufacturer"].Value.ToString();
-                    if (s2 != "")
-                        cpuInfo = cpuInfo + "\n\tmanufacturer: " + s2;
-                    String s3 = mo.Properties["Model"].Value.ToString();
-                    if (s3 != "")
-                        cpuInfo = cpuInfo + "\n\tModel: "  + s3;
-                    String s5 = mo.Properties["SystemType"].Value.ToString();
-                    if (s5 != "")
-                        cpuInfo = cpuInfo + "\n\tSystemType: " + s5;                
+                    String manufacturer = mo.Properties["Manufacturer"].Value.ToString();
+                    if (manufacturer != "")
+                        cpuInfo = cpuInfo + "\n\tmanufacturer: " + manufacturer;
+                    String model = mo.Properties["Model"].Value.ToString();
+                    if (model != "")
+                        cpuInfo = cpuInfo + "\n\tModel: "  + model;
+                    String systemType = mo.Properties["SystemType"].Value.ToString();
+                    if (systemType != "")
+                        cpuInfo = cpuInfo + "\n\tSystemType: " + systemType;                
                 }
 
                 PLogUtil.PLog(cpuInfo);
@@ -2043,9 +2043,9 @@ namespace IXRERAViewModel
 
                 PLogUtil.PDatedLog("Convert FCP XML to WELSATRO XML");
 
-                bool OTIO = false;
+                bool bReordered = false;
 
-                importResultPtr = WELSATROConverter.PDNFCPWrapper.ConvertFCP72WELSATRO(fcp7Path, welsatroPath, PremiereSequenceSelectionCallback, ref OTIO);
+                importResultPtr = WELSATROConverter.PDNFCPWrapper.ConvertFCP72WELSATRO(fcp7Path, welsatroPath, PremiereSequenceSelectionCallback, ref bReordered);
             }
             catch (Exception e)
             {

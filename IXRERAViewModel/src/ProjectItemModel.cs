@@ -413,10 +413,10 @@ namespace IXRERAViewModel
                 {
                     // budget for top-level media preparation tasks
 
-                    double mediduration = media.ClipDurationSeconds;
+                    double mediaDuration = media.ClipDurationSeconds;
 
-                    double extractAudioDuration = mediduration / 5.0;
-                    double levelAudioDuration = mediduration / 100.0;
+                    double extractAudioDuration = mediaDuration / 5.0;
+                    double levelAudioDuration = mediaDuration / 100.0;
                     double mediumDuration = 5.0 + extractAudioDuration;
 
                     if (Source.LevelAudio)
@@ -1714,7 +1714,7 @@ namespace IXRERAViewModel
 
             List<int> ret = new List<int>();
             WELSATROMediaType mediaType;
-            WELSATROMediaBin.BinNamePrefixType subStr = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera;
+            WELSATROMediaBin.BinNamePrefixType prefixType = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera;
             int? newFileMediaBinIndex = null;
             int? firstIndexBin = null;
             ReadOnlyCollection<string> supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.kMediaTypeAudio);
@@ -1724,8 +1724,8 @@ namespace IXRERAViewModel
                 string ext = System.IO.Path.GetExtension(path).ToLower();
                 mediaType = supportedAudioExtensions.Contains(ext) ? WELSATROMediaType.kMediaTypeAudio : WELSATROMediaType.kMediaTypeVideo;
 
-                subStr = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake;
-                newFileMediaBinIndex = AddMediaBin(new BinCreationInfo(mediaType, subStr));
+                prefixType = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake;
+                newFileMediaBinIndex = AddMediaBin(new BinCreationInfo(mediaType, prefixType));
                 if (newFileMediaBinIndex != null)
                 {
                     MediaBins[newFileMediaBinIndex.Value].InsertMedia(new BinItemModel.MediaCreationInfo(path, clipGroupType: WELSATROClipGroupType.kClipGroupTypeUnexamined));
