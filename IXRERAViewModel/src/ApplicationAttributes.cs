@@ -39,7 +39,7 @@ namespace IXRERAViewModel
             System.Reflection.AssemblyProductAttribute productAtt = null;
             System.Version     version            = null;
 
-            if (SelectedAssembly != (System.Reflection.Assembly)null)
+            if (SelectedAssembly != null)
             {
                object[] myAttributes = SelectedAssembly.GetCustomAttributes(false);
 
@@ -74,7 +74,7 @@ namespace IXRERAViewModel
             {
                this.ProductName = productAtt.Product;
             }
-            if (version != (Version)null)
+            if (version != null)
             {
                this.Version = version.ToString();
             }

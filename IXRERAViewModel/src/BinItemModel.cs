@@ -402,8 +402,7 @@ namespace IXRERAViewModel
 
       if (insertionIdx != this.ParentProject.MediaBins.IndexOf(this))
       {
-        int index = this.Source.Index;
-        this.ParentProject.Source.MoveBin(index, insertionIdx);
+        this.ParentProject.Source.MoveBin(this.Source.Index, insertionIdx);
       }
 
       this.Source.Name = newName;

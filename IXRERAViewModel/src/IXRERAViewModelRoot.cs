@@ -1935,9 +1935,8 @@ namespace IXRERAViewModel
             if (folder == null)
                 throw(new Exception("Unable to create temp folder for "+importPath));
 
-            String projectWELSATRO_XMLPath = folder + Path.DirectorySeparatorChar +
+            return folder + Path.DirectorySeparatorChar +
                                         Path.GetFileNameWithoutExtension(importPath) + "_welsatro.xml";
-            return projectWELSATRO_XMLPath;
         }
 
 

@@ -433,8 +433,7 @@ namespace IXRERAViewModel
             // Problem with this in logs. Means TimelineTracks are not in sync with WELSATROModel.
             if (tlt == null) return null;
 
-            var tls = tlt.Segments.Where(s => s.AssociatedMedia == Source).FirstOrDefault();
-            return tls;
+            return tlt.Segments.Where(s => s.AssociatedMedia == Source).FirstOrDefault();
         }
 
         private void OnMediaPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

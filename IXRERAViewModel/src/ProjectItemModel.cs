@@ -1299,8 +1299,7 @@ namespace IXRERAViewModel
             else if (exportSettings.MediaFiles_CopyOfVideoFiles || exportSettings.MediaFiles_CopyOfAudioFiles)
                 exportTypeSuffix = "MediaExport";
 
-            string key = string.Format("DefaultExportDirectoryExportType{0}", exportTypeSuffix);
-            return key;
+            return string.Format("DefaultExportDirectoryExportType{0}", exportTypeSuffix);
         }
 
         private void OnBinCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -1348,7 +1347,7 @@ namespace IXRERAViewModel
                 return;
 
             PrileFen.PLogUtil.PDatedLogMs("Begin handling track select message\n");
-            int trackSelected = (int)msg.TrackSelected;
+            int trackSelected = msg.TrackSelected;
             if (MediaBins == null)
                 return;
             if (0 > trackSelected || trackSelected >= MediaBins.Count)
@@ -1636,8 +1635,7 @@ namespace IXRERAViewModel
                     (pathnames) => WillReceiveDroppedFiles(new BinItemModel.NewMediaFilesInfo(CurrentMediaBin.Source.Index, -1, pathnames, false))));
                 if (null != selectedPaths && selectedPaths.Count > 0)
                 {
-                    var info = new BinItemModel.NewMediaFilesInfo(CurrentMediaBin.Source.Index, -1, selectedPaths, false);
-                    return info;
+                    return new BinItemModel.NewMediaFilesInfo(CurrentMediaBin.Source.Index, -1, selectedPaths, false);
                 }
                 return null;
             }
@@ -1731,7 +1729,7 @@ namespace IXRERAViewModel
                     MediaBins[newFileMediaBinIndex.Value].InsertMedia(new BinItemModel.MediaCreationInfo(path, clipGroupType: WELSATROClipGroupType.kClipGroupTypeUnexamined));
                     ret.Add((int)newFileMediaBinIndex);
                     if (!firstIndexBin.HasValue)
-                        firstIndexBin = (int)newFileMediaBinIndex;
+                        firstIndexBin = newFileMediaBinIndex;
                 }
             }
 
@@ -2333,8 +2331,7 @@ namespace IXRERAViewModel
             if (selectedClips.Count == 0)
                 return null;
             var bin = selectedClips[0].Source.MediaBin;
-            var ret = new ClipMoveInfo(GetSelectedClipsUUIDs(), bin.FramePeriod, Convert.ToInt32(direction));
-            return ret;
+            return new ClipMoveInfo(GetSelectedClipsUUIDs(), bin.FramePeriod, Convert.ToInt32(direction));
         }
 
         private ClipMoveInfo NudgeClips(ClipMoveInfo moveInfo)
@@ -2768,8 +2765,7 @@ namespace IXRERAViewModel
             }
             set
             {
-                var newValue = value;
-                waveformZoom = newValue;
+                waveformZoom = value;
 
                 RaisePropertyChanged("WaveformZoom");
             }
