@@ -545,12 +545,12 @@ namespace IXRERAViewModel
         {
             if (m_ShortClipsHelpShown)
                 return;
-            int shortClipCount = MediaBins.Sum(bin => bin.MediaSet.Sum(m => (m.Source.ClipDurationSeconds < 5.0 && m.Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone) ? 1 : 0));
+            int shortClipCount = MediaBins.Sum(bin => bin.MediaSet.Sum(m => (m.Source.ClipDurationSeconds < WELSATROConstants.kShortClipDurationSecs && m.Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone) ? 1 : 0));
             var hideHelp = ViewModelRoot.Preferences.GetValueForKey<BoolAsObject>(kPreferenceHideShortClipsHelp);
             if (shortClipCount > 0 && (hideHelp == null || !hideHelp.Value))
             {
                 var shortMsg = shortClipCount == 1 ? "One clip in your project has" : string.Format("{0} clips in your project have", shortClipCount);
-                var helpText = shortMsg + string.Format(" a duration of less than {0} seconds, which may cause problems for the sync", 5);
+                var helpText = shortMsg + string.Format(" a duration of less than {0} seconds, which may cause problems for the sync", WELSATROConstants.kShortClipDurationSecs);
                 PLogUtil.PDatedLog("Showing short clips help: " + helpText);
 
                 var helpViewModel = new StartHelpViewModel
