@@ -413,10 +413,10 @@ namespace IXRERAViewModel
                 {
                     // budget for top-level media preparation tasks
 
-                    double mediduration = media.ClipDurationSeconds;
+                    double mediaDuration = media.ClipDurationSeconds;
 
-                    double extractAudioDuration = mediduration / 5.0;
-                    double levelAudioDuration = mediduration / 100.0;
+                    double extractAudioDuration = mediaDuration / 5.0;
+                    double levelAudioDuration = mediaDuration / 100.0;
                     double mediumDuration = 5.0 + extractAudioDuration;
 
                     if (Source.LevelAudio)
@@ -545,12 +545,12 @@ namespace IXRERAViewModel
         {
             if (m_ShortClipsHelpShown)
                 return;
-            int shortClipCount = MediaBins.Sum(bin => bin.MediaSet.Sum(m => (m.Source.ClipDurationSeconds < 5.0 && m.Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone) ? 1 : 0));
+            int shortClipCount = MediaBins.Sum(bin => bin.MediaSet.Sum(m => (m.Source.ClipDurationSeconds < WELSATROConstants.kShortClipDurationSecs && m.Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone) ? 1 : 0));
             var hideHelp = ViewModelRoot.Preferences.GetValueForKey<BoolAsObject>(kPreferenceHideShortClipsHelp);
             if (shortClipCount > 0 && (hideHelp == null || !hideHelp.Value))
             {
                 var shortMsg = shortClipCount == 1 ? "One clip in your project has" : string.Format("{0} clips in your project have", shortClipCount);
-                var helpText = shortMsg + string.Format(" a duration of less than {0} seconds, which may cause problems for the sync", 5);
+                var helpText = shortMsg + string.Format(" a duration of less than {0} seconds, which may cause problems for the sync", WELSATROConstants.kShortClipDurationSecs);
                 PLogUtil.PDatedLog("Showing short clips help: " + helpText);
 
                 var helpViewModel = new StartHelpViewModel
@@ -1299,8 +1299,7 @@ namespace IXRERAViewModel
             else if (exportSettings.MediaFiles_CopyOfVideoFiles || exportSettings.MediaFiles_CopyOfAudioFiles)
                 exportTypeSuffix = "MediaExport";
 
-            string key = string.Format("DefaultExportDirectoryExportType{0}", exportTypeSuffix);
-            return key;
+            return string.Format("DefaultExportDirectoryExportType{0}", exportTypeSuffix);
         }
 
         private void OnBinCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -1348,7 +1347,7 @@ namespace IXRERAViewModel
                 return;
 
             PrileFen.PLogUtil.PDatedLogMs("Begin handling track select message\n");
-            int trackSelected = (int)msg.TrackSelected;
+            int trackSelected = msg.TrackSelected;
             if (MediaBins == null)
                 return;
             if (0 > trackSelected || trackSelected >= MediaBins.Count)
@@ -1636,8 +1635,7 @@ namespace IXRERAViewModel
                     (pathnames) => WillReceiveDroppedFiles(new BinItemModel.NewMediaFilesInfo(CurrentMediaBin.Source.Index, -1, pathnames, false))));
                 if (null != selectedPaths && selectedPaths.Count > 0)
                 {
-                    var info = new BinItemModel.NewMediaFilesInfo(CurrentMediaBin.Source.Index, -1, selectedPaths, false);
-                    return info;
+                    return new BinItemModel.NewMediaFilesInfo(CurrentMediaBin.Source.Index, -1, selectedPaths, false);
                 }
                 return null;
             }
@@ -1714,7 +1712,7 @@ namespace IXRERAViewModel
 
             List<int> ret = new List<int>();
             WELSATROMediaType mediaType;
-            WELSATROMediaBin.BinNamePrefixType subStr = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera;
+            WELSATROMediaBin.BinNamePrefixType prefixType = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera;
             int? newFileMediaBinIndex = null;
             int? firstIndexBin = null;
             ReadOnlyCollection<string> supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.kMediaTypeAudio);
@@ -1724,14 +1722,14 @@ namespace IXRERAViewModel
                 string ext = System.IO.Path.GetExtension(path).ToLower();
                 mediaType = supportedAudioExtensions.Contains(ext) ? WELSATROMediaType.kMediaTypeAudio : WELSATROMediaType.kMediaTypeVideo;
 
-                subStr = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake;
-                newFileMediaBinIndex = AddMediaBin(new BinCreationInfo(mediaType, subStr));
+                prefixType = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake;
+                newFileMediaBinIndex = AddMediaBin(new BinCreationInfo(mediaType, prefixType));
                 if (newFileMediaBinIndex != null)
                 {
                     MediaBins[newFileMediaBinIndex.Value].InsertMedia(new BinItemModel.MediaCreationInfo(path, clipGroupType: WELSATROClipGroupType.kClipGroupTypeUnexamined));
                     ret.Add((int)newFileMediaBinIndex);
                     if (!firstIndexBin.HasValue)
-                        firstIndexBin = (int)newFileMediaBinIndex;
+                        firstIndexBin = newFileMediaBinIndex;
                 }
             }
 
@@ -2333,8 +2331,7 @@ namespace IXRERAViewModel
             if (selectedClips.Count == 0)
                 return null;
             var bin = selectedClips[0].Source.MediaBin;
-            var ret = new ClipMoveInfo(GetSelectedClipsUUIDs(), bin.FramePeriod, Convert.ToInt32(direction));
-            return ret;
+            return new ClipMoveInfo(GetSelectedClipsUUIDs(), bin.FramePeriod, Convert.ToInt32(direction));
         }
 
         private ClipMoveInfo NudgeClips(ClipMoveInfo moveInfo)
@@ -2768,8 +2765,7 @@ namespace IXRERAViewModel
             }
             set
             {
-                var newValue = value;
-                waveformZoom = newValue;
+                waveformZoom = value;
 
                 RaisePropertyChanged("WaveformZoom");
             }
