@@ -1568,13 +1568,13 @@ namespace WELSATROModel
             if (null == p)
                 return null;
 
-            ReadOnlyCollection<IPDNSubTrack> aosts = AudioSubTracks;
-            if ((0 == aosts.Count) || (0 == aosts[0].SubClips.Count))
+            ReadOnlyCollection<IPDNSubTrack> audioSubTracks = AudioSubTracks;
+            if ((0 == audioSubTracks.Count) || (0 == audioSubTracks[0].SubClips.Count))
             {
                 return null;
             }
 
-            String name = System.IO.Path.GetFileName(aosts[0].SubClips[0].AssetPath);
+            String name = System.IO.Path.GetFileName(audioSubTracks[0].SubClips[0].AssetPath);
 
             String ext = ".wav";
             String decimated;
@@ -1605,18 +1605,18 @@ namespace WELSATROModel
             // This algorithm is rather inefficient, parsing the audio N times. We could quickly generate N streams, then
             // parallelize the last step.
 
-            ReadOnlyCollection<IPDNSubTrack> aosts = AudioSubTracks;
+            ReadOnlyCollection<IPDNSubTrack> audioSubTracks = AudioSubTracks;
 
             // Create the intermediates
             List<String> intermediates = new List<String>();
-            int subclipsPerSubtrack = aosts[0].SubClips.Count;
+            int subclipsPerSubtrack = audioSubTracks[0].SubClips.Count;
 
             PE3MXFExtractWrapper.MXFExtractWrapper.ProgressDelegate d = null; 
 
             for (int subclipIndex = 0; subclipIndex < subclipsPerSubtrack; subclipIndex++)
             {
                 List<string> inputPathList = new List<string>();
-                foreach (IPDNSubTrack track in aosts)
+                foreach (IPDNSubTrack track in audioSubTracks)
                 {
                     inputPathList.Add(track.SubClips[subclipIndex].AssetPath);
                 }
@@ -1826,9 +1826,9 @@ namespace WELSATROModel
             // Tempfile cleanup if exception is thrown
             List<string> tempPathList = new List<String>(); 
 
-            ReadOnlyCollection<IPDNSubTrack> aosts = AudioSubTracks;
+            ReadOnlyCollection<IPDNSubTrack> audioSubTracks = AudioSubTracks;
             m_extractAudioStage = 0;
-            if (0 == aosts.Count)
+            if (0 == audioSubTracks.Count)
             {
                 PLogUtil.PDatedLog("Media error for {0}: no subtracks have audio", Name);
                 return WELSATROMediaError.MediaNotPrepared;
@@ -1840,7 +1840,7 @@ namespace WELSATROModel
                 // the ith i/p file stuck in the ith time slot
                 List<String> extractTempPathList;
                 bool isWav = false; 
-                if (aosts.Count > 1)
+                if (audioSubTracks.Count > 1)
                 {
                     m_totalExtractAudioStages = 2;
 
@@ -1856,7 +1856,7 @@ namespace WELSATROModel
                 else
                 {
                     extractTempPathList = new List<string>();
-                    IPDNSubTrack sourceSubTrack = aosts[0];
+                    IPDNSubTrack sourceSubTrack = audioSubTracks[0];
                     foreach (IPDNSubClip sc in sourceSubTrack.SubClips)
                     {
                         extractTempPathList.Add(sc.AssetPath);
