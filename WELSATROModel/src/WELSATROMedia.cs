@@ -1920,10 +1920,10 @@ namespace WELSATROModel
                 String outputPath = System.IO.Path.GetTempFileName(); 
                 tempPathList.Add(outputPath); 
 
-                int index = (int)(48000/MediaBin.Project.AudioDecimationFactor); 
+                int decimatedSampleRate = (int)(48000/MediaBin.Project.AudioDecimationFactor); 
 
                 // Warn if insufficient free space
-                Int64 sz = (Int64)Math.Ceiling(CMTime.CMTimeGetSeconds(MediaDuration) * index * 2); 
+                Int64 sz = (Int64)Math.Ceiling(CMTime.CMTimeGetSeconds(MediaDuration) * decimatedSampleRate * 2); 
                       
                 if (!WELSATROUtil.HasFreeSpaceForPath(outputPath, sz))
                 {
@@ -1932,7 +1932,7 @@ namespace WELSATROModel
                 }
 
                 DorteNia.AudioExtracter ae = new DorteNia.AudioExtracter(); 
-                int ExtractRC = ae.Extract(extractTempPathList, outputPath, index, false, progressDelegate);
+                int ExtractRC = ae.Extract(extractTempPathList, outputPath, decimatedSampleRate, false, progressDelegate);
                 if (0 != ExtractRC)
                 {
                     PLogUtil.PDatedLog("Media error for {0}: audio extraction returned {1}", Name, ExtractRC);
