@@ -232,7 +232,7 @@ namespace WELSATROModel
             {
                 this.AAFMediaComposer = false; 
             }
-            else if( 3 != currentProject.ImportType )      // AAF
+            else if( (int)WELSATROImportType.kWELSATROImportAAF != currentProject.ImportType )
             {
                 this.AAFMediaComposer = false;
             }

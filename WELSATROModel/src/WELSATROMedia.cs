@@ -1414,7 +1414,7 @@ namespace WELSATROModel
             {
                 LibSndFileWrapper.SF_INFO sfin = new LibSndFileWrapper.SF_INFO();
 
-                sfFile = LibSndFileWrapper.SFNativeMethods.wchar_open(path, 16, ref sfin);
+                sfFile = LibSndFileWrapper.SFNativeMethods.wchar_open(path, LibSndFileWrapper.SFConstants.SFM_READ, ref sfin);
                 if (0 == sfin.frames)
                 {
                     PLogUtil.PDatedLog("Media error for {0}: decimated audio file is empty", Name, path);
@@ -1482,7 +1482,7 @@ namespace WELSATROModel
                     Int64 seekpos = (Int64)Math.Round(timeRange.start.value * minMaxResult.audioSampleRate / timeRange.start.timescale);
                     if (seekpos > 0)
                     {
-                        LibSndFileWrapper.SFNativeMethods.seek(sfFile, seekpos, 0);
+                        LibSndFileWrapper.SFNativeMethods.seek(sfFile, seekpos, LibSndFileWrapper.SFConstants.SEEK_SET);
                     }
 
                     float[] buf = new float[1048576];
@@ -2692,7 +2692,7 @@ namespace WELSATROModel
                             CheckAudioChannelsVersusBin();
                             if ((1 != this.ClipDuration.value) || (1 != this.ClipDuration.timescale))
                             {
-                                if ((this.ClipDurationSeconds < 5) && (Warnings.Count == 0))
+                                if ((this.ClipDurationSeconds < ShortClipDurationSecs) && (Warnings.Count == 0))
                                 {
                                     WarningAdd("Short duration clip");
                                 }

@@ -540,7 +540,7 @@ namespace WELSATROModel
             {
                 if (FrameRate == null) // Assume anything for which the framerate is not specified is NTSC
                 {
-                    return FramePeriodForFrameRate(29.97002997002997);
+                    return FramePeriodForFrameRate(WELSATROProjectConst.kWELSATRODefaultFrameRate);
                 }
 
                 return FramePeriodForFrameRate(FrameRate.Value);

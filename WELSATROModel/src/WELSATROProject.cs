@@ -657,7 +657,7 @@ namespace WELSATROModel
 						}
 					}
 				}
-				return WELSATROMediaBin.FramePeriodForFrameRate (29.97002997002997);
+				return WELSATROMediaBin.FramePeriodForFrameRate (WELSATROProjectConst.kWELSATRODefaultFrameRate);
 			}
 		}
 		#endregion

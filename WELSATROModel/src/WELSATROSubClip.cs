@@ -1200,7 +1200,7 @@ namespace WELSATROModel
                 if (!SubTrack.Media.FrameRate.HasValue)
                 {
                     // default to 29.97 fps
-                    double frameRateDefaultValue = 29.97002997002997;
+                    double frameRateDefaultValue = WELSATROProjectConst.kWELSATRODefaultFrameRate;
                     if (Properties.FrameRate(ref frameRateDefaultValue))
                     {
                         SubTrack.Media.FrameRate = frameRateDefaultValue;
