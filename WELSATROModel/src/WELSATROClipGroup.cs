@@ -131,15 +131,13 @@ namespace WELSATROModel
 		   return CMTime.kCMTimeZero;
 		}
 
-                CMTime result;
                 ReadOnlyCollection<IPDNMedia> earliest = MediaSetSortedByStart();
                 ReadOnlyCollection<IPDNMedia> latest = MediaSetSortedByEnd();
 
                 CMTime min = earliest.First<IPDNMedia>().Start;
                 CMTime max = latest.Last<IPDNMedia>().End;
-                result = CMTime.CMTimeSubtract( max, min );
 
-                return result;
+                return CMTime.CMTimeSubtract( max, min );
             }
         }
 
@@ -147,8 +145,7 @@ namespace WELSATROModel
         {
             get
             {
-                CMTime result = CMTime.CMTimeAdd( Start, Duration );
-                return result;
+                return CMTime.CMTimeAdd( Start, Duration );
             }
         }
 

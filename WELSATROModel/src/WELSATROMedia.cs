@@ -903,8 +903,7 @@ namespace WELSATROModel
         {
             get
             {
-                CMTime R = CMTime.CMTimeAdd(Start, ClipGroup.Start);
-                return R; 
+                return CMTime.CMTimeAdd(Start, ClipGroup.Start);
             }
         }
 
@@ -1390,8 +1389,7 @@ namespace WELSATROModel
 
         public IPDNMinMaxBuffer GetDecimatedMinMaxAudioSamplesForTimeRange(CMTimeRange timeRange, int audioTrackIndex, Int64 numSamples)
         {
-            IPDNMinMaxBuffer minMaxResult = null;
-            minMaxResult = WELSATROMinMaxBuffer.minMaxBufferForSize(numSamples);
+            IPDNMinMaxBuffer minMaxResult = WELSATROMinMaxBuffer.minMaxBufferForSize(numSamples);
             minMaxResult.timeRange = timeRange;
             minMaxResult.audioTrackIndex = audioTrackIndex;
 
@@ -1524,8 +1522,7 @@ namespace WELSATROModel
             {
 	        
                 String p = AudioPathForDecimationFactor(1);
-		        String q = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(p),System.IO.Path.GetFileNameWithoutExtension(p) + "_wc.dat");
-                return q; 
+		        return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(p),System.IO.Path.GetFileNameWithoutExtension(p) + "_wc.dat");
             }
         }
 
@@ -2008,8 +2005,7 @@ namespace WELSATROModel
                     return false;
                 }
 
-                Int32 rc = 0;
-                rc = LevelAudioWrapper.level(WELSATROUtil.UTF8BytesFromString(sourcePath),
+                Int32 rc = LevelAudioWrapper.level(WELSATROUtil.UTF8BytesFromString(sourcePath),
                     WELSATROUtil.UTF8BytesFromString(tempFilePath), new PrileFen.DotNetWrappers.ProgressDelegate(OnLevelAudioProgress));
 
                 fSucceeded = (0 == rc);
