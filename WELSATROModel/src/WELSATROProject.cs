@@ -1059,7 +1059,7 @@ namespace WELSATROModel
 
 			// Consolidate media from the source bins into a new bin only if all the bins
 			// have the same media type, frame period, and field dominance
-			int totalMediaCount = takeBins.Count;
+			int totalTakeBinCount = takeBins.Count;
 			while (takeBins.Count > 0) {
 				// Initialize consolidation params
 				WELSATROMediaBin consolidationTakeBin = null;
@@ -1133,7 +1133,7 @@ namespace WELSATROModel
 
 						// Send the progress callback
 						if (progressCallback != null) {
-							float progress = (float)(totalMediaCount - takeBins.Count) / (float)totalMediaCount;
+							float progress = (float)(totalTakeBinCount - takeBins.Count) / (float)totalTakeBinCount;
 							progressCallback (progress);
 						}
 

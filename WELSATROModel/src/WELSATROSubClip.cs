@@ -679,8 +679,8 @@ namespace WELSATROModel
                     // Calculate time used, start time is relative to media start.
 
                     CMTime startUsingClipGroup = CMTime.CMTimeAdd(SubTrack.Media.StartUsingClipGroup, CMTime.CMTimeSubtract(subClipStart, subTrackStart));
-                    CMTime endUsingClipGroup = CMTime.CMTimeSubtract(subClipEnd, subClipStart);
-                    m_TimeRangeUsingClipGroup = new CMTimeRange (startUsingClipGroup, endUsingClipGroup);
+                    CMTime durationUsingClipGroup = CMTime.CMTimeSubtract(subClipEnd, subClipStart);
+                    m_TimeRangeUsingClipGroup = new CMTimeRange (startUsingClipGroup, durationUsingClipGroup);
                 }
             }
         }
