@@ -13,26 +13,26 @@ namespace WELSATROModel
             add
             {
                 PropertyChangedEventHandler handler = this.PropertyChangedHandler;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler previous;
                 do
                 {
-                    handler2 = handler;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.PropertyChangedHandler, handler3, handler2);
+                    previous = handler;
+                    PropertyChangedEventHandler combined = (PropertyChangedEventHandler)Delegate.Combine(previous, value);
+                    handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.PropertyChangedHandler, combined, previous);
                 }
-                while (handler != handler2);
+                while (handler != previous);
             }
             remove
             {
                 PropertyChangedEventHandler handler = this.PropertyChangedHandler;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler previous;
                 do
                 {
-                    handler2 = handler;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler)Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.PropertyChangedHandler, handler3, handler2);
+                    previous = handler;
+                    PropertyChangedEventHandler remaining = (PropertyChangedEventHandler)Delegate.Remove(previous, value);
+                    handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.PropertyChangedHandler, remaining, previous);
                 }
-                while (handler != handler2);
+                while (handler != previous);
             }
         }
 
