@@ -101,8 +101,8 @@ namespace Tests
             return ui.Invoke(() =>
             {
                 var project = new WELSATROProject();
-                var cameras = new WELSATROMediaBin(project, WELSATROMediaType.Camera, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
-                var recorders = new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                var cameras = new WELSATROMediaBin(project, WELSATROMediaType.Camera, WELSATROMediaBin.BinNamePrefixType.Auto, null);
+                var recorders = new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Auto, null);
                 foreach (string path in cameraClips)
                     AddMedia(cameras, path);
                 AddMedia(recorders, recorder);
@@ -325,9 +325,9 @@ namespace Tests
             ui.Invoke(() =>
             {
                 var project = new WELSATROProject();
-                new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Auto, null);
                 project.CollectionChanged += (sender, e) => indexes.Add(e.NewStartingIndex);
-                new WELSATROMediaBin(project, WELSATROMediaType.Camera, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                new WELSATROMediaBin(project, WELSATROMediaType.Camera, WELSATROMediaBin.BinNamePrefixType.Auto, null);
             });
             Assert.Equal(new[] { 0 }, indexes);
         }
@@ -419,7 +419,7 @@ namespace Tests
             WELSATROProject project = ui.Invoke(() =>
             {
                 var p = new WELSATROProject();
-                var bin = new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                var bin = new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Auto, null);
                 bin.DriftSlope = SyncMediaFixture.DriftRate;
                 AddMedia(bin, media.AacTake);
                 return p;
@@ -443,8 +443,8 @@ namespace Tests
             WELSATROProject project = ui.Invoke(() =>
             {
                 var p = new WELSATROProject();
-                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake, null), media.Recorder);
-                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake, null), media.SecondTake);
+                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Take, null), media.Recorder);
+                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Take, null), media.SecondTake);
                 return p;
             });
             AssertPrepared(project);

@@ -47,7 +47,7 @@ namespace IXRERAViewModel
             public WELSATROMediaType? MediaType;
             public WELSATROMediaBin.BinNamePrefixType PrefixType;
             public string Name;
-            public BinCreationInfo(WELSATROMediaType? mediaType, WELSATROMediaBin.BinNamePrefixType prefixType = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, string name = null)
+            public BinCreationInfo(WELSATROMediaType? mediaType, WELSATROMediaBin.BinNamePrefixType prefixType = WELSATROMediaBin.BinNamePrefixType.Auto, string name = null)
             {
                 MediaType = mediaType;
                 PrefixType = prefixType;
@@ -1520,7 +1520,7 @@ namespace IXRERAViewModel
             else
                 SaveTimelineStateCommand.Execute();
 
-            var creationInfo = new BinCreationInfo(binItem.Source.MediaType, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, binItem.Source.Name);
+            var creationInfo = new BinCreationInfo(binItem.Source.MediaType, WELSATROMediaBin.BinNamePrefixType.Auto, binItem.Source.Name);
             binItem.Source.Dispose();
 
             Source.RefreshTimelineLayout();
@@ -1603,7 +1603,7 @@ namespace IXRERAViewModel
             foreach (BinItemModel binItem in binItems)
             {
                 if (!canUndo)
-                    binInfoList.Add(new BinCreationInfo(binItem.Source.MediaType, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, binItem.Source.Name));
+                    binInfoList.Add(new BinCreationInfo(binItem.Source.MediaType, WELSATROMediaBin.BinNamePrefixType.Auto, binItem.Source.Name));
                 if (binItem.MediaSet.Count > 0)
                 {
                     var mediaIndices = new List<int>();
@@ -1714,7 +1714,7 @@ namespace IXRERAViewModel
 
             List<int> ret = new List<int>();
             WELSATROMediaType mediaType;
-            WELSATROMediaBin.BinNamePrefixType subStr = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera;
+            WELSATROMediaBin.BinNamePrefixType subStr = WELSATROMediaBin.BinNamePrefixType.Auto;
             int? newFileMediaBinIndex = null;
             int? firstIndexBin = null;
             ReadOnlyCollection<string> supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.kMediaTypeAudio);
@@ -1724,7 +1724,7 @@ namespace IXRERAViewModel
                 string ext = System.IO.Path.GetExtension(path).ToLower();
                 mediaType = supportedAudioExtensions.Contains(ext) ? WELSATROMediaType.kMediaTypeAudio : WELSATROMediaType.kMediaTypeVideo;
 
-                subStr = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake;
+                subStr = WELSATROMediaBin.BinNamePrefixType.Take;
                 newFileMediaBinIndex = AddMediaBin(new BinCreationInfo(mediaType, subStr));
                 if (newFileMediaBinIndex != null)
                 {
@@ -2940,7 +2940,7 @@ namespace IXRERAViewModel
                     return bin;
                 }
             }
-            AddBinCommand.ExecuteWithActionData(new BinCreationInfo(binType, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, binName));
+            AddBinCommand.ExecuteWithActionData(new BinCreationInfo(binType, WELSATROMediaBin.BinNamePrefixType.Auto, binName));
             return CurrentMediaBin;
         }
 

@@ -36,7 +36,7 @@ namespace WELSATROModel
     public class WELSATROMediaBin : WELSATROObservableObject, IDeserializationCallback, IPDNMediaBin, INotifyPropertyChanged, INotifyCollectionChanged, IDisposable
     {
         #region Constructor & setup
-        public enum BinNamePrefixType { Auto, Take, TakeSet, kBinNamePrefixCamera = Auto, kBinNamePrefixTake = Take }
+        public enum BinNamePrefixType { Auto, Take, TakeSet }
 
 
         /// <summary>
