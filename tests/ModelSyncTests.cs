@@ -116,8 +116,8 @@ namespace Tests
         private IPDNMedia AddMedia(IPDNMediaBin bin, string path, int? index = null)
         {
             string uuid = AafMediaIds ? String.Format("{0} {{{1}}}", bin.Index + 1, Guid.NewGuid()) : null;
-            IPDNMedia added = new WELSATROMedia(source: bin, uuid: uuid, index: index, primaryPath: path,
-                markMediaAsTakeAlt0: false, laceToExactGroup: null, mediaRelStart: null);
+            IPDNMedia added = new WELSATROMedia(parentBin: bin, uuid: uuid, index: index, filepath: path,
+                isImported: false, clipGroup: null, start: null);
             if (bin.Project.MediaPrepCallbackPending == false)
                 bin.Project.PrepareProject();
             return added;

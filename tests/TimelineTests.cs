@@ -31,7 +31,7 @@ namespace Tests
             {
                 var project = new WELSATROProject();
                 var bin = new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Auto, null);
-                IPDNMedia added = new WELSATROMedia(source: bin, primaryPath: path);
+                IPDNMedia added = new WELSATROMedia(parentBin: bin, filepath: path);
                 project.PrepareProject();
                 return added;
             });

@@ -640,13 +640,13 @@ namespace IXRERAViewModel
       }
 
       IPDNClipGroup                 laceToExactGroup = null;
-      IPDNMedia                     newMedia = new WELSATROMedia(source:                  this.Source,
+      IPDNMedia                     newMedia = new WELSATROMedia(parentBin:               this.Source,
                                                             uuid:                    mediaInfo.MediaUUID,
                                                             index:                   mediaInfo.Index,
-                                                            primaryPath:             mediaInfo.Path,
-                                                            markMediaAsTakeAlt0:     false,
-                                                            laceToExactGroup:        laceToExactGroup,
-                                                            mediaRelStart:           mediaInfo.MediaRelStart);
+                                                            filepath:                mediaInfo.Path,
+                                                            isImported:              false,
+                                                            clipGroup:               laceToExactGroup,
+                                                            start:                   mediaInfo.MediaRelStart);
 
       if (Source.Project.MediaPrepCallbackPending == false)
       {

@@ -156,9 +156,9 @@ namespace WELSATROModel
         // upon deserialization. Just calling the constructor is not correct...worry
         // about env settings when loading an existing project
 
-        public WELSATROMedia(IPDNMediaBin source, String uuid = null, Nullable<int> index = null, 
-                        String primaryPath = null, bool markMediaAsTakeAlt0 = false, 
-            IPDNClipGroup laceToExactGroup = null,  CMTime mediaRelStart=null) {
+        public WELSATROMedia(IPDNMediaBin parentBin, String uuid = null, Nullable<int> index = null, 
+                        String filepath = null, bool isImported = false, 
+            IPDNClipGroup clipGroup = null,  CMTime start=null) {
 
             if(uuid==null)
             {
@@ -170,9 +170,9 @@ namespace WELSATROModel
             }
 
             m_Duration =new CMTime(1, 1);
-            if( mediaRelStart !=null)
+            if( start !=null)
             {
-                m_Start = mediaRelStart;
+                m_Start = start;
             }
             else
             {
@@ -180,10 +180,10 @@ namespace WELSATROModel
             }
             m_In = CMTime.kCMTimeZero;
 
-            m_MediaBin = source;
+            m_MediaBin = parentBin;
             m_SubTracks = new List<IPDNSubTrack>();
 
-            if (laceToExactGroup == null)
+            if (clipGroup == null)
             {
                 // Create a private group rather than using MediaBinClipGroup; that causes the m_Start times to be 
                 // inverted when these values are updated. 
@@ -191,22 +191,22 @@ namespace WELSATROModel
             }
             else
             {
-                ClipGroup = laceToExactGroup; 
+                ClipGroup = clipGroup; 
             }
 
             if (!index.HasValue)
             {
-                source.AddMediaObject(this); 
+                parentBin.AddMediaObject(this); 
             }
             else
             {
-                source.InsertMediaObject(index.Value, this); 
+                parentBin.InsertMediaObject(index.Value, this); 
             }
             Setup();   
 
-            if(primaryPath!=null)
+            if(filepath!=null)
             {
-                InitializeSubTracks(primaryPath);
+                InitializeSubTracks(filepath);
             }
         }
 

@@ -115,7 +115,7 @@ namespace WELSATROModel
                         WELSATROClipGroup clipGroup = new WELSATROClipGroup(project, WELSATROClipGroupType.Supplemental, null);
                         clipGroup.Start = new CMTime(xmlMedia.startValue, xmlMedia.startTimeScale);
 
-                        WELSATROMedia media = new WELSATROMedia(bin, uuid: xmlMedia.uuid, laceToExactGroup: clipGroup);
+                        WELSATROMedia media = new WELSATROMedia(bin, uuid: xmlMedia.uuid, clipGroup: clipGroup);
                         foreach (WELSATROXmlSubTrack xmlSubTrack in xmlMedia.subtracks.OrderBy(s => s.index))
                         {
                             WELSATROSubTrack subTrack = new WELSATROSubTrack(media, (WELSATROSubTrackType)xmlSubTrack.subTrackType);
