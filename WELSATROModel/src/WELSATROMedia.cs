@@ -1456,7 +1456,7 @@ namespace WELSATROModel
 		            (waveformCache.audioSampleRate == minMaxResult.audioSampleRate) &&
                     ((waveformCache.decimationFactor * 3) < displayPixelSpacing))
                 {
-                    displayPixelSpacing /= (double)waveformCache.decimationFactor;
+                    displayPixelSpacing /= waveformCache.decimationFactor;
                     UInt64 idx = (UInt64)Math.Round(timeRange.start.value * minMaxResult.audioSampleRate / (timeRange.start.timescale * waveformCache.decimationFactor));
                     UInt64 cacheIdx = idx;
                     UInt64 dataIdx = idx;
