@@ -2688,7 +2688,7 @@ namespace WELSATROModel
                             CheckAudioChannelsVersusBin();
                             if ((1 != this.ClipDuration.value) || (1 != this.ClipDuration.timescale))
                             {
-                                if ((this.ClipDurationSeconds < ShortClipDurationSecs) && (Warnings.Count == 0))
+                                if ((this.ClipDurationSeconds < WELSATROConstants.kShortClipDurationSecs) && (Warnings.Count == 0))
                                 {
                                     WarningAdd("Short duration clip");
                                 }
