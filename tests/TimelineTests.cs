@@ -30,8 +30,8 @@ namespace Tests
             IPDNMedia media = ui.Invoke(() =>
             {
                 var project = new WELSATROProject();
-                var bin = new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
-                IPDNMedia added = new WELSATROMedia(source: bin, primaryPath: path);
+                var bin = new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Auto, null);
+                IPDNMedia added = new WELSATROMedia(parentBin: bin, filepath: path);
                 project.PrepareProject();
                 return added;
             });

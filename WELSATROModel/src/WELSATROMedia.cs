@@ -156,9 +156,9 @@ namespace WELSATROModel
         // upon deserialization. Just calling the constructor is not correct...worry
         // about env settings when loading an existing project
 
-        public WELSATROMedia(IPDNMediaBin source, String uuid = null, Nullable<int> index = null, 
-                        String primaryPath = null, bool markMediaAsTakeAlt0 = false, 
-            IPDNClipGroup laceToExactGroup = null,  CMTime mediaRelStart=null) {
+        public WELSATROMedia(IPDNMediaBin parentBin, String uuid = null, Nullable<int> index = null, 
+                        String filepath = null, bool isImported = false, 
+            IPDNClipGroup clipGroup = null,  CMTime start=null) {
 
             if(uuid==null)
             {
@@ -170,9 +170,9 @@ namespace WELSATROModel
             }
 
             m_Duration =new CMTime(1, 1);
-            if( mediaRelStart !=null)
+            if( start !=null)
             {
-                m_Start = mediaRelStart;
+                m_Start = start;
             }
             else
             {
@@ -180,10 +180,10 @@ namespace WELSATROModel
             }
             m_In = CMTime.kCMTimeZero;
 
-            m_MediaBin = source;
+            m_MediaBin = parentBin;
             m_SubTracks = new List<IPDNSubTrack>();
 
-            if (laceToExactGroup == null)
+            if (clipGroup == null)
             {
                 // Create a private group rather than using MediaBinClipGroup; that causes the m_Start times to be 
                 // inverted when these values are updated. 
@@ -191,22 +191,22 @@ namespace WELSATROModel
             }
             else
             {
-                ClipGroup = laceToExactGroup; 
+                ClipGroup = clipGroup; 
             }
 
             if (!index.HasValue)
             {
-                source.AddMediaObject(this); 
+                parentBin.AddMediaObject(this); 
             }
             else
             {
-                source.InsertMediaObject(index.Value, this); 
+                parentBin.InsertMediaObject(index.Value, this); 
             }
             Setup();   
 
-            if(primaryPath!=null)
+            if(filepath!=null)
             {
-                InitializeSubTracks(primaryPath);
+                InitializeSubTracks(filepath);
             }
         }
 
@@ -903,8 +903,7 @@ namespace WELSATROModel
         {
             get
             {
-                CMTime R = CMTime.CMTimeAdd(Start, ClipGroup.Start);
-                return R; 
+                return CMTime.CMTimeAdd(Start, ClipGroup.Start);
             }
         }
 
@@ -1390,8 +1389,7 @@ namespace WELSATROModel
 
         public IPDNMinMaxBuffer GetDecimatedMinMaxAudioSamplesForTimeRange(CMTimeRange timeRange, int audioTrackIndex, Int64 numSamples)
         {
-            IPDNMinMaxBuffer minMaxResult = null;
-            minMaxResult = WELSATROMinMaxBuffer.minMaxBufferForSize(numSamples);
+            IPDNMinMaxBuffer minMaxResult = WELSATROMinMaxBuffer.minMaxBufferForSize(numSamples);
             minMaxResult.timeRange = timeRange;
             minMaxResult.audioTrackIndex = audioTrackIndex;
 
@@ -1414,7 +1412,7 @@ namespace WELSATROModel
             {
                 LibSndFileWrapper.SF_INFO sfin = new LibSndFileWrapper.SF_INFO();
 
-                sfFile = LibSndFileWrapper.SFNativeMethods.wchar_open(path, 16, ref sfin);
+                sfFile = LibSndFileWrapper.SFNativeMethods.wchar_open(path, LibSndFileWrapper.SFConstants.SFM_READ, ref sfin);
                 if (0 == sfin.frames)
                 {
                     PLogUtil.PDatedLog("Media error for {0}: decimated audio file is empty", Name, path);
@@ -1458,7 +1456,7 @@ namespace WELSATROModel
 		            (waveformCache.audioSampleRate == minMaxResult.audioSampleRate) &&
                     ((waveformCache.decimationFactor * 3) < displayPixelSpacing))
                 {
-                    displayPixelSpacing /= (double)waveformCache.decimationFactor;
+                    displayPixelSpacing /= waveformCache.decimationFactor;
                     UInt64 idx = (UInt64)Math.Round(timeRange.start.value * minMaxResult.audioSampleRate / (timeRange.start.timescale * waveformCache.decimationFactor));
                     UInt64 cacheIdx = idx;
                     UInt64 dataIdx = idx;
@@ -1482,7 +1480,7 @@ namespace WELSATROModel
                     Int64 seekpos = (Int64)Math.Round(timeRange.start.value * minMaxResult.audioSampleRate / timeRange.start.timescale);
                     if (seekpos > 0)
                     {
-                        LibSndFileWrapper.SFNativeMethods.seek(sfFile, seekpos, 0);
+                        LibSndFileWrapper.SFNativeMethods.seek(sfFile, seekpos, LibSndFileWrapper.SFConstants.SEEK_SET);
                     }
 
                     float[] buf = new float[1048576];
@@ -1524,8 +1522,7 @@ namespace WELSATROModel
             {
 	        
                 String p = AudioPathForDecimationFactor(1);
-		        String q = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(p),System.IO.Path.GetFileNameWithoutExtension(p) + "_wc.dat");
-                return q; 
+		        return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(p),System.IO.Path.GetFileNameWithoutExtension(p) + "_wc.dat");
             }
         }
 
@@ -1568,13 +1565,13 @@ namespace WELSATROModel
             if (null == p)
                 return null;
 
-            ReadOnlyCollection<IPDNSubTrack> aosts = AudioSubTracks;
-            if ((0 == aosts.Count) || (0 == aosts[0].SubClips.Count))
+            ReadOnlyCollection<IPDNSubTrack> audioSubTracks = AudioSubTracks;
+            if ((0 == audioSubTracks.Count) || (0 == audioSubTracks[0].SubClips.Count))
             {
                 return null;
             }
 
-            String name = System.IO.Path.GetFileName(aosts[0].SubClips[0].AssetPath);
+            String name = System.IO.Path.GetFileName(audioSubTracks[0].SubClips[0].AssetPath);
 
             String ext = ".wav";
             String decimated;
@@ -1605,18 +1602,18 @@ namespace WELSATROModel
             // This algorithm is rather inefficient, parsing the audio N times. We could quickly generate N streams, then
             // parallelize the last step.
 
-            ReadOnlyCollection<IPDNSubTrack> aosts = AudioSubTracks;
+            ReadOnlyCollection<IPDNSubTrack> audioSubTracks = AudioSubTracks;
 
             // Create the intermediates
             List<String> intermediates = new List<String>();
-            int subclipsPerSubtrack = aosts[0].SubClips.Count;
+            int subclipsPerSubtrack = audioSubTracks[0].SubClips.Count;
 
             PE3MXFExtractWrapper.MXFExtractWrapper.ProgressDelegate d = null; 
 
             for (int subclipIndex = 0; subclipIndex < subclipsPerSubtrack; subclipIndex++)
             {
                 List<string> inputPathList = new List<string>();
-                foreach (IPDNSubTrack track in aosts)
+                foreach (IPDNSubTrack track in audioSubTracks)
                 {
                     inputPathList.Add(track.SubClips[subclipIndex].AssetPath);
                 }
@@ -1826,9 +1823,9 @@ namespace WELSATROModel
             // Tempfile cleanup if exception is thrown
             List<string> tempPathList = new List<String>(); 
 
-            ReadOnlyCollection<IPDNSubTrack> aosts = AudioSubTracks;
+            ReadOnlyCollection<IPDNSubTrack> audioSubTracks = AudioSubTracks;
             m_extractAudioStage = 0;
-            if (0 == aosts.Count)
+            if (0 == audioSubTracks.Count)
             {
                 PLogUtil.PDatedLog("Media error for {0}: no subtracks have audio", Name);
                 return WELSATROMediaError.MediaNotPrepared;
@@ -1840,7 +1837,7 @@ namespace WELSATROModel
                 // the ith i/p file stuck in the ith time slot
                 List<String> extractTempPathList;
                 bool isWav = false; 
-                if (aosts.Count > 1)
+                if (audioSubTracks.Count > 1)
                 {
                     m_totalExtractAudioStages = 2;
 
@@ -1856,7 +1853,7 @@ namespace WELSATROModel
                 else
                 {
                     extractTempPathList = new List<string>();
-                    IPDNSubTrack sourceSubTrack = aosts[0];
+                    IPDNSubTrack sourceSubTrack = audioSubTracks[0];
                     foreach (IPDNSubClip sc in sourceSubTrack.SubClips)
                     {
                         extractTempPathList.Add(sc.AssetPath);
@@ -1920,10 +1917,10 @@ namespace WELSATROModel
                 String outputPath = System.IO.Path.GetTempFileName(); 
                 tempPathList.Add(outputPath); 
 
-                int index = (int)(48000/MediaBin.Project.AudioDecimationFactor); 
+                int decimatedSampleRate = (int)(48000/MediaBin.Project.AudioDecimationFactor); 
 
                 // Warn if insufficient free space
-                Int64 sz = (Int64)Math.Ceiling(CMTime.CMTimeGetSeconds(MediaDuration) * index * 2); 
+                Int64 sz = (Int64)Math.Ceiling(CMTime.CMTimeGetSeconds(MediaDuration) * decimatedSampleRate * 2); 
                       
                 if (!WELSATROUtil.HasFreeSpaceForPath(outputPath, sz))
                 {
@@ -1932,7 +1929,7 @@ namespace WELSATROModel
                 }
 
                 DorteNia.AudioExtracter ae = new DorteNia.AudioExtracter(); 
-                int ExtractRC = ae.Extract(extractTempPathList, outputPath, index, false, progressDelegate);
+                int ExtractRC = ae.Extract(extractTempPathList, outputPath, decimatedSampleRate, false, progressDelegate);
                 if (0 != ExtractRC)
                 {
                     PLogUtil.PDatedLog("Media error for {0}: audio extraction returned {1}", Name, ExtractRC);
@@ -2008,8 +2005,7 @@ namespace WELSATROModel
                     return false;
                 }
 
-                Int32 rc = 0;
-                rc = LevelAudioWrapper.level(WELSATROUtil.UTF8BytesFromString(sourcePath),
+                Int32 rc = LevelAudioWrapper.level(WELSATROUtil.UTF8BytesFromString(sourcePath),
                     WELSATROUtil.UTF8BytesFromString(tempFilePath), new PrileFen.DotNetWrappers.ProgressDelegate(OnLevelAudioProgress));
 
                 fSucceeded = (0 == rc);
@@ -2692,7 +2688,7 @@ namespace WELSATROModel
                             CheckAudioChannelsVersusBin();
                             if ((1 != this.ClipDuration.value) || (1 != this.ClipDuration.timescale))
                             {
-                                if ((this.ClipDurationSeconds < 5) && (Warnings.Count == 0))
+                                if ((this.ClipDurationSeconds < WELSATROConstants.kShortClipDurationSecs) && (Warnings.Count == 0))
                                 {
                                     WarningAdd("Short duration clip");
                                 }

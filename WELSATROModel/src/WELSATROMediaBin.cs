@@ -36,7 +36,7 @@ namespace WELSATROModel
     public class WELSATROMediaBin : WELSATROObservableObject, IDeserializationCallback, IPDNMediaBin, INotifyPropertyChanged, INotifyCollectionChanged, IDisposable
     {
         #region Constructor & setup
-        public enum BinNamePrefixType { Auto, Take, TakeSet, kBinNamePrefixCamera = Auto, kBinNamePrefixTake = Take }
+        public enum BinNamePrefixType { Auto, Take, TakeSet }
 
 
         /// <summary>
@@ -540,7 +540,7 @@ namespace WELSATROModel
             {
                 if (FrameRate == null) // Assume anything for which the framerate is not specified is NTSC
                 {
-                    return FramePeriodForFrameRate(29.97002997002997);
+                    return FramePeriodForFrameRate(WELSATROProjectConst.kWELSATRODefaultFrameRate);
                 }
 
                 return FramePeriodForFrameRate(FrameRate.Value);

@@ -679,8 +679,8 @@ namespace WELSATROModel
                     // Calculate time used, start time is relative to media start.
 
                     CMTime startUsingClipGroup = CMTime.CMTimeAdd(SubTrack.Media.StartUsingClipGroup, CMTime.CMTimeSubtract(subClipStart, subTrackStart));
-                    CMTime endUsingClipGroup = CMTime.CMTimeSubtract(subClipEnd, subClipStart);
-                    m_TimeRangeUsingClipGroup = new CMTimeRange (startUsingClipGroup, endUsingClipGroup);
+                    CMTime durationUsingClipGroup = CMTime.CMTimeSubtract(subClipEnd, subClipStart);
+                    m_TimeRangeUsingClipGroup = new CMTimeRange (startUsingClipGroup, durationUsingClipGroup);
                 }
             }
         }
@@ -1200,7 +1200,7 @@ namespace WELSATROModel
                 if (!SubTrack.Media.FrameRate.HasValue)
                 {
                     // default to 29.97 fps
-                    double frameRateDefaultValue = 29.97002997002997;
+                    double frameRateDefaultValue = WELSATROProjectConst.kWELSATRODefaultFrameRate;
                     if (Properties.FrameRate(ref frameRateDefaultValue))
                     {
                         SubTrack.Media.FrameRate = frameRateDefaultValue;
