@@ -1,8 +1,7 @@
-using System;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
+using System.Diagnostics;
+using System.Windows.Documents;
 
 namespace IXRERA
 {
@@ -14,21 +13,24 @@ namespace IXRERA
         public About()
         {
             InitializeComponent();
-
-            string versionString = "Version ";
-            versionString += AppInfo.Version();
-            labelVersion.Content = versionString;
+            var version = "Version ";
+            version += AppInfo.Version();
+            labelVersion.Content = version;
         }
 
+        /// <summary>
+        /// A mouse press anywhere on the window dismisses it.
+        /// </summary>
         protected override void OnMouseDown(MouseButtonEventArgs e)
         {
-                this.Close();
+            Close();
         }
 
         private void Hyperlink_Click(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start((sender as Hyperlink).NavigateUri.AbsoluteUri);
-          Close();
+            // Opens the link's address with the shell's default handler, then closes the window.
+            Process.Start((sender as Hyperlink).NavigateUri.AbsoluteUri);
+            Close();
         }
     }
 }

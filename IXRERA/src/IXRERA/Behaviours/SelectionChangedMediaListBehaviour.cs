@@ -1,21 +1,28 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interactivity;
+namespace IXRERA.Behaviours
+{
+    using System.Windows.Controls;
+    using System.Windows.Interactivity;
 
-namespace IXRERA.Behaviours {
-	class SelectionChangedMediaListBehaviour : Behavior<ListBox> {
-		protected override void OnAttached () {
-			base.OnAttached ();
-			AssociatedObject.SelectionChanged += new SelectionChangedEventHandler (AssociatedObject_SelectionChanged);
-		}
+    class SelectionChangedMediaListBehaviour : Behavior<ListBox>
+    {
+        protected override void OnAttached()
+        {
+            base.OnAttached();
 
-		void AssociatedObject_SelectionChanged (object sender, SelectionChangedEventArgs e) {
+            // Paired with the removal in OnDetaching; without it the list box would keep this
+            // behaviour alive after detach.
+            this.AssociatedObject.SelectionChanged += this.AssociatedObject_SelectionChanged;
+        }
 
-		}
+        void AssociatedObject_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+        }
 
-		protected override void OnDetaching () {
-			AssociatedObject.SelectionChanged -= new SelectionChangedEventHandler (AssociatedObject_SelectionChanged);
-			base.OnDetaching ();
-		}
-	}
+        protected override void OnDetaching()
+        {
+            this.AssociatedObject.SelectionChanged -= this.AssociatedObject_SelectionChanged;
+
+            base.OnDetaching();
+        }
+    }
 }

@@ -1,31 +1,45 @@
-using System.Windows;
-using System.Windows.Interactivity;
-using GalaSoft.MvvmLight.Messaging;
-using IXRERA.Dialogs;
-using IXRERAViewModel;
-using IXRERAViewModel.Messages;
-
 namespace IXRERA.Behaviours
 {
+    using System.Windows;
+    using System.Windows.Interactivity;
+
+    using GalaSoft.MvvmLight.Messaging;
+
+    using IXRERA.Dialogs;
+    using IXRERAViewModel.Messages;
+
+    /// <summary>
+    /// Shows the sequence-selection dialog, bound to the message content, whenever a
+    /// SequenceSelectionMessage arrives while attached.
+    /// </summary>
     class SequenceSelectionBehavior : Behavior<FrameworkElement>
     {
-        private IMessenger messenger = Messenger.Default;
+        private readonly IMessenger messenger = Messenger.Default;
 
         protected override void OnAttached()
         {
             base.OnAttached();
-            messenger.Register<SequenceSelectionMessage>(this, DisplayDialog);
+
+            this.messenger.Register<SequenceSelectionMessage>(this, this.DisplayDialog);
         }
 
         protected override void OnDetaching()
         {
-            messenger.Unregister<SequenceSelectionMessage>(this, DisplayDialog);
+            this.messenger.Unregister<SequenceSelectionMessage>(this, this.DisplayDialog);
+
             base.OnDetaching();
         }
 
-        private void DisplayDialog(SequenceSelectionMessage msg)
+        void DisplayDialog(SequenceSelectionMessage msg)
         {
-            SequenceSelectionDialog dlg = new SequenceSelectionDialog {Owner = Application.Current.MainWindow, DataContext = msg.Content, WindowStartupLocation = WindowStartupLocation.CenterOwner};
+            var dlg = new SequenceSelectionDialog
+            {
+                Owner = Application.Current.MainWindow,
+                DataContext = msg.Content,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            };
+
+            // Modal; the dialog result is not read and nothing is passed back to the sender.
             dlg.ShowDialog();
         }
     }

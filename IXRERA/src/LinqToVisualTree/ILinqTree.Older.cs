@@ -1,10 +1,9 @@
 using System.Collections.Generic;
+using System.Collections;
+using System.Windows;
 
 namespace LinqToVisualTree
 {
-    /// <summary>
-    /// A tree node that exposes its parent and its child nodes.
-    /// </summary>
     public interface ILinqTree<T>
     {
         IEnumerable<T> Children();
