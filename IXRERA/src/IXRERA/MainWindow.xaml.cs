@@ -278,8 +278,8 @@ namespace IXRERA {
                             }
 
                             string theMsg = String.Format("PluralEyes terminated unexpectedly while {0} had unsaved changes.\r\n\r\nWould you like to re-open {1} with the changes applied?", fileInfo, fileRef);
-                            MessageBoxResult result2 = System.Windows.MessageBox.Show(theMsg, "PluralEyes 3.5: Restore Unsaved Changes", MessageBoxButton.YesNo, MessageBoxImage.Question);
-                            if (result2 == MessageBoxResult.Yes)
+                            MessageBoxResult restoreResult = System.Windows.MessageBox.Show(theMsg, "PluralEyes 3.5: Restore Unsaved Changes", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                            if (restoreResult == MessageBoxResult.Yes)
                             {
                                 viewModelRoot.RestoreAutoSaves(restorePaths);
                             }
@@ -582,8 +582,8 @@ namespace IXRERA {
 
         private void OnSyncCompleted(ProjectItemModel project, bool syncSuccess)
         {
-            IXRERAViewModelRoot locator = GetLocator().MainViewModel;
-            bool analyticsEnabled = locator.AnalyticsEnabled;
+            IXRERAViewModelRoot viewModelRoot = GetLocator().MainViewModel;
+            bool analyticsEnabled = viewModelRoot.AnalyticsEnabled;
             if (!analyticsEnabled || !AnalyticsActive || !syncSuccess) { return; }
 
             string importTypeStr = "unknown";
