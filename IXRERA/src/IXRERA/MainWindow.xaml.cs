@@ -47,8 +47,7 @@ namespace IXRERA {
         #region -- Accessors --
         public IXRERAViewModelLocator GetLocator()
         {
-            IXRERAViewModelLocator locator = (IXRERAViewModelLocator)this.Resources["locator"];
-            return locator;
+            return (IXRERAViewModelLocator)this.Resources["locator"];
         }
         #endregion -- Accessors --
 
@@ -301,7 +300,7 @@ namespace IXRERA {
 
             // Display welcome window if the user hasn't previously chosen to not show it
             var hideWelcomePref = viewModelRoot.Preferences.GetValueForKey<BoolAsObject>("HideWelcome");
-            if (hideWelcomePref == null || !(bool)hideWelcomePref.Value)
+            if (hideWelcomePref == null || !hideWelcomePref.Value)
             {
                 OnOpenWelcomeWindow(viewModelRoot);
             }
@@ -390,7 +389,7 @@ namespace IXRERA {
 
             AnalyticsWrapper.Analytics_Event_Export(
                 WELSATROUtil.UTF8BytesFromString(targetAppCSV),
-                (double)(project.ExportDuration),
+                project.ExportDuration,
                 WELSATROUtil.UTF8BytesFromString(featureUsage));
         }
 
@@ -638,7 +637,7 @@ namespace IXRERA {
                 numUserAudioBins,
                 numUserAudioClips,
                 WELSATROUtil.UTF8BytesFromString(audioExtensions),
-                (int)project.Source.ClipGroups.Count,   // total number of final fully-syncd clips
+                project.Source.ClipGroups.Count,   // total number of final fully-syncd clips
                 numUserAudioClipsDriftCorrection,
                 CMTimeManaged.CMTime.CMTimeGetSeconds(project.Source.Duration) / 60.0,
                 CMTimeManaged.CMTime.CMTimeGetSeconds(project.Source.TotalMediaDuration()) / 60.0,

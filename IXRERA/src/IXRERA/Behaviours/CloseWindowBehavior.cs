@@ -37,8 +37,7 @@ namespace IXRERA.Behaviours
 		void CloseWindow(CloseWindowMessage msg)
 		{
 			// The behaviour must be attached to a Window itself.
-			var w = (AssociatedObject as Window);
-			w.Close();
+			(AssociatedObject as Window).Close();
 		}
     }
 }

@@ -24,8 +24,7 @@ namespace IXRERA.Behaviours {
 		    dlg.ShowDialog();
             if (msg.Content.Preferences != null && msg.Content.PreferenceKey != null)
 		    {
-                var b = new BoolAsObject(dlg.HideHelpCheckBox.IsChecked.Value);
-		        msg.Content.Preferences.SetValueForKey(b, msg.Content.PreferenceKey);
+		        msg.Content.Preferences.SetValueForKey(new BoolAsObject(dlg.HideHelpCheckBox.IsChecked.Value), msg.Content.PreferenceKey);
             }
 		}
 	}
