@@ -468,7 +468,7 @@ namespace PluralEyesEdius
                     debugLogStr += "\nCLR version : " + Environment.Version.ToString();
                     LogMessage(debugLogStr);
                 }
-                string str2 = string.Empty;
+                string hardwareLogStr = string.Empty;
                 // Adds one CPUINFO line per processor that reports a non-empty processorID.
                 ManagementClass mc = new ManagementClass("win32_processor");
                 ManagementObjectCollection moc = mc.GetInstances();
@@ -476,34 +476,34 @@ namespace PluralEyesEdius
                 {
                     if (mo.Properties["processorID"].Value.ToString().Length != 0)
                     {
-                        str2 += "\nCPUINFO: ";
-                        str2 += mo.Properties["processorID"].Value.ToString();
+                        hardwareLogStr += "\nCPUINFO: ";
+                        hardwareLogStr += mo.Properties["processorID"].Value.ToString();
                     }
                 }
                 {
                     ManagementClass mcSystem = new ManagementClass("Win32_ComputerSystem");
 
-                    ManagementObjectCollection moc0 = mcSystem.GetInstances();
-                    foreach (ManagementObject mo in moc0)
+                    ManagementObjectCollection mocSystem = mcSystem.GetInstances();
+                    foreach (ManagementObject mo in mocSystem)
                     {
                         string manufacturer = mo.Properties["Manufacturer"].Value.ToString();
                         if (manufacturer != "")
                         {
-                            str2 += "\nmanufacturer: " + manufacturer;
+                            hardwareLogStr += "\nmanufacturer: " + manufacturer;
                         }
                         string model = mo.Properties["Model"].Value.ToString();
                         if (model != "")
                         {
-                            str2 += "\nModel: " + model;
+                            hardwareLogStr += "\nModel: " + model;
                         }
                         string systemType = mo.Properties["SystemType"].Value.ToString();
                         if (systemType != "")
                         {
-                            str2 += "\nSystemType: " + systemType;
+                            hardwareLogStr += "\nSystemType: " + systemType;
                         }
                     }
 
-                    LogMessage(str2);
+                    LogMessage(hardwareLogStr);
                 }
             }
             catch { }
@@ -774,9 +774,9 @@ namespace PluralEyesEdius
         private void buttonAbout_Click(object sender, RoutedEventArgs e)
         {
             LogMessage("About Button Clicked\n");
-            Window2 Help = new Window2();
-            Help.Owner = this;  //so child can be centered right over the main window
-            Help.ShowDialog();  //blocks until close, so gettingg reference to main window to disable it is a bit gratuitous
+            Window2 about = new Window2();
+            about.Owner = this;  //so child can be centered right over the main window
+            about.ShowDialog();  //blocks until close, so gettingg reference to main window to disable it is a bit gratuitous
         }
 
 
@@ -803,9 +803,9 @@ namespace PluralEyesEdius
                     dlg.Filter = "FCP export file (.xml)|*.xml";
 
                     // Display SaveFileDialog by calling ShowDialog method 
-                    Nullable<bool> result2 = dlg.ShowDialog();
+                    Nullable<bool> saveResult = dlg.ShowDialog();
                     // Get the selected file name
-                    if (result2 == false) { return; }
+                    if (saveResult == false) { return; }
                     path = dlg.FileName;
                 }
             }
