@@ -833,10 +833,8 @@ namespace PluralEyesEdius
 
                 labelStage.Content = "Opening...";
 
-                string srcFile = sInFileName;
-
                 // read, parse, and display information
-                m_Xmeml = MGDFCPOM.MGXmeml.Read(srcFile);
+                m_Xmeml = MGDFCPOM.MGXmeml.Read(sInFileName);
                 // Runs on every file load. Its empty catch means a failure while collecting
                 // details, such as a WMI property with no value, only cuts the log short.
                 EnvironmentLog();
