@@ -47,8 +47,7 @@ namespace IXRERA {
         #region -- Accessors --
         public IXRERAViewModelLocator GetLocator()
         {
-            IXRERAViewModelLocator locator = (IXRERAViewModelLocator)this.Resources["locator"];
-            return locator;
+            return (IXRERAViewModelLocator)this.Resources["locator"];
         }
         #endregion -- Accessors --
 
@@ -278,8 +277,8 @@ namespace IXRERA {
                             }
 
                             string theMsg = String.Format("PluralEyes terminated unexpectedly while {0} had unsaved changes.\r\n\r\nWould you like to re-open {1} with the changes applied?", fileInfo, fileRef);
-                            MessageBoxResult result2 = System.Windows.MessageBox.Show(theMsg, "PluralEyes 3.5: Restore Unsaved Changes", MessageBoxButton.YesNo, MessageBoxImage.Question);
-                            if (result2 == MessageBoxResult.Yes)
+                            MessageBoxResult restoreResult = System.Windows.MessageBox.Show(theMsg, "PluralEyes 3.5: Restore Unsaved Changes", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                            if (restoreResult == MessageBoxResult.Yes)
                             {
                                 viewModelRoot.RestoreAutoSaves(restorePaths);
                             }
@@ -301,7 +300,7 @@ namespace IXRERA {
 
             // Display welcome window if the user hasn't previously chosen to not show it
             var hideWelcomePref = viewModelRoot.Preferences.GetValueForKey<BoolAsObject>("HideWelcome");
-            if (hideWelcomePref == null || !(bool)hideWelcomePref.Value)
+            if (hideWelcomePref == null || !hideWelcomePref.Value)
             {
                 OnOpenWelcomeWindow(viewModelRoot);
             }
@@ -390,7 +389,7 @@ namespace IXRERA {
 
             AnalyticsWrapper.Analytics_Event_Export(
                 WELSATROUtil.UTF8BytesFromString(targetAppCSV),
-                (double)(project.ExportDuration),
+                project.ExportDuration,
                 WELSATROUtil.UTF8BytesFromString(featureUsage));
         }
 
@@ -582,8 +581,8 @@ namespace IXRERA {
 
         private void OnSyncCompleted(ProjectItemModel project, bool syncSuccess)
         {
-            IXRERAViewModelRoot locator = GetLocator().MainViewModel;
-            bool analyticsEnabled = locator.AnalyticsEnabled;
+            IXRERAViewModelRoot viewModelRoot = GetLocator().MainViewModel;
+            bool analyticsEnabled = viewModelRoot.AnalyticsEnabled;
             if (!analyticsEnabled || !AnalyticsActive || !syncSuccess) { return; }
 
             string importTypeStr = "unknown";
@@ -638,7 +637,7 @@ namespace IXRERA {
                 numUserAudioBins,
                 numUserAudioClips,
                 WELSATROUtil.UTF8BytesFromString(audioExtensions),
-                (int)project.Source.ClipGroups.Count,   // total number of final fully-syncd clips
+                project.Source.ClipGroups.Count,   // total number of final fully-syncd clips
                 numUserAudioClipsDriftCorrection,
                 CMTimeManaged.CMTime.CMTimeGetSeconds(project.Source.Duration) / 60.0,
                 CMTimeManaged.CMTime.CMTimeGetSeconds(project.Source.TotalMediaDuration()) / 60.0,
