@@ -929,10 +929,10 @@ namespace PE3Vegas8
               // The new tracks take the next indices after the existing ones. They are added to
               // the project only when events must be moved.
               int nextTrackNo = _vegas.Project.Tracks.Count;
-              Track muteOverideVideoTrack = new VideoTrack(nextTrackNo, "Moved Events");
-              Track muteOverideAudioTrack = new AudioTrack(nextTrackNo + 1, "Moved Events");
+              Track movedEventsVideoTrack = new VideoTrack(nextTrackNo, "Moved Events");
+              Track movedEventsAudioTrack = new AudioTrack(nextTrackNo + 1, "Moved Events");
               Timecode lastStart = zero;
-              List<TrackEvent> allEventVec = new List<TrackEvent>();
+              List<TrackEvent> movedEvents = new List<TrackEvent>();
               if (bTruncateEventsBeforeZero)
               {
                   StringBuilder messageText = new StringBuilder("Because an event is locked, ");
@@ -951,13 +951,13 @@ namespace PE3Vegas8
 
                 messageText.Append("some other events will need to be moved to a new track.\n\n");
                 messageText.Append("Press OK to allow these changes, or Cancel to discard the sync results");
-                DialogResult truncateConfirm = MessageBox.Show(messageText.ToString(), "Event Changes", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation);
-                if (truncateConfirm == DialogResult.Cancel)
+                DialogResult moveConfirm = MessageBox.Show(messageText.ToString(), "Event Changes", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation);
+                if (moveConfirm == DialogResult.Cancel)
                 {
                   throw new MyException("Cancelled");
                 }
-                _vegas.Project.Tracks.Add(muteOverideVideoTrack);
-                _vegas.Project.Tracks.Add(muteOverideAudioTrack);
+                _vegas.Project.Tracks.Add(movedEventsVideoTrack);
+                _vegas.Project.Tracks.Add(movedEventsAudioTrack);
               }
               LogStringB(LogTimestamp() + "Moving/truncating events: start\n");
               foreach (ReachableSet rs in thisPartition.members)
@@ -980,13 +980,13 @@ namespace PE3Vegas8
                         {
                           if (member.IsVideo())
                           {
-                            member.Copy(muteOverideVideoTrack, lastStart);
-                            allEventVec.Add(member);
+                            member.Copy(movedEventsVideoTrack, lastStart);
+                            movedEvents.Add(member);
                           }
                           if (member.IsAudio())
                           {
-                            member.Copy(muteOverideAudioTrack, lastStart);
-                            allEventVec.Add(member);
+                            member.Copy(movedEventsAudioTrack, lastStart);
+                            movedEvents.Add(member);
                           }
                         }
 
@@ -995,13 +995,13 @@ namespace PE3Vegas8
                       {
                         if (evnt.IsVideo())
                         {
-                          evnt.Copy(muteOverideVideoTrack, lastStart);
-                          allEventVec.Add(evnt);
+                          evnt.Copy(movedEventsVideoTrack, lastStart);
+                          movedEvents.Add(evnt);
                         }
                         if (evnt.IsAudio())
                         {
-                          evnt.Copy(muteOverideAudioTrack, lastStart);
-                          allEventVec.Add(evnt);
+                          evnt.Copy(movedEventsAudioTrack, lastStart);
+                          movedEvents.Add(evnt);
                         }
                       }
                       // Marked clips are dropped from the group after this loop, so the
@@ -1037,7 +1037,7 @@ namespace PE3Vegas8
                   // cannot change during foreach.
                   sg.members.RemoveAll(delegate(Clip C) { return C.markedForDeletion; });
                   // Originals of copied events are removed from whichever track still holds them.
-                  foreach (TrackEvent thisEvent in allEventVec)
+                  foreach (TrackEvent thisEvent in movedEvents)
                   {
                     foreach (Track thisTrack in _vegas.Project.Tracks)
                     {
