@@ -632,10 +632,10 @@ namespace PE3Vegas8
 
           LogStringB(LogTimestamp() + "IXRERA: start\n");
           // Example: C:\p\show.veg becomes C:\p\show_pe3.txt.
-          string results2 = Path.Combine(Path.GetDirectoryName(_vegas.Project.FilePath), Path.GetFileNameWithoutExtension(_vegas.Project.FilePath) + "_pe3.txt");
+          string resultsToPath = Path.Combine(Path.GetDirectoryName(_vegas.Project.FilePath), Path.GetFileNameWithoutExtension(_vegas.Project.FilePath) + "_pe3.txt");
           string resultPath = String.Empty;
 
-          StreamWriter sw = new StreamWriter(results2);
+          StreamWriter sw = new StreamWriter(resultsToPath);
           sw.Write(_resultsToString);
           sw.Flush();
           sw.Close();
@@ -646,7 +646,7 @@ namespace PE3Vegas8
             string moduleFolder = Path.GetDirectoryName(moduleLocation);
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = moduleFolder + Path.DirectorySeparatorChar + "IXRERA.EXE";
-            startInfo.Arguments = "-Vegas " + "\"" + results2 + "\"";
+            startInfo.Arguments = "-Vegas " + "\"" + resultsToPath + "\"";
             // Redirecting standard output requires UseShellExecute to be false.
             startInfo.RedirectStandardOutput = true;
             startInfo.UseShellExecute = false;
