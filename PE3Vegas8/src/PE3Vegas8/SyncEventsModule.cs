@@ -1069,13 +1069,13 @@ namespace PE3Vegas8
                 if (sg.members.Count != 0)
                 {
                   String newLabel;
-                  bool bOldSingleEvent;
+                  bool bAddMarker;
 
                   if (sg.members.Count == 1)
                   {
                     // In a run of consecutive single-clip groups, only the first one gets an
                     // "unsynced" marker.
-                    bOldSingleEvent = (!bLastGroupSingleEvent);
+                    bAddMarker = (!bLastGroupSingleEvent);
                     newLabel = "pluraleyes unsynced";
                     bLastGroupSingleEvent = true;
                   }
@@ -1085,9 +1085,9 @@ namespace PE3Vegas8
                     // after a group with several clips, so the numbers stay consecutive.
                     newLabel = "pluraleyes " + (groupCount).ToString("D3");
                     bLastGroupSingleEvent = false;
-                    bOldSingleEvent = true;
+                    bAddMarker = true;
                   }
-                  if (bOldSingleEvent)
+                  if (bAddMarker)
                   {
                     Timecode markerPosition = delta;
                     // Markers are clamped to 0 because a shifted group can start before the
