@@ -173,10 +173,10 @@ namespace PE3Vegas8
     }
 
 
-    public void DoRender(string fileName, Renderer rndr, RenderTemplate rndrTemplate, Timecode start, Timecode length)
+    public void DoRender(string fileName, Renderer renderer, RenderTemplate renderTemplate, Timecode start, Timecode length)
     {
       LogStringB(LogTimestamp() + "Rendering to: " + fileName + "\n");
-      RenderStatus result = _vegas.Render(fileName, rndrTemplate, start, length);
+      RenderStatus result = _vegas.Render(fileName, renderTemplate, start, length);
 
       // A cancelled render throws CancelException, which the command handler reports as a cancel
       // rather than an error.
@@ -193,9 +193,9 @@ namespace PE3Vegas8
       errorMessage.Append("\n    file name: ");
       errorMessage.Append(fileName);
       errorMessage.Append("\n    Renderer: ");
-      errorMessage.Append(rndr.FileTypeName);
+      errorMessage.Append(renderer.FileTypeName);
       errorMessage.Append("\n    Template: ");
-      errorMessage.Append(rndrTemplate.Name);
+      errorMessage.Append(renderTemplate.Name);
       errorMessage.Append("\n    Start Time: ");
       errorMessage.Append(start);
       errorMessage.Append("\n    Length: ");
