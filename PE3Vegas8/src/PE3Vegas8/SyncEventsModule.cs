@@ -312,9 +312,9 @@ namespace PE3Vegas8
     ///  returns true if successful
     /// </summary>
     /// <param name="evnt"></param>
-    /// <param name="retval"></param>
+    /// <param name="id"></param>
     /// <returns></returns>
-    private bool GetId(TrackEvent evnt, ref Guid retval)
+    private bool GetId(TrackEvent evnt, ref Guid id)
     {
       // Events without this key return false here. Guid(byte[]) throws unless exactly 16 bytes are
       // stored.
@@ -327,7 +327,7 @@ namespace PE3Vegas8
         return false;
       }
 
-      retval = new Guid(b);
+      id = new Guid(b);
       return true;
     }
 
