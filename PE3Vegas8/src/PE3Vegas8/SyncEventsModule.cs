@@ -276,9 +276,8 @@ namespace PE3Vegas8
     public string GetBasePath(string fullPath)
     {
       FileInfo f = new FileInfo(fullPath);
-      string tempString = f.DirectoryName;
       // The result always ends in exactly one backslash.
-      return tempString.TrimEnd('\\') + "\\";
+      return f.DirectoryName.TrimEnd('\\') + "\\";
     }
 
     /// <summary>
@@ -570,10 +569,8 @@ namespace PE3Vegas8
                   resultsTo.Append(eventNtscString + "\n");
                   resultsTo.AppendFormat("{0}\n", eventTimebase);
 
-                  long eventStartFrameTemp, eventEndFrameTemp,
-                    inPointTemp, outPointTemp, startFrameTemp, endFrameTemp;
+                  long inPointTemp, outPointTemp, startFrameTemp, endFrameTemp;
                   GetInOutPoints(evnt, out inPointTemp, out outPointTemp);
-                  GetStartEndPoints(evnt, out eventStartFrameTemp, out eventEndFrameTemp);
                   // The in and out points are in frames and are counted from the start of the
                   // source file, including any subclip start.
                   resultsTo.AppendFormat("{0}\n", inPointTemp);
@@ -1096,8 +1093,7 @@ namespace PE3Vegas8
                     {
                       markerPosition = zero;
                     }
-                    Marker marker1 = new Marker(markerPosition, newLabel);
-                    markers.Add(marker1);
+                    markers.Add(new Marker(markerPosition, newLabel));
                   }
 
                   int eventCount = 0;
