@@ -173,10 +173,10 @@ namespace PE3Vegas8
     }
 
 
-    public void DoRender(string fileName, Renderer rndr, RenderTemplate rndrTemplate, Timecode start, Timecode length)
+    public void DoRender(string fileName, Renderer renderer, RenderTemplate renderTemplate, Timecode start, Timecode length)
     {
       LogStringB(LogTimestamp() + "Rendering to: " + fileName + "\n");
-      RenderStatus result = _vegas.Render(fileName, rndrTemplate, start, length);
+      RenderStatus result = _vegas.Render(fileName, renderTemplate, start, length);
 
       // A cancelled render throws CancelException, which the command handler reports as a cancel
       // rather than an error.
@@ -193,9 +193,9 @@ namespace PE3Vegas8
       errorMessage.Append("\n    file name: ");
       errorMessage.Append(fileName);
       errorMessage.Append("\n    Renderer: ");
-      errorMessage.Append(rndr.FileTypeName);
+      errorMessage.Append(renderer.FileTypeName);
       errorMessage.Append("\n    Template: ");
-      errorMessage.Append(rndrTemplate.Name);
+      errorMessage.Append(renderTemplate.Name);
       errorMessage.Append("\n    Start Time: ");
       errorMessage.Append(start);
       errorMessage.Append("\n    Length: ");
@@ -276,9 +276,8 @@ namespace PE3Vegas8
     public string GetBasePath(string fullPath)
     {
       FileInfo f = new FileInfo(fullPath);
-      string tempString = f.DirectoryName;
       // The result always ends in exactly one backslash.
-      return tempString.TrimEnd('\\') + "\\";
+      return f.DirectoryName.TrimEnd('\\') + "\\";
     }
 
     /// <summary>
@@ -312,9 +311,9 @@ namespace PE3Vegas8
     ///  returns true if successful
     /// </summary>
     /// <param name="evnt"></param>
-    /// <param name="retval"></param>
+    /// <param name="id"></param>
     /// <returns></returns>
-    private bool GetId(TrackEvent evnt, ref Guid retval)
+    private bool GetId(TrackEvent evnt, ref Guid id)
     {
       // Events without this key return false here. Guid(byte[]) throws unless exactly 16 bytes are
       // stored.
@@ -327,7 +326,7 @@ namespace PE3Vegas8
         return false;
       }
 
-      retval = new Guid(b);
+      id = new Guid(b);
       return true;
     }
 
@@ -570,10 +569,8 @@ namespace PE3Vegas8
                   resultsTo.Append(eventNtscString + "\n");
                   resultsTo.AppendFormat("{0}\n", eventTimebase);
 
-                  long eventStartFrameTemp, eventEndFrameTemp,
-                    inPointTemp, outPointTemp, startFrameTemp, endFrameTemp;
+                  long inPointTemp, outPointTemp, startFrameTemp, endFrameTemp;
                   GetInOutPoints(evnt, out inPointTemp, out outPointTemp);
-                  GetStartEndPoints(evnt, out eventStartFrameTemp, out eventEndFrameTemp);
                   // The in and out points are in frames and are counted from the start of the
                   // source file, including any subclip start.
                   resultsTo.AppendFormat("{0}\n", inPointTemp);
@@ -632,10 +629,10 @@ namespace PE3Vegas8
 
           LogStringB(LogTimestamp() + "IXRERA: start\n");
           // Example: C:\p\show.veg becomes C:\p\show_pe3.txt.
-          string results2 = Path.Combine(Path.GetDirectoryName(_vegas.Project.FilePath), Path.GetFileNameWithoutExtension(_vegas.Project.FilePath) + "_pe3.txt");
+          string resultsToPath = Path.Combine(Path.GetDirectoryName(_vegas.Project.FilePath), Path.GetFileNameWithoutExtension(_vegas.Project.FilePath) + "_pe3.txt");
           string resultPath = String.Empty;
 
-          StreamWriter sw = new StreamWriter(results2);
+          StreamWriter sw = new StreamWriter(resultsToPath);
           sw.Write(_resultsToString);
           sw.Flush();
           sw.Close();
@@ -646,7 +643,7 @@ namespace PE3Vegas8
             string moduleFolder = Path.GetDirectoryName(moduleLocation);
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = moduleFolder + Path.DirectorySeparatorChar + "IXRERA.EXE";
-            startInfo.Arguments = "-Vegas " + "\"" + results2 + "\"";
+            startInfo.Arguments = "-Vegas " + "\"" + resultsToPath + "\"";
             // Redirecting standard output requires UseShellExecute to be false.
             startInfo.RedirectStandardOutput = true;
             startInfo.UseShellExecute = false;
@@ -929,10 +926,10 @@ namespace PE3Vegas8
               // The new tracks take the next indices after the existing ones. They are added to
               // the project only when events must be moved.
               int nextTrackNo = _vegas.Project.Tracks.Count;
-              Track muteOverideVideoTrack = new VideoTrack(nextTrackNo, "Moved Events");
-              Track muteOverideAudioTrack = new AudioTrack(nextTrackNo + 1, "Moved Events");
+              Track movedEventsVideoTrack = new VideoTrack(nextTrackNo, "Moved Events");
+              Track movedEventsAudioTrack = new AudioTrack(nextTrackNo + 1, "Moved Events");
               Timecode lastStart = zero;
-              List<TrackEvent> allEventVec = new List<TrackEvent>();
+              List<TrackEvent> movedEvents = new List<TrackEvent>();
               if (bTruncateEventsBeforeZero)
               {
                   StringBuilder messageText = new StringBuilder("Because an event is locked, ");
@@ -951,13 +948,13 @@ namespace PE3Vegas8
 
                 messageText.Append("some other events will need to be moved to a new track.\n\n");
                 messageText.Append("Press OK to allow these changes, or Cancel to discard the sync results");
-                DialogResult truncateConfirm = MessageBox.Show(messageText.ToString(), "Event Changes", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation);
-                if (truncateConfirm == DialogResult.Cancel)
+                DialogResult moveConfirm = MessageBox.Show(messageText.ToString(), "Event Changes", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation);
+                if (moveConfirm == DialogResult.Cancel)
                 {
                   throw new MyException("Cancelled");
                 }
-                _vegas.Project.Tracks.Add(muteOverideVideoTrack);
-                _vegas.Project.Tracks.Add(muteOverideAudioTrack);
+                _vegas.Project.Tracks.Add(movedEventsVideoTrack);
+                _vegas.Project.Tracks.Add(movedEventsAudioTrack);
               }
               LogStringB(LogTimestamp() + "Moving/truncating events: start\n");
               foreach (ReachableSet rs in thisPartition.members)
@@ -980,13 +977,13 @@ namespace PE3Vegas8
                         {
                           if (member.IsVideo())
                           {
-                            member.Copy(muteOverideVideoTrack, lastStart);
-                            allEventVec.Add(member);
+                            member.Copy(movedEventsVideoTrack, lastStart);
+                            movedEvents.Add(member);
                           }
                           if (member.IsAudio())
                           {
-                            member.Copy(muteOverideAudioTrack, lastStart);
-                            allEventVec.Add(member);
+                            member.Copy(movedEventsAudioTrack, lastStart);
+                            movedEvents.Add(member);
                           }
                         }
 
@@ -995,13 +992,13 @@ namespace PE3Vegas8
                       {
                         if (evnt.IsVideo())
                         {
-                          evnt.Copy(muteOverideVideoTrack, lastStart);
-                          allEventVec.Add(evnt);
+                          evnt.Copy(movedEventsVideoTrack, lastStart);
+                          movedEvents.Add(evnt);
                         }
                         if (evnt.IsAudio())
                         {
-                          evnt.Copy(muteOverideAudioTrack, lastStart);
-                          allEventVec.Add(evnt);
+                          evnt.Copy(movedEventsAudioTrack, lastStart);
+                          movedEvents.Add(evnt);
                         }
                       }
                       // Marked clips are dropped from the group after this loop, so the
@@ -1037,7 +1034,7 @@ namespace PE3Vegas8
                   // cannot change during foreach.
                   sg.members.RemoveAll(delegate(Clip C) { return C.markedForDeletion; });
                   // Originals of copied events are removed from whichever track still holds them.
-                  foreach (TrackEvent thisEvent in allEventVec)
+                  foreach (TrackEvent thisEvent in movedEvents)
                   {
                     foreach (Track thisTrack in _vegas.Project.Tracks)
                     {
@@ -1069,13 +1066,13 @@ namespace PE3Vegas8
                 if (sg.members.Count != 0)
                 {
                   String newLabel;
-                  bool bOldSingleEvent;
+                  bool bAddMarker;
 
                   if (sg.members.Count == 1)
                   {
                     // In a run of consecutive single-clip groups, only the first one gets an
                     // "unsynced" marker.
-                    bOldSingleEvent = (!bLastGroupSingleEvent);
+                    bAddMarker = (!bLastGroupSingleEvent);
                     newLabel = "pluraleyes unsynced";
                     bLastGroupSingleEvent = true;
                   }
@@ -1085,9 +1082,9 @@ namespace PE3Vegas8
                     // after a group with several clips, so the numbers stay consecutive.
                     newLabel = "pluraleyes " + (groupCount).ToString("D3");
                     bLastGroupSingleEvent = false;
-                    bOldSingleEvent = true;
+                    bAddMarker = true;
                   }
-                  if (bOldSingleEvent)
+                  if (bAddMarker)
                   {
                     Timecode markerPosition = delta;
                     // Markers are clamped to 0 because a shifted group can start before the
@@ -1096,8 +1093,7 @@ namespace PE3Vegas8
                     {
                       markerPosition = zero;
                     }
-                    Marker marker1 = new Marker(markerPosition, newLabel);
-                    markers.Add(marker1);
+                    markers.Add(new Marker(markerPosition, newLabel));
                   }
 
                   int eventCount = 0;
