@@ -63,22 +63,22 @@ namespace IXRERA.MPC
                 case MediaAction.Stop:
                     Stop();
                     break;
-                case MediaAction.Previous_1_frame:
+                case MediaAction.PreviousFrame:
                     PlayPreviousFrame();
                     break;
-                case MediaAction.Next_1_frame:
+                case MediaAction.NextFrame:
                     PlayNextFrame();
                     break;
-                case MediaAction.Previous_1_second:
+                case MediaAction.PreviousSecond:
                     PlayPreviousSecond();
                     break;
-                case MediaAction.Next_1_second:
+                case MediaAction.NextSecond:
                     PlayNextSecond();
                     break;
-                case MediaAction.SpeedDown:
+                case MediaAction.DecreasePlayRate:
                     DecreasePlayRate();
                     break;
-                case MediaAction.SpeedUp:
+                case MediaAction.IncreasePlayRate:
                     IncreasePlayRate();
                     break;
                 default:

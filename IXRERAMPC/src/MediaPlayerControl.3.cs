@@ -165,7 +165,7 @@ namespace IXRERA.MPC
             if (mediaPlayer != null)
             {
                 mediaPlayer.Play();
-                this.MediaState = IXRERA.MPC.MediaState.Play;
+                this.MediaState = IXRERA.MPC.MediaState.Playing;
                 var btnPlayPause = this.buttonPlayStop;
                 // The button text is a symbol glyph; ";" and "4" are the two states set by Play
                 // and Stop.
@@ -178,7 +178,7 @@ namespace IXRERA.MPC
             if (mediaPlayer != null)
             {
                 mediaPlayer.Stop();
-                this.MediaState = IXRERA.MPC.MediaState.Stop;
+                this.MediaState = IXRERA.MPC.MediaState.Stopped;
             }
             // Position and waveform are reset even when there is no player.
             this.MediaPosition = new TimeSpan(0);

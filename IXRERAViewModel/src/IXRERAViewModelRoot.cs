@@ -426,7 +426,7 @@ namespace IXRERAViewModel
                     if (currentProject != null)
                     {
                         currentProject.PropertyChanged -= OnProjectPropertyChanged;
-                        if (currentProject.MediaState == IXRERA.MPC.MediaState.Play)
+                        if (currentProject.MediaState == IXRERA.MPC.MediaState.Playing)
                         {
                             currentProject.TimelinePlayerViewModel.pause();
                         }        

@@ -2049,10 +2049,10 @@ namespace IXRERAViewModel
             {
                 if (null == TimelinePlayerViewModel)
                 {
-                    return IXRERA.MPC.MediaState.Paused;
+                    return IXRERA.MPC.MediaState.Stopped;
                 }
                 return TimelinePlayerViewModel.IsPlaying ? 
-                    IXRERA.MPC.MediaState.Playing : IXRERA.MPC.MediaState.Paused;
+                    IXRERA.MPC.MediaState.Playing : IXRERA.MPC.MediaState.Stopped;
             }
         }
 

@@ -21,8 +21,8 @@ namespace IXRERA.MPC.Behaviours
 
         void AssociatedObject_Click(object sender, RoutedEventArgs e)
         {
-            // MediaAction.First never gets sent; the if/else always replaces it.
-            MediaAction modifier = MediaAction.First;
+            // MediaAction.None never gets sent; the if/else always replaces it.
+            MediaAction modifier = MediaAction.None;
             MediaPlayerControl player = UIHelper.GetMediaPlayerControl(sender as FrameworkElement);
             MediaState currentState = player.MediaState;
             if (currentState == MediaState.Locked)

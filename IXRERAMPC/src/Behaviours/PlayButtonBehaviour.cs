@@ -25,9 +25,9 @@ namespace IXRERA.MPC.Behaviours
             // state read below.
             MediaPlayerControl player = UIHelper.GetMediaPlayerControl(sender as FrameworkElement);
             // The initial value is never sent; the if/else always replaces it.
-            MediaAction modifier = MediaAction.First;
+            MediaAction modifier = MediaAction.None;
             MediaState currentState = player.MediaState;
-            if (currentState == MediaState.Play)
+            if (currentState == MediaState.Playing)
                 modifier = MediaAction.Pause;
             else
                 modifier = MediaAction.Play;

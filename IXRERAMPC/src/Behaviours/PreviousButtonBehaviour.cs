@@ -21,9 +21,9 @@ namespace IXRERA.MPC.Behaviours
 
         void AssociatedObject_Click(object sender, RoutedEventArgs e)
         {
-            // MediaAction.First is only a placeholder; both branches below overwrite it before the
+            // MediaAction.None is only a placeholder; both branches below overwrite it before the
             // send.
-            MediaAction modifier = MediaAction.First;
+            MediaAction modifier = MediaAction.None;
             MediaPlayerControl player = UIHelper.GetMediaPlayerControl(sender as FrameworkElement);
             MediaState currentState = player.MediaState;
             if (currentState == MediaState.Locked)

@@ -20,15 +20,6 @@ namespace IXRERA.MPC
         MoveNextSlide,
         MovePreviousPage,
         MovePreviousSlide,
-
-        // names the other parts use
-        First = None,
-        Previous_1_frame = PreviousFrame,
-        Next_1_frame = NextFrame,
-        Previous_1_second = PreviousSecond,
-        Next_1_second = NextSecond,
-        SpeedDown = DecreasePlayRate,
-        SpeedUp = IncreasePlayRate
     }
 
 }

@@ -9,11 +9,6 @@ namespace IXRERA.MPC
         Playing,
         Close,
         Locked,
-
-        // names the other parts use
-        Play = Playing,
-        Paused = Stopped,
-        Stop = Stopped
     }
 
 }
