@@ -1246,7 +1246,7 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return;
 
-            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.GoNextFrame);
+            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.NextFrame);
         }
 
         private void PrevFrame()
@@ -1254,7 +1254,7 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return;
 
-            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.GoPrevFrame);
+            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.PreviousFrame);
         }
 
         private void NextSecond()
@@ -1262,7 +1262,7 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return;
 
-            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.GoNextSecond);
+            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.NextSecond);
         }
 
         private void PrevSecond()
@@ -1270,7 +1270,7 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return;
 
-            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.GoPrevSecond);
+            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.PreviousSecond);
         }
 
         private void NextClipEdge()
@@ -1278,7 +1278,7 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return;
  
-            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.GoNextClipEdge);
+            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.NextClipEdge);
         }
 
         private void PrevClipEdge()
@@ -1286,7 +1286,7 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return;
  
-            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.GoPrevClipEdge);
+            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.PreviousClipEdge);
         }
 
         private void NextUnsyncedClipEdge()
@@ -1294,7 +1294,7 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return;
  
-            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.GoNextUnSyncedClipEdge);
+            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.NextUnsyncedClipEdge);
         }
 
         private void PrevUnsyncedClipEdge()
@@ -1302,7 +1302,7 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return;
  
-            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.GoPrevUnSyncedClipEdge);
+            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.PreviousUnsyncedClipEdge);
         }
 
         private void FirstFrame()
@@ -1310,7 +1310,7 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return;
 
-            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.GoB);
+            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.FirstFrame);
         }
 
         private void LastFrame()
@@ -1318,7 +1318,7 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return;
 
-            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.GoE);
+            CurrentProject.TimelineModel.ApplyTimelineAction(TimelineControl.Messages.Actions.LastFrame);
         }
 
         private void TimelineZoomPlus()

@@ -532,7 +532,7 @@ namespace IXRERAViewModel
                     }
 
                     // signal the timelinetrack to set the state of the Associate Media IsSelected with this change
-                    MediaSelectMessage msm = new MediaSelectMessage(Source.UUID, value ? MediaSelectMessage.ActionType.SelectMultiple : MediaSelectMessage.ActionType.UnselectMedia);
+                    MediaSelectMessage msm = new MediaSelectMessage(Source.UUID, value ? MediaSelectMessage.ActionType.Select : MediaSelectMessage.ActionType.Delete);
                     Messenger.Default.Send<MediaSelectMessage>(msm, ParentBin.ParentProject.Source); // targetted only TL
                 }
             }

@@ -1391,7 +1391,7 @@ namespace IXRERAViewModel
                 {
                     if (medium == mediaItem)
                     {
-                        if (MediaSelectMessage.ActionType.kMediaRemoveFromSelection == msg.Action)
+                        if (MediaSelectMessage.ActionType.Delete == msg.Action)
                             medium.IsMultiSelected = false;
                         else
                         {
@@ -1451,13 +1451,13 @@ namespace IXRERAViewModel
 
         private void PreviousUnsyncedClip()
         {
-            var msg = new TimelineActionMessage(Actions.Timeline_PreviousUnsynced);
+            var msg = new TimelineActionMessage(Actions.PreviousUnsyncedClipEdge);
             Messenger.Default.Send<TimelineActionMessage>(msg, Source);
         }
 
         private void NextUnsyncedClip()
         {
-            var msg = new TimelineActionMessage(Actions.Timeline_NextUnsynced);
+            var msg = new TimelineActionMessage(Actions.NextUnsyncedClipEdge);
             Messenger.Default.Send<TimelineActionMessage>(msg, Source);
         }
 
@@ -1837,7 +1837,7 @@ namespace IXRERAViewModel
                 return null;
             var state = SaveTimelineState(true);
             IsSynchronizing = true;
-            var syncMsg = new SyncStateChanged(TimelineControl.Messages.SyncState.InProgress);
+            var syncMsg = new SyncStateChanged(TimelineControl.Messages.SyncState.Running);
             Messenger.Default.Send<SyncStateChanged>(syncMsg, Source);
             var worker = new PrileFen.WELSATROBackgroundWorker();
             worker.DoWork += OnSyncProject;
@@ -2380,7 +2380,7 @@ namespace IXRERAViewModel
             Source.RaiseTimelineUpdateCompleted();
             foreach (var medium in selectedClips)
             {
-                var msg = new ClipMoveMessage(ClipMoveMessage.MoveTypes.CLIP_MOVE_SLIDE, medium);
+                var msg = new ClipMoveMessage(ClipMoveMessage.MoveTypes.clipMove, medium);
                 Messenger.Default.Send<ClipMoveMessage>(msg, Source);
             }
             return new ClipMoveInfo(moveInfo.MediaUUIDs, moveInfo.FramePeriod, moveInfo.Frames, clipGroupStartTimes);
@@ -2720,7 +2720,7 @@ namespace IXRERAViewModel
             if (!CanTimelineFit())
                 return null;
             double scale = TimelineModel.PixelsPerSecond;
-            var msg = new TimelineActionMessage(Actions.Timeline_FitToSize);
+            var msg = new TimelineActionMessage(Actions.Fit);
             Messenger.Default.Send<TimelineActionMessage>(msg, Source);
             return scale;
         }

@@ -4,11 +4,9 @@ namespace TimelineControl.Messages
 {
   public class ClipMoveMessage
   {
-    // a nudge of selected clips (CLIP_MOVE_SLIDE) is a clip move
     public enum MoveTypes
     {
       clipMove,
-      CLIP_MOVE_SLIDE = clipMove,
     }
 
     public ClipMoveMessage(MoveTypes moveType, IPDNMedia media)

@@ -7,6 +7,5 @@ namespace TimelineControl.Messages
     Cancelled,
     Reset,
     Error,
-    InProgress = Running,
   }
 }
