@@ -81,7 +81,6 @@ namespace IXRERA.MPC
             }
 
             IXRERA.WaveformControl.WaveformItemModel waveformItemModel = new IXRERA.WaveformControl.WaveformItemModel();
-            waveformItemModel = new IXRERA.WaveformControl.WaveformItemModel();
             waveformItemModel.audioTrackIndex = 0;
             waveformItemModel.drawFrameLines = false;
             waveformItemModel.frameRate = currentProject.Source.FrameRate;
@@ -166,10 +165,9 @@ namespace IXRERA.MPC
             {
                 mediaPlayer.Play();
                 this.MediaState = IXRERA.MPC.MediaState.Playing;
-                var btnPlayPause = this.buttonPlayStop;
                 // The button text is a symbol glyph; ";" and "4" are the two states set by Play
                 // and Stop.
-                btnPlayPause.Content = ";";
+                this.buttonPlayStop.Content = ";";
             }
         }
 
@@ -184,8 +182,7 @@ namespace IXRERA.MPC
             this.MediaPosition = new TimeSpan(0);
             this.ResetWaveform();
 
-            var btnPlayPause = this.buttonPlayStop;
-            btnPlayPause.Content = "4";
+            this.buttonPlayStop.Content = "4";
         }
 
         public void PlayPreviousFrame()
@@ -207,19 +204,18 @@ namespace IXRERA.MPC
             if (this.MediaNaturalDuration.HasTimeSpan)
             {
                 TimeSpan zero = new TimeSpan(0);
-                // 10000000 ticks is one second; the result is clamped at zero.
-                TimeSpan temp = this.MediaPosition - new TimeSpan(10000000);
+                // One second back; the result is clamped at zero.
+                TimeSpan temp = this.MediaPosition - new TimeSpan(TimeSpan.TicksPerSecond);
                 this.MediaPosition = (temp > zero) ? temp : zero;
             }
         }
 
         public void PlayNextSecond()
         {
-            Duration duration = this.MediaNaturalDuration;
-            if (duration.HasTimeSpan)
+            if (this.MediaNaturalDuration.HasTimeSpan)
             {
                 TimeSpan totalDuration = this.MediaNaturalDuration.TimeSpan;
-                TimeSpan temp = this.MediaPosition + new TimeSpan(10000000);
+                TimeSpan temp = this.MediaPosition + new TimeSpan(TimeSpan.TicksPerSecond);
                 // Clamped to the natural duration, so stepping past the end lands exactly on it.
                 this.MediaPosition = (temp < totalDuration) ? temp : totalDuration;
             }
@@ -232,10 +228,7 @@ namespace IXRERA.MPC
             {
                 this.CurrentPlayRateIndex--;
 
-                double newSpeedRatio = PlayRateOptions[this.CurrentPlayRateIndex];
-                {
-                    this.MediaPlayRate = newSpeedRatio;
-                }
+                this.MediaPlayRate = PlayRateOptions[this.CurrentPlayRateIndex];
             }
         }
 
@@ -246,10 +239,7 @@ namespace IXRERA.MPC
             {
                 this.CurrentPlayRateIndex++;
 
-                double newSpeedRatio = PlayRateOptions[this.CurrentPlayRateIndex];
-                {
-                    this.MediaPlayRate = newSpeedRatio;
-                }
+                this.MediaPlayRate = PlayRateOptions[this.CurrentPlayRateIndex];
             }
         }
     }

@@ -80,8 +80,7 @@ namespace IXRERA.MPC
 
                 // The playhead is taken in seconds, converted to whole milliseconds and cast to
                 // int, so fractions below 1 ms are lost.
-                TimeSpan timeSpan = new TimeSpan(0, 0, 0, 0, (int)(newValue.TimelineModel.PlayHeadPositionSeconds * 1000));
-                thisControl.TimelinePosition = timeSpan;
+                thisControl.TimelinePosition = new TimeSpan(0, 0, 0, 0, (int)(newValue.TimelineModel.PlayHeadPositionSeconds * 1000));
             }
 
         }
@@ -155,8 +154,7 @@ namespace IXRERA.MPC
             {
                 if (thisControl.mediaPlayer != null && !thisControl.isMediaPositionSetByTimer)
                 {
-                    TimeSpan timeSpan = (TimeSpan)e.NewValue;
-                    thisControl.mediaPlayer.MediaPosition = timeSpan;
+                    thisControl.mediaPlayer.MediaPosition = (TimeSpan)e.NewValue;
                 }
 
                 // The unforced redraw is subject to the movement threshold.
