@@ -49,11 +49,8 @@ namespace IXRERA.MPC.ValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            double ret = 0;
             // Goes through text, so the value must format as a TimeSpan; "00:00:02" gives 2000.
-            ret = System.TimeSpan.Parse(value.ToString()).TotalMilliseconds;
-                
-            return ret;
+            return System.TimeSpan.Parse(value.ToString()).TotalMilliseconds;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
