@@ -280,24 +280,24 @@ namespace TimelineControl
 
             m_IsNTSC = WELSATROUtil.isNTSC(FrameRate, ref m_FrameRate);
 
-            double slothCount = (FullWidthSeconds * time.timescale) / time.value;
+            double frameCount = (FullWidthSeconds * time.timescale) / time.value;
 
-            int sloths = 0;
-            int text = 0;
+            int framesPerTick = 0;
+            int ticksPerText = 0;
             double pixelsPerFrame = 1;
-            CalculateSpacings(ref sloths, ref text, ref pixelsPerFrame);
-            double space = sloths * pixelsPerFrame;
+            CalculateSpacings(ref framesPerTick, ref ticksPerText, ref pixelsPerFrame);
+            double space = framesPerTick * pixelsPerFrame;
             PFramesToTextTransformer getText = new PFramesToTextTransformer(m_FrameRate, m_IsNTSC, DisplayFrameNumber);
 
             var ts = new ObservableCollection<TimelineTick>();
 
-            double n = Math.Max(slothCount, RulerWidth / pixelsPerFrame);
-            for (int i = 0; i < n; i += sloths)
+            double n = Math.Max(frameCount, RulerWidth / pixelsPerFrame);
+            for (int i = 0; i < n; i += framesPerTick)
             {
-                if (0 == i % (text * sloths))
+                if (0 == i % (ticksPerText * framesPerTick))
                 {
-                    string numvals = getText.ToString(i);
-                    ts.Add(new TimelineTick(numvals, space));
+                    string label = getText.ToString(i);
+                    ts.Add(new TimelineTick(label, space));
                 }
                 else
                     ts.Add(new TimelineTick(null, space));
@@ -408,8 +408,8 @@ namespace TimelineControl
                                     RaisePropertyChanged("PlayHeadMargin");
                                     var positionInfo = new Messages.TimelinePositionInfo(
                                          this, PlayHeadPositionSeconds);
-                                    var dta = new Messages.TimelinePositionChanged(positionInfo);
-                                    Messenger.Default.Send<Messages.TimelinePositionChanged>(dta, Project);
+                                    var positionChangedMessage = new Messages.TimelinePositionChanged(positionInfo);
+                                    Messenger.Default.Send<Messages.TimelinePositionChanged>(positionChangedMessage, Project);
 
                                     PostTimelinePositionDetail(PlayHeadPositionSeconds);
                                 }
@@ -604,8 +604,8 @@ namespace TimelineControl
         void PixelsPerSecond_Update()
         {
             double adjTimelineZoom = 1 - (0.9 * TimelineZoomAdjust); // number between 0 & 1... where 1 is max zoom and 0 is min zoom
-            double oneHourWidth = FullWidthSeconds * adjTimelineZoom;
-            PixelsPerSecond = (RulerWidth) / oneHourWidth;
+            double visibleSeconds = FullWidthSeconds * adjTimelineZoom;
+            PixelsPerSecond = (RulerWidth) / visibleSeconds;
         }
 
         double m_dPixelsPerSecond = 1.0;
