@@ -195,8 +195,7 @@ namespace TimelineControl
         {
             get
             {
-                double scaledOffsetPixels = OffsetPixels;
-                return new Thickness(scaledOffsetPixels, 4, 0, 4);
+                return new Thickness(OffsetPixels, 4, 0, 4);
             }
         }
 

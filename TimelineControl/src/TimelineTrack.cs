@@ -165,8 +165,7 @@ namespace TimelineControl
                     trackSegment.Gain_dB = value;
                 }
                 {
-                    double dbGainNew = value;
-                    associatedBin.Gain_dB = dbGainNew;
+                    associatedBin.Gain_dB = value;
                     RaisePropertyChanged("Gain_Db");
                 }
             }
@@ -243,8 +242,7 @@ namespace TimelineControl
         {
             get
             {
-                bool trackControlsVisible = (0 != this.associatedBin.Project.TotalClips());
-                return trackControlsVisible;
+                return (0 != this.associatedBin.Project.TotalClips());
             }
         }
 

@@ -242,8 +242,7 @@ namespace TimelineControl
         {
             get
             {
-                double secondsWidth = Math.Max(Duration() * (1 + (0.05 * 2)), 1);
-                return secondsWidth;
+                return Math.Max(Duration() * (1 + (0.05 * 2)), 1);
             }
         }
 
@@ -266,8 +265,7 @@ namespace TimelineControl
             get
             {
                 CMTime time = Project.FramePeriod;
-                double fps = (double)time.timescale / time.value;
-                return fps;
+                return (double)time.timescale / time.value;
             }
         }
 
@@ -596,8 +594,7 @@ namespace TimelineControl
         {
             get
             {
-                double result = PixelsPerSecond * PtsPerPixel;
-                return result;
+                return PixelsPerSecond * PtsPerPixel;
             }
         }
 
@@ -630,9 +627,7 @@ namespace TimelineControl
         {
             get
             {
-                var framesPerSecond = FrameRate;
-                var pixelsPerFrame = PixelsPerSecond / framesPerSecond;
-                return pixelsPerFrame;
+                return PixelsPerSecond / FrameRate;
             }
         }
 
@@ -877,7 +872,7 @@ namespace TimelineControl
                         ScrollVerticalToSelectedTracks(true, false);
                         PLogUtil.PDatedLogMs("TrackSelectedTop Done Scrolling");
                         var msg = new Messages.TrackSelectMessage(
-                           0, // top
+                           Messages.TrackSelectMessage.TrackDisplayID.PrimaryTracks, // top
                            m_trackSelectedTop.associatedBin.Index,
                            this);
                         Messenger.Default.Send<Messages.TrackSelectMessage>(msg, Project);
@@ -904,7 +899,7 @@ namespace TimelineControl
                     {
                         ScrollVerticalToSelectedTracks(false, true);
                         var msg = new Messages.TrackSelectMessage(
-                           1, // bottom
+                           Messages.TrackSelectMessage.TrackDisplayID.SecondaryTracks, // bottom
                            m_trackSelectedBottom.associatedBin.Index,
                            this);
                         Messenger.Default.Send<Messages.TrackSelectMessage>(msg, Project);
@@ -1046,12 +1041,12 @@ namespace TimelineControl
 
         void HandleTrackSelectMessage(Messages.TrackSelectMessage msg)
         {
-            int index = (int)msg.TrackSelected;
+            int index = msg.TrackSelected;
             if (msg.LocalSender == this) return;
             if (0 > index || Tracks == null || index >= Tracks.Count) return;
-            if (msg.Display == 0) // top
+            if (msg.Display == Messages.TrackSelectMessage.TrackDisplayID.PrimaryTracks) // top
                 TrackSelectedTop = Tracks[index];
-            else if (msg.Display == 1) // bottom
+            else if (msg.Display == Messages.TrackSelectMessage.TrackDisplayID.SecondaryTracks) // bottom
                 TrackSelectedBottom = Tracks[index];
             RefreshAudioMix(false);
         }
