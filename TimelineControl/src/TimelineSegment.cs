@@ -449,7 +449,7 @@ namespace TimelineControl
                     
 
                     // DRAW LINES INTO DRAWING VISUAL (this will be used to create a bitmap)
-                    DrawingVisual drawingVisual = new MyDrawingVisual();
+                    DrawingVisual drawingVisual = new DrawingVisual();
                     
                     DrawingContext drawingContext = drawingVisual.RenderOpen();
 
