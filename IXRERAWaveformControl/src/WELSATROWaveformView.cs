@@ -192,8 +192,8 @@ namespace IXRERA.WaveformControl
             minMaxBuffer = DrawLineInCollection(pixelWidth, pixelHeight, media, audioTrackIndex, timeRange, frameRate, gain_dB,
                                                 minMaxBuffer, drawFrameLines, true, drawLineContext, lineBuffer, out progressText);
             // Draw on top of UI canvas contents
-            Brush DarkGreyBrush = (Brush)new SolidColorBrush(Color.FromRgb(101, 101, 101));
-            Brush LightBlueBrush = (Brush)new SolidColorBrush(Color.FromRgb(66, 138, 201));
+            Brush DarkGreyBrush = new SolidColorBrush(Color.FromRgb(101, 101, 101));
+            Brush LightBlueBrush = new SolidColorBrush(Color.FromRgb(66, 138, 201));
             
             foreach (LineSpec line in lineBuffer)
             {
@@ -313,7 +313,7 @@ namespace IXRERA.WaveformControl
                 LineSpec.ColorSelection drawingColor = LineSpec.ColorSelection.Grey;
             
                 bool silence = false;
-                for (ulong k = 0; k < ((IPDNMinMaxBuffer)minMaxBuffer).count; k++)
+                for (ulong k = 0; k < minMaxBuffer.count; k++)
                 {
                     if (drawLineContext != null)
                     {
@@ -491,7 +491,7 @@ namespace IXRERA.WaveformControl
                 
                 double playheadPositionInFrames = Math.Round(playheadInSeconds * frameRate);
                 double adjustedPositionSeconds = playheadPositionInFrames / frameRate;
-                playheadPosition = CMTime.CMTimeMakeWithSeconds(adjustedPositionSeconds, (int)mediaBin.FramePeriod.timescale);
+                playheadPosition = CMTime.CMTimeMakeWithSeconds(adjustedPositionSeconds, mediaBin.FramePeriod.timescale);
             }
             
             // The playHeadPosition is at the center of the screen, so have to offset from there
