@@ -4,9 +4,9 @@ namespace GESTimeLinePlayerMKIV.QueueObjects
     {
         public double Position;
 
-        public TrackSeekMessage(double m_position)
+        public TrackSeekMessage(double position)
         {
-            Position = m_position;
+            Position = position;
         }
     }
 }
