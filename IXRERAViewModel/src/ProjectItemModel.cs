@@ -1390,7 +1390,7 @@ namespace IXRERAViewModel
                 {
                     if (medium == mediaItem)
                     {
-                        if (MediaSelectMessage.ActionType.kMediaRemoveFromSelection == msg.Action)
+                        if (MediaSelectMessage.ActionType.Delete == msg.Action)
                             medium.IsMultiSelected = false;
                         else
                         {
@@ -1450,13 +1450,13 @@ namespace IXRERAViewModel
 
         private void PreviousUnsyncedClip()
         {
-            var msg = new TimelineActionMessage(Actions.Timeline_PreviousUnsynced);
+            var msg = new TimelineActionMessage(Actions.PreviousUnsyncedClipEdge);
             Messenger.Default.Send<TimelineActionMessage>(msg, Source);
         }
 
         private void NextUnsyncedClip()
         {
-            var msg = new TimelineActionMessage(Actions.Timeline_NextUnsynced);
+            var msg = new TimelineActionMessage(Actions.NextUnsyncedClipEdge);
             Messenger.Default.Send<TimelineActionMessage>(msg, Source);
         }
 
@@ -1835,7 +1835,7 @@ namespace IXRERAViewModel
                 return null;
             var state = SaveTimelineState(true);
             IsSynchronizing = true;
-            var syncMsg = new SyncStateChanged(TimelineControl.Messages.SyncState.InProgress);
+            var syncMsg = new SyncStateChanged(TimelineControl.Messages.SyncState.Running);
             Messenger.Default.Send<SyncStateChanged>(syncMsg, Source);
             var worker = new PrileFen.WELSATROBackgroundWorker();
             worker.DoWork += OnSyncProject;
@@ -2047,10 +2047,10 @@ namespace IXRERAViewModel
             {
                 if (null == TimelinePlayerViewModel)
                 {
-                    return IXRERA.MPC.MediaState.Paused;
+                    return IXRERA.MPC.MediaState.Stopped;
                 }
                 return TimelinePlayerViewModel.IsPlaying ? 
-                    IXRERA.MPC.MediaState.Playing : IXRERA.MPC.MediaState.Paused;
+                    IXRERA.MPC.MediaState.Playing : IXRERA.MPC.MediaState.Stopped;
             }
         }
 
@@ -2377,7 +2377,7 @@ namespace IXRERAViewModel
             Source.RaiseTimelineUpdateCompleted();
             foreach (var medium in selectedClips)
             {
-                var msg = new ClipMoveMessage(ClipMoveMessage.MoveTypes.CLIP_MOVE_SLIDE, medium);
+                var msg = new ClipMoveMessage(ClipMoveMessage.MoveTypes.clipMove, medium);
                 Messenger.Default.Send<ClipMoveMessage>(msg, Source);
             }
             return new ClipMoveInfo(moveInfo.MediaUUIDs, moveInfo.FramePeriod, moveInfo.Frames, clipGroupStartTimes);
@@ -2717,7 +2717,7 @@ namespace IXRERAViewModel
             if (!CanTimelineFit())
                 return null;
             double scale = TimelineModel.PixelsPerSecond;
-            var msg = new TimelineActionMessage(Actions.Timeline_FitToSize);
+            var msg = new TimelineActionMessage(Actions.Fit);
             Messenger.Default.Send<TimelineActionMessage>(msg, Source);
             return scale;
         }

@@ -195,8 +195,7 @@ namespace TimelineControl
         {
             get
             {
-                double scaledOffsetPixels = OffsetPixels;
-                return new Thickness(scaledOffsetPixels, 4, 0, 4);
+                return new Thickness(OffsetPixels, 4, 0, 4);
             }
         }
 
@@ -450,7 +449,7 @@ namespace TimelineControl
                     
 
                     // DRAW LINES INTO DRAWING VISUAL (this will be used to create a bitmap)
-                    DrawingVisual drawingVisual = new MyDrawingVisual();
+                    DrawingVisual drawingVisual = new DrawingVisual();
                     
                     DrawingContext drawingContext = drawingVisual.RenderOpen();
 

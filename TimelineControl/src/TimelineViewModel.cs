@@ -242,8 +242,7 @@ namespace TimelineControl
         {
             get
             {
-                double secondsWidth = Math.Max(Duration() * (1 + (0.05 * 2)), 1);
-                return secondsWidth;
+                return Math.Max(Duration() * (1 + (0.05 * 2)), 1);
             }
         }
 
@@ -266,8 +265,7 @@ namespace TimelineControl
             get
             {
                 CMTime time = Project.FramePeriod;
-                double fps = (double)time.timescale / time.value;
-                return fps;
+                return (double)time.timescale / time.value;
             }
         }
 
@@ -280,24 +278,24 @@ namespace TimelineControl
 
             m_IsNTSC = WELSATROUtil.isNTSC(FrameRate, ref m_FrameRate);
 
-            double slothCount = (FullWidthSeconds * time.timescale) / time.value;
+            double frameCount = (FullWidthSeconds * time.timescale) / time.value;
 
-            int sloths = 0;
-            int text = 0;
+            int framesPerTick = 0;
+            int ticksPerText = 0;
             double pixelsPerFrame = 1;
-            CalculateSpacings(ref sloths, ref text, ref pixelsPerFrame);
-            double space = sloths * pixelsPerFrame;
+            CalculateSpacings(ref framesPerTick, ref ticksPerText, ref pixelsPerFrame);
+            double space = framesPerTick * pixelsPerFrame;
             PFramesToTextTransformer getText = new PFramesToTextTransformer(m_FrameRate, m_IsNTSC, DisplayFrameNumber);
 
             var ts = new ObservableCollection<TimelineTick>();
 
-            double n = Math.Max(slothCount, RulerWidth / pixelsPerFrame);
-            for (int i = 0; i < n; i += sloths)
+            double n = Math.Max(frameCount, RulerWidth / pixelsPerFrame);
+            for (int i = 0; i < n; i += framesPerTick)
             {
-                if (0 == i % (text * sloths))
+                if (0 == i % (ticksPerText * framesPerTick))
                 {
-                    string numvals = getText.ToString(i);
-                    ts.Add(new TimelineTick(numvals, space));
+                    string label = getText.ToString(i);
+                    ts.Add(new TimelineTick(label, space));
                 }
                 else
                     ts.Add(new TimelineTick(null, space));
@@ -408,8 +406,8 @@ namespace TimelineControl
                                     RaisePropertyChanged("PlayHeadMargin");
                                     var positionInfo = new Messages.TimelinePositionInfo(
                                          this, PlayHeadPositionSeconds);
-                                    var dta = new Messages.TimelinePositionChanged(positionInfo);
-                                    Messenger.Default.Send<Messages.TimelinePositionChanged>(dta, Project);
+                                    var positionChangedMessage = new Messages.TimelinePositionChanged(positionInfo);
+                                    Messenger.Default.Send<Messages.TimelinePositionChanged>(positionChangedMessage, Project);
 
                                     PostTimelinePositionDetail(PlayHeadPositionSeconds);
                                 }
@@ -596,16 +594,15 @@ namespace TimelineControl
         {
             get
             {
-                double result = PixelsPerSecond * PtsPerPixel;
-                return result;
+                return PixelsPerSecond * PtsPerPixel;
             }
         }
 
         void PixelsPerSecond_Update()
         {
             double adjTimelineZoom = 1 - (0.9 * TimelineZoomAdjust); // number between 0 & 1... where 1 is max zoom and 0 is min zoom
-            double oneHourWidth = FullWidthSeconds * adjTimelineZoom;
-            PixelsPerSecond = (RulerWidth) / oneHourWidth;
+            double visibleSeconds = FullWidthSeconds * adjTimelineZoom;
+            PixelsPerSecond = (RulerWidth) / visibleSeconds;
         }
 
         double m_dPixelsPerSecond = 1.0;
@@ -630,9 +627,7 @@ namespace TimelineControl
         {
             get
             {
-                var framesPerSecond = FrameRate;
-                var pixelsPerFrame = PixelsPerSecond / framesPerSecond;
-                return pixelsPerFrame;
+                return PixelsPerSecond / FrameRate;
             }
         }
 
@@ -877,7 +872,7 @@ namespace TimelineControl
                         ScrollVerticalToSelectedTracks(true, false);
                         PLogUtil.PDatedLogMs("TrackSelectedTop Done Scrolling");
                         var msg = new Messages.TrackSelectMessage(
-                           0, // top
+                           Messages.TrackSelectMessage.TrackDisplayID.PrimaryTracks, // top
                            m_trackSelectedTop.associatedBin.Index,
                            this);
                         Messenger.Default.Send<Messages.TrackSelectMessage>(msg, Project);
@@ -904,7 +899,7 @@ namespace TimelineControl
                     {
                         ScrollVerticalToSelectedTracks(false, true);
                         var msg = new Messages.TrackSelectMessage(
-                           1, // bottom
+                           Messages.TrackSelectMessage.TrackDisplayID.SecondaryTracks, // bottom
                            m_trackSelectedBottom.associatedBin.Index,
                            this);
                         Messenger.Default.Send<Messages.TrackSelectMessage>(msg, Project);
@@ -1046,12 +1041,12 @@ namespace TimelineControl
 
         void HandleTrackSelectMessage(Messages.TrackSelectMessage msg)
         {
-            int index = (int)msg.TrackSelected;
+            int index = msg.TrackSelected;
             if (msg.LocalSender == this) return;
             if (0 > index || Tracks == null || index >= Tracks.Count) return;
-            if (msg.Display == 0) // top
+            if (msg.Display == Messages.TrackSelectMessage.TrackDisplayID.PrimaryTracks) // top
                 TrackSelectedTop = Tracks[index];
-            else if (msg.Display == 1) // bottom
+            else if (msg.Display == Messages.TrackSelectMessage.TrackDisplayID.SecondaryTracks) // bottom
                 TrackSelectedBottom = Tracks[index];
             RefreshAudioMix(false);
         }
