@@ -101,8 +101,8 @@ namespace Tests
             return ui.Invoke(() =>
             {
                 var project = new WELSATROProject();
-                var cameras = new WELSATROMediaBin(project, WELSATROMediaType.Camera, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
-                var recorders = new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                var cameras = new WELSATROMediaBin(project, WELSATROMediaType.Video, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                var recorders = new WELSATROMediaBin(project, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
                 foreach (string path in cameraClips)
                     AddMedia(cameras, path);
                 AddMedia(recorders, recorder);
@@ -197,7 +197,7 @@ namespace Tests
         {
             WELSATROProject project = PreparedProject();
 
-            Assert.Equal(new[] { WELSATROMediaType.Camera, WELSATROMediaType.AudioRecorder }, project.MediaBins.Select(b => b.MediaType).ToArray());
+            Assert.Equal(new[] { WELSATROMediaType.Video, WELSATROMediaType.Audio }, project.MediaBins.Select(b => b.MediaType).ToArray());
             Assert.Equal(30000.0 / 1001, project.MediaBins[0].FrameRate.Value, 3);
             foreach (IPDNMedia m in project.MediaBins.SelectMany(b => b.MediaSet))
             {
@@ -325,9 +325,9 @@ namespace Tests
             ui.Invoke(() =>
             {
                 var project = new WELSATROProject();
-                new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                new WELSATROMediaBin(project, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
                 project.CollectionChanged += (sender, e) => indexes.Add(e.NewStartingIndex);
-                new WELSATROMediaBin(project, WELSATROMediaType.Camera, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                new WELSATROMediaBin(project, WELSATROMediaType.Video, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
             });
             Assert.Equal(new[] { 0 }, indexes);
         }
@@ -419,7 +419,7 @@ namespace Tests
             WELSATROProject project = ui.Invoke(() =>
             {
                 var p = new WELSATROProject();
-                var bin = new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                var bin = new WELSATROMediaBin(p, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
                 bin.DriftSlope = SyncMediaFixture.DriftRate;
                 AddMedia(bin, media.AacTake);
                 return p;
@@ -443,15 +443,15 @@ namespace Tests
             WELSATROProject project = ui.Invoke(() =>
             {
                 var p = new WELSATROProject();
-                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake, null), media.Recorder);
-                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake, null), media.SecondTake);
+                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake, null), media.Recorder);
+                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake, null), media.SecondTake);
                 return p;
             });
             AssertPrepared(project);
             // the second take was recorded after the first
             ui.Invoke(() => project.MediaBins[1].MediaSet[0].ClipGroup.Start = new CMTime(25 * 30000, 30000));
 
-            ui.Invoke(() => project.ConsolidateTakesForMediaType(WELSATROMediaType.AudioRecorder, null));
+            ui.Invoke(() => project.ConsolidateTakesForMediaType(WELSATROMediaType.Audio, null));
 
             IPDNMediaBin takeSet = project.MediaBins.Single();
             Assert.StartsWith("Take Set ", takeSet.Name);
@@ -477,7 +477,7 @@ namespace Tests
 
             WELSATROProject project = Assert.Single(projects);
             Assert.Equal((int)WELSATROImportType.kWELSATROImportVegas, project.ImportType);
-            Assert.Equal(new[] { WELSATROMediaType.Camera, WELSATROMediaType.AudioRecorder }, project.MediaBins.Select(b => b.MediaType).ToArray());
+            Assert.Equal(new[] { WELSATROMediaType.Video, WELSATROMediaType.Audio }, project.MediaBins.Select(b => b.MediaType).ToArray());
             Assert.Equal(new[] { "uuid-cam1", "uuid-cam2" }, project.MediaBins[0].MediaSet.Select(m => m.UUID));
             Assert.Equal(30000.0 / 1001, project.MediaBins[0].FrameRate.Value, 6);
 

@@ -30,7 +30,7 @@ namespace Tests
             IPDNMedia media = ui.Invoke(() =>
             {
                 var project = new WELSATROProject();
-                var bin = new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
+                var bin = new WELSATROMediaBin(project, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera, null);
                 IPDNMedia added = new WELSATROMedia(source: bin, primaryPath: path);
                 project.PrepareProject();
                 return added;

@@ -99,7 +99,7 @@ namespace IXRERAViewModel
       get { return _frameRateText; }
       internal set
       {
-        if (this.MediaType == WELSATROMediaType.kWELSATROMediaType_Video)
+        if (this.MediaType == WELSATROMediaType.Video)
         {
           _frameRateText = value; 
         }
@@ -113,7 +113,7 @@ namespace IXRERAViewModel
       get { return _audioSampleRateText; }
       internal set
       {
-        if (this.MediaType == WELSATROMediaType.kWELSATROMediaType_Audio)
+        if (this.MediaType == WELSATROMediaType.Audio)
         {
           _audioSampleRateText = value; 
         }
@@ -334,12 +334,12 @@ namespace IXRERAViewModel
 
     public bool IsAudio
     {
-      get { return (WELSATROMediaType.kWELSATROMediaType_Audio == this.MediaType); }
+      get { return (WELSATROMediaType.Audio == this.MediaType); }
     }
 
     public bool IsVideo
     {
-      get { return (WELSATROMediaType.kWELSATROMediaType_Video == this.MediaType); }
+      get { return (WELSATROMediaType.Video == this.MediaType); }
     }
 
     uint m_numberOfAudioChannels = 0;

@@ -1717,12 +1717,12 @@ namespace IXRERAViewModel
             WELSATROMediaBin.BinNamePrefixType subStr = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixCamera;
             int? newFileMediaBinIndex = null;
             int? firstIndexBin = null;
-            ReadOnlyCollection<string> supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.kMediaTypeAudio);
+            ReadOnlyCollection<string> supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.Audio);
 
             foreach (var path in newMediaInfo.PathList)
             {
                 string ext = System.IO.Path.GetExtension(path).ToLower();
-                mediaType = supportedAudioExtensions.Contains(ext) ? WELSATROMediaType.kMediaTypeAudio : WELSATROMediaType.kMediaTypeVideo;
+                mediaType = supportedAudioExtensions.Contains(ext) ? WELSATROMediaType.Audio : WELSATROMediaType.Video;
 
                 subStr = WELSATROMediaBin.BinNamePrefixType.kBinNamePrefixTake;
                 newFileMediaBinIndex = AddMediaBin(new BinCreationInfo(mediaType, subStr));
@@ -1790,9 +1790,9 @@ namespace IXRERAViewModel
             {
                 ProgressBarVisible = true;
                 ProgressText = "Consolidating video takes...";
-                Source.ConsolidateTakesForMediaType(WELSATROMediaType.kMediaTypeVideo, ProgressCallback);
+                Source.ConsolidateTakesForMediaType(WELSATROMediaType.Video, ProgressCallback);
                 ProgressText = "Consolidating audio takes...";
-                Source.ConsolidateTakesForMediaType(WELSATROMediaType.kMediaTypeAudio, ProgressCallback);
+                Source.ConsolidateTakesForMediaType(WELSATROMediaType.Audio, ProgressCallback);
             }
             finally
             {
@@ -2664,8 +2664,8 @@ namespace IXRERAViewModel
         {
             List<string> videoPathList = new List<string>();
             List<string> audioPathList = new List<string>();
-            var supportedVideoExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.kMediaTypeVideo);
-            var supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.kMediaTypeAudio);
+            var supportedVideoExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.Video);
+            var supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.Audio);
             foreach (var path in pathList)
             {
                 if (Source.ContainsMediaPath(path))
@@ -2684,7 +2684,7 @@ namespace IXRERAViewModel
                     var suffix = (audioPathList.Count > 0 ? " video" : "");
                     binName += suffix;
                 }
-                var videoBin = FindEmptyBinOrCreate(WELSATROMediaType.kMediaTypeVideo, binName);
+                var videoBin = FindEmptyBinOrCreate(WELSATROMediaType.Video, binName);
                 var newVideoMediaFilesInfo = new BinItemModel.NewMediaFilesInfo(videoBin.Source.Index, null, videoPathList, false);
                 var videoMediaInfo = videoBin.DroppedMediaInfoToMediaCreationInfo(newVideoMediaFilesInfo);
                 videoBin.AddMediaToBinCommand.ExecuteWithActionData(videoMediaInfo);
@@ -2696,7 +2696,7 @@ namespace IXRERAViewModel
                     var suffix = (videoPathList.Count > 0 ? " audio" : "");
                     binName += suffix;
                 }
-                var audioBin = FindEmptyBinOrCreate(WELSATROMediaType.kMediaTypeAudio, binName);
+                var audioBin = FindEmptyBinOrCreate(WELSATROMediaType.Audio, binName);
                 var newAudioMediaFilesInfo = new BinItemModel.NewMediaFilesInfo(audioBin.Source.Index, null, audioPathList, false);
                 var audioMediaInfo = audioBin.DroppedMediaInfoToMediaCreationInfo(newAudioMediaFilesInfo);
                 audioBin.AddMediaToBinCommand.ExecuteWithActionData(audioMediaInfo);
@@ -2871,9 +2871,9 @@ namespace IXRERAViewModel
             }
             var extensions = WELSATROMediaBin.SupportedFileExtensions(mediaType);
             EnumMediaFolderType folderType = EnumMediaFolderType.kFolderHasNoCacheDir;
-            if (!mediaType.HasValue || mediaType == WELSATROMediaType.kMediaTypeVideo)
+            if (!mediaType.HasValue || mediaType == WELSATROMediaType.Video)
                 folderType = folderType | EnumMediaFolderType.kFolderIsVideoDir | EnumMediaFolderType.kFolderIsVideoFile;
-            if (!mediaType.HasValue || mediaType == WELSATROMediaType.kMediaTypeAudio)
+            if (!mediaType.HasValue || mediaType == WELSATROMediaType.Audio)
                 folderType = folderType | EnumMediaFolderType.kFolderIsAudioDir | EnumMediaFolderType.kFolderIsAudioFile;
             if (!addToBin)
                 folderType = folderType | EnumMediaFolderType.kFolderIsProjectRoot;

@@ -809,7 +809,7 @@ namespace WELSATROModel
             {
                 if (!m_IsVideoPlayable.HasValue)
                 {
-                    m_IsVideoPlayable = (MediaBin.MediaType == WELSATROMediaType.VideoWithAudio);
+                    m_IsVideoPlayable = (MediaBin.MediaType == WELSATROMediaType.Video);
                     string extension = System.IO.Path.GetExtension(FirstMediaPath).ToLower();
                     if ((extension == ".mts") || (extension == ".m2t") || (extension == ".m2ts"))
                     {
@@ -2159,7 +2159,7 @@ namespace WELSATROModel
             // each subtrack is formed from a file and its subtype
             // Media duration is computed from combined durations of the two files
 
-            WELSATROSubTrackType videoType = MediaBin.MediaType == WELSATROMediaType.VideoWithAudio ?
+            WELSATROSubTrackType videoType = MediaBin.MediaType == WELSATROMediaType.Video ?
                 WELSATROSubTrackType.VideoAndAudio : WELSATROSubTrackType.AudioOnly;
 
             SpannedClips.SpannedClipManaged sci = null;
@@ -2661,7 +2661,7 @@ namespace WELSATROModel
                     case MediaPreparationAction.GetThumbnail:
                         this.CaptureDateTime = System.IO.File.GetCreationTime(FirstMediaPath);
                         this.ModifiedDateTime = System.IO.File.GetLastWriteTime(FirstMediaPath);
-                        if (this.MediaBin.MediaType != WELSATROMediaType.VideoWithAudio)
+                        if (this.MediaBin.MediaType != WELSATROMediaType.Video)
                         {
                             IsAudioOnly = true;
                             Thumbnail = IsDriftCorrected ? global::WELSATROModel.Resources.WELSATRO_thumbnail_audio_drift_corrected : global::WELSATROModel.Resources.WELSATRO_thumbnail_audio;

@@ -85,7 +85,7 @@ namespace WELSATROModel
                         break;
 
                     default:
-                        namePrefix = (MediaType == WELSATROMediaType.Camera) ? "Camera " : "Audio Recorder ";
+                        namePrefix = (MediaType == WELSATROMediaType.Video) ? "Camera " : "Audio Recorder ";
                         break;
 
                 }
@@ -678,12 +678,12 @@ namespace WELSATROModel
             {
                 case "camera":
                 case "video":
-                    return WELSATROMediaType.Camera;
+                    return WELSATROMediaType.Video;
 
                 case "audiorec":
                 case "audio":
                 case "audioprerec":
-                    return WELSATROMediaType.AudioRecorder;
+                    return WELSATROMediaType.Audio;
 
                 default:
                     return null;
@@ -700,14 +700,14 @@ namespace WELSATROModel
         {
             if (mediaType == null)
             {
-                List<string> extensions = SupportedFileExtensions(WELSATROMediaType.Camera).ToList();
-                extensions.AddRange(SupportedFileExtensions(WELSATROMediaType.AudioRecorder));
+                List<string> extensions = SupportedFileExtensions(WELSATROMediaType.Video).ToList();
+                extensions.AddRange(SupportedFileExtensions(WELSATROMediaType.Audio));
                 return extensions.AsReadOnly();
             }
 
             switch (mediaType.Value)
             {
-                case WELSATROMediaType.Camera:
+                case WELSATROMediaType.Video:
                     return new List<string> { ".3gp", ".avi", ".m2t", ".m2ts", ".mov", ".mp4", ".mpeg", ".mpg", ".mts", ".mxf", ".wmv", ".r3d" }.AsReadOnly();
             }
 

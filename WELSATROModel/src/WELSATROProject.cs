@@ -652,7 +652,7 @@ namespace WELSATROModel
 						return new CMTime ((long)FrameRateImported.timescale, (int)FrameRateImported.value);
 					}
 					foreach (WELSATROMediaBin bin in MediaBins) {
-						if (bin.MediaType == WELSATROMediaType.VIDEO && bin.MediaSet.Count > 0) {
+						if (bin.MediaType == WELSATROMediaType.Video && bin.MediaSet.Count > 0) {
 							return bin.FramePeriod;
 						}
 					}
@@ -913,7 +913,7 @@ namespace WELSATROModel
 			if (e.PropertyName == "FrameRate") {
 				double newRateFromBins = 30000.0 / 1001.0;
 				foreach (WELSATROMediaBin bin in MediaBins) {
-					if (bin.MediaType == WELSATROMediaType.VIDEO) {
+					if (bin.MediaType == WELSATROMediaType.Video) {
 						double? rate = bin.FrameRate;
 						if (rate != null) //this should always be the case
 						{

@@ -17,11 +17,7 @@ namespace WELSATROModel.Interfaces
         Video,
         Audio,
         StillImage,
-        Unknown,
-
-        // names the other parts use
-        Camera = Video, VideoWithAudio = Video, VIDEO = Video, kMediaTypeVideo = Video, kWELSATROMediaType_Video = Video,
-        AudioRecorder = Audio, kMediaTypeAudio = Audio, kWELSATROMediaType_Audio = Audio
+        Unknown
     };
 
     public delegate void WELSATROProgressDelegate(float p);

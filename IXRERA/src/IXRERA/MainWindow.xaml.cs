@@ -616,13 +616,13 @@ namespace IXRERA {
             int numUserVideoBins, numUserVideoClips;
             int numUserVideoClipsSynced;
             int numUserVideoClipsDriftCorrection;
-            string videoExtensions = mediaSummaryInfo(project.Source, WELSATROMediaType.kMediaTypeVideo, out numUserVideoBins, out numUserVideoClips, out numUserVideoClipsSynced, out numUserVideoClipsDriftCorrection);
+            string videoExtensions = mediaSummaryInfo(project.Source, WELSATROMediaType.Video, out numUserVideoBins, out numUserVideoClips, out numUserVideoClipsSynced, out numUserVideoClipsDriftCorrection);
 
             int numUserAudioBins;
             int numUserAudioClips;
             int numUserAudioClipsSynced;
             int numUserAudioClipsDriftCorrection;
-            string audioExtensions = mediaSummaryInfo(project.Source, WELSATROMediaType.kMediaTypeAudio, out numUserAudioBins, out numUserAudioClips, out numUserAudioClipsSynced, out numUserAudioClipsDriftCorrection);
+            string audioExtensions = mediaSummaryInfo(project.Source, WELSATROMediaType.Audio, out numUserAudioBins, out numUserAudioClips, out numUserAudioClipsSynced, out numUserAudioClipsDriftCorrection);
 
             string licInfo = LanteLin.LanteLinInterface.LicenseStatus();
 
