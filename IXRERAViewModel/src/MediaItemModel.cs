@@ -244,43 +244,43 @@ namespace IXRERAViewModel
                 string msg = "internal error";
                 switch (Source.Error)
                 {
-                    case WELSATROMediaError.ExtractAudioSomethingWentWrong:
+                    case WELSATROMediaError.ImportError:
                         msg = "unexpected media structure in import";
                         break;
-                    case WELSATROMediaError.MediaConverterError:
+                    case WELSATROMediaError.AudioExtractionFailed:
                         msg = "audio extraction failed";
                         break;
-                    case WELSATROMediaError.MediaConverterStall:
+                    case WELSATROMediaError.AudioExtractionStalled:
                         msg = "audio extraction stalled";
                         break;
-                    case WELSATROMediaError.MediaConverterNormalize:
+                    case WELSATROMediaError.AudioLevellingFailed:
                         msg = "audio levelling failed";
                         break;
-                    case WELSATROMediaError.MediaConverterChannelMismatch:
+                    case WELSATROMediaError.InconsistentNumberOfAudioChannels:
                         msg = "inconsistent number of audio channels";
                         break;
-                    case WELSATROMediaError.NotExistent:
+                    case WELSATROMediaError.FileNotFound:
                         msg = "file not found";
                         break;
-                    case WELSATROMediaError.NoFreeSpace:
+                    case WELSATROMediaError.InsufficientFreeSpace:
                         msg = "not enough free space for temporary files";
                         break;
-                    case WELSATROMediaError.TooLongPath:
+                    case WELSATROMediaError.PathTooLong:
                         msg = "path too long (> 255 characters)";
                         break;
-                    case WELSATROMediaError.NoAudio:
+                    case WELSATROMediaError.NoAudioTracks:
                         msg = "no audio tracks";
                         break;
-                    case WELSATROMediaError.CannotCreateTempFolder:
+                    case WELSATROMediaError.UnableToCreateSyncTempFolder:
                         msg = "unable to create sync temp folder";
                         break;
                     case WELSATROMediaError.UnsupportedFormat:
                         msg = "unsupported format";
                         break;
-                    case WELSATROMediaError.PlayerBuildMediaFailed:
+                    case WELSATROMediaError.PlayerFailedToLoadMedia:
                         msg = "player failed to load media";
                         break;
-                    case WELSATROMediaError.DuplicateOverlap:
+                    case WELSATROMediaError.OverlappingDuplicate:
                         msg = "overlaps with a duplicate of this media";
                         break;
                     case WELSATROMediaError.SubClip:

@@ -58,7 +58,7 @@ namespace WELSATROModel
         private MediaPreparationAction m_NextPrepAction = MediaPreparationAction.Start;
 
         [NonSerialized()]
-        private WELSATROMediaError m_Error = WELSATROMediaError.NoError;
+        private WELSATROMediaError m_Error = WELSATROMediaError.OK;
 
         [NonSerialized()]
         protected List<String> m_sWarnings;
@@ -220,7 +220,7 @@ namespace WELSATROModel
             m_StartClipGroupCached = CMTime.kCMTimeIndefinite;
             m_Thumbnail = global::WELSATROModel.Resources.WELSATRO_thumbnail_blank;
             this.PropertyChanged += new PropertyChangedEventHandler(MediaBin.OnMediaPropertyChanged);
-            m_Error = WELSATROMediaError.NoError;
+            m_Error = WELSATROMediaError.OK;
             Status = WELSATROMediaPreparationStatus.NotStarted;
         }
 
@@ -657,7 +657,7 @@ namespace WELSATROModel
                         m_Error = value;
                         fChanged = true; 
 
-                        if (value != WELSATROMediaError.NoError)
+                        if (value != WELSATROMediaError.OK)
                         {
                             PLogUtil.PDatedLog("Media error for {0}: {1}", Name, m_Error);
                             Status = WELSATROMediaPreparationStatus.Failed;
@@ -1831,7 +1831,7 @@ namespace WELSATROModel
             if (0 == aosts.Count)
             {
                 PLogUtil.PDatedLog("Media error for {0}: no subtracks have audio", Name);
-                return WELSATROMediaError.MediaNotPrepared;
+                return WELSATROMediaError.AudioExtractionFailed;
             }
 
             try
@@ -1848,7 +1848,7 @@ namespace WELSATROModel
                     if (null == extractTempPathList)
                     {
                         // return value is accumulated within
-                        return WELSATROMediaError.MediaNotPrepared; 
+                        return WELSATROMediaError.AudioExtractionFailed; 
                     }
 
                     m_extractAudioStage++;
@@ -1889,7 +1889,7 @@ namespace WELSATROModel
                         if (!WELSATROUtil.HasFreeSpaceForPath(intermediatePath, estSize))
                         {
                             PLogUtil.PDatedLog("ExtractAudio: insufficient free space for {0} (need {1} bytes)", intermediatePath, estSize); 
-                            return WELSATROMediaError.InsufficientDiskSpace;
+                            return WELSATROMediaError.InsufficientFreeSpace;
                         }
 
                         int errorRc = ExtractAndConcatenateViaFFmpeg(extractTempPathList, MediaDuration,
@@ -1897,12 +1897,12 @@ namespace WELSATROModel
 
                         if (-2 == errorRc)
                         {
-                            return WELSATROMediaError.NoAudioInDoubleSystem;
+                            return WELSATROMediaError.NoAudioTracks;
                         }
 
                         if (0 != errorRc)
                         {
-                            return WELSATROMediaError.MediaNotPrepared;
+                            return WELSATROMediaError.AudioExtractionFailed;
                         }
 
                         m_extractAudioStage++;
@@ -1928,7 +1928,7 @@ namespace WELSATROModel
                 if (!WELSATROUtil.HasFreeSpaceForPath(outputPath, sz))
                 {
                     PLogUtil.PDatedLog("ExtractAudio: insufficient free space for {0} (need {1} bytes)", outputPath, sz); 
-                    return WELSATROMediaError.InsufficientDiskSpace;
+                    return WELSATROMediaError.InsufficientFreeSpace;
                 }
 
                 DorteNia.AudioExtracter ae = new DorteNia.AudioExtracter(); 
@@ -1936,7 +1936,7 @@ namespace WELSATROModel
                 if (0 != ExtractRC)
                 {
                     PLogUtil.PDatedLog("Media error for {0}: audio extraction returned {1}", Name, ExtractRC);
-                    return WELSATROMediaError.MediaNotPrepared;
+                    return WELSATROMediaError.AudioExtractionFailed;
                 }
 
                 string destinationPath = AudioPathForDecimationFactor(MediaBin.Project.AudioDecimationFactor);
@@ -1947,7 +1947,7 @@ namespace WELSATROModel
                 if (!WELSATROUtil.HasFreeSpaceForPath(destinationPath, outputInfo.Length))
                 {
                     PLogUtil.PDatedLog("ExtractAudio: insufficient free space for {0} (need {1} bytes)", destinationPath, outputInfo.Length); 
-                    return WELSATROMediaError.InsufficientDiskSpace;
+                    return WELSATROMediaError.InsufficientFreeSpace;
                 }
 
                 if (System.IO.File.Exists(destinationPath))
@@ -1957,7 +1957,7 @@ namespace WELSATROModel
 
                 PLogUtil.PDatedLog("Media {0}: audio extracted to {1}", Name, System.IO.Path.GetFileName(destinationPath)); 
                 
-                return WELSATROMediaError.NoError;
+                return WELSATROMediaError.OK;
             }
             finally
             {
@@ -1998,13 +1998,13 @@ namespace WELSATROModel
                 if (!WELSATROUtil.HasFreeSpaceForPath(tempFilePath, fi.Length))
                 {
                     PLogUtil.PDatedLog("LevelAudio: insufficient free space for {0} (need {1} bytes)", tempFilePath, fi.Length); 
-                    this.Error = WELSATROMediaError.InsufficientDiskSpace;
+                    this.Error = WELSATROMediaError.InsufficientFreeSpace;
                     return false;
                 }
                 if (!WELSATROUtil.HasFreeSpaceForPath(destinationPath, fi.Length))
                 {
                     PLogUtil.PDatedLog("LevelAudio: insufficient free space for {0} (need {1} bytes)", destinationPath, fi.Length); 
-                    this.Error = WELSATROMediaError.InsufficientDiskSpace;
+                    this.Error = WELSATROMediaError.InsufficientFreeSpace;
                     return false;
                 }
 
@@ -2069,7 +2069,7 @@ namespace WELSATROModel
 
             PLogUtil.PDatedLog("Media {0}: start media prep", Name); 
             Status = WELSATROMediaPreparationStatus.Active;
-            Error = WELSATROMediaError.NoError;
+            Error = WELSATROMediaError.OK;
             foreach (IPDNSubTrack subtrack in SubTracks)
             {
                 subtrack.PrepareSubTrackStart(reset);
@@ -2151,7 +2151,7 @@ namespace WELSATROModel
 
             if (!System.IO.File.Exists(primaryMediaPath))
             {
-                Error = WELSATROMediaError.FileMissing;
+                Error = WELSATROMediaError.FileNotFound;
                 return; 
             }
 
@@ -2188,7 +2188,7 @@ namespace WELSATROModel
             {
                 PrileFen.PLogUtil.PDatedLog("Media error for {0}: expected only one video subtrack; got {1}",
                         System.IO.Path.GetFileName(primaryMediaPath), VideoSubTracks.Count);
-                Error = WELSATROMediaError.InconsistentMetadata;
+                Error = WELSATROMediaError.ImportError;
                 return;
             }
             else if (VideoSubTracks.Count == 1)
@@ -2240,7 +2240,7 @@ namespace WELSATROModel
                     {
                         PrileFen.PLogUtil.PDatedLog("Media error for {0}: expected only one video subtrack in spanning info; got {1}",
                             System.IO.Path.GetFileName(primaryMediaPath), videoSubtracksFound);
-                        Error = WELSATROMediaError.InconsistentMetadata;
+                        Error = WELSATROMediaError.ImportError;
                         return;
                     }
 
@@ -2271,7 +2271,7 @@ namespace WELSATROModel
                         {
                             PrileFen.PLogUtil.PDatedLog("Media error for {0}: unexpected subtrack type; got {1}, expected {2}",
                             System.IO.Path.GetFileName(primaryMediaPath), candidate.SubTrackType, currentType );
-                            Error = WELSATROMediaError.InconsistentMetadata;
+                            Error = WELSATROMediaError.ImportError;
                             return; 
                         }
 
@@ -2288,7 +2288,7 @@ namespace WELSATROModel
                             {
                                 PrileFen.PLogUtil.PDatedLog("Media error for {0}: unexpected path; got {1}, expected {2}",
                                 System.IO.Path.GetFileName(primaryMediaPath), candidate.SubClips[0].Path, trackPaths[clipIdx]);
-                                Error = WELSATROMediaError.InconsistentMetadata;
+                                Error = WELSATROMediaError.ImportError;
                                 return; 
 
                             }
@@ -2318,7 +2318,7 @@ namespace WELSATROModel
             {
                 PrileFen.PLogUtil.PDatedLog("Media error for {0}: no audio subtracks found",
                     System.IO.Path.GetFileName(primaryMediaPath));
-                Error = WELSATROMediaError.InconsistentMetadata;
+                Error = WELSATROMediaError.ImportError;
             }
         }
 
@@ -2643,7 +2643,7 @@ namespace WELSATROModel
             }
             else if (MediaBin.NumberOfAudioChannels != NumberOfAudioChannels)
             {
-                Error = WELSATROMediaError.ImportChannelMismatch;
+                Error = WELSATROMediaError.InconsistentNumberOfAudioChannels;
             }
         }
 
@@ -2685,7 +2685,7 @@ namespace WELSATROModel
                     case MediaPreparationAction.OverlapCheck:
                         if ((this.MediaBin.HasDuplicateMediaOverlaps(this)))
                         {
-                            Error = WELSATROMediaError.AmbiguousMediaInOverlap;
+                            Error = WELSATROMediaError.OverlappingDuplicate;
                         }
                         else
                         {
@@ -2741,7 +2741,7 @@ namespace WELSATROModel
                     return; 
                 }
 
-                WELSATROMediaError extractRC = WELSATROMediaError.NoError;
+                WELSATROMediaError extractRC = WELSATROMediaError.OK;
 
                 try
                 {
@@ -2767,7 +2767,7 @@ namespace WELSATROModel
                 {
                     m_extractAudioSemaphore.Release();
                 }
-                if (WELSATROMediaError.NoError == extractRC)
+                if (WELSATROMediaError.OK == extractRC)
                 {
                     PrepareWaveformCache();
                 }
@@ -2779,9 +2779,9 @@ namespace WELSATROModel
             catch (Exception e)
             {
                 PLogUtil.PDatedLog("Media error for {0}: exception in extract audio worker thread: {1}", Name, e.Message);
-                if (WELSATROMediaError.NoError == Error)
+                if (WELSATROMediaError.OK == Error)
                 {
-                    Error = WELSATROMediaError.MediaNotPrepared;
+                    Error = WELSATROMediaError.AudioExtractionFailed;
                 }
             }
             finally

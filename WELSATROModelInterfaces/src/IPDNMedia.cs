@@ -44,22 +44,7 @@ namespace WELSATROModel.Interfaces
         InconsistentNumberOfAudioChannels,      // over multiple takes
         PlayerFailedToLoadMedia,
         OverlappingDuplicate,                   // 2015-04-21 - WELSATRO-146
-        SubClip,                                // a sub-clip's own preparation error
-
-        // names the other parts use
-        NoError = OK,
-        InconsistentMetadata = ImportError, ExtractAudioSomethingWentWrong = ImportError,
-        FileMissing = FileNotFound, NotExistent = FileNotFound,
-        InsufficientDiskSpace = InsufficientFreeSpace, NoFreeSpace = InsufficientFreeSpace,
-        TooLongPath = PathTooLong,
-        CannotCreateTempFolder = UnableToCreateSyncTempFolder,
-        NoAudioInDoubleSystem = NoAudioTracks, NoAudio = NoAudioTracks,
-        MediaNotPrepared = AudioExtractionFailed, MediaConverterError = AudioExtractionFailed,
-        MediaConverterStall = AudioExtractionStalled,
-        MediaConverterNormalize = AudioLevellingFailed,
-        ImportChannelMismatch = InconsistentNumberOfAudioChannels, MediaConverterChannelMismatch = InconsistentNumberOfAudioChannels,
-        PlayerBuildMediaFailed = PlayerFailedToLoadMedia,
-        AmbiguousMediaInOverlap = OverlappingDuplicate, DuplicateOverlap = OverlappingDuplicate,
+        SubClip                                 // a sub-clip's own preparation error
     }
 
     public enum WELSATROMediaPreparationStatus
