@@ -733,7 +733,7 @@ namespace IXRERAViewModel
             if (OnProjectLoaded != null)
                 OnProjectLoaded(this);
 
-            if (CurrentProject.Source.Status != WELSATROMediaPreparationStatus.NotStarted)
+            if (CurrentProject.Source.Status != WELSATROMediaPreparationStatus.NotReady)
                 CurrentProject.ProgressText = "Project loaded";
 
             StatusText = null;
@@ -817,7 +817,7 @@ namespace IXRERAViewModel
 
         private bool CanSelectSyncTempFolder()
         {
-            return (CurrentProject != null && CurrentProject.Source.Status != WELSATROMediaPreparationStatus.InProcess);
+            return (CurrentProject != null && CurrentProject.Source.Status != WELSATROMediaPreparationStatus.Preparing);
         }
 
         private void SelectSyncTempFolder()
@@ -859,7 +859,7 @@ namespace IXRERAViewModel
                     CurrentProject.UndoContext.Dirty = true;
                 }
 
-                if (CurrentProject.Source.Status != WELSATROMediaPreparationStatus.Completed && !CurrentProject.Source.MediaPrepCallbackPending)
+                if (CurrentProject.Source.Status != WELSATROMediaPreparationStatus.Ready && !CurrentProject.Source.MediaPrepCallbackPending)
                     CurrentProject.Source.PrepareProject();
             });
 
@@ -947,8 +947,8 @@ namespace IXRERAViewModel
             if (CurrentProject == null)
                 return false;
 
-            return (CurrentProject.Source.Status == WELSATROMediaPreparationStatus.Completed ||
-                    CurrentProject.Source.Status == WELSATROMediaPreparationStatus.NotStarted);
+            return (CurrentProject.Source.Status == WELSATROMediaPreparationStatus.Ready ||
+                    CurrentProject.Source.Status == WELSATROMediaPreparationStatus.NotReady);
         }
 
         private void CloseDeleteTempFiles()

@@ -424,8 +424,8 @@ namespace IXRERAViewModel
 
                     totalWork += mediumDuration;
 
-                    if (WELSATROMediaPreparationStatus.kMediaPreparationError == media.Status ||
-                        WELSATROMediaPreparationStatus.kMediaPreparationDone == media.Status)
+                    if (WELSATROMediaPreparationStatus.Error == media.Status ||
+                        WELSATROMediaPreparationStatus.Ready == media.Status)
                     {
                         doneWork += mediumDuration;
                     }
@@ -447,7 +447,7 @@ namespace IXRERAViewModel
 
                     // budget for subclip preparation tasks
 
-                    if (WELSATROMediaPreparationStatus.kMediaPreparationError != media.Status)
+                    if (WELSATROMediaPreparationStatus.Error != media.Status)
                     {
                         foreach (var track in media.SubTracks)
                         {
@@ -457,8 +457,8 @@ namespace IXRERAViewModel
                                 double proxyDuration = ProxyStatus.kProxyNone == subClip.ProxyStatus ? 0.0 : subClipDuration * proxyBudget;
                                 totalWork += subClipBudget;
                                 totalWork += proxyDuration;
-                                if (WELSATROMediaPreparationStatus.kMediaPreparationError == subClip.Status ||
-                                    WELSATROMediaPreparationStatus.kMediaPreparationDone == subClip.Status)
+                                if (WELSATROMediaPreparationStatus.Error == subClip.Status ||
+                                    WELSATROMediaPreparationStatus.Ready == subClip.Status)
                                 {
                                     doneWork += subClipBudget + proxyDuration;
                                 }
@@ -500,7 +500,7 @@ namespace IXRERAViewModel
 
         private void RefreshProgressVisible()
         {
-            ProgressBarVisible = (IsProcessing || Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationPending);
+            ProgressBarVisible = (IsProcessing || Source.Status == WELSATROMediaPreparationStatus.Preparing);
         }
 
         private void RefreshOnSourceProjectStatusChange()
@@ -509,7 +509,7 @@ namespace IXRERAViewModel
             RefreshProgressVisible();
             if (ProgressBarVisible)
                 RefreshMediaPreparationProgress();
-            if (Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone)
+            if (Source.Status == WELSATROMediaPreparationStatus.Ready)
             {
                 ProgressText = (Source.ClipGroups.Count != 0 ? "Media ready" : "");
                 StopwatchUtil.Stop(ProjectItemModelToMediaReadyToken);
@@ -521,9 +521,9 @@ namespace IXRERAViewModel
                 }
                 StopwatchUtil.Remove(ProjectItemModelToMediaReadyToken);
             }
-            else if (Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationError)
+            else if (Source.Status == WELSATROMediaPreparationStatus.Error)
                 ProgressText = "Media error";
-            if (Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone || Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationError)
+            if (Source.Status == WELSATROMediaPreparationStatus.Ready || Source.Status == WELSATROMediaPreparationStatus.Error)
             {
                 if (Source.MediaPrepStartTime != null)
                 {
@@ -545,7 +545,7 @@ namespace IXRERAViewModel
         {
             if (m_ShortClipsHelpShown)
                 return;
-            int shortClipCount = MediaBins.Sum(bin => bin.MediaSet.Sum(m => (m.Source.ClipDurationSeconds < 5.0 && m.Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone) ? 1 : 0));
+            int shortClipCount = MediaBins.Sum(bin => bin.MediaSet.Sum(m => (m.Source.ClipDurationSeconds < 5.0 && m.Source.Status == WELSATROMediaPreparationStatus.Ready) ? 1 : 0));
             var hideHelp = ViewModelRoot.Preferences.GetValueForKey<BoolAsObject>(kPreferenceHideShortClipsHelp);
             if (shortClipCount > 0 && (hideHelp == null || !hideHelp.Value))
             {
@@ -1138,11 +1138,11 @@ namespace IXRERAViewModel
                 bool isAvailable = true;
                 if (ViewModelRoot.IsPE_Express)
                 {
-                    isAvailable = ((Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationError ||
-                                    Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone) &&
+                    isAvailable = ((Source.Status == WELSATROMediaPreparationStatus.Error ||
+                                    Source.Status == WELSATROMediaPreparationStatus.Ready) &&
                                    !IsUsingFullEditionOnlyFeature());
                 }
-                ReadyToSync = (count > 1 && Source.Status != WELSATROMediaPreparationStatus.kMediaPreparationError ? isAvailable : false);
+                ReadyToSync = (count > 1 && Source.Status != WELSATROMediaPreparationStatus.Error ? isAvailable : false);
             }
         }
 
@@ -1891,9 +1891,9 @@ namespace IXRERAViewModel
                 {
                     // wait until media preparation is completed
                     m_WaitingForSyncStart = true;
-                    while (Source.Status != WELSATROMediaPreparationStatus.kMediaPreparationDone)
+                    while (Source.Status != WELSATROMediaPreparationStatus.Ready)
                     {
-                        if (Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationError)
+                        if (Source.Status == WELSATROMediaPreparationStatus.Error)
                         {
                             args.Result = new SyncResult
                             {
@@ -2007,7 +2007,7 @@ namespace IXRERAViewModel
 
         public bool CanSyncPair(List<IPDNMedia> selectedClips)
         {
-            return CanSyncProject() && (Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone) && selectedClips.Count == 2 && selectedClips[0].ClipGroup != selectedClips[1].ClipGroup;
+            return CanSyncProject() && (Source.Status == WELSATROMediaPreparationStatus.Ready) && selectedClips.Count == 2 && selectedClips[0].ClipGroup != selectedClips[1].ClipGroup;
         }
 
         private TimelineState SnapSyncPair(List<string> selectedClipUUIDs)

@@ -52,7 +52,7 @@ namespace WELSATROModel
         private System.Drawing.Image m_Thumbnail;
 
         [NonSerialized()]
-        private WELSATROMediaPreparationStatus m_Status = WELSATROMediaPreparationStatus.NotStarted;
+        private WELSATROMediaPreparationStatus m_Status = WELSATROMediaPreparationStatus.NotReady;
 
         [NonSerialized()]
         private MediaPreparationAction m_NextPrepAction = MediaPreparationAction.Start;
@@ -221,7 +221,7 @@ namespace WELSATROModel
             m_Thumbnail = global::WELSATROModel.Resources.WELSATRO_thumbnail_blank;
             this.PropertyChanged += new PropertyChangedEventHandler(MediaBin.OnMediaPropertyChanged);
             m_Error = WELSATROMediaError.OK;
-            Status = WELSATROMediaPreparationStatus.NotStarted;
+            Status = WELSATROMediaPreparationStatus.NotReady;
         }
 
         void IDeserializationCallback.OnDeserialization(object sender)
@@ -660,7 +660,7 @@ namespace WELSATROModel
                         if (value != WELSATROMediaError.OK)
                         {
                             PLogUtil.PDatedLog("Media error for {0}: {1}", Name, m_Error);
-                            Status = WELSATROMediaPreparationStatus.Failed;
+                            Status = WELSATROMediaPreparationStatus.Error;
                         }
                     }
                 }
@@ -2064,11 +2064,11 @@ namespace WELSATROModel
         public void PrepareMedia(bool reset)
         {
             if (!reset)
-                if (Status != WELSATROMediaPreparationStatus.NotStarted)
+                if (Status != WELSATROMediaPreparationStatus.NotReady)
                     return;
 
             PLogUtil.PDatedLog("Media {0}: start media prep", Name); 
-            Status = WELSATROMediaPreparationStatus.Active;
+            Status = WELSATROMediaPreparationStatus.Preparing;
             Error = WELSATROMediaError.OK;
             foreach (IPDNSubTrack subtrack in SubTracks)
             {
@@ -2088,7 +2088,7 @@ namespace WELSATROModel
             {
                 subtrack.PrepareSubTrackInBackground();
             }
-            if (Status != WELSATROMediaPreparationStatus.Failed)
+            if (Status != WELSATROMediaPreparationStatus.Error)
             {
                 PerformNextPreparationAction();
             }
@@ -2098,9 +2098,9 @@ namespace WELSATROModel
         {
             if (m_disposed) return; 
             // Termination was expected unless an error was encountered, or the queue is paused. 
-            if ((Status != WELSATROMediaPreparationStatus.Failed) && (NextPrepAction == MediaPreparationAction.None))
+            if ((Status != WELSATROMediaPreparationStatus.Error) && (NextPrepAction == MediaPreparationAction.None))
             {
-                Status = WELSATROMediaPreparationStatus.Completed;
+                Status = WELSATROMediaPreparationStatus.Ready;
             }
         }
 
@@ -2353,16 +2353,16 @@ namespace WELSATROModel
                     WELSATROMediaPreparationStatus s = ConsolidateStatus(statusList); 
                     switch (s)
                     {
-                        case WELSATROMediaPreparationStatus.NotStarted:
-                        case WELSATROMediaPreparationStatus.Active:
+                        case WELSATROMediaPreparationStatus.NotReady:
+                        case WELSATROMediaPreparationStatus.Preparing:
                             this.Status = s;
                             this.NextPrepAction = MediaPreparationAction.Start;
                             break;
-                        case WELSATROMediaPreparationStatus.Failed:
+                        case WELSATROMediaPreparationStatus.Error:
                             this.Status = s;
                             break;
-                        case WELSATROMediaPreparationStatus.Completed:
-                            this.Status = WELSATROMediaPreparationStatus.Active;
+                        case WELSATROMediaPreparationStatus.Ready:
+                            this.Status = WELSATROMediaPreparationStatus.Preparing;
                             // Handled by clips's notifications
                             break;
                     }
@@ -2372,14 +2372,14 @@ namespace WELSATROModel
             {
                 if (null !=MediaBin.Project.ImportedXML)
                 {
-                    if (WELSATROMediaPreparationStatus.Active == this.MediaBin.Project.Status)
+                    if (WELSATROMediaPreparationStatus.Preparing == this.MediaBin.Project.Status)
                     {
                         int activeCount = 0;
                         foreach (IPDNSubTrack st in this.SubTracks)
                         {
                             foreach (IPDNSubClip sc in st.SubClips)
                             {
-                                if (WELSATROMediaPreparationStatus.Active == sc.Status)
+                                if (WELSATROMediaPreparationStatus.Preparing == sc.Status)
                                 {
                                     ++activeCount;
                                     if (1 < activeCount)
@@ -2417,13 +2417,13 @@ namespace WELSATROModel
             {
                 switch (s)
                 {
-                    case WELSATROMediaPreparationStatus.NotStarted:
+                    case WELSATROMediaPreparationStatus.NotReady:
                         allCompleted = false; 
                         break;
-                    case WELSATROMediaPreparationStatus.Failed:
+                    case WELSATROMediaPreparationStatus.Error:
                         foundFailure = true; 
                         break;
-                    case WELSATROMediaPreparationStatus.Active:
+                    case WELSATROMediaPreparationStatus.Preparing:
                         foundActive = true;
                         allCompleted = false;
                         break;
@@ -2434,17 +2434,17 @@ namespace WELSATROModel
             }
             if (foundFailure)
             {
-                return WELSATROMediaPreparationStatus.Failed; 
+                return WELSATROMediaPreparationStatus.Error; 
             }
             else if (foundActive)
             {
-                return WELSATROMediaPreparationStatus.Active; 
+                return WELSATROMediaPreparationStatus.Preparing; 
             }
             else if (allCompleted)
             {
-                return WELSATROMediaPreparationStatus.Completed;
+                return WELSATROMediaPreparationStatus.Ready;
             }
-            return WELSATROMediaPreparationStatus.NotStarted; 
+            return WELSATROMediaPreparationStatus.NotReady; 
         }
 
 
@@ -2649,7 +2649,7 @@ namespace WELSATROModel
 
         private void PerformNextPreparationAction()
         {
-            while ((Status != WELSATROMediaPreparationStatus.Failed) && (NextPrepAction != MediaPreparationAction.None))
+            while ((Status != WELSATROMediaPreparationStatus.Error) && (NextPrepAction != MediaPreparationAction.None))
             {
                 PLogUtil.PDatedLog("Media {0}: next prep action = {1}", Name, NextPrepAction); 
                 switch (NextPrepAction)
@@ -2710,9 +2710,9 @@ namespace WELSATROModel
 
         public void LevelingEnabled()
         {
-            if (Status == WELSATROMediaPreparationStatus.Completed)
+            if (Status == WELSATROMediaPreparationStatus.Ready)
             {
-                Status = WELSATROMediaPreparationStatus.NotStarted;
+                Status = WELSATROMediaPreparationStatus.NotReady;
                 this.NextPrepAction = MediaPreparationAction.LevelAudio;
                 if (!MediaBin.Project.MediaPrepCallbackPending)
                 {

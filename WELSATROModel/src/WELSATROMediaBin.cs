@@ -57,7 +57,7 @@ namespace WELSATROModel
             m_Project = project;
             this.MediaType = mediaType;
             this.SortOrder = WELSATROSortOrder.None;
-            Status = WELSATROMediaPreparationStatus.NotPrepared;
+            Status = WELSATROMediaPreparationStatus.NotReady;
             int numPreexistingBinsOfThisType = 0;
             foreach (WELSATROMediaBin mb in Project.MediaBins)
             {
@@ -131,7 +131,7 @@ namespace WELSATROModel
             // recalculate the status if necessary.
             if (MediaSet.Count == 0)
             {
-                Status = WELSATROMediaPreparationStatus.NotPrepared;
+                Status = WELSATROMediaPreparationStatus.NotReady;
             }
         }
         #endregion
@@ -141,7 +141,7 @@ namespace WELSATROModel
         //                                    AudioSampleRate, FieldDominance, ImageSize)
        
         [NonSerialized]
-        WELSATROMediaPreparationStatus m_status = WELSATROMediaPreparationStatus.NotPrepared;
+        WELSATROMediaPreparationStatus m_status = WELSATROMediaPreparationStatus.NotReady;
 
 
         /// <summary>
@@ -586,7 +586,7 @@ namespace WELSATROModel
                     m_MediaSet.Add(media);
                     changed = true;
                     ClearCachedTimeValues();
-                    Status = WELSATROMediaPreparationStatus.Processing;
+                    Status = WELSATROMediaPreparationStatus.Preparing;
                 }
             }
 
@@ -648,7 +648,7 @@ namespace WELSATROModel
                     ImageSize = null;
                     NumberOfAudioChannels = 0;
                     DriftSlope = null;
-                    Status = WELSATROMediaPreparationStatus.NotPrepared;
+                    Status = WELSATROMediaPreparationStatus.NotReady;
                 }
                 else
                 {
@@ -741,7 +741,7 @@ namespace WELSATROModel
 
             // If the media bin resets itself, (to avoid race condition with zero status) 
             // tell others about it
-            if (Status == WELSATROMediaPreparationStatus.NotPrepared && m_MediaSet.Count > 0)
+            if (Status == WELSATROMediaPreparationStatus.NotReady && m_MediaSet.Count > 0)
             {
                 if (CollectionChanged!=null)
                 {

@@ -486,12 +486,12 @@ namespace WELSATROModel
 				lock (this) {
 					foreach (IPDNMediaBin bin in MediaBins) {
 						foreach (IPDNMedia med in bin.MediaSet) {
-							if (med.Status == WELSATROMediaPreparationStatus.IN_PROGRESS) {
+							if (med.Status == WELSATROMediaPreparationStatus.Preparing) {
 								return true;
 							}
 							foreach (IPDNSubTrack st in med.SubTracks) {
 								foreach (IPDNSubClip sc in st.SubClips) {
-									if (sc.Status == WELSATROMediaPreparationStatus.IN_PROGRESS) {
+									if (sc.Status == WELSATROMediaPreparationStatus.Preparing) {
 										return true;
 									}
 								}
@@ -934,8 +934,8 @@ namespace WELSATROModel
 				
 					// There are some cases where the MediaBins have COMPLETE status, but there are
 					// still status updates happening, we won't view the project as having COMPLETE status
-					if (status == WELSATROMediaPreparationStatus.COMPLETE && this.IsAnyMediaPreparing) {
-						this.Status = WELSATROMediaPreparationStatus.IN_PROGRESS;
+					if (status == WELSATROMediaPreparationStatus.Ready && this.IsAnyMediaPreparing) {
+						this.Status = WELSATROMediaPreparationStatus.Preparing;
 					} else {
 						Status = status;
 					}
@@ -961,7 +961,7 @@ namespace WELSATROModel
 
 			foreach (IPDNMediaBin bin in MediaBins) {
 				foreach (IPDNMedia media in bin.MediaSet) {
-					if (media.Status == WELSATROMediaPreparationStatus.NOT_STARTED) //check to see if anything has been started
+					if (media.Status == WELSATROMediaPreparationStatus.NotReady) //check to see if anything has been started
 					{
 						if (this.MediaPrepStartTime == null) {
 							this.MediaPrepStartTime = DateTime.Now;

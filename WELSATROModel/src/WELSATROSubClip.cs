@@ -611,7 +611,7 @@ namespace WELSATROModel
                         if (SubClipPreparationError.None != value)
                         {
                             PLogUtil.PDatedLog("Subclip error for {0}: {1}", Filename, m_Error);
-                            this.Status = WELSATROMediaPreparationStatus.Failed;
+                            this.Status = WELSATROMediaPreparationStatus.Error;
                         }
                     }
                 }
@@ -836,7 +836,7 @@ namespace WELSATROModel
             this.m_Error = SubClipPreparationError.None;
 
             this.PropertyChanged += new PropertyChangedEventHandler(SubTrack.OnSubClipPropertyChanged);
-            this.Status = WELSATROMediaPreparationStatus.Waiting;
+            this.Status = WELSATROMediaPreparationStatus.NotReady;
 
             if (!m_UseMediaFolderForTempFiles.HasValue)
             {
@@ -919,13 +919,13 @@ namespace WELSATROModel
 
         public void PrepareSubClipStart(bool reset)
         {
-            if (!reset && this.Status != WELSATROMediaPreparationStatus.Waiting)
+            if (!reset && this.Status != WELSATROMediaPreparationStatus.NotReady)
             {
                 // call does nothing (but isn't necessarily an error)
                 return;
             }
 
-            this.Status = WELSATROMediaPreparationStatus.InProgress;
+            this.Status = WELSATROMediaPreparationStatus.Preparing;
             this.Error = SubClipPreparationError.None;
 
             PLogUtil.PDatedLog("Subtrack {0}, subclip {1}, file {2}: start prep", this.SubTrack.Index, this.Index, this.Path);
@@ -973,7 +973,7 @@ namespace WELSATROModel
         public void RestartMediaPrepWithSubClipAction(SubClipPreparationAction action)
         {
             NextPrepAction = action;
-            Status = WELSATROMediaPreparationStatus.Waiting;
+            Status = WELSATROMediaPreparationStatus.NotReady;
         }
 
         private bool IsMediaDriftDefined
@@ -995,7 +995,7 @@ namespace WELSATROModel
 
         public void PrepareSubClipInBackground()
         {
-            while (this.Status != WELSATROMediaPreparationStatus.Failed && NextPrepAction != SubClipPreparationAction.NoActionType)
+            while (this.Status != WELSATROMediaPreparationStatus.Error && NextPrepAction != SubClipPreparationAction.NoActionType)
             {
                 PLogUtil.PDatedLog("Subclip {0}: next prep action = {1}", Filename, NextPrepAction);
                 switch (NextPrepAction)
@@ -1068,7 +1068,7 @@ namespace WELSATROModel
                         NextPrepAction = SubClipPreparationAction.None;
                         break;
                     case SubClipPreparationAction.None:
-                        Status = WELSATROMediaPreparationStatus.Completed;
+                        Status = WELSATROMediaPreparationStatus.Ready;
                         NextPrepAction = SubClipPreparationAction.NoActionType;
                         break;
                     default:
@@ -1496,8 +1496,8 @@ namespace WELSATROModel
                             return;
                         }
                         this.Error = SubClipPreparationError.None;
-                        if (this.Status == WELSATROMediaPreparationStatus.Failed)
-                            this.Status = WELSATROMediaPreparationStatus.InProgress;
+                        if (this.Status == WELSATROMediaPreparationStatus.Error)
+                            this.Status = WELSATROMediaPreparationStatus.Preparing;
                     }
                 }
                 // success - we write the file to its final destination here, replacing an older one

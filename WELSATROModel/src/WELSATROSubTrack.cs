@@ -168,7 +168,7 @@ namespace WELSATROModel
         }
         public void Setup()
         {
-            m_Status = WELSATROMediaPreparationStatus.Uninitialized;
+            m_Status = WELSATROMediaPreparationStatus.NotReady;
 
             PropertyChanged += m_Media.OnSubTrackPropertyChanged;
         }
@@ -203,9 +203,9 @@ namespace WELSATROModel
         #region public methods
         public void PrepareSubTrackStart(Boolean reset)
         {
-            if ((false == reset) && (Status != WELSATROMediaPreparationStatus.Uninitialized))
+            if ((false == reset) && (Status != WELSATROMediaPreparationStatus.NotReady))
                 return;
-            Status = WELSATROMediaPreparationStatus.RetrievingImageProxies;
+            Status = WELSATROMediaPreparationStatus.Preparing;
             foreach (IPDNSubClip i in SubClips)
             {
                 i.PrepareSubClipStart(reset);
@@ -213,7 +213,7 @@ namespace WELSATROModel
         }
         public void PrepareSubTrackInBackground()
         {
-            if (Status != WELSATROMediaPreparationStatus.RetrievingImageProxies)
+            if (Status != WELSATROMediaPreparationStatus.Preparing)
                 return;
             foreach (IPDNSubClip i in SubClips)
             {

@@ -52,14 +52,7 @@ namespace WELSATROModel.Interfaces
         NotReady,
         Preparing,
         Error,
-        Ready,
-
-        // names the other parts use
-        NotStarted = NotReady, NotPrepared = NotReady, NOT_STARTED = NotReady, Waiting = NotReady, Uninitialized = NotReady,
-        Active = Preparing, Processing = Preparing, IN_PROGRESS = Preparing, InProgress = Preparing, InProcess = Preparing,
-        RetrievingImageProxies = Preparing, kMediaPreparationPending = Preparing,
-        Failed = Error, kMediaPreparationError = Error,
-        Completed = Ready, COMPLETE = Ready, kMediaPreparationDone = Ready
+        Ready
     }
 
     //------------------------------------------------------------------------------------------
