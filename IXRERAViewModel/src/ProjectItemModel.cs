@@ -432,15 +432,15 @@ namespace IXRERAViewModel
                     else
                     {
                         doneWork += (double)media.NextPrepAction;
-                        if (MediaPreparationAction.kMediaPreparationAction_ExtractAudio == media.NextPrepAction)
+                        if (MediaPreparationAction.Decimate == media.NextPrepAction)
                             doneWork += media.ExtractAudioProgress * extractAudioDuration;
-                        else if (MediaPreparationAction.kMediaPreparationAction_ExtractAudio < media.NextPrepAction)
+                        else if (MediaPreparationAction.Decimate < media.NextPrepAction)
                             doneWork += extractAudioDuration;
                         if (Source.LevelAudio)
                         {
-                            if (MediaPreparationAction.kMediaPreparationAction_LevelAudio == media.NextPrepAction)
+                            if (MediaPreparationAction.Level == media.NextPrepAction)
                                 doneWork += media.LevelAudioProgress * levelAudioDuration;
-                            else if (MediaPreparationAction.kMediaPreparationAction_LevelAudio < media.NextPrepAction)
+                            else if (MediaPreparationAction.Level < media.NextPrepAction)
                                 doneWork += levelAudioDuration;
                         }
                     }

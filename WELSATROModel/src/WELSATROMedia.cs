@@ -2098,7 +2098,7 @@ namespace WELSATROModel
         {
             if (m_disposed) return; 
             // Termination was expected unless an error was encountered, or the queue is paused. 
-            if ((Status != WELSATROMediaPreparationStatus.Error) && (NextPrepAction == MediaPreparationAction.None))
+            if ((Status != WELSATROMediaPreparationStatus.Error) && (NextPrepAction == MediaPreparationAction.Completed))
             {
                 Status = WELSATROMediaPreparationStatus.Ready;
             }
@@ -2649,7 +2649,7 @@ namespace WELSATROModel
 
         private void PerformNextPreparationAction()
         {
-            while ((Status != WELSATROMediaPreparationStatus.Error) && (NextPrepAction != MediaPreparationAction.None))
+            while ((Status != WELSATROMediaPreparationStatus.Error) && (NextPrepAction != MediaPreparationAction.Completed))
             {
                 PLogUtil.PDatedLog("Media {0}: next prep action = {1}", Name, NextPrepAction); 
                 switch (NextPrepAction)
@@ -2671,18 +2671,18 @@ namespace WELSATROModel
                         {
                             OnGetThumbnail();
                         }
-                        NextPrepAction = MediaPreparationAction.ExtractAudio;
+                        NextPrepAction = MediaPreparationAction.Decimate;
                         break;
-                    case MediaPreparationAction.ExtractAudio:
+                    case MediaPreparationAction.Decimate:
                         OnExtractAudio();
-                        NextPrepAction = MediaPreparationAction.LevelAudio;
+                        NextPrepAction = MediaPreparationAction.Level;
                         break;
-                    case MediaPreparationAction.LevelAudio:
+                    case MediaPreparationAction.Level:
                         String destinationPath = LevelAudioPathForDecimationFactor(MediaBin.Project.AudioDecimationFactor);
                         OnLevelAudio(destinationPath);
-                        NextPrepAction = MediaPreparationAction.OverlapCheck;
+                        NextPrepAction = MediaPreparationAction.Finalize;
                         break;
-                    case MediaPreparationAction.OverlapCheck:
+                    case MediaPreparationAction.Finalize:
                         if ((this.MediaBin.HasDuplicateMediaOverlaps(this)))
                         {
                             Error = WELSATROMediaError.OverlappingDuplicate;
@@ -2697,7 +2697,7 @@ namespace WELSATROModel
                                     WarningAdd("Short duration clip");
                                 }
                             }
-                            NextPrepAction = MediaPreparationAction.None;
+                            NextPrepAction = MediaPreparationAction.Completed;
                         }
                         break;
                     default:
@@ -2713,7 +2713,7 @@ namespace WELSATROModel
             if (Status == WELSATROMediaPreparationStatus.Ready)
             {
                 Status = WELSATROMediaPreparationStatus.NotReady;
-                this.NextPrepAction = MediaPreparationAction.LevelAudio;
+                this.NextPrepAction = MediaPreparationAction.Level;
                 if (!MediaBin.Project.MediaPrepCallbackPending)
                 {
                     MediaBin.Project.PrepareProject();

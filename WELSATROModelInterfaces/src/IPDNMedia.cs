@@ -64,13 +64,7 @@ namespace WELSATROModel.Interfaces
         Decimate,
         Level,
         Finalize,
-        Completed,
-
-        // names the other parts use
-        ExtractAudio = Decimate, kMediaPreparationAction_ExtractAudio = Decimate,
-        LevelAudio = Level, kMediaPreparationAction_LevelAudio = Level,
-        OverlapCheck = Finalize,
-        None = Completed
+        Completed
     }
 
     //------------------------------------------------------------------------------------------
