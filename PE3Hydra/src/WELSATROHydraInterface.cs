@@ -311,13 +311,13 @@ namespace PE3Hydra
 				{
 				if (media1.MediaBin.Index < media2.MediaBin.Index)
 					{
-					CurrentProject.SetOverlayIcon(WELSATROIcons.FirstOfMatching, media1);
-					CurrentProject.SetOverlayIcon(WELSATROIcons.SecondOfMatching, media2);
+					CurrentProject.SetOverlayIcon(WELSATROIcons.kWELSATROIconSyncIndicatorBottom, media1);
+					CurrentProject.SetOverlayIcon(WELSATROIcons.kWELSATROIconSyncIndicatorTop, media2);
 					}
 				else
 					{
-					CurrentProject.SetOverlayIcon(WELSATROIcons.FirstOfMatching, media2);
-					CurrentProject.SetOverlayIcon(WELSATROIcons.SecondOfMatching, media1);
+					CurrentProject.SetOverlayIcon(WELSATROIcons.kWELSATROIconSyncIndicatorBottom, media2);
+					CurrentProject.SetOverlayIcon(WELSATROIcons.kWELSATROIconSyncIndicatorTop, media1);
 					}
 				CurrentProject.RaiseTimelineUpdateCompleted();
 				}

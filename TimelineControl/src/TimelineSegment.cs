@@ -144,8 +144,8 @@ namespace TimelineControl
 
             switch (AssociatedMedia.OverlayIcon)
             {
-                case WELSATROIcons.SyncLeader:   SyncIndicatorBottom = Visibility.Visible;   break;
-                case WELSATROIcons.SyncFollower: SyncIndicatorTop = Visibility.Visible;      break;
+                case WELSATROIcons.kWELSATROIconSyncIndicatorBottom:   SyncIndicatorBottom = Visibility.Visible;   break;
+                case WELSATROIcons.kWELSATROIconSyncIndicatorTop: SyncIndicatorTop = Visibility.Visible;      break;
                 default: break;
             }
         }

@@ -683,7 +683,7 @@ namespace WELSATROModel
 					return false; //this indicates it's already completely clear
 				}
 				foreach (WELSATROMedia media in m_MediaWithOverlayIcons) {
-					media.OverlayIcon = WELSATROIcons.NONE;
+					media.OverlayIcon = WELSATROIcons.kWELSATROIconNone;
 				}
 				m_MediaWithOverlayIcons.Clear();
 				return true; //we did indeed clear one or more icons
@@ -693,7 +693,7 @@ namespace WELSATROModel
 		public void SetOverlayIcon (WELSATROIcons icon, IPDNMedia media)
 		{
 			lock (this) {
-				if(icon == WELSATROIcons.NONE) {
+				if(icon == WELSATROIcons.kWELSATROIconNone) {
 					m_MediaWithOverlayIcons.Remove(media);
 				} else {
 					m_MediaWithOverlayIcons.Add(media);

@@ -86,12 +86,7 @@ namespace WELSATROModel.Interfaces
         kWELSATROIconThumbnailAudio,
         kWELSATROIconThumbnailBlank,
         kWELSATROIconThumbnailProblem,
-        kWELSATROIconThumbnailMediaError,
-
-        // names the other parts use
-        NONE = kWELSATROIconNone,
-        FirstOfMatching = kWELSATROIconSyncIndicatorBottom, SyncLeader = kWELSATROIconSyncIndicatorBottom,
-        SecondOfMatching = kWELSATROIconSyncIndicatorTop, SyncFollower = kWELSATROIconSyncIndicatorTop
+        kWELSATROIconThumbnailMediaError
     }
 
     public interface IPDNMedia : INotifyPropertyChanged, IDisposable
