@@ -40,7 +40,7 @@ namespace IXRERAViewModel
 
       public MediaCreationInfo( string path, int? index = null, string mediaUUID = null, string clipGroupUUID = null,
                                 CMTime clipGroupAbsStart = null, CMTime mediaRelStart = null, 
-                                WELSATROClipGroupType clipGroupType = WELSATROClipGroupType.kWELSATROClipGroupType_Novice )
+                                WELSATROClipGroupType clipGroupType = WELSATROClipGroupType.kClipGroupTypeUnexamined )
       {
         Path = path;
         Index = index;
@@ -435,7 +435,7 @@ namespace IXRERAViewModel
                                                          clipGroupUUID:             null, 
                                                          clipGroupAbsStart:         null, 
                                                          mediaRelStart:             null,
-                                                         clipGroupType:             WELSATROClipGroupType.kWELSATROClipGroupType_Novice) );
+                                                         clipGroupType:             WELSATROClipGroupType.kClipGroupTypeUnexamined) );
         if ( idx != null )
         {
           idx = idx + 1;

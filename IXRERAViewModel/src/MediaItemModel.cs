@@ -511,7 +511,7 @@ namespace IXRERAViewModel
 
         public bool IsUnsynced
         {
-            get { return Source.ClipGroup != null && Source.ClipGroup.ClipGroupType == WELSATROClipGroupType.UnSynched; }
+            get { return Source.ClipGroup != null && Source.ClipGroup.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeUnSynced; }
         }
 
         public bool IsMultiSelected

@@ -266,7 +266,7 @@ namespace IXRERAViewModel
         private bool ProjectContainsUnsyncedClips()
         {
             foreach (IPDNClipGroup group in Source.ClipGroups)
-                if (WELSATROClipGroupType.kClipGroupTypeUnsynced == group.ClipGroupType)
+                if (WELSATROClipGroupType.kClipGroupTypeUnSynced == group.ClipGroupType)
                     return true;
             return false;
         }
@@ -2118,14 +2118,14 @@ namespace IXRERAViewModel
         {
             var selectedClips = GetSelectedClips();
             foreach (var media in selectedClips)
-                if (media.Source.ClipGroup.ClipGroupType != WELSATROClipGroupType.kClipGroupTypeUnsynced)
+                if (media.Source.ClipGroup.ClipGroupType != WELSATROClipGroupType.kClipGroupTypeUnSynced)
                     return true;
             return false;
         }
 
         private TimelineState MarkSelectedClipsUnsynced(List<string> selectedMediaUUIDs)
         {
-            return MarkMediaAs(selectedMediaUUIDs, WELSATROClipGroupType.kClipGroupTypeUnsynced);
+            return MarkMediaAs(selectedMediaUUIDs, WELSATROClipGroupType.kClipGroupTypeUnSynced);
         }
 
         private bool CanMarkSelectedClipsSynced()
@@ -2989,7 +2989,7 @@ namespace IXRERAViewModel
                 var clipGroups = Source.ClipGroups;
                 foreach (var clipGroup in clipGroups)
                 {
-                    if (WELSATROClipGroupType.kClipGroupTypeUnsynced == clipGroup.ClipGroupType)
+                    if (WELSATROClipGroupType.kClipGroupTypeUnSynced == clipGroup.ClipGroupType)
                         count++;
                 }
                 return count;

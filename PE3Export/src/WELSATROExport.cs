@@ -115,7 +115,7 @@ namespace PE3Export
         {
             int videoMediaBinsCount = project.MediaBins.Count(b => b.MediaType == WELSATROMediaType.Video && b.MediaSet.Count > 0);
             int audioMediaBinsCount = project.MediaBins.Count(b => b.MediaType == WELSATROMediaType.Audio && b.MediaSet.Count > 0);
-            int clipGroupROIsCount = project.ClipGroups.Count(c => c.ClipGroupType == WELSATROClipGroupType.RegionOfInterest);
+            int clipGroupROIsCount = project.ClipGroups.Count(c => c.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeSynced);
             if (videoMediaBinsCount < 1 || audioMediaBinsCount != 1 || clipGroupROIsCount < 1)
             {
                 return false;
@@ -140,7 +140,7 @@ namespace PE3Export
         public static bool CanExportAudioFiles(IPDNProject project)
         {
             int audioMediaBinsCount = project.MediaBins.Count(b => b.MediaType == WELSATROMediaType.Audio && b.MediaSet.Count > 0);
-            int clipGroupROIsCount = project.ClipGroups.Count(c => c.ClipGroupType == WELSATROClipGroupType.RegionOfInterest);
+            int clipGroupROIsCount = project.ClipGroups.Count(c => c.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeSynced);
             if (audioMediaBinsCount == 0 || clipGroupROIsCount < 1)
             {
                 return false;

@@ -259,10 +259,10 @@ namespace PE3Hydra
 					{
 					if (!media.WasUpdatedBySyncProgress)
 						{
-						if (WELSATROClipGroupType.Free != media.ClipGroup.ClipGroupType)
+						if (WELSATROClipGroupType.kClipGroupTypeUnexamined != media.ClipGroup.ClipGroupType)
 							{
 							media.Start = CMTime.kCMTimeZero;
-							media.ClipGroup = new WELSATROClipGroup(media.MediaBin.Project, WELSATROClipGroupType.Free, null);
+							media.ClipGroup = new WELSATROClipGroup(media.MediaBin.Project, WELSATROClipGroupType.kClipGroupTypeUnexamined, null);
 							}
 						}
 					}
@@ -434,10 +434,10 @@ namespace PE3Hydra
 						// ignore solo groups
 						continue;
 					case 1:
-						groupType = WELSATROClipGroupType.Locked;
+						groupType = WELSATROClipGroupType.kClipGroupTypeUnSynced;
 						break;
 					default:
-						groupType = WELSATROClipGroupType.Hydra;
+						groupType = WELSATROClipGroupType.kClipGroupTypeSynced;
 						break;
 					}
 
@@ -828,21 +828,21 @@ namespace PE3Hydra
 				}
 
 			// merge clip groups
-			if (media1.ClipGroup.ClipGroupType == WELSATROClipGroupType.Hydra &&
-					media2.ClipGroup.ClipGroupType == WELSATROClipGroupType.Hydra)
+			if (media1.ClipGroup.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeSynced &&
+					media2.ClipGroup.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeSynced)
 				{
 				// both belong to synced clipgroups; merge them into one
 				CMTime media1clipOffset = CMTime.CMTimeSubtract(startFrame1, media1.Start);
 				CMTime media2clipOffset = CMTime.CMTimeSubtract(startFrame2, media2.Start);
 				media1.ClipGroup.MergeClipGroup(media2.ClipGroup, CMTime.CMTimeSubtract(media2clipOffset, media1clipOffset));
 				}
-			else if (media1.ClipGroup.ClipGroupType == WELSATROClipGroupType.Hydra)
+			else if (media1.ClipGroup.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeSynced)
 				{
 				// media1 belongs to a synced clipgroup; add media2 to that clipgroup
 				media2.Start = CMTime.CMTimeAdd(media1.Start, CMTime.CMTimeSubtract(startFrame2, startFrame1));
 				media2.ClipGroup = media1.ClipGroup;
 				}
-			else if (media2.ClipGroup.ClipGroupType == WELSATROClipGroupType.Hydra)
+			else if (media2.ClipGroup.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeSynced)
 				{
 				// media2 belongs to a synced clipgroup; add media1 to that clipgroup
 				media1.Start = CMTime.CMTimeAdd(media2.Start, CMTime.CMTimeSubtract(startFrame1, startFrame2));
@@ -851,7 +851,7 @@ namespace PE3Hydra
 			else
 				{
 				// neither media belongs to a synced clipgroup; create new group
-				WELSATROClipGroup newGroup = new WELSATROClipGroup(CurrentProject, WELSATROClipGroupType.Hydra, null);
+				WELSATROClipGroup newGroup = new WELSATROClipGroup(CurrentProject, WELSATROClipGroupType.kClipGroupTypeSynced, null);
 				media1.Start = startFrame1;
 				media2.Start = startFrame2;
 				media1.ClipGroup = newGroup;

@@ -702,7 +702,7 @@ namespace TimelineControl
             get
             {
                 foreach (IPDNClipGroup clipGroup in Project.ClipGroups)
-                    if ((WELSATROClipGroupType.Sync == clipGroup.ClipGroupType) || (WELSATROClipGroupType.SnapSync == clipGroup.ClipGroupType))
+                    if ((WELSATROClipGroupType.kClipGroupTypeSynced == clipGroup.ClipGroupType) || (WELSATROClipGroupType.kClipGroupTypeSynced == clipGroup.ClipGroupType))
                         return true;
                 return false;
             }
@@ -1075,7 +1075,7 @@ namespace TimelineControl
             List<double> edges = new List<double>();
             foreach (TimelineTrack track in Tracks)
                 foreach (TimelineSegment segment in track.Segments)
-                    if (!bUnsyncedOnly || (WELSATROClipGroupType.Sync != segment.SyncState))
+                    if (!bUnsyncedOnly || (WELSATROClipGroupType.kClipGroupTypeSynced != segment.SyncState))
                     {
                         edges.Add(segment.OffsetSec * PixelsPerSecond);
                         edges.Add((segment.OffsetSec * PixelsPerSecond) + segment.WidthPixels);
@@ -1226,8 +1226,8 @@ namespace TimelineControl
                     overlap[0] = min;
                     overlap[1] = max;
                     if ((segmentTop.AssociatedMedia.ClipGroup != segmentBottom.AssociatedMedia.ClipGroup) &&
-                         (WELSATROClipGroupType.Sync == segmentTop.AssociatedMedia.ClipGroup.ClipGroupType) &&
-                         (WELSATROClipGroupType.Sync == segmentBottom.AssociatedMedia.ClipGroup.ClipGroupType))
+                         (WELSATROClipGroupType.kClipGroupTypeSynced == segmentTop.AssociatedMedia.ClipGroup.ClipGroupType) &&
+                         (WELSATROClipGroupType.kClipGroupTypeSynced == segmentBottom.AssociatedMedia.ClipGroup.ClipGroupType))
                     {
                         segmentTop.OverlapsBottomAdd(overlap);
                         segmentBottom.OverlapsTopAdd(overlap);

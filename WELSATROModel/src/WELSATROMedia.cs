@@ -187,7 +187,7 @@ namespace WELSATROModel
             {
                 // Create a private group rather than using MediaBinClipGroup; that causes the m_Start times to be 
                 // inverted when these values are updated. 
-                ClipGroup = new WELSATROClipGroup(MediaBin.Project, WELSATROClipGroupType.Supplemental, null);
+                ClipGroup = new WELSATROClipGroup(MediaBin.Project, WELSATROClipGroupType.kClipGroupTypeUnexamined, null);
             }
             else
             {

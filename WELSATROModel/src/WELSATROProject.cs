@@ -874,7 +874,7 @@ namespace WELSATROModel
 			//when we remove a media from a sync group, we need to examine it to track the remainder.  There are cases where the media does not belong to the group.
 			List<IPDNClipGroup> spawnedGroups = new List<IPDNClipGroup> ();
 
-			if (group.ClipGroupType == WELSATROClipGroupType.SYNC) {
+			if (group.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeSynced) {
 				ReadOnlyCollection<IPDNMedia> mediaSet = group.MediaSet;
 				foreach (IPDNMedia media in mediaSet) {
 					CMTimeRange range = media.TimeRangeUsingClipGroup;
@@ -889,7 +889,7 @@ namespace WELSATROModel
 					}
 					if (!hasNeighbor) {
 						//we need to spawn a new clipgroup and put the media into it.
-						IPDNClipGroup newlySpawnedGroup = new WELSATROClipGroup (this, WELSATROClipGroupType.SYNC_INCONSISTENT, null);
+						IPDNClipGroup newlySpawnedGroup = new WELSATROClipGroup (this, WELSATROClipGroupType.kClipGroupTypeUnSynced, null);
 						//the ways in which sync group gets invalid are a) by removing a media; or b) by adding a new media.
 						//we need to inherit some values from the media we are removing...
 						newlySpawnedGroup.Start = media.StartUsingClipGroup;
@@ -986,9 +986,9 @@ namespace WELSATROModel
 			bool needto_refilter = false;
 			foreach (IPDNMediaBin bin in MediaBins) {
 				foreach (IPDNMedia media in bin.MediaSet) {
-					if (media.ClipGroup.ClipGroupType != WELSATROClipGroupType.UNEXAMINED) {
+					if (media.ClipGroup.ClipGroupType != WELSATROClipGroupType.kClipGroupTypeUnexamined) {
 						media.Start = CMTime.kCMTimeZero;
-						media.ClipGroup = new WELSATROClipGroup (this, WELSATROClipGroupType.UNEXAMINED, null);
+						media.ClipGroup = new WELSATROClipGroup (this, WELSATROClipGroupType.kClipGroupTypeUnexamined, null);
 					}
 					if (!CorrectDrift && media.IsDriftCorrected) { //fixes undo of undocorrectdrift - defect DA-709
 						media.RestartMediaPrepWithSubClipAction (SubClipPreparationAction.ClearingDriftCorrection);

@@ -112,7 +112,7 @@ namespace WELSATROModel
                     {
                         WELSATROXmlMedia xmlMedia = mediaByUUID[mediaRef.uuid];
 
-                        WELSATROClipGroup clipGroup = new WELSATROClipGroup(project, WELSATROClipGroupType.Supplemental, null);
+                        WELSATROClipGroup clipGroup = new WELSATROClipGroup(project, WELSATROClipGroupType.kClipGroupTypeUnexamined, null);
                         clipGroup.Start = new CMTime(xmlMedia.startValue, xmlMedia.startTimeScale);
 
                         WELSATROMedia media = new WELSATROMedia(bin, uuid: xmlMedia.uuid, laceToExactGroup: clipGroup);

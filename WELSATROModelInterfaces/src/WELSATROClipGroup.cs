@@ -17,15 +17,7 @@ namespace WELSATROModel.Interfaces
         kClipGroupTypeSynced,       // every medium in group has a match, i.e. is synchronized
         kClipGroupTypeUnexamined,   // has not yet been found where things match (can change on every reexamination)
         kClipGroupTypeUnSynced,     // every medium in group does not have a match => it must be highlighted in orange, if highlighted
-        kWELSATROClipGroupType_Expert,
-
-        // names the other parts use (the sync engine's numbers 0..2 stay)
-        SYNC = kClipGroupTypeSynced, Sync = kClipGroupTypeSynced, kSynced = kClipGroupTypeSynced, Hydra = kClipGroupTypeSynced,
-        SnapSync = kClipGroupTypeSynced, RegionOfInterest = kClipGroupTypeSynced,
-        Supplemental = kClipGroupTypeUnexamined, UNEXAMINED = kClipGroupTypeUnexamined, Free = kClipGroupTypeUnexamined,
-        kWELSATROClipGroupType_Novice = kClipGroupTypeUnexamined,
-        SYNC_INCONSISTENT = kClipGroupTypeUnSynced, UnSynched = kClipGroupTypeUnSynced, kClipGroupTypeUnsynced = kClipGroupTypeUnSynced,
-        Locked = kClipGroupTypeUnSynced
+        kWELSATROClipGroupType_Expert
     };
 
     //------------------------------------------------

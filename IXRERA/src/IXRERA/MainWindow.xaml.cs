@@ -546,7 +546,7 @@ namespace IXRERA {
                 numClips += mediaBin.MediaSet.Count();
                 foreach (var media in mediaBin.MediaSet)
                 {
-                    if (media.ClipGroup.ClipGroupType == WELSATROClipGroupType.kSynced)
+                    if (media.ClipGroup.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeSynced)
                     {
                         numSynced += 1;
                     }
