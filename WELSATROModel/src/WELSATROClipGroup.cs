@@ -186,12 +186,12 @@ namespace WELSATROModel
                     var result = m.Compare( p );
                     switch( result )
                     {
-                        case WELSATROModelComparisonResult.LESS_THAN:
+                        case WELSATROModelComparisonResult.NSOrderedAscending:
                             hasClipsAfter = true;
                             break;
-                        case WELSATROModelComparisonResult.EQUAL:
+                        case WELSATROModelComparisonResult.NSOrderedSame:
                             break;
-                        case WELSATROModelComparisonResult.GREATER_THAN:
+                        case WELSATROModelComparisonResult.NSOrderedDescending:
                             hasClipsBefore = true;
                             break;
                     }
@@ -204,28 +204,28 @@ namespace WELSATROModel
                 bothBeforeAndAfter = true;
                 if( this.MediaSet.Count == 1 )
                 {
-                    return WELSATROModelComparisonResult.GREATER_THAN;
+                    return WELSATROModelComparisonResult.NSOrderedDescending;
                 }
                 else if (clipGroup.MediaSet.Count == 1)
                 {
-                    return WELSATROModelComparisonResult.LESS_THAN;
+                    return WELSATROModelComparisonResult.NSOrderedAscending;
                 }
 
-                return WELSATROModelComparisonResult.EQUAL;
+                return WELSATROModelComparisonResult.NSOrderedSame;
             }
             else
             {
                 if( hasClipsAfter == true )
                 {
-                    return WELSATROModelComparisonResult.LESS_THAN;
+                    return WELSATROModelComparisonResult.NSOrderedAscending;
                 }
                 else if( hasClipsBefore == true )
                 {
-                    return WELSATROModelComparisonResult.GREATER_THAN;
+                    return WELSATROModelComparisonResult.NSOrderedDescending;
                 }
             }
 
-            return WELSATROModelComparisonResult.EQUAL;
+            return WELSATROModelComparisonResult.NSOrderedSame;
         }
 
         public ReadOnlyCollection<IPDNMedia> MediaSetSortedByStart()

@@ -2046,16 +2046,16 @@ namespace WELSATROModel
             if (MediaBin != media.MediaBin)
             {
                 // comparison indeterminate since bins are different
-                return WELSATROModelComparisonResult.Same;
+                return WELSATROModelComparisonResult.NSOrderedSame;
             }
             long idx = this.Index;
             long otherIndex = media.Index;
             if (idx < otherIndex)
-                return WELSATROModelComparisonResult.OrderedAscending;
+                return WELSATROModelComparisonResult.NSOrderedAscending;
             else if (idx > otherIndex)
-                return WELSATROModelComparisonResult.OrderedDescending;
+                return WELSATROModelComparisonResult.NSOrderedDescending;
             else
-                return WELSATROModelComparisonResult.Same; // Never happens since a clip must appear once in a bin at a certain index
+                return WELSATROModelComparisonResult.NSOrderedSame; // Never happens since a clip must appear once in a bin at a certain index
         }
 
         #endregion

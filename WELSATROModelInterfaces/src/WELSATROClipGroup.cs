@@ -26,12 +26,7 @@ namespace WELSATROModel.Interfaces
     {
         NSOrderedAscending = -1,
         NSOrderedSame = 0,
-        NSOrderedDescending = 1,
-
-        // names the other parts use
-        LESS_THAN = NSOrderedAscending, OrderedAscending = NSOrderedAscending,
-        EQUAL = NSOrderedSame, Same = NSOrderedSame,
-        GREATER_THAN = NSOrderedDescending, OrderedDescending = NSOrderedDescending
+        NSOrderedDescending = 1
     }
 
     //------------------------------------------------------------------------------------------
