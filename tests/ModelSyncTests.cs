@@ -473,7 +473,7 @@ namespace Tests
             WELSATROXml.WELSATRORoot root;
             using (var reader = new StreamReader(xml))
                 root = (WELSATROXml.WELSATRORoot)new XmlSerializer(typeof(WELSATROXml.WELSATRORoot)).Deserialize(reader);
-            List<WELSATROProject> projects = ui.Invoke(() => WELSATROXml.ConvertWELSATROXmlToWELSATROModel(root, WELSATROImportType.Vegas));
+            List<WELSATROProject> projects = ui.Invoke(() => WELSATROXml.ConvertWELSATROXmlToWELSATROModel(root, WELSATROImportType.kWELSATROImportVegas));
 
             WELSATROProject project = Assert.Single(projects);
             Assert.Equal((int)WELSATROImportType.kWELSATROImportVegas, project.ImportType);

@@ -461,7 +461,7 @@ namespace IXRERAViewModel
 
         public void Init()
         {
-            Init(String.Empty, WELSATROImportType.Unknown, 0, null);
+            Init(String.Empty, WELSATROImportType.kWELSATROImportNone, 0, null);
         }
 
         private bool m_WinSparkleInitialized = false;
@@ -533,7 +533,7 @@ namespace IXRERAViewModel
             
             InitExportLog();
             
-            IsNotProjectFromConnector = importType == WELSATROImportType.Unknown || importType == WELSATROImportType.Prores442;
+            IsNotProjectFromConnector = importType == WELSATROImportType.kWELSATROImportNone || importType == WELSATROImportType.kWELSATROImportPDNXML;
 
             if (IsNotProjectFromConnector)
                 AddNewProject();
@@ -545,25 +545,25 @@ namespace IXRERAViewModel
 
             if (File.Exists(tmp))
             {
-                if (importType == WELSATROImportType.Prremiere)
+                if (importType == WELSATROImportType.kWELSATROImportFCP7XML)
                 {
                     Messenger.Default.Send(new OpenPremiereMessage(tmp));
                     return;
                 }
 
-                if (importType == WELSATROImportType.Vegas)
+                if (importType == WELSATROImportType.kWELSATROImportVegas)
                 {
                     Messenger.Default.Send(new OpenVegasMessage(tmp));
                     return;
                 }
 
-                if (importType == WELSATROImportType.Edius)
+                if (importType == WELSATROImportType.kWELSATROImportEdius)
                 {
                     Messenger.Default.Send(new OpenEdiusMessage(tmp));
                     return;
                 }
 
-                if (importType == WELSATROImportType.Prores442)
+                if (importType == WELSATROImportType.kWELSATROImportPDNXML)
                 {
                     Messenger.Default.Send(new Open_PDNXML_Message(tmp));
                     return;
@@ -1451,7 +1451,7 @@ namespace IXRERAViewModel
                 string importPath = CurrentProject.Source.ImportPath;
                 filePaths.Add(importPath);
 
-                if (CurrentProject.Source.ImportType == (int)WELSATROImportType.Vegas)
+                if (CurrentProject.Source.ImportType == (int)WELSATROImportType.kWELSATROImportVegas)
                 {
                     using (FileStream fs = File.OpenRead(importPath))
                     using (StreamReader sr = new StreamReader(fs))
@@ -1723,22 +1723,22 @@ namespace IXRERAViewModel
                 
                 if (CurrentProject.Source.ProjectFromConnector)
                 {
-                    if (CurrentProject.Source.ImportType == (int)WELSATROImportType.Prremiere)
+                    if (CurrentProject.Source.ImportType == (int)WELSATROImportType.kWELSATROImportFCP7XML)
                     {
                         CurrentProject.Source.ExportSettings.configureForPremiere();
                         CurrentProject.Source.ImportedXML = CurrentProject.Source.ImportPath;
                     }
-                    else if (CurrentProject.Source.ImportType == (int)WELSATROImportType.Vegas)
+                    else if (CurrentProject.Source.ImportType == (int)WELSATROImportType.kWELSATROImportVegas)
                     {
                         CurrentProject.Source.ExportSettings.configureForVegas();
                     }
-                    else if (CurrentProject.Source.ImportType == (int)WELSATROImportType.Edius)
+                    else if (CurrentProject.Source.ImportType == (int)WELSATROImportType.kWELSATROImportEdius)
                     {
                         CurrentProject.Source.ExportSettings.configureForEdius();
                     }
                 }
 
-                if (quickExport || (CurrentProject.Source.ProjectFromConnector && (CurrentProject.Source.ImportType == (int)WELSATROImportType.Vegas)))
+                if (quickExport || (CurrentProject.Source.ProjectFromConnector && (CurrentProject.Source.ImportType == (int)WELSATROImportType.kWELSATROImportVegas)))
                 {
                     CurrentProject.Export( PostExport );
                 }
@@ -1767,7 +1767,7 @@ namespace IXRERAViewModel
 
             if (CurrentProject.Source.ExportSettings.changedFromCheckpoint())
             {
-                if (CurrentProject.Source.ImportType != (int)WELSATROImportType.Aaf)
+                if (CurrentProject.Source.ImportType != (int)WELSATROImportType.kWELSATROImportAAF)
                 {
                     CurrentProject.Source.ExportSettings.setDefaultsTo();
                 }
@@ -1965,27 +1965,27 @@ namespace IXRERAViewModel
         {
             String filename = message.FileName;
             PLogUtil.PDatedLog("Importing WELSATRO XML file " + filename);
-            StartImport((path,notUsed)=>path, filename, WELSATROImportType.Prores442);
+            StartImport((path,notUsed)=>path, filename, WELSATROImportType.kWELSATROImportPDNXML);
 
         }
         private void ImportPremiere(OpenPremiereMessage message)
         {
             String filename = message.FileName;
             PLogUtil.PDatedLog("Importing Premiere file " + filename);
-            StartImport(ImportPremiere, filename, WELSATROImportType.Prremiere);
+            StartImport(ImportPremiere, filename, WELSATROImportType.kWELSATROImportFCP7XML);
 
         }
         private void ImportMediaComposer(OpenMediaComposerMessage message)
         {
             String filename = message.FileName;
             PLogUtil.PDatedLog("Importing Media Composer file " + filename);
-            StartImport(ImportMediaComposer, filename, WELSATROImportType.Aaf);
+            StartImport(ImportMediaComposer, filename, WELSATROImportType.kWELSATROImportAAF);
         }
         private void ImportEdius(OpenEdiusMessage message)
         {
             String filename = message.FileName;
             PLogUtil.PDatedLog("Importing Edius file " + filename);
-            StartImport(ImportEdius, filename, WELSATROImportType.Edius);
+            StartImport(ImportEdius, filename, WELSATROImportType.kWELSATROImportEdius);
         }
 
         private String ImportEdius(String fcp7Path, String welsatroPath)
@@ -1997,7 +1997,7 @@ namespace IXRERAViewModel
         {
             String filename = message.FileName;
             PLogUtil.PDatedLog("Importing Vegas file " + filename);
-            StartImport(ImportVegas, filename, WELSATROImportType.Vegas);
+            StartImport(ImportVegas, filename, WELSATROImportType.kWELSATROImportVegas);
         }
 
         private String ImportVegas(String vegasPath, String welsatroPath)

@@ -24,15 +24,7 @@ namespace WELSATROModel.Interfaces
         kWELSATROImportVegas,
         kWELSATROImportEdius,
         AUTO,                       // auto detect PEXML or XMLIN from the file
-        kBulletProof,
-
-        // names the other parts use
-        Unknown = kWELSATROImportNone, kDeNova = kWELSATROImportNone,
-        XMLImport = kWELSATROImportFCP7XML, Prremiere = kWELSATROImportFCP7XML, kPremiere = kWELSATROImportFCP7XML,
-        Aaf = kWELSATROImportAAF, kMediaComposer = kWELSATROImportAAF,
-        PE_WELSATRO_XML = kWELSATROImportPDNXML, Prores442 = kWELSATROImportPDNXML,
-        Vegas = kWELSATROImportVegas, kVegas = kWELSATROImportVegas,
-        Edius = kWELSATROImportEdius
+        kBulletProof
     }
 
     // The import type of a project as the view models and exporters compare it (IPDNProject.ImportType),

@@ -75,22 +75,22 @@ namespace IXRERA
             {
                 if(e.Args[0] == "-XMLIn")
                 {
-                    IXRERA.MainWindow.ImportType = WELSATROImportType.XMLImport;
+                    IXRERA.MainWindow.ImportType = WELSATROImportType.kWELSATROImportFCP7XML;
                     IXRERA.MainWindow.ImportPath = e.Args[1];
                 }
                 else if(e.Args[0] == "-Vegas")
                 {
-                    IXRERA.MainWindow.ImportType = WELSATROImportType.Vegas;
+                    IXRERA.MainWindow.ImportType = WELSATROImportType.kWELSATROImportVegas;
                     IXRERA.MainWindow.ImportPath = e.Args[1];
                 }
                 else if (e.Args[0] == "-Edius")
                 {
-                    IXRERA.MainWindow.ImportType = WELSATROImportType.Edius;
+                    IXRERA.MainWindow.ImportType = WELSATROImportType.kWELSATROImportEdius;
                     IXRERA.MainWindow.ImportPath = e.Args[1];
                 }
                 else if (e.Args[0] == "-PEXML")
                 {
-                    IXRERA.MainWindow.ImportType = WELSATROImportType.PE_WELSATRO_XML;
+                    IXRERA.MainWindow.ImportType = WELSATROImportType.kWELSATROImportPDNXML;
                     IXRERA.MainWindow.ImportPath = e.Args[1];
                 }
                 else if(e.Args[0] == "-QA")
@@ -136,16 +136,16 @@ namespace IXRERA
                     if (reader.MoveToContent() == System.Xml.XmlNodeType.Element)
                     {
                         if (reader.LocalName == "welsatro")
-                            return WELSATROImportType.PE_WELSATRO_XML;
+                            return WELSATROImportType.kWELSATROImportPDNXML;
                         if (reader.LocalName == "xmeml")
-                            return WELSATROImportType.XMLImport;
+                            return WELSATROImportType.kWELSATROImportFCP7XML;
                     }
                 }
             }
             catch (Exception)
             {
             }
-            return WELSATROImportType.kDeNova;
+            return WELSATROImportType.kWELSATROImportNone;
         }
 
         private void HandleProblemReport(ProblemReportMessage msg)
@@ -228,11 +228,11 @@ namespace IXRERA
                 {
                     string msg = IXRERA.MainWindow.ExportPath;
 
-                    if (IXRERA.MainWindow.ImportType == WELSATROImportType.Vegas)
+                    if (IXRERA.MainWindow.ImportType == WELSATROImportType.kWELSATROImportVegas)
                     {
                         msg = "-Vegas \"" + IXRERA.MainWindow.ExportPath + "\"";
                     }
-                    else if (IXRERA.MainWindow.ImportType == WELSATROImportType.Edius)
+                    else if (IXRERA.MainWindow.ImportType == WELSATROImportType.kWELSATROImportEdius)
                     {
                         Environment.Exit(0);    // Has to just exit since the Import isn't occuring at the bottom section anymore
                     }
@@ -243,7 +243,7 @@ namespace IXRERA
                 }
                 else
                 {
-                    if (IXRERA.MainWindow.ImportType == WELSATROImportType.Edius)
+                    if (IXRERA.MainWindow.ImportType == WELSATROImportType.kWELSATROImportEdius)
                     {
                         Environment.Exit(-1);
                     }

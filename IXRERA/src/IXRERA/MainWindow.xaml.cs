@@ -34,7 +34,7 @@ namespace IXRERA {
         public const String kAnalyticsUUID_Key = "Analytics_UUID";
         public const String kAnalyticsQA_Key = "Analytics_QA";
         public const String kAnalyticsLastVersionUsed_Key = "Analytics_LastVersionUsed";
-        public static WELSATROImportType ImportType = WELSATROImportType.kDeNova;
+        public static WELSATROImportType ImportType = WELSATROImportType.kWELSATROImportNone;
         public static string ImportPath = null;
         public static string ExportPath = null;
         public static bool? SetAnalyticsQAPreference = null;
@@ -589,19 +589,19 @@ namespace IXRERA {
             string importTypeStr = "unknown";
             switch ((WELSATROImportType)project.Source.ImportType)
             {
-                case WELSATROImportType.kMediaComposer:
+                case WELSATROImportType.kWELSATROImportAAF:
                     importTypeStr = "MC";
                     break;
-                case WELSATROImportType.kPremiere:
+                case WELSATROImportType.kWELSATROImportFCP7XML:
                     importTypeStr = "PPro";
                     break;
-                case WELSATROImportType.kDeNova:
+                case WELSATROImportType.kWELSATROImportNone:
                     importTypeStr = "De novo";
                     break;
                 case WELSATROImportType.kBulletProof:
                     importTypeStr = "BulletProof";
                     break;
-                case WELSATROImportType.kVegas:
+                case WELSATROImportType.kWELSATROImportVegas:
                     importTypeStr = "Vegas";
                     break;
             }
