@@ -151,7 +151,7 @@ namespace IXRERAViewModel
       this.MediaSet = new ObservableCollection<MediaItemModel>();
       this.Source.CollectionChanged += OnMediaSetCollectionChanged;
 
-      this.OrderingOption = Source.SortOrder == WELSATROSortOrder.kWELSATROSortOrder_FileName ? kOrderByFileName : kOrderByCustom;
+      this.OrderingOption = Source.SortOrder == WELSATROSortOrder.kWELSATROOrderByName ? kOrderByFileName : kOrderByCustom;
 
       foreach (WELSATROMedia mw in source.MediaSet)
       {
@@ -771,7 +771,7 @@ namespace IXRERAViewModel
 
     private OrderMediaCommandArgs OrderMedia(OrderMediaCommandArgs commandArgs)
     {
-      WELSATROSortOrder newOrder = commandArgs.OrderingOption.Equals(kOrderByFileName) ? WELSATROSortOrder.kWELSATROSortOrder_FileName : WELSATROSortOrder.kWELSATROSortOrder_Custom;
+      WELSATROSortOrder newOrder = commandArgs.OrderingOption.Equals(kOrderByFileName) ? WELSATROSortOrder.kWELSATROOrderByName : WELSATROSortOrder.kWELSATROCustomOrder;
 
       if (newOrder == Source.SortOrder)
       {

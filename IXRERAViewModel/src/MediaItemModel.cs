@@ -114,7 +114,7 @@ namespace IXRERAViewModel
         // cut/paste insert behavior.
         public bool CanInsert
         {
-            get { return ParentBin.Source.SortOrder == WELSATROSortOrder.LocalOrder; }
+            get { return ParentBin.Source.SortOrder == WELSATROSortOrder.kWELSATROCustomOrder; }
         }
 
         public string MediaInfoText

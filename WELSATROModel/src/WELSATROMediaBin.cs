@@ -56,7 +56,7 @@ namespace WELSATROModel
             m_MediaSet=new List<IPDNMedia>();
             m_Project = project;
             this.MediaType = mediaType;
-            this.SortOrder = WELSATROSortOrder.None;
+            this.SortOrder = WELSATROSortOrder.kWELSATROOrderByName;
             Status = WELSATROMediaPreparationStatus.NotReady;
             int numPreexistingBinsOfThisType = 0;
             foreach (WELSATROMediaBin mb in Project.MediaBins)

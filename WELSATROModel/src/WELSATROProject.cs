@@ -1109,7 +1109,7 @@ namespace WELSATROModel
 						if (consolidationTakeBin == null) {
 							consolidationTakeBin = new WELSATROMediaBin (this, mediaType,
 								WELSATROMediaBin.BinNamePrefixType.TakeSet, null);
-							consolidationTakeBin.SortOrder = WELSATROSortOrder.ByStartTime;
+							consolidationTakeBin.SortOrder = WELSATROSortOrder.kWELSATROCustomOrder;
 							firstConsolidatingMedia = earliestMedia;
 
 							// Inherit media params from the owner bin of the first consolidated media

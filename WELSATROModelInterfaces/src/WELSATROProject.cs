@@ -41,11 +41,7 @@ namespace WELSATROModel.Interfaces
     public enum WELSATROSortOrder
     {
         kWELSATROOrderByName,        // current default, for video scrubbing
-        kWELSATROCustomOrder,
-
-        // names the other parts use
-        None = kWELSATROOrderByName, kWELSATROSortOrder_FileName = kWELSATROOrderByName,
-        ByStartTime = kWELSATROCustomOrder, kWELSATROSortOrder_Custom = kWELSATROCustomOrder, LocalOrder = kWELSATROCustomOrder
+        kWELSATROCustomOrder
     }
     
     public delegate void RequestSyncTempRootFolder();
