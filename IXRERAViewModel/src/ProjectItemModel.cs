@@ -454,7 +454,7 @@ namespace IXRERAViewModel
                             foreach (var subClip in track.SubClips)
                             {
                                 double subClipDuration = CMTimeManaged.CMTime.CMTimeGetSeconds(subClip.Duration);
-                                double proxyDuration = ProxyStatus.kProxyNone == subClip.ProxyStatus ? 0.0 : subClipDuration * proxyBudget;
+                                double proxyDuration = ProxyStatus.NotRequired == subClip.ProxyStatus ? 0.0 : subClipDuration * proxyBudget;
                                 totalWork += subClipBudget;
                                 totalWork += proxyDuration;
                                 if (WELSATROMediaPreparationStatus.Error == subClip.Status ||

@@ -458,7 +458,7 @@ namespace WELSATROModel
         {
             get
             {
-                if (ProxyStatus == ProxyStatus.WAVProxyForVideo)
+                if (ProxyStatus == ProxyStatus.Required)
                 {
                     string folder = SyncTempFolder();
                     if (folder == null)
@@ -501,7 +501,7 @@ namespace WELSATROModel
                             folder = SyncTempFolder();
                         }
                     }
-                    string ext = (ProxyStatus.WAVProxyForVideo == ProxyStatus ? ".wav" : System.IO.Path.GetExtension(Path));
+                    string ext = (ProxyStatus.Required == ProxyStatus ? ".wav" : System.IO.Path.GetExtension(Path));
                     string filename = System.IO.Path.GetFileNameWithoutExtension(Path) + "_drift_corrected" + ext;
                     string fullpath = folder + System.IO.Path.DirectorySeparatorChar + filename;
                     return fullpath;
@@ -758,7 +758,7 @@ namespace WELSATROModel
                     return correctedPath;
                 }
 
-                if (ProxyStatus == ProxyStatus.WAVProxyForVideo)
+                if (ProxyStatus == ProxyStatus.Required)
                 {
                     return ProxyPath;
                 }
@@ -819,7 +819,7 @@ namespace WELSATROModel
             this.m_Error = SubClipPreparationError.None;
 
             //Transient
-            this.m_ProxyStatus = ProxyStatus.Undetermined;
+            this.m_ProxyStatus = ProxyStatus.NotYetDetermined;
 
             this.m_SubTrack = parentSubTrack;
             this.m_Duration = new CMTime(1, 1);
@@ -1015,7 +1015,7 @@ namespace WELSATROModel
                             switch (SubTrack.SubTrackType)
                             {
                                 case WELSATROSubTrackType.Scratch:
-                                    this.ProxyStatus = ProxyStatus.WAVProxyForVideo;
+                                    this.ProxyStatus = ProxyStatus.Required;
                                     break;
 
                                 case WELSATROSubTrackType.Source:
@@ -1025,18 +1025,18 @@ namespace WELSATROModel
                                 default:
                                     if (!WELSATROMedia.Is_MXF_playable)
                                     {
-                                        this.ProxyStatus = ProxyStatus.WAVProxyForVideo;
+                                        this.ProxyStatus = ProxyStatus.Required;
                                     }
                                     break;
                             }
                         }
                         else if (ext == ".r3d")
                         {
-                            this.ProxyStatus = ProxyStatus.WAVProxyForVideo;
+                            this.ProxyStatus = ProxyStatus.Required;
                         }
                         else if (IsMediaDriftDefined && new string[] {".mp3", ".m4a", ".wma"}.Contains(ext))
                         {
-                            this.ProxyStatus = ProxyStatus.WAVProxyForVideo;
+                            this.ProxyStatus = ProxyStatus.Required;
                         }
 
                         if (AssetPath.Length > 255)
@@ -1050,7 +1050,7 @@ namespace WELSATROModel
 
                         // prime the pump for drift correction if required
 
-                        if (ProxyStatus == ProxyStatus.WAVProxyForVideo)
+                        if (ProxyStatus == ProxyStatus.Required)
                         {
                             NextPrepAction = SubClipPreparationAction.Transcode;
                         }
@@ -1172,7 +1172,7 @@ namespace WELSATROModel
                     string s = string.Format(" {0} bits/sample", sampleDepth);
                     if (!WELSATROMedia.Is_Broadcast_WAV_playable && sampleDepth > 16)
                     {
-                        this.ProxyStatus = ProxyStatus.WAVProxyForVideo;
+                        this.ProxyStatus = ProxyStatus.Required;
 
                         this.SubTrack.Media.IsAudioPlayable = false;
                     }
@@ -1283,7 +1283,7 @@ namespace WELSATROModel
                     {
                         // old ffmpeg decoders can't cope with more than 720x576
                         this.SubTrack.Media.IsVideoPlayable = false;
-                        this.ProxyStatus = (WELSATROSubTrackType.Source == this.SubTrack.SubTrackType) ? ProxyStatus.UNCProxyForAudio : ProxyStatus.WAVProxyForVideo;
+                        this.ProxyStatus = (WELSATROSubTrackType.Source == this.SubTrack.SubTrackType) ? ProxyStatus.UNCProxyForAudio : ProxyStatus.Required;
                     }
                 }
             }

@@ -13,10 +13,7 @@ namespace WELSATROModel.Interfaces
         NotRequired = 0,
         NotSupported = 1,
         Required = 2,
-        UNCProxyForAudio = 3,
-
-        // names the other parts use
-        Undetermined = NotYetDetermined, kProxyNone = NotRequired, WAVProxyForVideo = Required,
+        UNCProxyForAudio = 3
     }
 
     //------------------------------------------------------------------------------------------
