@@ -356,7 +356,7 @@ namespace Tests
             // as the sync worker does after drift was detected: restart a bin's preparation from that thread
             var worker = new Thread(() =>
             {
-                project.MediaBins[0].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionHashing);
+                project.MediaBins[0].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.Start);
                 project.PrepareProject();
             });
             worker.Start();
@@ -396,7 +396,7 @@ namespace Tests
             var worker = new Thread(() =>
             {
                 PrileFen.DotNetWrappers.HydraNativeMethods.SetHydraCancelled(0);
-                project.MediaBins[driftBinIndex].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionHashing);
+                project.MediaBins[driftBinIndex].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.Start);
                 project.PrepareProject();
             });
             worker.Start();
@@ -430,7 +430,7 @@ namespace Tests
 
             ui.Invoke(() =>
             {
-                project.MediaBins[0].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionHashing);
+                project.MediaBins[0].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.Start);
                 project.PrepareProject();
             });
             AssertPrepared(project);

@@ -352,7 +352,7 @@ namespace IXRERAViewModel
                     // drift correction is occurring - we need to invalidate media preparation 
                     foreach (var mm in Source.MediaBins[tuple.Item1].MediaSet)
                     {
-                        mm.RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionNone);
+                        mm.RestartMediaPrepWithSubClipAction(SubClipPreparationAction.Start);
                     }
                     Source.MediaBins[tuple.Item1].DriftSlope = tuple.Item2;
                     driftSlopeChanged = true;
@@ -465,7 +465,7 @@ namespace IXRERAViewModel
                                 else
                                 {
                                     doneWork += (double)subClip.NextPrepAction;
-                                    if (SubClipPreparationAction.kSubClipPreparationAction_ConformProxyMedia == subClip.NextPrepAction)
+                                    if (SubClipPreparationAction.Transcode == subClip.NextPrepAction)
                                         doneWork += subClip.TranscodeProgress * proxyDuration;
                                 }
                             }
@@ -1919,7 +1919,7 @@ namespace IXRERAViewModel
                         // reset sync HALT flag
                         PrileFen.DotNetWrappers.HydraNativeMethods.SetHydraCancelled(0);
                         var bin = MediaBins[indexChangedMediaBin].Source;
-                        bin.RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionHashing);
+                        bin.RestartMediaPrepWithSubClipAction(SubClipPreparationAction.Start);
 
                         Source.PrepareProject();
                     }

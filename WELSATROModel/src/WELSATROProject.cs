@@ -991,7 +991,7 @@ namespace WELSATROModel
 						media.ClipGroup = new WELSATROClipGroup (this, WELSATROClipGroupType.kClipGroupTypeUnexamined, null);
 					}
 					if (!CorrectDrift && media.IsDriftCorrected) { //fixes undo of undocorrectdrift - defect DA-709
-						media.RestartMediaPrepWithSubClipAction (SubClipPreparationAction.ClearingDriftCorrection);
+						media.RestartMediaPrepWithSubClipAction (SubClipPreparationAction.Start);
 						needto_refilter = true;
 					}
 				}

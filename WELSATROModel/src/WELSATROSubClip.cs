@@ -832,7 +832,7 @@ namespace WELSATROModel
 
         public void Setup()
         {
-            m_NextPrepAction = SubClipPreparationAction.RequestProperties;
+            m_NextPrepAction = SubClipPreparationAction.Start;
             this.m_Error = SubClipPreparationError.None;
 
             this.PropertyChanged += new PropertyChangedEventHandler(SubTrack.OnSubClipPropertyChanged);
@@ -967,7 +967,7 @@ namespace WELSATROModel
                 return;
             }
 
-            NextPrepAction = SubClipPreparationAction.ReadProperties;
+            NextPrepAction = SubClipPreparationAction.GetMediaProperties;
         }
 
         public void RestartMediaPrepWithSubClipAction(SubClipPreparationAction action)
@@ -995,19 +995,19 @@ namespace WELSATROModel
 
         public void PrepareSubClipInBackground()
         {
-            while (this.Status != WELSATROMediaPreparationStatus.Error && NextPrepAction != SubClipPreparationAction.NoActionType)
+            while (this.Status != WELSATROMediaPreparationStatus.Error && NextPrepAction != SubClipPreparationAction.Completed)
             {
                 PLogUtil.PDatedLog("Subclip {0}: next prep action = {1}", Filename, NextPrepAction);
                 switch (NextPrepAction)
                 {
-                    case SubClipPreparationAction.RequestProperties:
+                    case SubClipPreparationAction.Start:
                         Error = SubClipPreparationError.UnknownError;
                         break;
-                    case SubClipPreparationAction.ReadProperties:
+                    case SubClipPreparationAction.GetMediaProperties:
                         this.OnLoadMediaProperties(this.Path);
-                        NextPrepAction = SubClipPreparationAction.DetermineActions;
+                        NextPrepAction = SubClipPreparationAction.ProcessMediaProperties;
                         break;
-                    case SubClipPreparationAction.DetermineActions:
+                    case SubClipPreparationAction.ProcessMediaProperties:
                         // first determine if we need to re-encode this file
                         string ext = System.IO.Path.GetExtension(this.Path).ToLower();
                         if (ext == ".mxf")
@@ -1056,20 +1056,20 @@ namespace WELSATROModel
                         }
                         else
                         {
-                            NextPrepAction = IsMediaDriftDefined ? SubClipPreparationAction.CorrectDrift : SubClipPreparationAction.None;
+                            NextPrepAction = IsMediaDriftDefined ? SubClipPreparationAction.CorrectDrift : SubClipPreparationAction.Finalize;
                         }
                         break;
                     case SubClipPreparationAction.Transcode:
                         OnTranscode(ProxyPath);
-                        NextPrepAction = IsMediaDriftDefined ? SubClipPreparationAction.CorrectDrift : SubClipPreparationAction.None;
+                        NextPrepAction = IsMediaDriftDefined ? SubClipPreparationAction.CorrectDrift : SubClipPreparationAction.Finalize;
                         break;
                     case SubClipPreparationAction.CorrectDrift:
                         OnCorrectDrift();
-                        NextPrepAction = SubClipPreparationAction.None;
+                        NextPrepAction = SubClipPreparationAction.Finalize;
                         break;
-                    case SubClipPreparationAction.None:
+                    case SubClipPreparationAction.Finalize:
                         Status = WELSATROMediaPreparationStatus.Ready;
-                        NextPrepAction = SubClipPreparationAction.NoActionType;
+                        NextPrepAction = SubClipPreparationAction.Completed;
                         break;
                     default:
                         PLogUtil.PDatedLog("Subclip warning for {0}: PerformNextPreparationAction in unknown state {1}", Filename, NextPrepAction);

@@ -26,15 +26,7 @@ namespace WELSATROModel.Interfaces
         Transcode,
         CorrectDrift,
         Finalize,
-        Completed,
-
-        // names the other parts use
-        RequestProperties = Start, ClearingDriftCorrection = Start, kSubClipPreparationActionNone = Start, kSubClipPreparationActionHashing = Start,
-        ReadProperties = GetMediaProperties,
-        DetermineActions = ProcessMediaProperties,
-        kSubClipPreparationAction_ConformProxyMedia = Transcode,
-        None = Finalize,
-        NoActionType = Completed
+        Completed
     }
 
     //------------------------------------------------------------------------------------------
