@@ -302,52 +302,52 @@ namespace IXRERAViewModel
 
                                     switch (subclip.Error)
                                     {
-                                        case SubClipPreparationError.Internal:
+                                        case SubClipPreparationError.InternalError:
                                             msg = "internal error";
                                             break;
                                         case SubClipPreparationError.ClipDurationUnknown:
                                             msg = "clip duration unknown";
                                             break;
-                                        case SubClipPreparationError.NotExistent:
+                                        case SubClipPreparationError.FileNotFound:
                                             msg = "file not found";
                                             break;
-                                        case SubClipPreparationError.NoFreeSpace:
+                                        case SubClipPreparationError.InsufficientFreeSpace:
                                             msg = "not enough free space for temporary files";
                                             break;
-                                        case SubClipPreparationError.TooLongPath:
+                                        case SubClipPreparationError.PathTooLong:
                                             msg = "path too long (> 255 characters)";
                                             break;
-                                        case SubClipPreparationError.MixedFs:
+                                        case SubClipPreparationError.InconsistentAudioSampleRate:
                                             msg = "inconsistent audio sample rate";
                                             break;
-                                        case SubClipPreparationError.XilogicMixedFr:
+                                        case SubClipPreparationError.InconsistentFrameRate:
                                             msg = "inconsistent frame rate";
                                             break;
-                                        case SubClipPreparationError.XilogicMixedFd:
+                                        case SubClipPreparationError.InconsistentFieldDominance:
                                             msg = "inconsistent field dominance";
                                             break;
-                                        case SubClipPreparationError.XilogicMixedPar:
+                                        case SubClipPreparationError.InconsistentPixelAspectRatio:
                                             msg = "inconsistent pixel aspect ratio";
                                             break;
-                                        case SubClipPreparationError.MetadataError:
+                                        case SubClipPreparationError.MetadataReadFailed:
                                             msg = "unable to read media properties";
                                             break;
-                                        case SubClipPreparationError.Incompatible:
+                                        case SubClipPreparationError.PlayerCompatibilityProblem:
                                             msg = "player compatibility problem";
                                             break;
-                                        case SubClipPreparationError.NoAudio:
+                                        case SubClipPreparationError.NoAudioTracks:
                                             msg = "no audio tracks";
                                             break;
                                         case SubClipPreparationError.NoTracks:
                                             msg = "no tracks";
                                             break;
-                                        case SubClipPreparationError.PrecompressMediaFailed:
+                                        case SubClipPreparationError.TranscodingFailed:
                                             msg = "transcoding failed";
                                             break;
-                                        case SubClipPreparationError.MkdirFailed:
+                                        case SubClipPreparationError.UnableToCreateSyncTempFolder:
                                             msg = "unable to create sync temp folder";
                                             break;
-                                        case SubClipPreparationError.CorruptedFile:
+                                        case SubClipPreparationError.Unreadable:
                                             msg = "media unreadable";
                                             break;
                                         case SubClipPreparationError.UnsupportedCodec:

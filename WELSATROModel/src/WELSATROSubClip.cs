@@ -57,7 +57,7 @@ namespace WELSATROModel
                 if (value.value < 0)
                 {
                     PLogUtil.PDatedLog("Subclip error for {0}: attempt to set negative duration {1}/{2}", Filename, value.value, value.timescale);
-                    Error = SubClipPreparationError.NegativeDuration;
+                    Error = SubClipPreparationError.ClipDurationInvalid;
                     return;
                 }
 
@@ -142,7 +142,7 @@ namespace WELSATROModel
             string importRootFolder = System.IO.Path.GetDirectoryName(importRoot);
             if (string.IsNullOrEmpty(importRootFolder))
             {
-                Error = SubClipPreparationError.UnknownError;
+                Error = SubClipPreparationError.InternalError;
                 PLogUtil.PDatedLog("Subclip error for {0}: no folder name in path {1}", Filename, importRoot);
                 return null;
             }
@@ -608,7 +608,7 @@ namespace WELSATROModel
                     {
                         m_Error = value;
                         hasChanged = true;
-                        if (SubClipPreparationError.None != value)
+                        if (SubClipPreparationError.OK != value)
                         {
                             PLogUtil.PDatedLog("Subclip error for {0}: {1}", Filename, m_Error);
                             this.Status = WELSATROMediaPreparationStatus.Error;
@@ -816,7 +816,7 @@ namespace WELSATROModel
         public WELSATROSubClip(IPDNSubTrack parentSubTrack, string path, bool useMediaFolderForTempFiles = true)
         {
             //Computed
-            this.m_Error = SubClipPreparationError.None;
+            this.m_Error = SubClipPreparationError.OK;
 
             //Transient
             this.m_ProxyStatus = ProxyStatus.NotYetDetermined;
@@ -833,7 +833,7 @@ namespace WELSATROModel
         public void Setup()
         {
             m_NextPrepAction = SubClipPreparationAction.Start;
-            this.m_Error = SubClipPreparationError.None;
+            this.m_Error = SubClipPreparationError.OK;
 
             this.PropertyChanged += new PropertyChangedEventHandler(SubTrack.OnSubClipPropertyChanged);
             this.Status = WELSATROMediaPreparationStatus.NotReady;
@@ -926,7 +926,7 @@ namespace WELSATROModel
             }
 
             this.Status = WELSATROMediaPreparationStatus.Preparing;
-            this.Error = SubClipPreparationError.None;
+            this.Error = SubClipPreparationError.OK;
 
             PLogUtil.PDatedLog("Subtrack {0}, subclip {1}, file {2}: start prep", this.SubTrack.Index, this.Index, this.Path);
 
@@ -940,7 +940,7 @@ namespace WELSATROModel
                 }
                 else
                 {
-                    Error = SubClipPreparationError.UnsupportedType; // not a supported file type
+                    Error = SubClipPreparationError.UnsupportedFormat; // not a supported file type
                     return;
                 }
             }
@@ -948,14 +948,14 @@ namespace WELSATROModel
             if (this.Path.Length > 255)
             {
                 PLogUtil.PDatedLog("Subclip error for {0}: media path too long:\n  {1}", Filename, this.Path);
-                Error = SubClipPreparationError.FilePathLengthExceded;
+                Error = SubClipPreparationError.PathTooLong;
                 return;
             }
 
             // If file does not exist log error
             if (!System.IO.File.Exists(Path))
             {
-                Error = SubClipPreparationError.MediaFileMissing;
+                Error = SubClipPreparationError.FileNotFound;
                 return;
             }
 
@@ -963,7 +963,7 @@ namespace WELSATROModel
 
             if (SyncTempFolder()==null)
             {
-                Error = SubClipPreparationError.SyncTempFolderNotWriteable;
+                Error = SubClipPreparationError.UnableToCreateSyncTempFolder;
                 return;
             }
 
@@ -1001,7 +1001,7 @@ namespace WELSATROModel
                 switch (NextPrepAction)
                 {
                     case SubClipPreparationAction.Start:
-                        Error = SubClipPreparationError.UnknownError;
+                        Error = SubClipPreparationError.InternalError;
                         break;
                     case SubClipPreparationAction.GetMediaProperties:
                         this.OnLoadMediaProperties(this.Path);
@@ -1042,7 +1042,7 @@ namespace WELSATROModel
                         if (AssetPath.Length > 255)
                         {
                             PLogUtil.PDatedLog("Subclip error for {0}: asset path too long:\n  {1}", Filename, this.AssetPath);
-                            Error = SubClipPreparationError.FilePathLengthExceded;
+                            Error = SubClipPreparationError.PathTooLong;
                             return;
                         }
 
@@ -1120,7 +1120,7 @@ namespace WELSATROModel
             else if (this.Duration.value == 1 && this.Duration.timescale == 1)
             {
                 // special marker for failed audio or video track
-                this.Error = SubClipPreparationError.InvalidDuration; // no duration available
+                this.Error = SubClipPreparationError.ClipDurationUnknown; // no duration available
             }
         }
 
@@ -1339,7 +1339,7 @@ namespace WELSATROModel
             catch (Exception ex)
             {
                 PLogUtil.PDatedLog("Subclip error for {0}: exception in metadata reading: {1}", Filename, ex.Message);
-                this.Error = SubClipPreparationError.CantLoadMediaProperties;
+                this.Error = SubClipPreparationError.MetadataReadFailed;
             }
         }
 
@@ -1463,7 +1463,7 @@ namespace WELSATROModel
                     if (result != 0)
                     {
                         PLogUtil.PDatedLog("Subclip error for {0}: transcoding via MXFExtractWrapper returned error {1}", Filename, result);
-                        Error = SubClipPreparationError.TranscodeFailed;
+                        Error = SubClipPreparationError.TranscodingFailed;
                         return;
                     }
                 }
@@ -1478,7 +1478,7 @@ namespace WELSATROModel
                         result = ResampleR3DAudio(Path, temporaryCopyPath, OnProgress);
                         if (-2 == result)
                         {
-                            Error = SubClipPreparationError.InvalidR3DFile;
+                            Error = SubClipPreparationError.Unreadable;
                         }
                     }
                     // handle via FFmpeg
@@ -1492,10 +1492,10 @@ namespace WELSATROModel
                         if (result != 0)
                         {
                             PLogUtil.PDatedLog("Subclip error for {0}: transcoding via ffmpeg failed", Filename);
-                            Error = SubClipPreparationError.TranscodeFailed;
+                            Error = SubClipPreparationError.TranscodingFailed;
                             return;
                         }
-                        this.Error = SubClipPreparationError.None;
+                        this.Error = SubClipPreparationError.OK;
                         if (this.Status == WELSATROMediaPreparationStatus.Error)
                             this.Status = WELSATROMediaPreparationStatus.Preparing;
                     }
@@ -1508,9 +1508,9 @@ namespace WELSATROModel
             catch (Exception ex)
             {
                 PLogUtil.PDatedLog("Subclip error for {0}: exception in transcoding for {1}", Filename, ex.Message);
-                if (Error == SubClipPreparationError.None)
+                if (Error == SubClipPreparationError.OK)
                 {
-                    Error = SubClipPreparationError.TranscodeFailed;
+                    Error = SubClipPreparationError.TranscodingFailed;
                 }
             }
             finally

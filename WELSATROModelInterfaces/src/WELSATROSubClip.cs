@@ -67,27 +67,7 @@ namespace WELSATROModel.Interfaces
         InconsistentPixelAspectRatio,
 
         ClipDurationInvalid,
-        ClipDurationUnknown,
-
-        // names the other parts use
-        None = OK,
-        UnknownError = InternalError, Internal = InternalError,
-        MediaFileMissing = FileNotFound, NotExistent = FileNotFound,
-        NoFreeSpace = InsufficientFreeSpace,
-        FilePathLengthExceded = PathTooLong, TooLongPath = PathTooLong,
-        SyncTempFolderNotWriteable = UnableToCreateSyncTempFolder, MkdirFailed = UnableToCreateSyncTempFolder,
-        UnsupportedType = UnsupportedFormat,
-        CantLoadMediaProperties = MetadataReadFailed, MetadataError = MetadataReadFailed,
-        Incompatible = PlayerCompatibilityProblem,
-        InvalidR3DFile = Unreadable, CorruptedFile = Unreadable,
-        NoAudio = NoAudioTracks,
-        TranscodeFailed = TranscodingFailed, PrecompressMediaFailed = TranscodingFailed,
-        MixedFs = InconsistentAudioSampleRate,
-        XilogicMixedFr = InconsistentFrameRate,
-        XilogicMixedFd = InconsistentFieldDominance,
-        XilogicMixedPar = InconsistentPixelAspectRatio,
-        NegativeDuration = ClipDurationInvalid,
-        InvalidDuration = ClipDurationUnknown
+        ClipDurationUnknown
     }
 
     //------------------------------------------------------------------------------------------
