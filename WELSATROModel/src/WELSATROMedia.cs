@@ -1078,7 +1078,7 @@ namespace WELSATROModel
         {
             get
             {
-                return SubTracks.Where(x => x.SubTrackType != WELSATROSubTrackType.Video).ToList().AsReadOnly();
+                return SubTracks.Where(x => x.SubTrackType != WELSATROSubTrackType.VideoOnly).ToList().AsReadOnly();
             }
         }
 
@@ -1111,7 +1111,7 @@ namespace WELSATROModel
         {
             get
             {
-                return SubTracks.Where(x => x.SubTrackType == WELSATROSubTrackType.Video).ToList().AsReadOnly();
+                return SubTracks.Where(x => x.SubTrackType == WELSATROSubTrackType.VideoOnly).ToList().AsReadOnly();
             }
         }
 
@@ -2221,7 +2221,7 @@ namespace WELSATROModel
                         ++audioSubtracksFound;
                         break;
                     case SpannedClips.EnumTrackType.Video:
-                        currentType = WELSATROSubTrackType.Video; 
+                        currentType = WELSATROSubTrackType.VideoOnly; 
                         ++videoSubtracksFound; 
                         break;
                     default:
@@ -2261,8 +2261,8 @@ namespace WELSATROModel
                     // more generic constructor above. Handle that case here. 
                     if (candidate.SubTrackType != currentType)
                     {
-                        if ( ((candidate.SubTrackType == WELSATROSubTrackType.VideoAndAudio) && (currentType.Value == WELSATROSubTrackType.Video)) ||
-                             ((candidate.SubTrackType == WELSATROSubTrackType.Video) && (currentType.Value == WELSATROSubTrackType.VideoAndAudio)))
+                        if ( ((candidate.SubTrackType == WELSATROSubTrackType.VideoAndAudio) && (currentType.Value == WELSATROSubTrackType.VideoOnly)) ||
+                             ((candidate.SubTrackType == WELSATROSubTrackType.VideoOnly) && (currentType.Value == WELSATROSubTrackType.VideoAndAudio)))
                         {
                             // take over the type from the spanning info
                             candidate.SubTrackType = currentType.Value; 

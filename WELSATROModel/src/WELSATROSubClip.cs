@@ -930,7 +930,7 @@ namespace WELSATROModel
 
             PLogUtil.PDatedLog("Subtrack {0}, subclip {1}, file {2}: start prep", this.SubTrack.Index, this.Index, this.Path);
 
-            WELSATROMediaType bankType = SubTrack.SubTrackType == WELSATROSubTrackType.Scratch ? WELSATROMediaType.Audio : WELSATROMediaType.Video;
+            WELSATROMediaType bankType = SubTrack.SubTrackType == WELSATROSubTrackType.AudioOnly ? WELSATROMediaType.Audio : WELSATROMediaType.Video;
             string ext = System.IO.Path.GetExtension(Path).ToLower();
             if (!WELSATROMediaBin.SupportedFileExtensions(bankType).Contains(ext) && !SubTrack.Media.MediaBin.SupportedFileExtensions().Contains(ext))
             {
@@ -1014,11 +1014,11 @@ namespace WELSATROModel
                         {
                             switch (SubTrack.SubTrackType)
                             {
-                                case WELSATROSubTrackType.Scratch:
+                                case WELSATROSubTrackType.AudioOnly:
                                     this.ProxyStatus = ProxyStatus.Required;
                                     break;
 
-                                case WELSATROSubTrackType.Source:
+                                case WELSATROSubTrackType.VideoOnly:
                                     this.ProxyStatus = ProxyStatus.UNCProxyForAudio;
                                     break;
 
@@ -1147,7 +1147,7 @@ namespace WELSATROModel
 
             // audio options
 
-            if (SubTrack.SubTrackType != WELSATROSubTrackType.Source)
+            if (SubTrack.SubTrackType != WELSATROSubTrackType.VideoOnly)
             {
                 int rate = 0;
                 if (Properties.AudioSampleRate(ref rate))
@@ -1195,7 +1195,7 @@ namespace WELSATROModel
 
             // video options
 
-            if (SubTrack.SubTrackType != WELSATROSubTrackType.Scratch)
+            if (SubTrack.SubTrackType != WELSATROSubTrackType.AudioOnly)
             {
                 if (!SubTrack.Media.FrameRate.HasValue)
                 {
@@ -1283,7 +1283,7 @@ namespace WELSATROModel
                     {
                         // old ffmpeg decoders can't cope with more than 720x576
                         this.SubTrack.Media.IsVideoPlayable = false;
-                        this.ProxyStatus = (WELSATROSubTrackType.Source == this.SubTrack.SubTrackType) ? ProxyStatus.UNCProxyForAudio : ProxyStatus.Required;
+                        this.ProxyStatus = (WELSATROSubTrackType.VideoOnly == this.SubTrack.SubTrackType) ? ProxyStatus.UNCProxyForAudio : ProxyStatus.Required;
                     }
                 }
             }

@@ -13,10 +13,7 @@ namespace WELSATROModel.Interfaces
     {
         VideoAndAudio = 0,
         VideoOnly,
-        AudioOnly,
-
-        // names the other parts use
-        Video = VideoOnly, Source = VideoOnly, Scratch = AudioOnly
+        AudioOnly
     }
 
     //------------------------------------------------------------------------------------------
