@@ -402,7 +402,7 @@ namespace PE3Export
                 MGSequence spISequence = null;
                 MGBins spIBins = null;
 
-                bool bUsingImportedXML = (project.ImportType == ((int)ProjectImportType.IMPORT_XML));
+                bool bUsingImportedXML = (project.ImportType == ((int)ProjectImportType.kProjectImportTypeXML));
                 if (bUsingImportedXML)
                 {
                     PLogUtil.PDatedLog("FCP 7 XML export using imported XML");

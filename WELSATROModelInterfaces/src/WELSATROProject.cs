@@ -34,8 +34,7 @@ namespace WELSATROModel.Interfaces
         kProjectImportTypeNone = (int)WELSATROImportType.kWELSATROImportNone,
         kProjectImportTypeXML = (int)WELSATROImportType.kWELSATROImportFCP7XML,
         kProjectImportTypeVegasPro = (int)WELSATROImportType.kWELSATROImportVegas,
-        kProjectImportTypeTranxition = (int)WELSATROImportType.kBulletProof + 1,
-        IMPORT_XML = kProjectImportTypeXML
+        kProjectImportTypeTranxition = (int)WELSATROImportType.kBulletProof + 1
     }
 
     public enum WELSATROSortOrder
