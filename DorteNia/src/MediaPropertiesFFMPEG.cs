@@ -32,10 +32,10 @@ namespace DorteNia
         {
             if (disposing)
             {
-                PE3FFMPEGMediaProp.PropReader* nullPropReader = localPropReader;
-                if (nullPropReader != null) {
-                    nullPropReader->close();
-                    NativeMethods.Delete(nullPropReader);
+                PE3FFMPEGMediaProp.PropReader* propReader = localPropReader;
+                if (propReader != null) {
+                    propReader->close();
+                    NativeMethods.Delete(propReader);
                     localPropReader = null;
                 }
             }
