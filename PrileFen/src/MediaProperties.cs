@@ -229,8 +229,8 @@ namespace PrileFen
             {
                 float fltWidth = 0;
                 float fltHeight = 0;
-                int n32Width = R3DManaged.R3DManaged.R3DFrameSizeGet_Managed(m_sPath, ref fltWidth, ref fltHeight);
-                if (0 == n32Width)
+                int n32Result = R3DManaged.R3DManaged.R3DFrameSizeGet_Managed(m_sPath, ref fltWidth, ref fltHeight);
+                if (0 == n32Result)
                 {
                     _value = (long)fltWidth;
                     return true;
@@ -262,8 +262,8 @@ namespace PrileFen
             else if (IsR3D)
             {
                 float fltWidth = 0, fltHeight = 0;
-                int n32Width = R3DManaged.R3DManaged.R3DFrameSizeGet_Managed(m_sPath, ref fltWidth, ref fltHeight);
-                if (0 == n32Width)
+                int n32Result = R3DManaged.R3DManaged.R3DFrameSizeGet_Managed(m_sPath, ref fltWidth, ref fltHeight);
+                if (0 == n32Result)
                 {
                     _value = (long)fltHeight;
                     return true;
@@ -322,13 +322,13 @@ namespace PrileFen
                 float fltMaxVideoLength = 0;
                 int n32BitsPerSample = 0;
                 int n32AudiosPerSegment = 0;
-                int n32Width = R3DManaged.R3DManaged.R3DClipParametersGet_Managed(m_sPath,
+                int n32Result = R3DManaged.R3DManaged.R3DClipParametersGet_Managed(m_sPath,
                                                                                   ref fltFrameRate,
                                                                                   ref n32FrameRate,
                                                                                   ref fltMaxVideoLength,
                                                                                   ref n32BitsPerSample,
                                                                                   ref n32AudiosPerSegment);
-                if (0 == n32Width &&
+                if (0 == n32Result &&
                     -1 != fltMaxVideoLength)
                 {
                     _value = (int)fltMaxVideoLength;
@@ -366,13 +366,13 @@ namespace PrileFen
                 float fltMaxVideoLength = 0;
                 int n32BitsPerSample = 0;
                 int n32AudiosPerSegment = 0;
-                int n32Width = R3DManaged.R3DManaged.R3DClipParametersGet_Managed(m_sPath,
+                int n32Result = R3DManaged.R3DManaged.R3DClipParametersGet_Managed(m_sPath,
                                                                                   ref fltFrameRate,
                                                                                   ref n32FrameRate,
                                                                                   ref fltMaxVideoLength,
                                                                                   ref n32BitsPerSample,
                                                                                   ref n32AudiosPerSegment);
-                if (0 == n32Width &&
+                if (0 == n32Result &&
                     -1 != n32BitsPerSample)
                 {
                     _value = n32BitsPerSample;
@@ -410,13 +410,13 @@ namespace PrileFen
                 float fltMaxVideoLength = 0;
                 int n32BitsPerSample = 0;
                 int n32AudiosPerSegment = 0;
-                int n32Width = R3DManaged.R3DManaged.R3DClipParametersGet_Managed(m_sPath,
+                int n32Result = R3DManaged.R3DManaged.R3DClipParametersGet_Managed(m_sPath,
                                                                                   ref fltFrameRate,
                                                                                   ref n32FrameRate,
                                                                                   ref fltMaxVideoLength,
                                                                                   ref n32BitsPerSample,
                                                                                   ref n32AudiosPerSegment);
-                if (0 == n32Width &&
+                if (0 == n32Result &&
                     -1 != n32FrameRate)
                 {
                     _value = n32FrameRate;
@@ -454,13 +454,13 @@ namespace PrileFen
                 float fltMaxVideoLength = 0;
                 int n32BitsPerSample = 0;
                 int n32AudiosPerSegment = 0;
-                int n32Width = R3DManaged.R3DManaged.R3DClipParametersGet_Managed(m_sPath,
+                int n32Result = R3DManaged.R3DManaged.R3DClipParametersGet_Managed(m_sPath,
                                                                                   ref fltFrameRate,
                                                                                   ref n32FrameRate,
                                                                                   ref fltMaxVideoLength,
                                                                                   ref n32BitsPerSample,
                                                                                   ref n32AudiosPerSegment);
-                if (0 == n32Width &&
+                if (0 == n32Result &&
                     -1 != n32AudiosPerSegment)
                 {
                     _value = n32AudiosPerSegment;
@@ -545,13 +545,13 @@ namespace PrileFen
                 float fltMaxVideoLength = 0;
                 int n32BitsPerSample = 0;
                 int n32AudiosPerSegment = 0;
-                int n32Width = R3DManaged.R3DManaged.R3DClipParametersGet_Managed(m_sPath,
+                int n32Result = R3DManaged.R3DManaged.R3DClipParametersGet_Managed(m_sPath,
                                                                                   ref fltFrameRate,
                                                                                   ref n32FrameRate,
                                                                                   ref fltMaxVideoLength,
                                                                                   ref n32BitsPerSample,
                                                                                   ref n32AudiosPerSegment);
-                if (0 == n32Width &&
+                if (0 == n32Result &&
                     -1 != fltFrameRate)
                 {
                     _value = fltFrameRate;

@@ -20,7 +20,7 @@ namespace PrileFen
             int seconds = 0;
             var minutes = 0;
             var hours = 0;
-            bool dropFrame;
+            bool parsed;
 
             var values = text.Split(':',';','.');
             if (values.Length > 4)
@@ -32,32 +32,32 @@ namespace PrileFen
             {
                 if (loopIndex == 3)
                 {
-                    dropFrame = Int32.TryParse(values[loopIndex], out hours);
-                    if (dropFrame == false)
+                    parsed = Int32.TryParse(values[loopIndex], out hours);
+                    if (parsed == false)
                     {
                         return -1;
                     }
                 }
                 else if (loopIndex == 2)
                 {
-                    dropFrame = Int32.TryParse(values[loopIndex], out minutes);
-                    if (dropFrame == false)
+                    parsed = Int32.TryParse(values[loopIndex], out minutes);
+                    if (parsed == false)
                     {
                         return -1;
                     }
                 }
                 else if (loopIndex == 1)
                 {
-                    dropFrame = Int32.TryParse(values[loopIndex], out seconds);
-                    if (dropFrame == false)
+                    parsed = Int32.TryParse(values[loopIndex], out seconds);
+                    if (parsed == false)
                     {
                         return -1;
                     }
                 }
                 else if (loopIndex == 0)
                 {
-                    dropFrame = Int32.TryParse(values[loopIndex], out frames);
-                    if (dropFrame == false)
+                    parsed = Int32.TryParse(values[loopIndex], out frames);
+                    if (parsed == false)
                     {
                         return -1;
                     }

@@ -31,12 +31,12 @@ namespace PrileFen.AVFoundation
         public AVAsset(string mediaPath)
         {
             this.mediaPath = mediaPath;
-            var openAstAsAud = false;
+            var isWav = false;
 
             if (Path.GetExtension(mediaPath).ToLower().CompareTo(".wav") == 0)
-                openAstAsAud = true;
+                isWav = true;
             AssetProperties = new MediaProperties();
-            AssetProperties.openFile(mediaPath, openAstAsAud, false);
+            AssetProperties.openFile(mediaPath, isWav, false);
         }
 
         public AVAssetTrack[] tracks(AVMediaType tracksWithMediaType)
