@@ -77,22 +77,22 @@ namespace PrileFen
 		{
 			double TOLERANCE_RATIO = 0.1;
 			// calculate the threshold round UP: for 23.976, the threshold_up is 23.999, for 29.97, it is 30
-			int flooredInt = Convert.ToInt32(Math.Ceiling((double)srcFrameRate));
+			int roundedUpInt = Convert.ToInt32(Math.Ceiling(srcFrameRate));
 
-			if ((double)flooredInt == srcFrameRate)
+			if ((double)roundedUpInt == srcFrameRate)
 			{
 				return true;
 			}
 
 			// allow a preset deviation from x * 1000 / 1001
-			if (Math.Abs(flooredInt * ((double)(1000) / (double)(1001)) - (double)srcFrameRate) <= TOLERANCE_RATIO)
+			if (Math.Abs(roundedUpInt * ((double)(1000) / (double)(1001)) - srcFrameRate) <= TOLERANCE_RATIO)
 			{
 				return true;
 			}
 
 			// this is paired with Engine, which accepts; this is the rule that is most similar to mxfinfos
 			// the rule is that if its close to an integer (separated by half a frame), we adjust it to be that integer
-			if (Math.Abs(Math.Round((double)srcFrameRate) - (double)srcFrameRate) < 0.0005)
+			if (Math.Abs(Math.Round(srcFrameRate) - srcFrameRate) < 0.0005)
 			{
 				return true;
 			}
@@ -104,23 +104,23 @@ namespace PrileFen
 		{
 			double TOLERANCE_RATIO = 0.1;
 			// calculate the threshold round UP: for 23.976, the threshold_up is 23.999, for 29.97, it is 30
-			pDstValue = Convert.ToInt32(Math.Ceiling((double)srcFrameRate));
+			pDstValue = Convert.ToInt32(Math.Ceiling(srcFrameRate));
 			if ((double)pDstValue == srcFrameRate)
 			{
 				return false;
 			}
 
 			// allow a preset deviation from x * 1000 / 1001
-			if (Math.Abs(pDstValue * ((double)(1000) / (double)(1001)) - (double)srcFrameRate) <= TOLERANCE_RATIO)
+			if (Math.Abs(pDstValue * ((double)(1000) / (double)(1001)) - srcFrameRate) <= TOLERANCE_RATIO)
 			{
 				return true;
 			}
 
 			// this is paired with Engine, which accepts; this is the rule that is most similar to mxfinfos
 			// the rule is that if its close to an integer (separated by half a frame), we adjust it to be that integer
-			if (Math.Abs(Math.Round((double)srcFrameRate) - (double)srcFrameRate) < 0.0005)
+			if (Math.Abs(Math.Round(srcFrameRate) - srcFrameRate) < 0.0005)
 			{
-				pDstValue = (int)(Math.Round((double)srcFrameRate));
+				pDstValue = (int)(Math.Round(srcFrameRate));
 				return false;
 			}
 
@@ -140,7 +140,7 @@ namespace PrileFen
 
 		public static int scale(double srcValue, double srcScale, double dstScale)
 		{
-			return Convert.ToInt32(Math.Round((srcValue * (double)dstScale) / (double)srcScale));
+			return Convert.ToInt32(Math.Round((srcValue * dstScale) / srcScale));
 		}
 
 		//NOTE: this is slow and can take a couple of minutes on big files...down in the IO level?
