@@ -13,10 +13,10 @@ namespace PrileFen.DotNetWrappers
         {
             LibSndFileWrapper.SF_INFO info = new LibSndFileWrapper.SF_INFO();
 
-            // 16 means read only
+            // read only
             IntPtr soundHandle = LibSndFileWrapper.SFNativeMethods.wchar_open(
                 mediaFilePath,
-                16, // SFM_READ
+                LibSndFileWrapper.SFConstants.SFM_READ,
                 ref info
                 );
 
