@@ -74,8 +74,7 @@ namespace PrileFen.AVFoundation
             if (mediaType == AVMediaType.AVMediaTypeAudio)
             {
                 var sampleRate = MI.Get(StreamKind.Audio, streamNumber, "SamplingRate");
-                int samplingRate = Convert.ToInt32(sampleRate);
-                avAssetTrack.naturalTimeScale = samplingRate;
+                avAssetTrack.naturalTimeScale = Convert.ToInt32(sampleRate);
             }
 
             var cmFormatDescription = BuildCMFormatDescription(mediaType, streamNumber);
@@ -84,8 +83,7 @@ namespace PrileFen.AVFoundation
             if (mediaType == AVMediaType.AVMediaTypeAudio)
             {
                 var channels = MI.Get(StreamKind.Audio, streamNumber, "Channels");
-                int numChannels = Convert.ToInt32(channels);
-                avAssetTrack.channelCount = numChannels;
+                avAssetTrack.channelCount = Convert.ToInt32(channels);
             }
             return avAssetTrack;
         }
@@ -138,20 +136,15 @@ namespace PrileFen.AVFoundation
                 var audioStreamBasicDescription = new AudioStreamBasicDescription();
 
                 var bitDepth = MI.Get(StreamKind.Audio, streamNumber, "BitDepth");
-                int bits = Convert.ToInt32(bitDepth);
-                audioStreamBasicDescription.mBitsPerChannel = bits;
+                audioStreamBasicDescription.mBitsPerChannel = Convert.ToInt32(bitDepth);
 
                 var sampleRate = MI.Get(StreamKind.Audio, streamNumber, "SamplingRate");
-                int fs = Convert.ToInt32(sampleRate);
-                audioStreamBasicDescription.mSampleRate = fs;
+                audioStreamBasicDescription.mSampleRate = Convert.ToInt32(sampleRate);
 
                 var channels = MI.Get(StreamKind.Audio, streamNumber, "Channels");
-                int numChannels = Convert.ToInt32(channels);
-                audioStreamBasicDescription.mChannelsPerFrame = numChannels;
+                audioStreamBasicDescription.mChannelsPerFrame = Convert.ToInt32(channels);
 
-                var audioDescription = GetInfo(info, mediaType);
-
-                cmAudioFormatDescription.descrption = audioDescription;
+                cmAudioFormatDescription.descrption = GetInfo(info, mediaType);
                 cmAudioFormatDescription.audioStreamBasicDescription = audioStreamBasicDescription;
                 cmFormatDescription = cmAudioFormatDescription;
             }
@@ -160,15 +153,12 @@ namespace PrileFen.AVFoundation
                 var cmVideoFormatDescriptionRef = new CMVideoFormatDescriptionRef();
 
                 var width = MI.Get(StreamKind.Video, streamNumber, "Width");
-                var wi = Convert.ToInt32(width);
-                cmVideoFormatDescriptionRef.width = wi;
+                cmVideoFormatDescriptionRef.width = Convert.ToInt32(width);
                 
                 var height = MI.Get(StreamKind.Video, streamNumber, "Height");
-                var hi = Convert.ToInt32(height);
-                cmVideoFormatDescriptionRef.height = hi;
+                cmVideoFormatDescriptionRef.height = Convert.ToInt32(height);
                 
-                var videoDescription = GetInfo(info, mediaType);
-                cmVideoFormatDescriptionRef.descrption = videoDescription;
+                cmVideoFormatDescriptionRef.descrption = GetInfo(info, mediaType);
                 cmFormatDescription = cmVideoFormatDescriptionRef;
             }
 

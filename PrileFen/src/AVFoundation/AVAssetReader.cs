@@ -11,8 +11,7 @@ namespace PrileFen.AVFoundation
 
         public static AVAssetReader assetReaderWithAsset(AVAsset asset)
         {
-            var avAssetReader = new AVAssetReader(asset);
-            return avAssetReader;
+            return new AVAssetReader(asset);
         }
 
         public AVAsset asset { get; private set; }

@@ -37,17 +37,16 @@ namespace PrileFen.AVFoundation
 
 
         public static AVAssetReaderTrackOutput assetReaderTrackOutputWithTrack(AVAssetTrack track) {
-            AVAssetReaderTrackOutput retv = new AVAssetReaderTrackOutput(track);
-            return retv;
+            return new AVAssetReaderTrackOutput(track);
         }
 
         public double StartTime { get; set; }        
         public CMSampleBufferRef copyNextSampleBuffer() {
 
-            CMSampleBufferRef retv = null;
+            CMSampleBufferRef sampleBuffer = null;
 
             if (endReached) {
-                return retv;
+                return sampleBuffer;
             }
 
             SF_INFO fileInfo = new SF_INFO();            
@@ -63,7 +62,7 @@ namespace PrileFen.AVFoundation
                     // This method is still technically dependent upon a framecount... need streamed read method instead.
                     SFNativeMethods.read_float(snd, AUDBuffer, fileInfo.frames * fileInfo.channels);
 
-                    retv = new CMSampleBufferRef(AUDBuffer);
+                    sampleBuffer = new CMSampleBufferRef(AUDBuffer);
                     endReached = true;
                     
                 }
@@ -77,7 +76,7 @@ namespace PrileFen.AVFoundation
                 catch (Exception) { }
             }
 
-            return retv;
+            return sampleBuffer;
         }
 
         

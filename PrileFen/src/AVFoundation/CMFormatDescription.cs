@@ -15,8 +15,7 @@ namespace PrileFen.AVFoundation
         public AudioStreamBasicDescription audioStreamBasicDescription { get; set; }
         public static AudioStreamBasicDescription CMAudioFormatDescriptionGetStreamBasicDescription(CMAudioFormatDescriptionRef desc)
         {
-            var audioStreamBasicDescription = desc.audioStreamBasicDescription;
-            return audioStreamBasicDescription;
+            return desc.audioStreamBasicDescription;
         }
     }
 

@@ -23,8 +23,7 @@ namespace PrileFen.AVFoundation
 
         public static CMBlockBufferRef CMSampleBufferGetDataBuffer(CMSampleBufferRef sampleBufferRef)
         {
-            var blockRef = new CMBlockBufferRef(sampleBufferRef.data);
-            return blockRef;
+            return new CMBlockBufferRef(sampleBufferRef.data);
         }
     }
 }

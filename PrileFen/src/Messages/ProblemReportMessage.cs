@@ -13,8 +13,7 @@ namespace PrileFen.Messages
 
         public static void ProblemReport(string sMsg)
         {
-            var mPReportMsg = new ProblemReportMessage(sMsg);
-            Messenger.Default.Send(mPReportMsg);
+            Messenger.Default.Send(new ProblemReportMessage(sMsg));
         }
     }
 
