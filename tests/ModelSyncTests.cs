@@ -101,8 +101,8 @@ namespace Tests
             return ui.Invoke(() =>
             {
                 var project = new WELSATROProject();
-                var cameras = new WELSATROMediaBin(project, WELSATROMediaType.Camera, WELSATROMediaBin.BinNamePrefixType.Auto, null);
-                var recorders = new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Auto, null);
+                var cameras = new WELSATROMediaBin(project, WELSATROMediaType.Video, WELSATROMediaBin.BinNamePrefixType.Auto, null);
+                var recorders = new WELSATROMediaBin(project, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.Auto, null);
                 foreach (string path in cameraClips)
                     AddMedia(cameras, path);
                 AddMedia(recorders, recorder);
@@ -197,7 +197,7 @@ namespace Tests
         {
             WELSATROProject project = PreparedProject();
 
-            Assert.Equal(new[] { WELSATROMediaType.Camera, WELSATROMediaType.AudioRecorder }, project.MediaBins.Select(b => b.MediaType).ToArray());
+            Assert.Equal(new[] { WELSATROMediaType.Video, WELSATROMediaType.Audio }, project.MediaBins.Select(b => b.MediaType).ToArray());
             Assert.Equal(30000.0 / 1001, project.MediaBins[0].FrameRate.Value, 3);
             foreach (IPDNMedia m in project.MediaBins.SelectMany(b => b.MediaSet))
             {
@@ -325,9 +325,9 @@ namespace Tests
             ui.Invoke(() =>
             {
                 var project = new WELSATROProject();
-                new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Auto, null);
+                new WELSATROMediaBin(project, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.Auto, null);
                 project.CollectionChanged += (sender, e) => indexes.Add(e.NewStartingIndex);
-                new WELSATROMediaBin(project, WELSATROMediaType.Camera, WELSATROMediaBin.BinNamePrefixType.Auto, null);
+                new WELSATROMediaBin(project, WELSATROMediaType.Video, WELSATROMediaBin.BinNamePrefixType.Auto, null);
             });
             Assert.Equal(new[] { 0 }, indexes);
         }
@@ -356,7 +356,7 @@ namespace Tests
             // as the sync worker does after drift was detected: restart a bin's preparation from that thread
             var worker = new Thread(() =>
             {
-                project.MediaBins[0].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionHashing);
+                project.MediaBins[0].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.Start);
                 project.PrepareProject();
             });
             worker.Start();
@@ -396,7 +396,7 @@ namespace Tests
             var worker = new Thread(() =>
             {
                 PrileFen.DotNetWrappers.HydraNativeMethods.SetHydraCancelled(0);
-                project.MediaBins[driftBinIndex].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionHashing);
+                project.MediaBins[driftBinIndex].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.Start);
                 project.PrepareProject();
             });
             worker.Start();
@@ -419,7 +419,7 @@ namespace Tests
             WELSATROProject project = ui.Invoke(() =>
             {
                 var p = new WELSATROProject();
-                var bin = new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Auto, null);
+                var bin = new WELSATROMediaBin(p, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.Auto, null);
                 bin.DriftSlope = SyncMediaFixture.DriftRate;
                 AddMedia(bin, media.AacTake);
                 return p;
@@ -430,7 +430,7 @@ namespace Tests
 
             ui.Invoke(() =>
             {
-                project.MediaBins[0].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionHashing);
+                project.MediaBins[0].RestartMediaPrepWithSubClipAction(SubClipPreparationAction.Start);
                 project.PrepareProject();
             });
             AssertPrepared(project);
@@ -443,15 +443,15 @@ namespace Tests
             WELSATROProject project = ui.Invoke(() =>
             {
                 var p = new WELSATROProject();
-                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Take, null), media.Recorder);
-                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Take, null), media.SecondTake);
+                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.Take, null), media.Recorder);
+                AddMedia(new WELSATROMediaBin(p, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.Take, null), media.SecondTake);
                 return p;
             });
             AssertPrepared(project);
             // the second take was recorded after the first
             ui.Invoke(() => project.MediaBins[1].MediaSet[0].ClipGroup.Start = new CMTime(25 * 30000, 30000));
 
-            ui.Invoke(() => project.ConsolidateTakesForMediaType(WELSATROMediaType.AudioRecorder, null));
+            ui.Invoke(() => project.ConsolidateTakesForMediaType(WELSATROMediaType.Audio, null));
 
             IPDNMediaBin takeSet = project.MediaBins.Single();
             Assert.StartsWith("Take Set ", takeSet.Name);
@@ -473,11 +473,11 @@ namespace Tests
             WELSATROXml.WELSATRORoot root;
             using (var reader = new StreamReader(xml))
                 root = (WELSATROXml.WELSATRORoot)new XmlSerializer(typeof(WELSATROXml.WELSATRORoot)).Deserialize(reader);
-            List<WELSATROProject> projects = ui.Invoke(() => WELSATROXml.ConvertWELSATROXmlToWELSATROModel(root, WELSATROImportType.Vegas));
+            List<WELSATROProject> projects = ui.Invoke(() => WELSATROXml.ConvertWELSATROXmlToWELSATROModel(root, WELSATROImportType.kWELSATROImportVegas));
 
             WELSATROProject project = Assert.Single(projects);
             Assert.Equal((int)WELSATROImportType.kWELSATROImportVegas, project.ImportType);
-            Assert.Equal(new[] { WELSATROMediaType.Camera, WELSATROMediaType.AudioRecorder }, project.MediaBins.Select(b => b.MediaType).ToArray());
+            Assert.Equal(new[] { WELSATROMediaType.Video, WELSATROMediaType.Audio }, project.MediaBins.Select(b => b.MediaType).ToArray());
             Assert.Equal(new[] { "uuid-cam1", "uuid-cam2" }, project.MediaBins[0].MediaSet.Select(m => m.UUID));
             Assert.Equal(30000.0 / 1001, project.MediaBins[0].FrameRate.Value, 6);
 

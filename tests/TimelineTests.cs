@@ -30,7 +30,7 @@ namespace Tests
             IPDNMedia media = ui.Invoke(() =>
             {
                 var project = new WELSATROProject();
-                var bin = new WELSATROMediaBin(project, WELSATROMediaType.AudioRecorder, WELSATROMediaBin.BinNamePrefixType.Auto, null);
+                var bin = new WELSATROMediaBin(project, WELSATROMediaType.Audio, WELSATROMediaBin.BinNamePrefixType.Auto, null);
                 IPDNMedia added = new WELSATROMedia(parentBin: bin, filepath: path);
                 project.PrepareProject();
                 return added;

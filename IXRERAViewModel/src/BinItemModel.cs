@@ -40,7 +40,7 @@ namespace IXRERAViewModel
 
       public MediaCreationInfo( string path, int? index = null, string mediaUUID = null, string clipGroupUUID = null,
                                 CMTime clipGroupAbsStart = null, CMTime mediaRelStart = null, 
-                                WELSATROClipGroupType clipGroupType = WELSATROClipGroupType.kWELSATROClipGroupType_Novice )
+                                WELSATROClipGroupType clipGroupType = WELSATROClipGroupType.kClipGroupTypeUnexamined )
       {
         Path = path;
         Index = index;
@@ -99,7 +99,7 @@ namespace IXRERAViewModel
       get { return _frameRateText; }
       internal set
       {
-        if (this.MediaType == WELSATROMediaType.kWELSATROMediaType_Video)
+        if (this.MediaType == WELSATROMediaType.Video)
         {
           _frameRateText = value; 
         }
@@ -113,7 +113,7 @@ namespace IXRERAViewModel
       get { return _audioSampleRateText; }
       internal set
       {
-        if (this.MediaType == WELSATROMediaType.kWELSATROMediaType_Audio)
+        if (this.MediaType == WELSATROMediaType.Audio)
         {
           _audioSampleRateText = value; 
         }
@@ -151,7 +151,7 @@ namespace IXRERAViewModel
       this.MediaSet = new ObservableCollection<MediaItemModel>();
       this.Source.CollectionChanged += OnMediaSetCollectionChanged;
 
-      this.OrderingOption = Source.SortOrder == WELSATROSortOrder.kWELSATROSortOrder_FileName ? kOrderByFileName : kOrderByCustom;
+      this.OrderingOption = Source.SortOrder == WELSATROSortOrder.kWELSATROOrderByName ? kOrderByFileName : kOrderByCustom;
 
       foreach (WELSATROMedia mw in source.MediaSet)
       {
@@ -334,12 +334,12 @@ namespace IXRERAViewModel
 
     public bool IsAudio
     {
-      get { return (WELSATROMediaType.kWELSATROMediaType_Audio == this.MediaType); }
+      get { return (WELSATROMediaType.Audio == this.MediaType); }
     }
 
     public bool IsVideo
     {
-      get { return (WELSATROMediaType.kWELSATROMediaType_Video == this.MediaType); }
+      get { return (WELSATROMediaType.Video == this.MediaType); }
     }
 
     uint m_numberOfAudioChannels = 0;
@@ -434,7 +434,7 @@ namespace IXRERAViewModel
                                                          clipGroupUUID:             null, 
                                                          clipGroupAbsStart:         null, 
                                                          mediaRelStart:             null,
-                                                         clipGroupType:             WELSATROClipGroupType.kWELSATROClipGroupType_Novice) );
+                                                         clipGroupType:             WELSATROClipGroupType.kClipGroupTypeUnexamined) );
         if ( idx != null )
         {
           idx = idx + 1;
@@ -770,7 +770,7 @@ namespace IXRERAViewModel
 
     private OrderMediaCommandArgs OrderMedia(OrderMediaCommandArgs commandArgs)
     {
-      WELSATROSortOrder newOrder = commandArgs.OrderingOption.Equals(kOrderByFileName) ? WELSATROSortOrder.kWELSATROSortOrder_FileName : WELSATROSortOrder.kWELSATROSortOrder_Custom;
+      WELSATROSortOrder newOrder = commandArgs.OrderingOption.Equals(kOrderByFileName) ? WELSATROSortOrder.kWELSATROOrderByName : WELSATROSortOrder.kWELSATROCustomOrder;
 
       if (newOrder == Source.SortOrder)
       {

@@ -114,7 +114,7 @@ namespace IXRERAViewModel
         // cut/paste insert behavior.
         public bool CanInsert
         {
-            get { return ParentBin.Source.SortOrder == WELSATROSortOrder.LocalOrder; }
+            get { return ParentBin.Source.SortOrder == WELSATROSortOrder.kWELSATROCustomOrder; }
         }
 
         public string MediaInfoText
@@ -244,43 +244,43 @@ namespace IXRERAViewModel
                 string msg = "internal error";
                 switch (Source.Error)
                 {
-                    case WELSATROMediaError.ExtractAudioSomethingWentWrong:
+                    case WELSATROMediaError.ImportError:
                         msg = "unexpected media structure in import";
                         break;
-                    case WELSATROMediaError.MediaConverterError:
+                    case WELSATROMediaError.AudioExtractionFailed:
                         msg = "audio extraction failed";
                         break;
-                    case WELSATROMediaError.MediaConverterStall:
+                    case WELSATROMediaError.AudioExtractionStalled:
                         msg = "audio extraction stalled";
                         break;
-                    case WELSATROMediaError.MediaConverterNormalize:
+                    case WELSATROMediaError.AudioLevellingFailed:
                         msg = "audio levelling failed";
                         break;
-                    case WELSATROMediaError.MediaConverterChannelMismatch:
+                    case WELSATROMediaError.InconsistentNumberOfAudioChannels:
                         msg = "inconsistent number of audio channels";
                         break;
-                    case WELSATROMediaError.NotExistent:
+                    case WELSATROMediaError.FileNotFound:
                         msg = "file not found";
                         break;
-                    case WELSATROMediaError.NoFreeSpace:
+                    case WELSATROMediaError.InsufficientFreeSpace:
                         msg = "not enough free space for temporary files";
                         break;
-                    case WELSATROMediaError.TooLongPath:
+                    case WELSATROMediaError.PathTooLong:
                         msg = "path too long (> 255 characters)";
                         break;
-                    case WELSATROMediaError.NoAudio:
+                    case WELSATROMediaError.NoAudioTracks:
                         msg = "no audio tracks";
                         break;
-                    case WELSATROMediaError.CannotCreateTempFolder:
+                    case WELSATROMediaError.UnableToCreateSyncTempFolder:
                         msg = "unable to create sync temp folder";
                         break;
                     case WELSATROMediaError.UnsupportedFormat:
                         msg = "unsupported format";
                         break;
-                    case WELSATROMediaError.PlayerBuildMediaFailed:
+                    case WELSATROMediaError.PlayerFailedToLoadMedia:
                         msg = "player failed to load media";
                         break;
-                    case WELSATROMediaError.DuplicateOverlap:
+                    case WELSATROMediaError.OverlappingDuplicate:
                         msg = "overlaps with a duplicate of this media";
                         break;
                     case WELSATROMediaError.SubClip:
@@ -302,52 +302,52 @@ namespace IXRERAViewModel
 
                                     switch (subclip.Error)
                                     {
-                                        case SubClipPreparationError.Internal:
+                                        case SubClipPreparationError.InternalError:
                                             msg = "internal error";
                                             break;
                                         case SubClipPreparationError.ClipDurationUnknown:
                                             msg = "clip duration unknown";
                                             break;
-                                        case SubClipPreparationError.NotExistent:
+                                        case SubClipPreparationError.FileNotFound:
                                             msg = "file not found";
                                             break;
-                                        case SubClipPreparationError.NoFreeSpace:
+                                        case SubClipPreparationError.InsufficientFreeSpace:
                                             msg = "not enough free space for temporary files";
                                             break;
-                                        case SubClipPreparationError.TooLongPath:
+                                        case SubClipPreparationError.PathTooLong:
                                             msg = "path too long (> 255 characters)";
                                             break;
-                                        case SubClipPreparationError.MixedFs:
+                                        case SubClipPreparationError.InconsistentAudioSampleRate:
                                             msg = "inconsistent audio sample rate";
                                             break;
-                                        case SubClipPreparationError.XilogicMixedFr:
+                                        case SubClipPreparationError.InconsistentFrameRate:
                                             msg = "inconsistent frame rate";
                                             break;
-                                        case SubClipPreparationError.XilogicMixedFd:
+                                        case SubClipPreparationError.InconsistentFieldDominance:
                                             msg = "inconsistent field dominance";
                                             break;
-                                        case SubClipPreparationError.XilogicMixedPar:
+                                        case SubClipPreparationError.InconsistentPixelAspectRatio:
                                             msg = "inconsistent pixel aspect ratio";
                                             break;
-                                        case SubClipPreparationError.MetadataError:
+                                        case SubClipPreparationError.MetadataReadFailed:
                                             msg = "unable to read media properties";
                                             break;
-                                        case SubClipPreparationError.Incompatible:
+                                        case SubClipPreparationError.PlayerCompatibilityProblem:
                                             msg = "player compatibility problem";
                                             break;
-                                        case SubClipPreparationError.NoAudio:
+                                        case SubClipPreparationError.NoAudioTracks:
                                             msg = "no audio tracks";
                                             break;
                                         case SubClipPreparationError.NoTracks:
                                             msg = "no tracks";
                                             break;
-                                        case SubClipPreparationError.PrecompressMediaFailed:
+                                        case SubClipPreparationError.TranscodingFailed:
                                             msg = "transcoding failed";
                                             break;
-                                        case SubClipPreparationError.MkdirFailed:
+                                        case SubClipPreparationError.UnableToCreateSyncTempFolder:
                                             msg = "unable to create sync temp folder";
                                             break;
-                                        case SubClipPreparationError.CorruptedFile:
+                                        case SubClipPreparationError.Unreadable:
                                             msg = "media unreadable";
                                             break;
                                         case SubClipPreparationError.UnsupportedCodec:
@@ -510,7 +510,7 @@ namespace IXRERAViewModel
 
         public bool IsUnsynced
         {
-            get { return Source.ClipGroup != null && Source.ClipGroup.ClipGroupType == WELSATROClipGroupType.UnSynched; }
+            get { return Source.ClipGroup != null && Source.ClipGroup.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeUnSynced; }
         }
 
         public bool IsMultiSelected

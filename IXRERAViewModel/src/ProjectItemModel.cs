@@ -266,7 +266,7 @@ namespace IXRERAViewModel
         private bool ProjectContainsUnsyncedClips()
         {
             foreach (IPDNClipGroup group in Source.ClipGroups)
-                if (WELSATROClipGroupType.kClipGroupTypeUnsynced == group.ClipGroupType)
+                if (WELSATROClipGroupType.kClipGroupTypeUnSynced == group.ClipGroupType)
                     return true;
             return false;
         }
@@ -352,7 +352,7 @@ namespace IXRERAViewModel
                     // drift correction is occurring - we need to invalidate media preparation 
                     foreach (var mm in Source.MediaBins[tuple.Item1].MediaSet)
                     {
-                        mm.RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionNone);
+                        mm.RestartMediaPrepWithSubClipAction(SubClipPreparationAction.Start);
                     }
                     Source.MediaBins[tuple.Item1].DriftSlope = tuple.Item2;
                     driftSlopeChanged = true;
@@ -424,48 +424,48 @@ namespace IXRERAViewModel
 
                     totalWork += mediumDuration;
 
-                    if (WELSATROMediaPreparationStatus.kMediaPreparationError == media.Status ||
-                        WELSATROMediaPreparationStatus.kMediaPreparationDone == media.Status)
+                    if (WELSATROMediaPreparationStatus.Error == media.Status ||
+                        WELSATROMediaPreparationStatus.Ready == media.Status)
                     {
                         doneWork += mediumDuration;
                     }
                     else
                     {
                         doneWork += (double)media.NextPrepAction;
-                        if (MediaPreparationAction.kMediaPreparationAction_ExtractAudio == media.NextPrepAction)
+                        if (MediaPreparationAction.Decimate == media.NextPrepAction)
                             doneWork += media.ExtractAudioProgress * extractAudioDuration;
-                        else if (MediaPreparationAction.kMediaPreparationAction_ExtractAudio < media.NextPrepAction)
+                        else if (MediaPreparationAction.Decimate < media.NextPrepAction)
                             doneWork += extractAudioDuration;
                         if (Source.LevelAudio)
                         {
-                            if (MediaPreparationAction.kMediaPreparationAction_LevelAudio == media.NextPrepAction)
+                            if (MediaPreparationAction.Level == media.NextPrepAction)
                                 doneWork += media.LevelAudioProgress * levelAudioDuration;
-                            else if (MediaPreparationAction.kMediaPreparationAction_LevelAudio < media.NextPrepAction)
+                            else if (MediaPreparationAction.Level < media.NextPrepAction)
                                 doneWork += levelAudioDuration;
                         }
                     }
 
                     // budget for subclip preparation tasks
 
-                    if (WELSATROMediaPreparationStatus.kMediaPreparationError != media.Status)
+                    if (WELSATROMediaPreparationStatus.Error != media.Status)
                     {
                         foreach (var track in media.SubTracks)
                         {
                             foreach (var subClip in track.SubClips)
                             {
                                 double subClipDuration = CMTimeManaged.CMTime.CMTimeGetSeconds(subClip.Duration);
-                                double proxyDuration = ProxyStatus.kProxyNone == subClip.ProxyStatus ? 0.0 : subClipDuration * proxyBudget;
+                                double proxyDuration = ProxyStatus.NotRequired == subClip.ProxyStatus ? 0.0 : subClipDuration * proxyBudget;
                                 totalWork += subClipBudget;
                                 totalWork += proxyDuration;
-                                if (WELSATROMediaPreparationStatus.kMediaPreparationError == subClip.Status ||
-                                    WELSATROMediaPreparationStatus.kMediaPreparationDone == subClip.Status)
+                                if (WELSATROMediaPreparationStatus.Error == subClip.Status ||
+                                    WELSATROMediaPreparationStatus.Ready == subClip.Status)
                                 {
                                     doneWork += subClipBudget + proxyDuration;
                                 }
                                 else
                                 {
                                     doneWork += (double)subClip.NextPrepAction;
-                                    if (SubClipPreparationAction.kSubClipPreparationAction_ConformProxyMedia == subClip.NextPrepAction)
+                                    if (SubClipPreparationAction.Transcode == subClip.NextPrepAction)
                                         doneWork += subClip.TranscodeProgress * proxyDuration;
                                 }
                             }
@@ -500,7 +500,7 @@ namespace IXRERAViewModel
 
         private void RefreshProgressVisible()
         {
-            ProgressBarVisible = (IsProcessing || Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationPending);
+            ProgressBarVisible = (IsProcessing || Source.Status == WELSATROMediaPreparationStatus.Preparing);
         }
 
         private void RefreshOnSourceProjectStatusChange()
@@ -509,7 +509,7 @@ namespace IXRERAViewModel
             RefreshProgressVisible();
             if (ProgressBarVisible)
                 RefreshMediaPreparationProgress();
-            if (Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone)
+            if (Source.Status == WELSATROMediaPreparationStatus.Ready)
             {
                 ProgressText = (Source.ClipGroups.Count != 0 ? "Media ready" : "");
                 StopwatchUtil.Stop(ProjectItemModelToMediaReadyToken);
@@ -521,9 +521,9 @@ namespace IXRERAViewModel
                 }
                 StopwatchUtil.Remove(ProjectItemModelToMediaReadyToken);
             }
-            else if (Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationError)
+            else if (Source.Status == WELSATROMediaPreparationStatus.Error)
                 ProgressText = "Media error";
-            if (Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone || Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationError)
+            if (Source.Status == WELSATROMediaPreparationStatus.Ready || Source.Status == WELSATROMediaPreparationStatus.Error)
             {
                 if (Source.MediaPrepStartTime != null)
                 {
@@ -545,7 +545,7 @@ namespace IXRERAViewModel
         {
             if (m_ShortClipsHelpShown)
                 return;
-            int shortClipCount = MediaBins.Sum(bin => bin.MediaSet.Sum(m => (m.Source.ClipDurationSeconds < WELSATROConstants.kShortClipDurationSecs && m.Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone) ? 1 : 0));
+            int shortClipCount = MediaBins.Sum(bin => bin.MediaSet.Sum(m => (m.Source.ClipDurationSeconds < WELSATROConstants.kShortClipDurationSecs && m.Source.Status == WELSATROMediaPreparationStatus.Ready) ? 1 : 0));
             var hideHelp = ViewModelRoot.Preferences.GetValueForKey<BoolAsObject>(kPreferenceHideShortClipsHelp);
             if (shortClipCount > 0 && (hideHelp == null || !hideHelp.Value))
             {
@@ -1138,11 +1138,11 @@ namespace IXRERAViewModel
                 bool isAvailable = true;
                 if (ViewModelRoot.IsPE_Express)
                 {
-                    isAvailable = ((Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationError ||
-                                    Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone) &&
+                    isAvailable = ((Source.Status == WELSATROMediaPreparationStatus.Error ||
+                                    Source.Status == WELSATROMediaPreparationStatus.Ready) &&
                                    !IsUsingFullEditionOnlyFeature());
                 }
-                ReadyToSync = (count > 1 && Source.Status != WELSATROMediaPreparationStatus.kMediaPreparationError ? isAvailable : false);
+                ReadyToSync = (count > 1 && Source.Status != WELSATROMediaPreparationStatus.Error ? isAvailable : false);
             }
         }
 
@@ -1715,12 +1715,12 @@ namespace IXRERAViewModel
             WELSATROMediaBin.BinNamePrefixType prefixType = WELSATROMediaBin.BinNamePrefixType.Auto;
             int? newFileMediaBinIndex = null;
             int? firstIndexBin = null;
-            ReadOnlyCollection<string> supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.kMediaTypeAudio);
+            ReadOnlyCollection<string> supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.Audio);
 
             foreach (var path in newMediaInfo.PathList)
             {
                 string ext = System.IO.Path.GetExtension(path).ToLower();
-                mediaType = supportedAudioExtensions.Contains(ext) ? WELSATROMediaType.kMediaTypeAudio : WELSATROMediaType.kMediaTypeVideo;
+                mediaType = supportedAudioExtensions.Contains(ext) ? WELSATROMediaType.Audio : WELSATROMediaType.Video;
 
                 prefixType = WELSATROMediaBin.BinNamePrefixType.Take;
                 newFileMediaBinIndex = AddMediaBin(new BinCreationInfo(mediaType, prefixType));
@@ -1788,9 +1788,9 @@ namespace IXRERAViewModel
             {
                 ProgressBarVisible = true;
                 ProgressText = "Consolidating video takes...";
-                Source.ConsolidateTakesForMediaType(WELSATROMediaType.kMediaTypeVideo, ProgressCallback);
+                Source.ConsolidateTakesForMediaType(WELSATROMediaType.Video, ProgressCallback);
                 ProgressText = "Consolidating audio takes...";
-                Source.ConsolidateTakesForMediaType(WELSATROMediaType.kMediaTypeAudio, ProgressCallback);
+                Source.ConsolidateTakesForMediaType(WELSATROMediaType.Audio, ProgressCallback);
             }
             finally
             {
@@ -1889,9 +1889,9 @@ namespace IXRERAViewModel
                 {
                     // wait until media preparation is completed
                     m_WaitingForSyncStart = true;
-                    while (Source.Status != WELSATROMediaPreparationStatus.kMediaPreparationDone)
+                    while (Source.Status != WELSATROMediaPreparationStatus.Ready)
                     {
-                        if (Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationError)
+                        if (Source.Status == WELSATROMediaPreparationStatus.Error)
                         {
                             args.Result = new SyncResult
                             {
@@ -1917,7 +1917,7 @@ namespace IXRERAViewModel
                         // reset sync HALT flag
                         PrileFen.DotNetWrappers.HydraNativeMethods.SetHydraCancelled(0);
                         var bin = MediaBins[indexChangedMediaBin].Source;
-                        bin.RestartMediaPrepWithSubClipAction(SubClipPreparationAction.kSubClipPreparationActionHashing);
+                        bin.RestartMediaPrepWithSubClipAction(SubClipPreparationAction.Start);
 
                         Source.PrepareProject();
                     }
@@ -2005,7 +2005,7 @@ namespace IXRERAViewModel
 
         public bool CanSyncPair(List<IPDNMedia> selectedClips)
         {
-            return CanSyncProject() && (Source.Status == WELSATROMediaPreparationStatus.kMediaPreparationDone) && selectedClips.Count == 2 && selectedClips[0].ClipGroup != selectedClips[1].ClipGroup;
+            return CanSyncProject() && (Source.Status == WELSATROMediaPreparationStatus.Ready) && selectedClips.Count == 2 && selectedClips[0].ClipGroup != selectedClips[1].ClipGroup;
         }
 
         private TimelineState SnapSyncPair(List<string> selectedClipUUIDs)
@@ -2116,14 +2116,14 @@ namespace IXRERAViewModel
         {
             var selectedClips = GetSelectedClips();
             foreach (var media in selectedClips)
-                if (media.Source.ClipGroup.ClipGroupType != WELSATROClipGroupType.kClipGroupTypeUnsynced)
+                if (media.Source.ClipGroup.ClipGroupType != WELSATROClipGroupType.kClipGroupTypeUnSynced)
                     return true;
             return false;
         }
 
         private TimelineState MarkSelectedClipsUnsynced(List<string> selectedMediaUUIDs)
         {
-            return MarkMediaAs(selectedMediaUUIDs, WELSATROClipGroupType.kClipGroupTypeUnsynced);
+            return MarkMediaAs(selectedMediaUUIDs, WELSATROClipGroupType.kClipGroupTypeUnSynced);
         }
 
         private bool CanMarkSelectedClipsSynced()
@@ -2661,8 +2661,8 @@ namespace IXRERAViewModel
         {
             List<string> videoPathList = new List<string>();
             List<string> audioPathList = new List<string>();
-            var supportedVideoExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.kMediaTypeVideo);
-            var supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.kMediaTypeAudio);
+            var supportedVideoExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.Video);
+            var supportedAudioExtensions = WELSATROMediaBin.SupportedFileExtensions(WELSATROMediaType.Audio);
             foreach (var path in pathList)
             {
                 if (Source.ContainsMediaPath(path))
@@ -2681,7 +2681,7 @@ namespace IXRERAViewModel
                     var suffix = (audioPathList.Count > 0 ? " video" : "");
                     binName += suffix;
                 }
-                var videoBin = FindEmptyBinOrCreate(WELSATROMediaType.kMediaTypeVideo, binName);
+                var videoBin = FindEmptyBinOrCreate(WELSATROMediaType.Video, binName);
                 var newVideoMediaFilesInfo = new BinItemModel.NewMediaFilesInfo(videoBin.Source.Index, null, videoPathList, false);
                 var videoMediaInfo = videoBin.DroppedMediaInfoToMediaCreationInfo(newVideoMediaFilesInfo);
                 videoBin.AddMediaToBinCommand.ExecuteWithActionData(videoMediaInfo);
@@ -2693,7 +2693,7 @@ namespace IXRERAViewModel
                     var suffix = (videoPathList.Count > 0 ? " audio" : "");
                     binName += suffix;
                 }
-                var audioBin = FindEmptyBinOrCreate(WELSATROMediaType.kMediaTypeAudio, binName);
+                var audioBin = FindEmptyBinOrCreate(WELSATROMediaType.Audio, binName);
                 var newAudioMediaFilesInfo = new BinItemModel.NewMediaFilesInfo(audioBin.Source.Index, null, audioPathList, false);
                 var audioMediaInfo = audioBin.DroppedMediaInfoToMediaCreationInfo(newAudioMediaFilesInfo);
                 audioBin.AddMediaToBinCommand.ExecuteWithActionData(audioMediaInfo);
@@ -2867,9 +2867,9 @@ namespace IXRERAViewModel
             }
             var extensions = WELSATROMediaBin.SupportedFileExtensions(mediaType);
             EnumMediaFolderType folderType = EnumMediaFolderType.kFolderHasNoCacheDir;
-            if (!mediaType.HasValue || mediaType == WELSATROMediaType.kMediaTypeVideo)
+            if (!mediaType.HasValue || mediaType == WELSATROMediaType.Video)
                 folderType = folderType | EnumMediaFolderType.kFolderIsVideoDir | EnumMediaFolderType.kFolderIsVideoFile;
-            if (!mediaType.HasValue || mediaType == WELSATROMediaType.kMediaTypeAudio)
+            if (!mediaType.HasValue || mediaType == WELSATROMediaType.Audio)
                 folderType = folderType | EnumMediaFolderType.kFolderIsAudioDir | EnumMediaFolderType.kFolderIsAudioFile;
             if (!addToBin)
                 folderType = folderType | EnumMediaFolderType.kFolderIsProjectRoot;
@@ -2985,7 +2985,7 @@ namespace IXRERAViewModel
                 var clipGroups = Source.ClipGroups;
                 foreach (var clipGroup in clipGroups)
                 {
-                    if (WELSATROClipGroupType.kClipGroupTypeUnsynced == clipGroup.ClipGroupType)
+                    if (WELSATROClipGroupType.kClipGroupTypeUnSynced == clipGroup.ClipGroupType)
                         count++;
                 }
                 return count;

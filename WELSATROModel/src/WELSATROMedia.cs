@@ -52,13 +52,13 @@ namespace WELSATROModel
         private System.Drawing.Image m_Thumbnail;
 
         [NonSerialized()]
-        private WELSATROMediaPreparationStatus m_Status = WELSATROMediaPreparationStatus.NotStarted;
+        private WELSATROMediaPreparationStatus m_Status = WELSATROMediaPreparationStatus.NotReady;
 
         [NonSerialized()]
         private MediaPreparationAction m_NextPrepAction = MediaPreparationAction.Start;
 
         [NonSerialized()]
-        private WELSATROMediaError m_Error = WELSATROMediaError.NoError;
+        private WELSATROMediaError m_Error = WELSATROMediaError.OK;
 
         [NonSerialized()]
         protected List<String> m_sWarnings;
@@ -187,7 +187,7 @@ namespace WELSATROModel
             {
                 // Create a private group rather than using MediaBinClipGroup; that causes the m_Start times to be 
                 // inverted when these values are updated. 
-                ClipGroup = new WELSATROClipGroup(MediaBin.Project, WELSATROClipGroupType.Supplemental, null);
+                ClipGroup = new WELSATROClipGroup(MediaBin.Project, WELSATROClipGroupType.kClipGroupTypeUnexamined, null);
             }
             else
             {
@@ -220,8 +220,8 @@ namespace WELSATROModel
             m_StartClipGroupCached = CMTime.kCMTimeIndefinite;
             m_Thumbnail = global::WELSATROModel.Resources.WELSATRO_thumbnail_blank;
             this.PropertyChanged += new PropertyChangedEventHandler(MediaBin.OnMediaPropertyChanged);
-            m_Error = WELSATROMediaError.NoError;
-            Status = WELSATROMediaPreparationStatus.NotStarted;
+            m_Error = WELSATROMediaError.OK;
+            Status = WELSATROMediaPreparationStatus.NotReady;
         }
 
         void IDeserializationCallback.OnDeserialization(object sender)
@@ -657,10 +657,10 @@ namespace WELSATROModel
                         m_Error = value;
                         fChanged = true; 
 
-                        if (value != WELSATROMediaError.NoError)
+                        if (value != WELSATROMediaError.OK)
                         {
                             PLogUtil.PDatedLog("Media error for {0}: {1}", Name, m_Error);
-                            Status = WELSATROMediaPreparationStatus.Failed;
+                            Status = WELSATROMediaPreparationStatus.Error;
                         }
                     }
                 }
@@ -809,7 +809,7 @@ namespace WELSATROModel
             {
                 if (!m_IsVideoPlayable.HasValue)
                 {
-                    m_IsVideoPlayable = (MediaBin.MediaType == WELSATROMediaType.VideoWithAudio);
+                    m_IsVideoPlayable = (MediaBin.MediaType == WELSATROMediaType.Video);
                     string extension = System.IO.Path.GetExtension(FirstMediaPath).ToLower();
                     if ((extension == ".mts") || (extension == ".m2t") || (extension == ".m2ts"))
                     {
@@ -1077,7 +1077,7 @@ namespace WELSATROModel
         {
             get
             {
-                return SubTracks.Where(x => x.SubTrackType != WELSATROSubTrackType.Video).ToList().AsReadOnly();
+                return SubTracks.Where(x => x.SubTrackType != WELSATROSubTrackType.VideoOnly).ToList().AsReadOnly();
             }
         }
 
@@ -1110,7 +1110,7 @@ namespace WELSATROModel
         {
             get
             {
-                return SubTracks.Where(x => x.SubTrackType == WELSATROSubTrackType.Video).ToList().AsReadOnly();
+                return SubTracks.Where(x => x.SubTrackType == WELSATROSubTrackType.VideoOnly).ToList().AsReadOnly();
             }
         }
 
@@ -1828,7 +1828,7 @@ namespace WELSATROModel
             if (0 == audioSubTracks.Count)
             {
                 PLogUtil.PDatedLog("Media error for {0}: no subtracks have audio", Name);
-                return WELSATROMediaError.MediaNotPrepared;
+                return WELSATROMediaError.AudioExtractionFailed;
             }
 
             try
@@ -1845,7 +1845,7 @@ namespace WELSATROModel
                     if (null == extractTempPathList)
                     {
                         // return value is accumulated within
-                        return WELSATROMediaError.MediaNotPrepared; 
+                        return WELSATROMediaError.AudioExtractionFailed; 
                     }
 
                     m_extractAudioStage++;
@@ -1886,7 +1886,7 @@ namespace WELSATROModel
                         if (!WELSATROUtil.HasFreeSpaceForPath(intermediatePath, estSize))
                         {
                             PLogUtil.PDatedLog("ExtractAudio: insufficient free space for {0} (need {1} bytes)", intermediatePath, estSize); 
-                            return WELSATROMediaError.InsufficientDiskSpace;
+                            return WELSATROMediaError.InsufficientFreeSpace;
                         }
 
                         int errorRc = ExtractAndConcatenateViaFFmpeg(extractTempPathList, MediaDuration,
@@ -1894,12 +1894,12 @@ namespace WELSATROModel
 
                         if (-2 == errorRc)
                         {
-                            return WELSATROMediaError.NoAudioInDoubleSystem;
+                            return WELSATROMediaError.NoAudioTracks;
                         }
 
                         if (0 != errorRc)
                         {
-                            return WELSATROMediaError.MediaNotPrepared;
+                            return WELSATROMediaError.AudioExtractionFailed;
                         }
 
                         m_extractAudioStage++;
@@ -1925,7 +1925,7 @@ namespace WELSATROModel
                 if (!WELSATROUtil.HasFreeSpaceForPath(outputPath, sz))
                 {
                     PLogUtil.PDatedLog("ExtractAudio: insufficient free space for {0} (need {1} bytes)", outputPath, sz); 
-                    return WELSATROMediaError.InsufficientDiskSpace;
+                    return WELSATROMediaError.InsufficientFreeSpace;
                 }
 
                 DorteNia.AudioExtracter ae = new DorteNia.AudioExtracter(); 
@@ -1933,7 +1933,7 @@ namespace WELSATROModel
                 if (0 != ExtractRC)
                 {
                     PLogUtil.PDatedLog("Media error for {0}: audio extraction returned {1}", Name, ExtractRC);
-                    return WELSATROMediaError.MediaNotPrepared;
+                    return WELSATROMediaError.AudioExtractionFailed;
                 }
 
                 string destinationPath = AudioPathForDecimationFactor(MediaBin.Project.AudioDecimationFactor);
@@ -1944,7 +1944,7 @@ namespace WELSATROModel
                 if (!WELSATROUtil.HasFreeSpaceForPath(destinationPath, outputInfo.Length))
                 {
                     PLogUtil.PDatedLog("ExtractAudio: insufficient free space for {0} (need {1} bytes)", destinationPath, outputInfo.Length); 
-                    return WELSATROMediaError.InsufficientDiskSpace;
+                    return WELSATROMediaError.InsufficientFreeSpace;
                 }
 
                 if (System.IO.File.Exists(destinationPath))
@@ -1954,7 +1954,7 @@ namespace WELSATROModel
 
                 PLogUtil.PDatedLog("Media {0}: audio extracted to {1}", Name, System.IO.Path.GetFileName(destinationPath)); 
                 
-                return WELSATROMediaError.NoError;
+                return WELSATROMediaError.OK;
             }
             finally
             {
@@ -1995,13 +1995,13 @@ namespace WELSATROModel
                 if (!WELSATROUtil.HasFreeSpaceForPath(tempFilePath, fi.Length))
                 {
                     PLogUtil.PDatedLog("LevelAudio: insufficient free space for {0} (need {1} bytes)", tempFilePath, fi.Length); 
-                    this.Error = WELSATROMediaError.InsufficientDiskSpace;
+                    this.Error = WELSATROMediaError.InsufficientFreeSpace;
                     return false;
                 }
                 if (!WELSATROUtil.HasFreeSpaceForPath(destinationPath, fi.Length))
                 {
                     PLogUtil.PDatedLog("LevelAudio: insufficient free space for {0} (need {1} bytes)", destinationPath, fi.Length); 
-                    this.Error = WELSATROMediaError.InsufficientDiskSpace;
+                    this.Error = WELSATROMediaError.InsufficientFreeSpace;
                     return false;
                 }
 
@@ -2042,16 +2042,16 @@ namespace WELSATROModel
             if (MediaBin != media.MediaBin)
             {
                 // comparison indeterminate since bins are different
-                return WELSATROModelComparisonResult.Same;
+                return WELSATROModelComparisonResult.NSOrderedSame;
             }
             long idx = this.Index;
             long otherIndex = media.Index;
             if (idx < otherIndex)
-                return WELSATROModelComparisonResult.OrderedAscending;
+                return WELSATROModelComparisonResult.NSOrderedAscending;
             else if (idx > otherIndex)
-                return WELSATROModelComparisonResult.OrderedDescending;
+                return WELSATROModelComparisonResult.NSOrderedDescending;
             else
-                return WELSATROModelComparisonResult.Same; // Never happens since a clip must appear once in a bin at a certain index
+                return WELSATROModelComparisonResult.NSOrderedSame; // Never happens since a clip must appear once in a bin at a certain index
         }
 
         #endregion
@@ -2060,12 +2060,12 @@ namespace WELSATROModel
         public void PrepareMedia(bool reset)
         {
             if (!reset)
-                if (Status != WELSATROMediaPreparationStatus.NotStarted)
+                if (Status != WELSATROMediaPreparationStatus.NotReady)
                     return;
 
             PLogUtil.PDatedLog("Media {0}: start media prep", Name); 
-            Status = WELSATROMediaPreparationStatus.Active;
-            Error = WELSATROMediaError.NoError;
+            Status = WELSATROMediaPreparationStatus.Preparing;
+            Error = WELSATROMediaError.OK;
             foreach (IPDNSubTrack subtrack in SubTracks)
             {
                 subtrack.PrepareSubTrackStart(reset);
@@ -2084,7 +2084,7 @@ namespace WELSATROModel
             {
                 subtrack.PrepareSubTrackInBackground();
             }
-            if (Status != WELSATROMediaPreparationStatus.Failed)
+            if (Status != WELSATROMediaPreparationStatus.Error)
             {
                 PerformNextPreparationAction();
             }
@@ -2094,9 +2094,9 @@ namespace WELSATROModel
         {
             if (m_disposed) return; 
             // Termination was expected unless an error was encountered, or the queue is paused. 
-            if ((Status != WELSATROMediaPreparationStatus.Failed) && (NextPrepAction == MediaPreparationAction.None))
+            if ((Status != WELSATROMediaPreparationStatus.Error) && (NextPrepAction == MediaPreparationAction.Completed))
             {
-                Status = WELSATROMediaPreparationStatus.Completed;
+                Status = WELSATROMediaPreparationStatus.Ready;
             }
         }
 
@@ -2147,7 +2147,7 @@ namespace WELSATROModel
 
             if (!System.IO.File.Exists(primaryMediaPath))
             {
-                Error = WELSATROMediaError.FileMissing;
+                Error = WELSATROMediaError.FileNotFound;
                 return; 
             }
 
@@ -2155,7 +2155,7 @@ namespace WELSATROModel
             // each subtrack is formed from a file and its subtype
             // Media duration is computed from combined durations of the two files
 
-            WELSATROSubTrackType videoType = MediaBin.MediaType == WELSATROMediaType.VideoWithAudio ?
+            WELSATROSubTrackType videoType = MediaBin.MediaType == WELSATROMediaType.Video ?
                 WELSATROSubTrackType.VideoAndAudio : WELSATROSubTrackType.AudioOnly;
 
             SpannedClips.SpannedClipManaged sci = null;
@@ -2184,7 +2184,7 @@ namespace WELSATROModel
             {
                 PrileFen.PLogUtil.PDatedLog("Media error for {0}: expected only one video subtrack; got {1}",
                         System.IO.Path.GetFileName(primaryMediaPath), VideoSubTracks.Count);
-                Error = WELSATROMediaError.InconsistentMetadata;
+                Error = WELSATROMediaError.ImportError;
                 return;
             }
             else if (VideoSubTracks.Count == 1)
@@ -2217,7 +2217,7 @@ namespace WELSATROModel
                         ++audioSubtracksFound;
                         break;
                     case SpannedClips.EnumTrackType.Video:
-                        currentType = WELSATROSubTrackType.Video; 
+                        currentType = WELSATROSubTrackType.VideoOnly; 
                         ++videoSubtracksFound; 
                         break;
                     default:
@@ -2236,7 +2236,7 @@ namespace WELSATROModel
                     {
                         PrileFen.PLogUtil.PDatedLog("Media error for {0}: expected only one video subtrack in spanning info; got {1}",
                             System.IO.Path.GetFileName(primaryMediaPath), videoSubtracksFound);
-                        Error = WELSATROMediaError.InconsistentMetadata;
+                        Error = WELSATROMediaError.ImportError;
                         return;
                     }
 
@@ -2257,8 +2257,8 @@ namespace WELSATROModel
                     // more generic constructor above. Handle that case here. 
                     if (candidate.SubTrackType != currentType)
                     {
-                        if ( ((candidate.SubTrackType == WELSATROSubTrackType.VideoAndAudio) && (currentType.Value == WELSATROSubTrackType.Video)) ||
-                             ((candidate.SubTrackType == WELSATROSubTrackType.Video) && (currentType.Value == WELSATROSubTrackType.VideoAndAudio)))
+                        if ( ((candidate.SubTrackType == WELSATROSubTrackType.VideoAndAudio) && (currentType.Value == WELSATROSubTrackType.VideoOnly)) ||
+                             ((candidate.SubTrackType == WELSATROSubTrackType.VideoOnly) && (currentType.Value == WELSATROSubTrackType.VideoAndAudio)))
                         {
                             // take over the type from the spanning info
                             candidate.SubTrackType = currentType.Value; 
@@ -2267,7 +2267,7 @@ namespace WELSATROModel
                         {
                             PrileFen.PLogUtil.PDatedLog("Media error for {0}: unexpected subtrack type; got {1}, expected {2}",
                             System.IO.Path.GetFileName(primaryMediaPath), candidate.SubTrackType, currentType );
-                            Error = WELSATROMediaError.InconsistentMetadata;
+                            Error = WELSATROMediaError.ImportError;
                             return; 
                         }
 
@@ -2284,7 +2284,7 @@ namespace WELSATROModel
                             {
                                 PrileFen.PLogUtil.PDatedLog("Media error for {0}: unexpected path; got {1}, expected {2}",
                                 System.IO.Path.GetFileName(primaryMediaPath), candidate.SubClips[0].Path, trackPaths[clipIdx]);
-                                Error = WELSATROMediaError.InconsistentMetadata;
+                                Error = WELSATROMediaError.ImportError;
                                 return; 
 
                             }
@@ -2314,7 +2314,7 @@ namespace WELSATROModel
             {
                 PrileFen.PLogUtil.PDatedLog("Media error for {0}: no audio subtracks found",
                     System.IO.Path.GetFileName(primaryMediaPath));
-                Error = WELSATROMediaError.InconsistentMetadata;
+                Error = WELSATROMediaError.ImportError;
             }
         }
 
@@ -2349,16 +2349,16 @@ namespace WELSATROModel
                     WELSATROMediaPreparationStatus s = ConsolidateStatus(statusList); 
                     switch (s)
                     {
-                        case WELSATROMediaPreparationStatus.NotStarted:
-                        case WELSATROMediaPreparationStatus.Active:
+                        case WELSATROMediaPreparationStatus.NotReady:
+                        case WELSATROMediaPreparationStatus.Preparing:
                             this.Status = s;
                             this.NextPrepAction = MediaPreparationAction.Start;
                             break;
-                        case WELSATROMediaPreparationStatus.Failed:
+                        case WELSATROMediaPreparationStatus.Error:
                             this.Status = s;
                             break;
-                        case WELSATROMediaPreparationStatus.Completed:
-                            this.Status = WELSATROMediaPreparationStatus.Active;
+                        case WELSATROMediaPreparationStatus.Ready:
+                            this.Status = WELSATROMediaPreparationStatus.Preparing;
                             // Handled by clips's notifications
                             break;
                     }
@@ -2368,14 +2368,14 @@ namespace WELSATROModel
             {
                 if (null !=MediaBin.Project.ImportedXML)
                 {
-                    if (WELSATROMediaPreparationStatus.Active == this.MediaBin.Project.Status)
+                    if (WELSATROMediaPreparationStatus.Preparing == this.MediaBin.Project.Status)
                     {
                         int activeCount = 0;
                         foreach (IPDNSubTrack st in this.SubTracks)
                         {
                             foreach (IPDNSubClip sc in st.SubClips)
                             {
-                                if (WELSATROMediaPreparationStatus.Active == sc.Status)
+                                if (WELSATROMediaPreparationStatus.Preparing == sc.Status)
                                 {
                                     ++activeCount;
                                     if (1 < activeCount)
@@ -2413,13 +2413,13 @@ namespace WELSATROModel
             {
                 switch (s)
                 {
-                    case WELSATROMediaPreparationStatus.NotStarted:
+                    case WELSATROMediaPreparationStatus.NotReady:
                         allCompleted = false; 
                         break;
-                    case WELSATROMediaPreparationStatus.Failed:
+                    case WELSATROMediaPreparationStatus.Error:
                         foundFailure = true; 
                         break;
-                    case WELSATROMediaPreparationStatus.Active:
+                    case WELSATROMediaPreparationStatus.Preparing:
                         foundActive = true;
                         allCompleted = false;
                         break;
@@ -2430,17 +2430,17 @@ namespace WELSATROModel
             }
             if (foundFailure)
             {
-                return WELSATROMediaPreparationStatus.Failed; 
+                return WELSATROMediaPreparationStatus.Error; 
             }
             else if (foundActive)
             {
-                return WELSATROMediaPreparationStatus.Active; 
+                return WELSATROMediaPreparationStatus.Preparing; 
             }
             else if (allCompleted)
             {
-                return WELSATROMediaPreparationStatus.Completed;
+                return WELSATROMediaPreparationStatus.Ready;
             }
-            return WELSATROMediaPreparationStatus.NotStarted; 
+            return WELSATROMediaPreparationStatus.NotReady; 
         }
 
 
@@ -2639,13 +2639,13 @@ namespace WELSATROModel
             }
             else if (MediaBin.NumberOfAudioChannels != NumberOfAudioChannels)
             {
-                Error = WELSATROMediaError.ImportChannelMismatch;
+                Error = WELSATROMediaError.InconsistentNumberOfAudioChannels;
             }
         }
 
         private void PerformNextPreparationAction()
         {
-            while ((Status != WELSATROMediaPreparationStatus.Failed) && (NextPrepAction != MediaPreparationAction.None))
+            while ((Status != WELSATROMediaPreparationStatus.Error) && (NextPrepAction != MediaPreparationAction.Completed))
             {
                 PLogUtil.PDatedLog("Media {0}: next prep action = {1}", Name, NextPrepAction); 
                 switch (NextPrepAction)
@@ -2657,7 +2657,7 @@ namespace WELSATROModel
                     case MediaPreparationAction.GetThumbnail:
                         this.CaptureDateTime = System.IO.File.GetCreationTime(FirstMediaPath);
                         this.ModifiedDateTime = System.IO.File.GetLastWriteTime(FirstMediaPath);
-                        if (this.MediaBin.MediaType != WELSATROMediaType.VideoWithAudio)
+                        if (this.MediaBin.MediaType != WELSATROMediaType.Video)
                         {
                             IsAudioOnly = true;
                             Thumbnail = IsDriftCorrected ? global::WELSATROModel.Resources.WELSATRO_thumbnail_audio_drift_corrected : global::WELSATROModel.Resources.WELSATRO_thumbnail_audio;
@@ -2667,21 +2667,21 @@ namespace WELSATROModel
                         {
                             OnGetThumbnail();
                         }
-                        NextPrepAction = MediaPreparationAction.ExtractAudio;
+                        NextPrepAction = MediaPreparationAction.Decimate;
                         break;
-                    case MediaPreparationAction.ExtractAudio:
+                    case MediaPreparationAction.Decimate:
                         OnExtractAudio();
-                        NextPrepAction = MediaPreparationAction.LevelAudio;
+                        NextPrepAction = MediaPreparationAction.Level;
                         break;
-                    case MediaPreparationAction.LevelAudio:
+                    case MediaPreparationAction.Level:
                         String destinationPath = LevelAudioPathForDecimationFactor(MediaBin.Project.AudioDecimationFactor);
                         OnLevelAudio(destinationPath);
-                        NextPrepAction = MediaPreparationAction.OverlapCheck;
+                        NextPrepAction = MediaPreparationAction.Finalize;
                         break;
-                    case MediaPreparationAction.OverlapCheck:
+                    case MediaPreparationAction.Finalize:
                         if ((this.MediaBin.HasDuplicateMediaOverlaps(this)))
                         {
-                            Error = WELSATROMediaError.AmbiguousMediaInOverlap;
+                            Error = WELSATROMediaError.OverlappingDuplicate;
                         }
                         else
                         {
@@ -2693,7 +2693,7 @@ namespace WELSATROModel
                                     WarningAdd("Short duration clip");
                                 }
                             }
-                            NextPrepAction = MediaPreparationAction.None;
+                            NextPrepAction = MediaPreparationAction.Completed;
                         }
                         break;
                     default:
@@ -2706,10 +2706,10 @@ namespace WELSATROModel
 
         public void LevelingEnabled()
         {
-            if (Status == WELSATROMediaPreparationStatus.Completed)
+            if (Status == WELSATROMediaPreparationStatus.Ready)
             {
-                Status = WELSATROMediaPreparationStatus.NotStarted;
-                this.NextPrepAction = MediaPreparationAction.LevelAudio;
+                Status = WELSATROMediaPreparationStatus.NotReady;
+                this.NextPrepAction = MediaPreparationAction.Level;
                 if (!MediaBin.Project.MediaPrepCallbackPending)
                 {
                     MediaBin.Project.PrepareProject();
@@ -2737,7 +2737,7 @@ namespace WELSATROModel
                     return; 
                 }
 
-                WELSATROMediaError extractRC = WELSATROMediaError.NoError;
+                WELSATROMediaError extractRC = WELSATROMediaError.OK;
 
                 try
                 {
@@ -2763,7 +2763,7 @@ namespace WELSATROModel
                 {
                     m_extractAudioSemaphore.Release();
                 }
-                if (WELSATROMediaError.NoError == extractRC)
+                if (WELSATROMediaError.OK == extractRC)
                 {
                     PrepareWaveformCache();
                 }
@@ -2775,9 +2775,9 @@ namespace WELSATROModel
             catch (Exception e)
             {
                 PLogUtil.PDatedLog("Media error for {0}: exception in extract audio worker thread: {1}", Name, e.Message);
-                if (WELSATROMediaError.NoError == Error)
+                if (WELSATROMediaError.OK == Error)
                 {
-                    Error = WELSATROMediaError.MediaNotPrepared;
+                    Error = WELSATROMediaError.AudioExtractionFailed;
                 }
             }
             finally

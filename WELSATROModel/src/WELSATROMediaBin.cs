@@ -56,8 +56,8 @@ namespace WELSATROModel
             m_MediaSet=new List<IPDNMedia>();
             m_Project = project;
             this.MediaType = mediaType;
-            this.SortOrder = WELSATROSortOrder.None;
-            Status = WELSATROMediaPreparationStatus.NotPrepared;
+            this.SortOrder = WELSATROSortOrder.kWELSATROOrderByName;
+            Status = WELSATROMediaPreparationStatus.NotReady;
             int numPreexistingBinsOfThisType = 0;
             foreach (WELSATROMediaBin mb in Project.MediaBins)
             {
@@ -85,7 +85,7 @@ namespace WELSATROModel
                         break;
 
                     default:
-                        namePrefix = (MediaType == WELSATROMediaType.Camera) ? "Camera " : "Audio Recorder ";
+                        namePrefix = (MediaType == WELSATROMediaType.Video) ? "Camera " : "Audio Recorder ";
                         break;
 
                 }
@@ -131,7 +131,7 @@ namespace WELSATROModel
             // recalculate the status if necessary.
             if (MediaSet.Count == 0)
             {
-                Status = WELSATROMediaPreparationStatus.NotPrepared;
+                Status = WELSATROMediaPreparationStatus.NotReady;
             }
         }
         #endregion
@@ -141,7 +141,7 @@ namespace WELSATROModel
         //                                    AudioSampleRate, FieldDominance, ImageSize)
        
         [NonSerialized]
-        WELSATROMediaPreparationStatus m_status = WELSATROMediaPreparationStatus.NotPrepared;
+        WELSATROMediaPreparationStatus m_status = WELSATROMediaPreparationStatus.NotReady;
 
 
         /// <summary>
@@ -586,7 +586,7 @@ namespace WELSATROModel
                     m_MediaSet.Add(media);
                     changed = true;
                     ClearCachedTimeValues();
-                    Status = WELSATROMediaPreparationStatus.Processing;
+                    Status = WELSATROMediaPreparationStatus.Preparing;
                 }
             }
 
@@ -648,7 +648,7 @@ namespace WELSATROModel
                     ImageSize = null;
                     NumberOfAudioChannels = 0;
                     DriftSlope = null;
-                    Status = WELSATROMediaPreparationStatus.NotPrepared;
+                    Status = WELSATROMediaPreparationStatus.NotReady;
                 }
                 else
                 {
@@ -678,12 +678,12 @@ namespace WELSATROModel
             {
                 case "camera":
                 case "video":
-                    return WELSATROMediaType.Camera;
+                    return WELSATROMediaType.Video;
 
                 case "audiorec":
                 case "audio":
                 case "audioprerec":
-                    return WELSATROMediaType.AudioRecorder;
+                    return WELSATROMediaType.Audio;
 
                 default:
                     return null;
@@ -700,14 +700,14 @@ namespace WELSATROModel
         {
             if (mediaType == null)
             {
-                List<string> extensions = SupportedFileExtensions(WELSATROMediaType.Camera).ToList();
-                extensions.AddRange(SupportedFileExtensions(WELSATROMediaType.AudioRecorder));
+                List<string> extensions = SupportedFileExtensions(WELSATROMediaType.Video).ToList();
+                extensions.AddRange(SupportedFileExtensions(WELSATROMediaType.Audio));
                 return extensions.AsReadOnly();
             }
 
             switch (mediaType.Value)
             {
-                case WELSATROMediaType.Camera:
+                case WELSATROMediaType.Video:
                     return new List<string> { ".3gp", ".avi", ".m2t", ".m2ts", ".mov", ".mp4", ".mpeg", ".mpg", ".mts", ".mxf", ".wmv", ".r3d" }.AsReadOnly();
             }
 
@@ -741,7 +741,7 @@ namespace WELSATROModel
 
             // If the media bin resets itself, (to avoid race condition with zero status) 
             // tell others about it
-            if (Status == WELSATROMediaPreparationStatus.NotPrepared && m_MediaSet.Count > 0)
+            if (Status == WELSATROMediaPreparationStatus.NotReady && m_MediaSet.Count > 0)
             {
                 if (CollectionChanged!=null)
                 {

@@ -486,12 +486,12 @@ namespace WELSATROModel
 				lock (this) {
 					foreach (IPDNMediaBin bin in MediaBins) {
 						foreach (IPDNMedia med in bin.MediaSet) {
-							if (med.Status == WELSATROMediaPreparationStatus.IN_PROGRESS) {
+							if (med.Status == WELSATROMediaPreparationStatus.Preparing) {
 								return true;
 							}
 							foreach (IPDNSubTrack st in med.SubTracks) {
 								foreach (IPDNSubClip sc in st.SubClips) {
-									if (sc.Status == WELSATROMediaPreparationStatus.IN_PROGRESS) {
+									if (sc.Status == WELSATROMediaPreparationStatus.Preparing) {
 										return true;
 									}
 								}
@@ -652,7 +652,7 @@ namespace WELSATROModel
 						return new CMTime ((long)FrameRateImported.timescale, (int)FrameRateImported.value);
 					}
 					foreach (WELSATROMediaBin bin in MediaBins) {
-						if (bin.MediaType == WELSATROMediaType.VIDEO && bin.MediaSet.Count > 0) {
+						if (bin.MediaType == WELSATROMediaType.Video && bin.MediaSet.Count > 0) {
 							return bin.FramePeriod;
 						}
 					}
@@ -683,7 +683,7 @@ namespace WELSATROModel
 					return false; //this indicates it's already completely clear
 				}
 				foreach (WELSATROMedia media in m_MediaWithOverlayIcons) {
-					media.OverlayIcon = WELSATROIcons.NONE;
+					media.OverlayIcon = WELSATROIcons.kWELSATROIconNone;
 				}
 				m_MediaWithOverlayIcons.Clear();
 				return true; //we did indeed clear one or more icons
@@ -693,7 +693,7 @@ namespace WELSATROModel
 		public void SetOverlayIcon (WELSATROIcons icon, IPDNMedia media)
 		{
 			lock (this) {
-				if(icon == WELSATROIcons.NONE) {
+				if(icon == WELSATROIcons.kWELSATROIconNone) {
 					m_MediaWithOverlayIcons.Remove(media);
 				} else {
 					m_MediaWithOverlayIcons.Add(media);
@@ -874,7 +874,7 @@ namespace WELSATROModel
 			//when we remove a media from a sync group, we need to examine it to track the remainder.  There are cases where the media does not belong to the group.
 			List<IPDNClipGroup> spawnedGroups = new List<IPDNClipGroup> ();
 
-			if (group.ClipGroupType == WELSATROClipGroupType.SYNC) {
+			if (group.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeSynced) {
 				ReadOnlyCollection<IPDNMedia> mediaSet = group.MediaSet;
 				foreach (IPDNMedia media in mediaSet) {
 					CMTimeRange range = media.TimeRangeUsingClipGroup;
@@ -889,7 +889,7 @@ namespace WELSATROModel
 					}
 					if (!hasNeighbor) {
 						//we need to spawn a new clipgroup and put the media into it.
-						IPDNClipGroup newlySpawnedGroup = new WELSATROClipGroup (this, WELSATROClipGroupType.SYNC_INCONSISTENT, null);
+						IPDNClipGroup newlySpawnedGroup = new WELSATROClipGroup (this, WELSATROClipGroupType.kClipGroupTypeUnSynced, null);
 						//the ways in which sync group gets invalid are a) by removing a media; or b) by adding a new media.
 						//we need to inherit some values from the media we are removing...
 						newlySpawnedGroup.Start = media.StartUsingClipGroup;
@@ -913,7 +913,7 @@ namespace WELSATROModel
 			if (e.PropertyName == "FrameRate") {
 				double newRateFromBins = 30000.0 / 1001.0;
 				foreach (WELSATROMediaBin bin in MediaBins) {
-					if (bin.MediaType == WELSATROMediaType.VIDEO) {
+					if (bin.MediaType == WELSATROMediaType.Video) {
 						double? rate = bin.FrameRate;
 						if (rate != null) //this should always be the case
 						{
@@ -934,8 +934,8 @@ namespace WELSATROModel
 				
 					// There are some cases where the MediaBins have COMPLETE status, but there are
 					// still status updates happening, we won't view the project as having COMPLETE status
-					if (status == WELSATROMediaPreparationStatus.COMPLETE && this.IsAnyMediaPreparing) {
-						this.Status = WELSATROMediaPreparationStatus.IN_PROGRESS;
+					if (status == WELSATROMediaPreparationStatus.Ready && this.IsAnyMediaPreparing) {
+						this.Status = WELSATROMediaPreparationStatus.Preparing;
 					} else {
 						Status = status;
 					}
@@ -961,7 +961,7 @@ namespace WELSATROModel
 
 			foreach (IPDNMediaBin bin in MediaBins) {
 				foreach (IPDNMedia media in bin.MediaSet) {
-					if (media.Status == WELSATROMediaPreparationStatus.NOT_STARTED) //check to see if anything has been started
+					if (media.Status == WELSATROMediaPreparationStatus.NotReady) //check to see if anything has been started
 					{
 						if (this.MediaPrepStartTime == null) {
 							this.MediaPrepStartTime = DateTime.Now;
@@ -986,12 +986,12 @@ namespace WELSATROModel
 			bool needto_refilter = false;
 			foreach (IPDNMediaBin bin in MediaBins) {
 				foreach (IPDNMedia media in bin.MediaSet) {
-					if (media.ClipGroup.ClipGroupType != WELSATROClipGroupType.UNEXAMINED) {
+					if (media.ClipGroup.ClipGroupType != WELSATROClipGroupType.kClipGroupTypeUnexamined) {
 						media.Start = CMTime.kCMTimeZero;
-						media.ClipGroup = new WELSATROClipGroup (this, WELSATROClipGroupType.UNEXAMINED, null);
+						media.ClipGroup = new WELSATROClipGroup (this, WELSATROClipGroupType.kClipGroupTypeUnexamined, null);
 					}
 					if (!CorrectDrift && media.IsDriftCorrected) { //fixes undo of undocorrectdrift - defect DA-709
-						media.RestartMediaPrepWithSubClipAction (SubClipPreparationAction.ClearingDriftCorrection);
+						media.RestartMediaPrepWithSubClipAction (SubClipPreparationAction.Start);
 						needto_refilter = true;
 					}
 				}
@@ -1109,7 +1109,7 @@ namespace WELSATROModel
 						if (consolidationTakeBin == null) {
 							consolidationTakeBin = new WELSATROMediaBin (this, mediaType,
 								WELSATROMediaBin.BinNamePrefixType.TakeSet, null);
-							consolidationTakeBin.SortOrder = WELSATROSortOrder.ByStartTime;
+							consolidationTakeBin.SortOrder = WELSATROSortOrder.kWELSATROCustomOrder;
 							firstConsolidatingMedia = earliestMedia;
 
 							// Inherit media params from the owner bin of the first consolidated media

@@ -57,7 +57,7 @@ namespace WELSATROModel
                 if (value.value < 0)
                 {
                     PLogUtil.PDatedLog("Subclip error for {0}: attempt to set negative duration {1}/{2}", Filename, value.value, value.timescale);
-                    Error = SubClipPreparationError.NegativeDuration;
+                    Error = SubClipPreparationError.ClipDurationInvalid;
                     return;
                 }
 
@@ -142,7 +142,7 @@ namespace WELSATROModel
             string importRootFolder = System.IO.Path.GetDirectoryName(importRoot);
             if (string.IsNullOrEmpty(importRootFolder))
             {
-                Error = SubClipPreparationError.UnknownError;
+                Error = SubClipPreparationError.InternalError;
                 PLogUtil.PDatedLog("Subclip error for {0}: no folder name in path {1}", Filename, importRoot);
                 return null;
             }
@@ -458,7 +458,7 @@ namespace WELSATROModel
         {
             get
             {
-                if (ProxyStatus == ProxyStatus.WAVProxyForVideo)
+                if (ProxyStatus == ProxyStatus.Required)
                 {
                     string folder = SyncTempFolder();
                     if (folder == null)
@@ -501,7 +501,7 @@ namespace WELSATROModel
                             folder = SyncTempFolder();
                         }
                     }
-                    string ext = (ProxyStatus.WAVProxyForVideo == ProxyStatus ? ".wav" : System.IO.Path.GetExtension(Path));
+                    string ext = (ProxyStatus.Required == ProxyStatus ? ".wav" : System.IO.Path.GetExtension(Path));
                     string filename = System.IO.Path.GetFileNameWithoutExtension(Path) + "_drift_corrected" + ext;
                     string fullpath = folder + System.IO.Path.DirectorySeparatorChar + filename;
                     return fullpath;
@@ -608,10 +608,10 @@ namespace WELSATROModel
                     {
                         m_Error = value;
                         hasChanged = true;
-                        if (SubClipPreparationError.None != value)
+                        if (SubClipPreparationError.OK != value)
                         {
                             PLogUtil.PDatedLog("Subclip error for {0}: {1}", Filename, m_Error);
-                            this.Status = WELSATROMediaPreparationStatus.Failed;
+                            this.Status = WELSATROMediaPreparationStatus.Error;
                         }
                     }
                 }
@@ -758,7 +758,7 @@ namespace WELSATROModel
                     return correctedPath;
                 }
 
-                if (ProxyStatus == ProxyStatus.WAVProxyForVideo)
+                if (ProxyStatus == ProxyStatus.Required)
                 {
                     return ProxyPath;
                 }
@@ -816,10 +816,10 @@ namespace WELSATROModel
         public WELSATROSubClip(IPDNSubTrack parentSubTrack, string path, bool useMediaFolderForTempFiles = true)
         {
             //Computed
-            this.m_Error = SubClipPreparationError.None;
+            this.m_Error = SubClipPreparationError.OK;
 
             //Transient
-            this.m_ProxyStatus = ProxyStatus.Undetermined;
+            this.m_ProxyStatus = ProxyStatus.NotYetDetermined;
 
             this.m_SubTrack = parentSubTrack;
             this.m_Duration = new CMTime(1, 1);
@@ -832,11 +832,11 @@ namespace WELSATROModel
 
         public void Setup()
         {
-            m_NextPrepAction = SubClipPreparationAction.RequestProperties;
-            this.m_Error = SubClipPreparationError.None;
+            m_NextPrepAction = SubClipPreparationAction.Start;
+            this.m_Error = SubClipPreparationError.OK;
 
             this.PropertyChanged += new PropertyChangedEventHandler(SubTrack.OnSubClipPropertyChanged);
-            this.Status = WELSATROMediaPreparationStatus.Waiting;
+            this.Status = WELSATROMediaPreparationStatus.NotReady;
 
             if (!m_UseMediaFolderForTempFiles.HasValue)
             {
@@ -919,18 +919,18 @@ namespace WELSATROModel
 
         public void PrepareSubClipStart(bool reset)
         {
-            if (!reset && this.Status != WELSATROMediaPreparationStatus.Waiting)
+            if (!reset && this.Status != WELSATROMediaPreparationStatus.NotReady)
             {
                 // call does nothing (but isn't necessarily an error)
                 return;
             }
 
-            this.Status = WELSATROMediaPreparationStatus.InProgress;
-            this.Error = SubClipPreparationError.None;
+            this.Status = WELSATROMediaPreparationStatus.Preparing;
+            this.Error = SubClipPreparationError.OK;
 
             PLogUtil.PDatedLog("Subtrack {0}, subclip {1}, file {2}: start prep", this.SubTrack.Index, this.Index, this.Path);
 
-            WELSATROMediaType bankType = SubTrack.SubTrackType == WELSATROSubTrackType.Scratch ? WELSATROMediaType.Audio : WELSATROMediaType.Video;
+            WELSATROMediaType bankType = SubTrack.SubTrackType == WELSATROSubTrackType.AudioOnly ? WELSATROMediaType.Audio : WELSATROMediaType.Video;
             string ext = System.IO.Path.GetExtension(Path).ToLower();
             if (!WELSATROMediaBin.SupportedFileExtensions(bankType).Contains(ext) && !SubTrack.Media.MediaBin.SupportedFileExtensions().Contains(ext))
             {
@@ -940,7 +940,7 @@ namespace WELSATROModel
                 }
                 else
                 {
-                    Error = SubClipPreparationError.UnsupportedType; // not a supported file type
+                    Error = SubClipPreparationError.UnsupportedFormat; // not a supported file type
                     return;
                 }
             }
@@ -948,14 +948,14 @@ namespace WELSATROModel
             if (this.Path.Length > 255)
             {
                 PLogUtil.PDatedLog("Subclip error for {0}: media path too long:\n  {1}", Filename, this.Path);
-                Error = SubClipPreparationError.FilePathLengthExceded;
+                Error = SubClipPreparationError.PathTooLong;
                 return;
             }
 
             // If file does not exist log error
             if (!System.IO.File.Exists(Path))
             {
-                Error = SubClipPreparationError.MediaFileMissing;
+                Error = SubClipPreparationError.FileNotFound;
                 return;
             }
 
@@ -963,17 +963,17 @@ namespace WELSATROModel
 
             if (SyncTempFolder()==null)
             {
-                Error = SubClipPreparationError.SyncTempFolderNotWriteable;
+                Error = SubClipPreparationError.UnableToCreateSyncTempFolder;
                 return;
             }
 
-            NextPrepAction = SubClipPreparationAction.ReadProperties;
+            NextPrepAction = SubClipPreparationAction.GetMediaProperties;
         }
 
         public void RestartMediaPrepWithSubClipAction(SubClipPreparationAction action)
         {
             NextPrepAction = action;
-            Status = WELSATROMediaPreparationStatus.Waiting;
+            Status = WELSATROMediaPreparationStatus.NotReady;
         }
 
         private bool IsMediaDriftDefined
@@ -995,54 +995,54 @@ namespace WELSATROModel
 
         public void PrepareSubClipInBackground()
         {
-            while (this.Status != WELSATROMediaPreparationStatus.Failed && NextPrepAction != SubClipPreparationAction.NoActionType)
+            while (this.Status != WELSATROMediaPreparationStatus.Error && NextPrepAction != SubClipPreparationAction.Completed)
             {
                 PLogUtil.PDatedLog("Subclip {0}: next prep action = {1}", Filename, NextPrepAction);
                 switch (NextPrepAction)
                 {
-                    case SubClipPreparationAction.RequestProperties:
-                        Error = SubClipPreparationError.UnknownError;
+                    case SubClipPreparationAction.Start:
+                        Error = SubClipPreparationError.InternalError;
                         break;
-                    case SubClipPreparationAction.ReadProperties:
+                    case SubClipPreparationAction.GetMediaProperties:
                         this.OnLoadMediaProperties(this.Path);
-                        NextPrepAction = SubClipPreparationAction.DetermineActions;
+                        NextPrepAction = SubClipPreparationAction.ProcessMediaProperties;
                         break;
-                    case SubClipPreparationAction.DetermineActions:
+                    case SubClipPreparationAction.ProcessMediaProperties:
                         // first determine if we need to re-encode this file
                         string ext = System.IO.Path.GetExtension(this.Path).ToLower();
                         if (ext == ".mxf")
                         {
                             switch (SubTrack.SubTrackType)
                             {
-                                case WELSATROSubTrackType.Scratch:
-                                    this.ProxyStatus = ProxyStatus.WAVProxyForVideo;
+                                case WELSATROSubTrackType.AudioOnly:
+                                    this.ProxyStatus = ProxyStatus.Required;
                                     break;
 
-                                case WELSATROSubTrackType.Source:
+                                case WELSATROSubTrackType.VideoOnly:
                                     this.ProxyStatus = ProxyStatus.UNCProxyForAudio;
                                     break;
 
                                 default:
                                     if (!WELSATROMedia.Is_MXF_playable)
                                     {
-                                        this.ProxyStatus = ProxyStatus.WAVProxyForVideo;
+                                        this.ProxyStatus = ProxyStatus.Required;
                                     }
                                     break;
                             }
                         }
                         else if (ext == ".r3d")
                         {
-                            this.ProxyStatus = ProxyStatus.WAVProxyForVideo;
+                            this.ProxyStatus = ProxyStatus.Required;
                         }
                         else if (IsMediaDriftDefined && new string[] {".mp3", ".m4a", ".wma"}.Contains(ext))
                         {
-                            this.ProxyStatus = ProxyStatus.WAVProxyForVideo;
+                            this.ProxyStatus = ProxyStatus.Required;
                         }
 
                         if (AssetPath.Length > 255)
                         {
                             PLogUtil.PDatedLog("Subclip error for {0}: asset path too long:\n  {1}", Filename, this.AssetPath);
-                            Error = SubClipPreparationError.FilePathLengthExceded;
+                            Error = SubClipPreparationError.PathTooLong;
                             return;
                         }
 
@@ -1050,26 +1050,26 @@ namespace WELSATROModel
 
                         // prime the pump for drift correction if required
 
-                        if (ProxyStatus == ProxyStatus.WAVProxyForVideo)
+                        if (ProxyStatus == ProxyStatus.Required)
                         {
                             NextPrepAction = SubClipPreparationAction.Transcode;
                         }
                         else
                         {
-                            NextPrepAction = IsMediaDriftDefined ? SubClipPreparationAction.CorrectDrift : SubClipPreparationAction.None;
+                            NextPrepAction = IsMediaDriftDefined ? SubClipPreparationAction.CorrectDrift : SubClipPreparationAction.Finalize;
                         }
                         break;
                     case SubClipPreparationAction.Transcode:
                         OnTranscode(ProxyPath);
-                        NextPrepAction = IsMediaDriftDefined ? SubClipPreparationAction.CorrectDrift : SubClipPreparationAction.None;
+                        NextPrepAction = IsMediaDriftDefined ? SubClipPreparationAction.CorrectDrift : SubClipPreparationAction.Finalize;
                         break;
                     case SubClipPreparationAction.CorrectDrift:
                         OnCorrectDrift();
-                        NextPrepAction = SubClipPreparationAction.None;
+                        NextPrepAction = SubClipPreparationAction.Finalize;
                         break;
-                    case SubClipPreparationAction.None:
-                        Status = WELSATROMediaPreparationStatus.Completed;
-                        NextPrepAction = SubClipPreparationAction.NoActionType;
+                    case SubClipPreparationAction.Finalize:
+                        Status = WELSATROMediaPreparationStatus.Ready;
+                        NextPrepAction = SubClipPreparationAction.Completed;
                         break;
                     default:
                         PLogUtil.PDatedLog("Subclip warning for {0}: PerformNextPreparationAction in unknown state {1}", Filename, NextPrepAction);
@@ -1120,7 +1120,7 @@ namespace WELSATROModel
             else if (this.Duration.value == 1 && this.Duration.timescale == 1)
             {
                 // special marker for failed audio or video track
-                this.Error = SubClipPreparationError.InvalidDuration; // no duration available
+                this.Error = SubClipPreparationError.ClipDurationUnknown; // no duration available
             }
         }
 
@@ -1147,7 +1147,7 @@ namespace WELSATROModel
 
             // audio options
 
-            if (SubTrack.SubTrackType != WELSATROSubTrackType.Source)
+            if (SubTrack.SubTrackType != WELSATROSubTrackType.VideoOnly)
             {
                 int rate = 0;
                 if (Properties.AudioSampleRate(ref rate))
@@ -1172,7 +1172,7 @@ namespace WELSATROModel
                     string s = string.Format(" {0} bits/sample", sampleDepth);
                     if (!WELSATROMedia.Is_Broadcast_WAV_playable && sampleDepth > 16)
                     {
-                        this.ProxyStatus = ProxyStatus.WAVProxyForVideo;
+                        this.ProxyStatus = ProxyStatus.Required;
 
                         this.SubTrack.Media.IsAudioPlayable = false;
                     }
@@ -1195,7 +1195,7 @@ namespace WELSATROModel
 
             // video options
 
-            if (SubTrack.SubTrackType != WELSATROSubTrackType.Scratch)
+            if (SubTrack.SubTrackType != WELSATROSubTrackType.AudioOnly)
             {
                 if (!SubTrack.Media.FrameRate.HasValue)
                 {
@@ -1283,7 +1283,7 @@ namespace WELSATROModel
                     {
                         // old ffmpeg decoders can't cope with more than 720x576
                         this.SubTrack.Media.IsVideoPlayable = false;
-                        this.ProxyStatus = (WELSATROSubTrackType.Source == this.SubTrack.SubTrackType) ? ProxyStatus.UNCProxyForAudio : ProxyStatus.WAVProxyForVideo;
+                        this.ProxyStatus = (WELSATROSubTrackType.VideoOnly == this.SubTrack.SubTrackType) ? ProxyStatus.UNCProxyForAudio : ProxyStatus.Required;
                     }
                 }
             }
@@ -1339,7 +1339,7 @@ namespace WELSATROModel
             catch (Exception ex)
             {
                 PLogUtil.PDatedLog("Subclip error for {0}: exception in metadata reading: {1}", Filename, ex.Message);
-                this.Error = SubClipPreparationError.CantLoadMediaProperties;
+                this.Error = SubClipPreparationError.MetadataReadFailed;
             }
         }
 
@@ -1463,7 +1463,7 @@ namespace WELSATROModel
                     if (result != 0)
                     {
                         PLogUtil.PDatedLog("Subclip error for {0}: transcoding via MXFExtractWrapper returned error {1}", Filename, result);
-                        Error = SubClipPreparationError.TranscodeFailed;
+                        Error = SubClipPreparationError.TranscodingFailed;
                         return;
                     }
                 }
@@ -1478,7 +1478,7 @@ namespace WELSATROModel
                         result = ResampleR3DAudio(Path, temporaryCopyPath, OnProgress);
                         if (-2 == result)
                         {
-                            Error = SubClipPreparationError.InvalidR3DFile;
+                            Error = SubClipPreparationError.Unreadable;
                         }
                     }
                     // handle via FFmpeg
@@ -1492,12 +1492,12 @@ namespace WELSATROModel
                         if (result != 0)
                         {
                             PLogUtil.PDatedLog("Subclip error for {0}: transcoding via ffmpeg failed", Filename);
-                            Error = SubClipPreparationError.TranscodeFailed;
+                            Error = SubClipPreparationError.TranscodingFailed;
                             return;
                         }
-                        this.Error = SubClipPreparationError.None;
-                        if (this.Status == WELSATROMediaPreparationStatus.Failed)
-                            this.Status = WELSATROMediaPreparationStatus.InProgress;
+                        this.Error = SubClipPreparationError.OK;
+                        if (this.Status == WELSATROMediaPreparationStatus.Error)
+                            this.Status = WELSATROMediaPreparationStatus.Preparing;
                     }
                 }
                 // success - we write the file to its final destination here, replacing an older one
@@ -1508,9 +1508,9 @@ namespace WELSATROModel
             catch (Exception ex)
             {
                 PLogUtil.PDatedLog("Subclip error for {0}: exception in transcoding for {1}", Filename, ex.Message);
-                if (Error == SubClipPreparationError.None)
+                if (Error == SubClipPreparationError.OK)
                 {
-                    Error = SubClipPreparationError.TranscodeFailed;
+                    Error = SubClipPreparationError.TranscodingFailed;
                 }
             }
             finally

@@ -24,15 +24,7 @@ namespace WELSATROModel.Interfaces
         kWELSATROImportVegas,
         kWELSATROImportEdius,
         AUTO,                       // auto detect PEXML or XMLIN from the file
-        kBulletProof,
-
-        // names the other parts use
-        Unknown = kWELSATROImportNone, kDeNova = kWELSATROImportNone,
-        XMLImport = kWELSATROImportFCP7XML, Prremiere = kWELSATROImportFCP7XML, kPremiere = kWELSATROImportFCP7XML,
-        Aaf = kWELSATROImportAAF, kMediaComposer = kWELSATROImportAAF,
-        PE_WELSATRO_XML = kWELSATROImportPDNXML, Prores442 = kWELSATROImportPDNXML,
-        Vegas = kWELSATROImportVegas, kVegas = kWELSATROImportVegas,
-        Edius = kWELSATROImportEdius
+        kBulletProof
     }
 
     // The import type of a project as the view models and exporters compare it (IPDNProject.ImportType),
@@ -42,18 +34,13 @@ namespace WELSATROModel.Interfaces
         kProjectImportTypeNone = (int)WELSATROImportType.kWELSATROImportNone,
         kProjectImportTypeXML = (int)WELSATROImportType.kWELSATROImportFCP7XML,
         kProjectImportTypeVegasPro = (int)WELSATROImportType.kWELSATROImportVegas,
-        kProjectImportTypeTranxition = (int)WELSATROImportType.kBulletProof + 1,
-        IMPORT_XML = kProjectImportTypeXML
+        kProjectImportTypeTranxition = (int)WELSATROImportType.kBulletProof + 1
     }
 
     public enum WELSATROSortOrder
     {
         kWELSATROOrderByName,        // current default, for video scrubbing
-        kWELSATROCustomOrder,
-
-        // names the other parts use
-        None = kWELSATROOrderByName, kWELSATROSortOrder_FileName = kWELSATROOrderByName,
-        ByStartTime = kWELSATROCustomOrder, kWELSATROSortOrder_Custom = kWELSATROCustomOrder, LocalOrder = kWELSATROCustomOrder
+        kWELSATROCustomOrder
     }
     
     public delegate void RequestSyncTempRootFolder();

@@ -34,7 +34,7 @@ namespace IXRERA {
         public const String kAnalyticsUUID_Key = "Analytics_UUID";
         public const String kAnalyticsQA_Key = "Analytics_QA";
         public const String kAnalyticsLastVersionUsed_Key = "Analytics_LastVersionUsed";
-        public static WELSATROImportType ImportType = WELSATROImportType.kDeNova;
+        public static WELSATROImportType ImportType = WELSATROImportType.kWELSATROImportNone;
         public static string ImportPath = null;
         public static string ExportPath = null;
         public static bool? SetAnalyticsQAPreference = null;
@@ -545,7 +545,7 @@ namespace IXRERA {
                 numClips += mediaBin.MediaSet.Count();
                 foreach (var media in mediaBin.MediaSet)
                 {
-                    if (media.ClipGroup.ClipGroupType == WELSATROClipGroupType.kSynced)
+                    if (media.ClipGroup.ClipGroupType == WELSATROClipGroupType.kClipGroupTypeSynced)
                     {
                         numSynced += 1;
                     }
@@ -588,19 +588,19 @@ namespace IXRERA {
             string importTypeStr = "unknown";
             switch ((WELSATROImportType)project.Source.ImportType)
             {
-                case WELSATROImportType.kMediaComposer:
+                case WELSATROImportType.kWELSATROImportAAF:
                     importTypeStr = "MC";
                     break;
-                case WELSATROImportType.kPremiere:
+                case WELSATROImportType.kWELSATROImportFCP7XML:
                     importTypeStr = "PPro";
                     break;
-                case WELSATROImportType.kDeNova:
+                case WELSATROImportType.kWELSATROImportNone:
                     importTypeStr = "De novo";
                     break;
                 case WELSATROImportType.kBulletProof:
                     importTypeStr = "BulletProof";
                     break;
-                case WELSATROImportType.kVegas:
+                case WELSATROImportType.kWELSATROImportVegas:
                     importTypeStr = "Vegas";
                     break;
             }
@@ -615,13 +615,13 @@ namespace IXRERA {
             int numUserVideoBins, numUserVideoClips;
             int numUserVideoClipsSynced;
             int numUserVideoClipsDriftCorrection;
-            string videoExtensions = mediaSummaryInfo(project.Source, WELSATROMediaType.kMediaTypeVideo, out numUserVideoBins, out numUserVideoClips, out numUserVideoClipsSynced, out numUserVideoClipsDriftCorrection);
+            string videoExtensions = mediaSummaryInfo(project.Source, WELSATROMediaType.Video, out numUserVideoBins, out numUserVideoClips, out numUserVideoClipsSynced, out numUserVideoClipsDriftCorrection);
 
             int numUserAudioBins;
             int numUserAudioClips;
             int numUserAudioClipsSynced;
             int numUserAudioClipsDriftCorrection;
-            string audioExtensions = mediaSummaryInfo(project.Source, WELSATROMediaType.kMediaTypeAudio, out numUserAudioBins, out numUserAudioClips, out numUserAudioClipsSynced, out numUserAudioClipsDriftCorrection);
+            string audioExtensions = mediaSummaryInfo(project.Source, WELSATROMediaType.Audio, out numUserAudioBins, out numUserAudioClips, out numUserAudioClipsSynced, out numUserAudioClipsDriftCorrection);
 
             string licInfo = LanteLin.LanteLinInterface.LicenseStatus();
 
