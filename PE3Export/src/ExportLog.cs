@@ -1,39 +1,139 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using System.Timers;
 using System.Runtime.Serialization;
-using System.Xml.Serialization;
+
 using PrileFen;
 
 namespace PE3Export
 {
-    public enum ExportEventType
+    [DataContractAttribute(Name = "ExportLog")]
+    public class ExportLog
     {
-        ExportEventStatus,
-        ExportEventWarning,
-        ExportEventError
-    }
+        public ExportLog()
+        { }
 
-    [DataContractAttribute(Name="ExportEvent")]
-    public class ExportEvent
-    {
-        [NonSerialized]
-        private ExportRecord mRecord;
-        [DataMemberAttribute(Name = "message")]
-        public string message { get; set; }
-        [DataMemberAttribute(Name = "type")]
-        public ExportEventType type { get; set; }
-        [DataMemberAttribute(Name = "addIndex")]
-        public int addIndex { get; set; }
+        string exportLogPath;
 
-        public ExportRecord record
+        ExportLog(string exportLogPath)
         {
-            get
+            this.exportLogPath = exportLogPath;
+            exportRecords = new HashSet<ExportRecord>();
+        }
+
+        static ExportLog instance;
+
+        public static ExportLog GetInstance()
+        {
+            return instance;
+        }
+
+        [DataMemberAttribute(Name = "exportRecords")]
+        public HashSet<ExportRecord> exportRecords { get; set; }
+
+        [OnDeserialized()]
+        internal void OnSerializedMethod(StreamingContext context)
+        {
+            foreach (ExportRecord er in exportRecords)
             {
-                return mRecord;
+                er.exportLog = this;
             }
-            set
+        }
+
+        public static void Init(string exportLogPath)
+        {
+            StreamReader sr = null;
+            try
             {
-                mRecord = value;
+                if (System.IO.File.Exists(exportLogPath))
+                {
+                    
+                    DataContractSerializer ds = new DataContractSerializer(typeof(ExportLog));
+                    sr = new StreamReader(exportLogPath);
+
+                    object eo = ds.ReadObject(sr.BaseStream);
+                    instance = (ExportLog)eo;
+                    instance.exportLogPath = exportLogPath;
+                }
             }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                try
+                {
+                    if (sr != null)
+                    {
+                        sr.Close();
+                    }
+                }
+                catch
+                {
+                }
+            }
+            if (instance == null)
+            {
+                instance = new ExportLog(exportLogPath);
+                instance.Save();
+            }
+        }
+
+        public static void Terminate()
+        {
+            ExportLog log = instance;
+            foreach (ExportRecord record in log.exportRecords)
+            {
+                foreach (ExportEvent evt in record.events)
+                {
+                    evt.record = null;
+                }
+                record.events.Clear();
+                record.exportLog = null;
+            }
+            log.exportRecords.Clear();
+
+            instance = null;
+
+            GC.Collect();
+        }
+
+        public void Save(string exportLogPath)
+        {
+            DataContractSerializer ds = new DataContractSerializer(this.GetType());
+            XmlWriterSettings settings = new XmlWriterSettings();
+            settings.Indent = true;
+            XmlWriter w = null;
+            try
+            {
+                w = XmlWriter.Create(exportLogPath, settings);
+                ds.WriteObject(w, this);
+                w.Flush();
+            }
+            finally
+            {
+                if (w != null)
+                {
+                    w.Close();
+                }
+            }
+        }
+
+        public void Save()
+        {
+            this.Save(exportLogPath);
+        }
+
+        public ExportRecord recordAdd(ExportRecordType type)
+        {
+            ExportRecord record = new ExportRecord();
+            record.exportLog = this;
+            record.type = type;
+            record.date = DateTime.Now;
+            exportRecords.Add(record);
+            return record;
         }
     }
 }
