@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 
 using WELSATROModel.Interfaces;
-using WELSATROModel.Objects;
 using PE3Hydra;
 using PrileFen;
 

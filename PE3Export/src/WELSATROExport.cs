@@ -3,7 +3,6 @@ using System.Reflection;
 using System.IO;
 using System.Linq;
 
-using WELSATROModel.Objects;
 using WELSATROModel.Interfaces;
 using PrileFen;
 
@@ -39,7 +38,7 @@ namespace PE3Export
                 PDNFCPOMInterface.GetInstance().initialize();
                 try
                 {
-                    if (project.ImportType == WELSATROMediaImportType.EDIUSTimeLine)
+                    if (project.ImportType == (int)WELSATROImportType.kWELSATROImportEdius)
                     {
                         EdiusExporter.GetInstance().exportEdius(project, statusMonitor);
                     }
@@ -56,7 +55,7 @@ namespace PE3Export
                 statusMonitor.ProgressValue = 0.5;
             }
 
-            if (project.ImportType != WELSATROMediaImportType.AAFSplice)
+            if (project.ImportType != (int)WELSATROImportType.kWELSATROImportAAF)
             {
                 if (project.ExportSettings.MediaFiles_CopyOfVideoFiles ||
                     project.ExportSettings.MediaFiles_CopyOfAudioFiles)

@@ -24,7 +24,7 @@ namespace PE3Export.ViewModel
 
     public void ValidateSettings()
     {
-      if (PE3Import.WELSATRO_IMPORTTYPE.WELSATRO_IMPORTTYPE_AAFMEDIACOMPOSER == m_project.ImportType)
+      if ((int)WELSATROImportType.kWELSATROImportAAF == m_project.ImportType)
       {
         m_exportSetting.AAFMediaComposer = true;
         m_exportSetting.XMLPremiere = false;
@@ -32,7 +32,7 @@ namespace PE3Export.ViewModel
         m_exportSetting.MediaFiles_CopyOfVideoFiles = false;
         return;
       }
-      else if (PE3Import.WELSATRO_IMPORTTYPE.WELSATRO_IMPORTTYPE_XMLPPRO == m_project.ImportType || m_exportSetting.XMLPremiere)
+      else if ((int)WELSATROImportType.kWELSATROImportFCP7XML == m_project.ImportType || m_exportSetting.XMLPremiere)
       {
         m_exportSetting.AAFMediaComposer = false;
         m_exportSetting.XMLPremiere = true;
@@ -68,7 +68,7 @@ namespace PE3Export.ViewModel
 
     public bool IsMediaComposerImport
     {
-      get { return (null != m_project) && (PE3Import.WELSATRO_IMPORTTYPE.WELSATRO_IMPORTTYPE_AAFMEDIACOMPOSER == m_project.ImportType); }
+      get { return (null != m_project) && ((int)WELSATROImportType.kWELSATROImportAAF == m_project.ImportType); }
     }
 
     public bool CanExportVideoFiles
@@ -83,7 +83,7 @@ namespace PE3Export.ViewModel
 
     public bool IsPProImport
     {
-      get { return (null != m_project) && (PE3Import.WELSATRO_IMPORTTYPE.WELSATRO_IMPORTTYPE_XMLPPRO == m_project.ImportType); }
+      get { return (null != m_project) && ((int)WELSATROImportType.kWELSATROImportFCP7XML == m_project.ImportType); }
     }
 
     public bool HasExportDefined
