@@ -165,10 +165,10 @@ namespace PE3Export
 
                 }
 
-                long wid = 0, high = 0;
+                long width = 0, height = 0;
 
-                bRC = spVideoSubClip.Properties.Width(ref wid);
-                bRC &= spVideoSubClip.Properties.Height(ref high);
+                bRC = spVideoSubClip.Properties.Width(ref width);
+                bRC &= spVideoSubClip.Properties.Height(ref height);
 
                 if (bRC == false)
                 {
@@ -176,8 +176,8 @@ namespace PE3Export
                 }
 
                 MGSampleCharacteristics spISampleCharacteristics = spIVideo.SampleCharacteristics(true);
-                spISampleCharacteristics.Width((int)wid);
-                spISampleCharacteristics.Height((int)high);
+                spISampleCharacteristics.Width((int)width);
+                spISampleCharacteristics.Height((int)height);
 
                 
                 if (fileDetails)
@@ -298,17 +298,17 @@ namespace PE3Export
             for (int x = 0; x < spIBins.Size(); x++)
             {
                 MGBin bin = spIBins.Bin(x);
-                MGSequences pis = bin.Sequences();
+                MGSequences sequences = bin.Sequences();
                 int y;
-                for (y = 0; y < pis.Size(); y++)
+                for (y = 0; y < sequences.Size(); y++)
                 {
-                    MGSequence pi = pis.Sequence(y);
-                    vSequences.Add(pi);
+                    MGSequence sequence = sequences.Sequence(y);
+                    vSequences.Add(sequence);
                     vBins.Add(spIBins);
                 }
 
-                MGBins pib = bin.Bins();
-                SearchBins(pib, vSequences, vBins);
+                MGBins childBins = bin.Bins();
+                SearchBins(childBins, vSequences, vBins);
             }
         }
 
@@ -644,11 +644,11 @@ namespace PE3Export
                         }
                     }
 
-                    MGTracks pist = spISequence.Tracks();
-                    for (int xb = 0; xb < pist.Size(); xb++)
+                    MGTracks sequenceTracks = spISequence.Tracks();
+                    for (int xb = 0; xb < sequenceTracks.Size(); xb++)
                     {
-                        MGTrack pit = pist.Track(xb);
-                        pit.ClipItemsSort();
+                        MGTrack sequenceTrack = sequenceTracks.Track(xb);
+                        sequenceTrack.ClipItemsSort();
                     }
 
                     MGMedia spISequenceMedia = spISequence.Media();
