@@ -424,8 +424,8 @@ namespace PE3Export
                                         }
                                     }
 
-                                    VideoExport mediaMediaExport = new VideoExport(subClip.Path, audioMediaExport, videoOutputFilename, subClip.Duration, audioCodec, this);
-                                    videoMediaExports.Add(mediaMediaExport);
+                                    VideoExport videoMediaExport = new VideoExport(subClip.Path, audioMediaExport, videoOutputFilename, subClip.Duration, audioCodec, this);
+                                    videoMediaExports.Add(videoMediaExport);
                                 }
                             } // if saveVideo
                         } // if (audioClips.Count > 0)
