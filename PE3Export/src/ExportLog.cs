@@ -53,8 +53,7 @@ namespace PE3Export
                     DataContractSerializer ds = new DataContractSerializer(typeof(ExportLog));
                     sr = new StreamReader(exportLogPath);
 
-                    object eo = ds.ReadObject(sr.BaseStream);
-                    instance = (ExportLog)eo;
+                    instance = (ExportLog)ds.ReadObject(sr.BaseStream);
                     instance.exportLogPath = exportLogPath;
                 }
             }

@@ -145,8 +145,7 @@ namespace PE3Export
         public long EstimatedFileSizeForDuration(double durationSecs)
         {
             // WAV file sourced from PCM bitstream, no overhead
-            long sizeMax = (long)Math.Ceiling(durationSecs * (SampleDepth / 8) * SampleRate * NumAudioChannels);
-            return sizeMax;
+            return (long)Math.Ceiling(durationSecs * (SampleDepth / 8) * SampleRate * NumAudioChannels);
         }
 
         /// <summary>
@@ -174,8 +173,7 @@ namespace PE3Export
             File.Move(outputTempPath, wavTempPath);
 
             // Check free space against estimated output file size
-            double inOutDurationSecsCheck = CMTime.CMTimeGetSeconds(this.InOutDuration);
-            long estimatedOutputSize = EstimatedFileSizeForDuration(inOutDurationSecsCheck);
+            long estimatedOutputSize = EstimatedFileSizeForDuration(inOutDurationSecs);
             if (!WELSATROUtil.HasFreeSpaceForPath(wavTempPath, estimatedOutputSize))
             {
                 PLogUtil.PDatedLog("Export: insufficient free space for {0} (need {1} bytes)", wavTempPath, estimatedOutputSize);
