@@ -502,13 +502,13 @@ namespace PE3Hydra
 			/*
 			 * Call Hydra
 			 */
-			byte[] crasher = new byte[1024];
+			byte[] errorBuffer = new byte[1024];
 			m_StatusMonitor.ProgressText = "Sync in progress";
 			PLogUtil.PDatedLog("Call hydra2Main with logging to {0}", syncLogPath);
 			byte[] result = new byte[g_Hydra2OutBufferSize];
 			System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-			int err = HydraNativeMethods.Hydra2Main(WELSATROUtil.UTF8BytesFromString(toHydra), result, WELSATROUtil.UTF8BytesFromString(syncLogPath), new ProgressDelegate(OnProgress), IntPtr.Zero, crasher);
-			PLogUtil.PDatedLog("Return {0} = hydra2Main( {1} )", err, encoding.GetString(WELSATROUtil.TrimByteArray(crasher)));
+			int err = HydraNativeMethods.Hydra2Main(WELSATROUtil.UTF8BytesFromString(toHydra), result, WELSATROUtil.UTF8BytesFromString(syncLogPath), new ProgressDelegate(OnProgress), IntPtr.Zero, errorBuffer);
+			PLogUtil.PDatedLog("Return {0} = hydra2Main( {1} )", err, encoding.GetString(WELSATROUtil.TrimByteArray(errorBuffer)));
 
 			if (err == HYDRA_RESULT_CANCELLED)
 				{
@@ -521,8 +521,7 @@ namespace PE3Hydra
 				}
 			else if (err != HYDRA_RESULT_SUCCESS && err != HYDRA_RESULT_LINK_INEFFICIENCY)
 				{
-				byte[] foo = WELSATROUtil.TrimByteArray(crasher);
-				return encoding.GetString(foo);
+				return encoding.GetString(WELSATROUtil.TrimByteArray(errorBuffer));
 				}
 
 			/*
