@@ -889,8 +889,8 @@ namespace PE3Hydra
 			fromHydra += "\n";
 			foreach (IPDNClipGroup clipGroup in project.ClipGroupsSortedByTimeline)
 				{
-				int iClipGroupID = clipGroup.MediaSet.Count;
-				fromHydra += iClipGroupID.ToString();
+				int iClipGroupMembers = clipGroup.MediaSet.Count;
+				fromHydra += iClipGroupMembers.ToString();
 				fromHydra += '\n';
 				foreach (IPDNMedia media in clipGroup.MediaSet)
 					{
@@ -931,8 +931,8 @@ namespace PE3Hydra
 			fromHydra += "\n";
 			foreach (IPDNClipGroup clipGroup in project.ClipGroupsSortedByTimeline)
 				{
-				int iClipGroupID = clipGroup.MediaSet.Count;
-				fromHydra += iClipGroupID.ToString();
+				int iClipGroupMembers = clipGroup.MediaSet.Count;
+				fromHydra += iClipGroupMembers.ToString();
 				CultureInfo culture = new CultureInfo("en-US");
 				fromHydra += '\n';
 				foreach (IPDNMedia media in clipGroup.MediaSet)
