@@ -180,7 +180,7 @@ namespace PE3Hydra
 
 								if (media.IsAudioOnly && media.IsH4n)
 									{
-									double noiseFileCreationTime = (double)(prDateTime.ToUniversalTime() - ncDateTime).TotalSeconds;
+									double noiseFileCreationTime = (prDateTime.ToUniversalTime() - ncDateTime).TotalSeconds;
 									double noiseMediaCreationTime = noiseFileCreationTime - media.ClipDurationSeconds;
 
 									greenDay_00 = Math.Floor(noiseMediaCreationTime).ToString();
@@ -877,8 +877,7 @@ namespace PE3Hydra
 				mediaArrays.Add(mediaArray);
 				}
 
-			String toHydra = getHydraInput(mediaArrays, null);
-			return toHydra;
+			return getHydraInput(mediaArrays, null);
 			}
 
 		public static string generateResults_02_from_hydra(IPDNProject project, bool addClipIndex)
