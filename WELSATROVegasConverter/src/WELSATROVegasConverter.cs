@@ -154,14 +154,11 @@ namespace WELSATROVegasConverter
                     long lclip = media.End - media.Start;
                     BigInteger dvalue = lclip * currFrameFraction.Numerator;
                     BigInteger dscale = currFrameFraction.Denominator;
-                    long lstart = media.Start;
-                    BigInteger svalue = lstart * currFrameFraction.Numerator;
+                    BigInteger svalue = media.Start * currFrameFraction.Numerator;
                     BigInteger sscale = currFrameFraction.Denominator;
-                    long lin = media.In;
-                    BigInteger invalue = lin * currFrameFraction.Numerator;
+                    BigInteger invalue = media.In * currFrameFraction.Numerator;
                     BigInteger inscale = currFrameFraction.Denominator;
-                    long lout = media.Out;
-                    BigInteger outvalue = lout * currFrameFraction.Numerator;
+                    BigInteger outvalue = media.Out * currFrameFraction.Numerator;
                     BigInteger outscale = currFrameFraction.Denominator;
                     XElement mediaXml = new XElement("media",
                         new XAttribute("uuid", media.Uuid),
