@@ -34,7 +34,7 @@ namespace PE3Export
         public HashSet<ExportRecord> exportRecords { get; set; }
 
         [OnDeserialized()]
-        internal void OnSerializedMethod(StreamingContext context)
+        internal void OnDeserializedMethod(StreamingContext context)
         {
             foreach (ExportRecord er in exportRecords)
             {

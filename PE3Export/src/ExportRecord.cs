@@ -42,7 +42,7 @@ namespace PE3Export
         }
 
         [OnDeserialized()]
-        internal void OnSerializedMethod(StreamingContext context)
+        internal void OnDeserializedMethod(StreamingContext context)
         {
             foreach (ExportEvent ee in events)
             {
