@@ -263,10 +263,10 @@ namespace PE3Export
             }
             catch
             {
-                double seconds1 = (((double)rated_start) / timescale_start);
-                double seconds2 = (((double)rated_end) / timescale_end);
-                start = Convert.ToInt32(Math.Round(dRate * seconds1));
-                end = Convert.ToInt32(Math.Round(dRate * seconds2));
+                double startSeconds = (((double)rated_start) / timescale_start);
+                double endSeconds = (((double)rated_end) / timescale_end);
+                start = Convert.ToInt32(Math.Round(dRate * startSeconds));
+                end = Convert.ToInt32(Math.Round(dRate * endSeconds));
             }
 
             spIClipItem.Start(start);
