@@ -180,7 +180,7 @@ namespace PE3Hydra
 
 								if (media.IsAudioOnly && media.IsH4n)
 									{
-									double noiseFileCreationTime = (double)(prDateTime.ToUniversalTime() - ncDateTime).TotalSeconds;
+									double noiseFileCreationTime = (prDateTime.ToUniversalTime() - ncDateTime).TotalSeconds;
 									double noiseMediaCreationTime = noiseFileCreationTime - media.ClipDurationSeconds;
 
 									greenDay_00 = Math.Floor(noiseMediaCreationTime).ToString();
@@ -502,13 +502,13 @@ namespace PE3Hydra
 			/*
 			 * Call Hydra
 			 */
-			byte[] crasher = new byte[1024];
+			byte[] errorBuffer = new byte[1024];
 			m_StatusMonitor.ProgressText = "Sync in progress";
 			PLogUtil.PDatedLog("Call hydra2Main with logging to {0}", syncLogPath);
 			byte[] result = new byte[g_Hydra2OutBufferSize];
 			System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-			int err = HydraNativeMethods.Hydra2Main(WELSATROUtil.UTF8BytesFromString(toHydra), result, WELSATROUtil.UTF8BytesFromString(syncLogPath), new ProgressDelegate(OnProgress), IntPtr.Zero, crasher);
-			PLogUtil.PDatedLog("Return {0} = hydra2Main( {1} )", err, encoding.GetString(WELSATROUtil.TrimByteArray(crasher)));
+			int err = HydraNativeMethods.Hydra2Main(WELSATROUtil.UTF8BytesFromString(toHydra), result, WELSATROUtil.UTF8BytesFromString(syncLogPath), new ProgressDelegate(OnProgress), IntPtr.Zero, errorBuffer);
+			PLogUtil.PDatedLog("Return {0} = hydra2Main( {1} )", err, encoding.GetString(WELSATROUtil.TrimByteArray(errorBuffer)));
 
 			if (err == HYDRA_RESULT_CANCELLED)
 				{
@@ -521,8 +521,7 @@ namespace PE3Hydra
 				}
 			else if (err != HYDRA_RESULT_SUCCESS && err != HYDRA_RESULT_LINK_INEFFICIENCY)
 				{
-				byte[] foo = WELSATROUtil.TrimByteArray(crasher);
-				return encoding.GetString(foo);
+				return encoding.GetString(WELSATROUtil.TrimByteArray(errorBuffer));
 				}
 
 			/*
@@ -878,8 +877,7 @@ namespace PE3Hydra
 				mediaArrays.Add(mediaArray);
 				}
 
-			String toHydra = getHydraInput(mediaArrays, null);
-			return toHydra;
+			return getHydraInput(mediaArrays, null);
 			}
 
 		public static string generateResults_02_from_hydra(IPDNProject project, bool addClipIndex)
@@ -890,8 +888,8 @@ namespace PE3Hydra
 			fromHydra += "\n";
 			foreach (IPDNClipGroup clipGroup in project.ClipGroupsSortedByTimeline)
 				{
-				int iClipGroupID = clipGroup.MediaSet.Count;
-				fromHydra += iClipGroupID.ToString();
+				int iClipGroupMembers = clipGroup.MediaSet.Count;
+				fromHydra += iClipGroupMembers.ToString();
 				fromHydra += '\n';
 				foreach (IPDNMedia media in clipGroup.MediaSet)
 					{
@@ -932,8 +930,8 @@ namespace PE3Hydra
 			fromHydra += "\n";
 			foreach (IPDNClipGroup clipGroup in project.ClipGroupsSortedByTimeline)
 				{
-				int iClipGroupID = clipGroup.MediaSet.Count;
-				fromHydra += iClipGroupID.ToString();
+				int iClipGroupMembers = clipGroup.MediaSet.Count;
+				fromHydra += iClipGroupMembers.ToString();
 				CultureInfo culture = new CultureInfo("en-US");
 				fromHydra += '\n';
 				foreach (IPDNMedia media in clipGroup.MediaSet)
