@@ -735,7 +735,7 @@ namespace IXRERAViewModel
 
                         currentMediaBin = value;
                         RaisePropertyChanged("CurrentMediaBin");
-                        var msg = new TrackSelectMessage((int)TrackSelectMessage.TrackDisplayID.PrimaryTracks, MediaBins.IndexOf(currentMediaBin), this);
+                        var msg = new TrackSelectMessage(TrackSelectMessage.TrackDisplayID.PrimaryTracks, MediaBins.IndexOf(currentMediaBin), this);
                         Messenger.Default.Send<TrackSelectMessage>(msg, Source);
                     }
                     finally
@@ -759,7 +759,7 @@ namespace IXRERAViewModel
                 {
                     currentMediaBin2 = value;
                     RaisePropertyChanged("CurrentMediaBin2");
-                    var msg = new TrackSelectMessage((int)TrackSelectMessage.TrackDisplayID.SecondaryTracks, MediaBins.IndexOf(currentMediaBin2), this);
+                    var msg = new TrackSelectMessage(TrackSelectMessage.TrackDisplayID.SecondaryTracks, MediaBins.IndexOf(currentMediaBin2), this);
                     Messenger.Default.Send<TrackSelectMessage>(msg, Source);
                 }
             }

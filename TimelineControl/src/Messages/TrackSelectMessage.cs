@@ -2,7 +2,7 @@ namespace TimelineControl.Messages
 {
   public class TrackSelectMessage
   {
-    // int constants, so callers can both cast them and use them as cases of a switch on Display
+    // the values of Display: int constants, usable as cases of a switch on it
     public static class TrackDisplayID
     {
       public const int PrimaryTracks = 0;
